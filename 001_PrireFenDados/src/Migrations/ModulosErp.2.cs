@@ -1,0 +1,7 @@
+namespace PrireFen.Dados.Migrations;
+
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(AppDbContext))]
+[Microsoft.EntityFrameworkCore.Migrations.Migration("20261121033446_ModulosErp")]
+public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migration
+{
+}

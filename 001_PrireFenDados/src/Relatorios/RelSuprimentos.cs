@@ -1,0 +1,9 @@
+namespace PrireFen.Dados.Relatorios;
+
+public static class RelSuprimentos
+{
+    /// <summary>
+    /// Starts empty and never null, so callers can enumerate it without checks.
+    /// </summary>
+    public static IReadOnlyList<IRelatorio> Itens { get; } = [];
+}

@@ -1,0 +1,4 @@
+namespace PrireFen.Dados.Servicos;
+
+/// <summary>Lançamento do extrato: débito ou crédito numa data.</summary>
+public record LancamentoExtrato(DateTime Data, string Descricao, decimal Debito, decimal Credito);

@@ -1,0 +1,73 @@
+using PrireFen.Dominio;
+
+namespace PrireFen.Dados.Servicos;
+
+/// <summary>
+/// All three splitting methods throw before reading any argument, so nothing is validated here.
+/// </summary>
+public static class DivisaoConta
+{
+    public static IReadOnlyList<decimal> Igual(decimal saldo, int partes)
+        => throw RecursoIndisponivel.Erro("Dividir a conta");
+
+    public static IReadOnlyList<ContaPessoa> PorPessoa(
+        TotalPedido t,
+        IReadOnlyList<PedidoItem> itens,
+        IReadOnlyList<PedidoPagamento> creditos,
+        int pessoas)
+        => throw RecursoIndisponivel.Erro("Dividir a conta por pessoa");
+
+    public static IReadOnlyList<ParcelaItemPedido> Fracionar(PedidoItem item, int partes)
+        => throw RecursoIndisponivel.Erro("Dividir item");
+}
+
+public record EtiquetaPedido(Produto Produto, decimal Quantidade, decimal PrecoUnitario, decimal Total);
+
+public class DadosPedido
+{
+    public int? ClienteId { get; set; }
+    public string? ClienteNome { get; set; }
+    public string? Telefone { get; set; }
+    public string? Endereco { get; set; }
+    public string? Bairro { get; set; }
+    public string? Referencia { get; set; }
+    public decimal TaxaEntrega { get; set; }
+    /// <summary>
+    /// Defaults to true, so a caller must opt out explicitly to avoid saving the customer.
+    /// </summary>
+    public bool SalvarCliente { get; set; } = true;
+    public decimal? TrocoPara { get; set; }
+    public FormaPagamento? FormaPrevista { get; set; }
+    public int? PrevisaoMinutos { get; set; }
+    public string? Observacao { get; set; }
+    public string? Entregador { get; set; }
+}
+
+public class FiltroPedidos
+{
+    public IReadOnlyCollection<TipoPedido>? Tipos { get; set; }
+    public IReadOnlyCollection<StatusPedido>? Status { get; set; }
+    public DateTime? De { get; set; }
+    public DateTime? Ate { get; set; }
+    public string? Busca { get; set; }
+
+    public bool IncluirPagosEmAndamento { get; set; }
+
+    public int Limite { get; set; } = 500;
+}
+
+/// <summary>
+/// A separate sealed type lets callers catch supervisor-release cases apart from other
+/// business-rule errors.
+/// </summary>
+public sealed class LiberacaoSupervisorException : RegraNegocioException
+{
+    public LiberacaoSupervisorException(string mensagem) : base(mensagem) { }
+}
+
+/// <summary>
+/// Pairs the items with warning texts, so one result can carry both.
+/// </summary>
+public record ResultadoItens(List<PedidoItem> Itens, List<string> Avisos);
+
+public record ResumoPedidos(int ComandasAbertas, int PedidosEmPreparo, int DeliveryEmRota, decimal TotalEmAberto);

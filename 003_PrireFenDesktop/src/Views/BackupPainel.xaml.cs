@@ -1,0 +1,17 @@
+namespace PrireFen.Desktop.Views;
+
+using System.Windows;
+using System.Windows.Controls;
+using Dados;
+using Dominio;
+
+public partial class BackupPainel : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; GradeCopias is read-only and starts without rows.
+    /// </summary>
+    public BackupPainel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+namespace PrireFen.Desktop.Views;
+
+using System.Windows;
+using System.Windows.Controls;
+using Dados.Repositorios;
+using Dominio;
+
+public partial class ClientesView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML, whose root is an empty Grid.
+    /// </summary>
+    public ClientesView() => InitializeComponent();
+}

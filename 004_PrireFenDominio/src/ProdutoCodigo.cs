@@ -1,0 +1,20 @@
+namespace PrireFen.Dominio;
+
+// Códigos adicionais do produto: EAN alternativo, código de fornecedor, etc.
+public class ProdutoCodigo : Entidade
+{
+    public int ProdutoId { get; set; }
+    public Produto? Produto { get; set; }
+    public string Codigo { get; set; } = "";
+    public TipoCodigoProduto Tipo { get; set; } = TipoCodigoProduto.Ean;
+    /// <summary>
+    /// A box code with Fator 12 counts as 12 stock units per box received or sold.
+    /// </summary>
+    public decimal Fator { get; set; } = 1m;   // unidades de estoque por código entregue
+    public bool Venda { get; set; } = true;    // vale na venda/consulta
+    public bool Compra { get; set; } = true;
+    public bool Ativo { get; set; } = true;    // desativar sem apagar
+    public string? Sigla { get; set; }
+    public decimal? Preco { get; set; }
+    public int? FornecedorId { get; set; }
+}
