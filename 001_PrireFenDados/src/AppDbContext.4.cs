@@ -140,7 +140,7 @@ public partial class AppDbContext
         emi<NotaEntrada>([nameof(NotaEntrada.Xml)]);
         emi<AreaEntrega>([nameof(AreaEntrega.Bairros)]);
         emi<Receita>([nameof(Receita.ModoPreparo)]);
-        emi<OsHistorico>([nameof(OsHistorico.Texto)]);
+        emi<OsHistorico>([nameof(Dominio.OsHistorico.Texto)]);
         emi<ContatoCliente>([nameof(ContatoCliente.Texto)]);
         emi<OrdemServico>([nameof(OrdemServico.Defeito), nameof(OrdemServico.Laudo), nameof(OrdemServico.Solucao), nameof(OrdemServico.ObservacaoInterna)]);
         emj<MovimentoEstoque>([(nameof(MovimentoEstoque.Origem), 30)]);

@@ -8,6 +8,18 @@ namespace PrireFen.Dados;
 
 public partial class AppDbContext : DbContext
 {
+    public AppDbContext(DbContextOptions<AppDbContext> options) : base(options) { }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        base.OnModelCreating(modelBuilder);
+        // Tabelas cujo nome não sai do nome do DbSet.
+        modelBuilder.Entity<LogAuditoria>().ToTable("log_auditoria");
+        modelBuilder.Entity<AutorizacaoSupervisor>().ToTable("autorizacoes_supervisor");
+        modelBuilder.Entity<UsoAssistente>().ToTable("uso_assistente");
+        ConfigurarFase2(modelBuilder);
+    }
+
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
     {
         // Entries() runs change detection first when auto-detect is on, so states here already
@@ -45,6 +57,20 @@ public partial class AppDbContext : DbContext
             nameof(Produto.EstoqueIndisponivel) or nameof(Produto.PorcoesRestantes) or
             nameof(Produto.AtualizadoEm));
 
+    public DbSet<Produto> Produtos => Set<Produto>();
+    public DbSet<Categoria> Categorias => Set<Categoria>();
+    public DbSet<Fornecedor> Fornecedores => Set<Fornecedor>();
+    public DbSet<Cliente> Clientes => Set<Cliente>();
+    public DbSet<Usuario> Usuarios => Set<Usuario>();
+    public DbSet<Venda> Vendas => Set<Venda>();
+    public DbSet<VendaItem> VendaItens => Set<VendaItem>();
+    public DbSet<Caixa> Caixas => Set<Caixa>();
+    public DbSet<LancamentoCaixa> LancamentosCaixa => Set<LancamentoCaixa>();
+    public DbSet<MovimentoEstoque> MovimentosEstoque => Set<MovimentoEstoque>();
+    public DbSet<HistoricoPreco> HistoricoPrecos => Set<HistoricoPreco>();
+    public DbSet<Recebimento> Recebimentos => Set<Recebimento>();
+    public DbSet<Configuracao> Configuracoes => Set<Configuracao>();
+    public DbSet<LogAuditoria> Logs => Set<LogAuditoria>();
     public DbSet<PlanoConta> PlanoContas => Set<PlanoConta>();
     public DbSet<CentroCusto> CentrosCusto => Set<CentroCusto>();
     public DbSet<ContaFinanceira> ContasFinanceiras => Set<ContaFinanceira>();

@@ -12,5 +12,5 @@ public enum EstadoBanco { Normal, EmManutencao, ProgramaAntigo }
 public enum MotivoAtualizacaoBanco
 {
     Ocupado, SemConfirmacao, Cancelada, EmUso, BackupFalhou, MigracaoFalhou, Interrompida,
-    BancoMaisNovo, ProgramaAntigo
+    BancoMaisNovo, ProgramaAntigo, ComandoFaltando, BancoInacessivel
 }

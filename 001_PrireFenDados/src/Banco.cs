@@ -257,8 +257,8 @@ public static class Banco
         => ManutencaoBanco.Inicializar(progresso, confirmar, new OpcoesManutencao());
 
     internal static void InstalarTravaVersao(NpgsqlConnection c) =>
-        ManutencaoBanco.InstalarTrava(c, progresso: null);
+        ManutencaoBanco.InstalarTrava(c);
 
     internal static void RemoverTravaVersao(NpgsqlConnection c) =>
-        ManutencaoBanco.RemoverTrava(c, progresso: null);
+        ManutencaoBanco.RemoverTrava(c);
 }

@@ -40,6 +40,9 @@ public class ConfigLocal
     /// <summary>Identificador desta máquina/terminal.</summary>
     public string? TerminalId { get; set; }
 
+    /// <summary>Tempo limite, em segundos, de cada comando do programa.</summary>
+    public int TimeoutSegundos { get; set; } = 60;
+
     public bool BackupAutomatico { get; set; } = true;
     public int BackupManter { get; set; } = 15;
 

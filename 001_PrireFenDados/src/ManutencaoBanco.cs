@@ -86,6 +86,63 @@ public static class ManutencaoBanco
         SELECT pg_temp.obveria_reparar_depositos();
         """;
 
+    /// <summary>
+    /// Prepara o banco na abertura do programa: num banco vazio cria as tabelas; num banco com dados
+    /// atualiza só com a confirmação do administrador; sem nada pendente, só confere as versões e a trava.
+    /// </summary>
+    internal static ResultadoInicializar Inicializar(IProgress<string>? progresso,
+        Func<SituacaoMigracao, bool>? confirmar, OpcoesManutencao o)
+    {
+        progresso?.Report("Conectando ao banco de dados...");
+        var con = Abrir();
+        try
+        {
+            EsperarVez(con, progresso, o);
+            using var db = Contexto(con);
+            ConferirVersoes(db, con);
+            RecuperarTravaInterrompida(con, db, progresso, o);
+            if (!db.Database.GetPendingMigrations().Any())
+                return new ResultadoInicializar(false, null);
+            if (TemDados(con))
+                return Atualizar(con, db, progresso, confirmar, o);
+
+            // Banco novo, sem nada a perder: cria as tabelas sem perguntar nem fazer backup.
+            progresso?.Report("Criando as tabelas do banco de dados...");
+            MigrarComRepeticao(con, db, progresso, o);
+            SemFalhar(() => ReinstalarTrava(con, o));
+            return new ResultadoInicializar(true, null);
+        }
+        finally
+        {
+            Fechar(con);
+        }
+    }
+
+    /// <summary>Repete a ação enquanto uma tabela estiver presa por outro programa (tempo de bloqueio ou impasse).</summary>
+    private static void Repetir(Action acao, OpcoesManutencao o, Action<int>? aoRepetir)
+    {
+        for (var n = 1; ; n++)
+        {
+            try
+            {
+                acao();
+                return;
+            }
+            catch (Exception ex) when (n < o.Tentativas && EmUso(ex))
+            {
+                aoRepetir?.Invoke(n);
+                Thread.Sleep(o.Pausa);
+            }
+        }
+
+        static bool EmUso(Exception? ex)
+        {
+            for (; ex != null; ex = ex.InnerException)
+                if (ex is PostgresException { SqlState: "55P03" or "40P01" }) return true;
+            return false;
+        }
+    }
+
     private static ResultadoInicializar Atualizar(NpgsqlConnection con, AppDbContext db,
         IProgress<string>? progresso, Func<SituacaoMigracao, bool>? confirmar, OpcoesManutencao o)
     {

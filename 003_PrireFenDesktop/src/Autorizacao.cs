@@ -62,7 +62,7 @@ public static class Autorizacao
     {
         var usuario = Sessao.Usuario;
         if (usuario is null)
-            return NivelPermissao.Negado;
+            return NivelPermissao.NEGAR;
 
         using var banco = Banco.Criar();
         return Dados.Servicos.Permissao.Nivel(banco, usuario, permissao.Valor);
@@ -71,6 +71,6 @@ public static class Autorizacao
     private static bool Negado(Usuario u, PermissaoChave permissao)
     {
         using var banco = Banco.Criar();
-        return Dados.Servicos.Permissao.Nivel(banco, u, permissao.Valor) == NivelPermissao.Negado;
+        return Dados.Servicos.Permissao.Nivel(banco, u, permissao.Valor) == NivelPermissao.NEGAR;
     }
 }

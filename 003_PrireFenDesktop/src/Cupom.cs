@@ -204,7 +204,7 @@ public static class Cupom
             foreach (var p in pagamentos)
             {
                 var rotulo = FormaPagamentoTexto.Nome(p.Forma);
-                if (p.Forma == FormaPagamento.CartaoCredito && p.Parcelas > 1)
+                if (p.Forma == FormaPagamento.Credito && p.Parcelas > 1)
                 {
                     rotulo += $" {p.Parcelas}x";
                 }
@@ -246,8 +246,8 @@ public static class Cupom
 
         // && binds before ||. With payment rows only those decide; the sale's own form counts only
         // when there are none.
-        if (pagamentos.Any(p => p.Forma == FormaPagamento.CreditoLoja)
-            || v.FormaPagamento == FormaPagamento.CreditoLoja && pagamentos.Count == 0)
+        if (pagamentos.Any(p => p.Forma == FormaPagamento.Fiado)
+            || v.FormaPagamento == FormaPagamento.Fiado && pagamentos.Count == 0)
         {
             b.Linha(" ");
             b.Linha("Reconheço a dívida acima (fiado).");
@@ -326,7 +326,7 @@ public static class Cupom
             b.Linha("Apresente este código no caixa.", false, TextAlignment.Center, 9);
         }
 
-        if (d.Reembolso == ReembolsoDevolucao.Estorno)
+        if (d.Reembolso == ReembolsoDevolucao.Cartao)
         {
             b.Linha(" ");
             b.Linha("Estorno de " + d.Valor.ToString("C2", PtBr) + " no cartão: deve ser feito na maquininha.", false, TextAlignment.Left, 9);

@@ -1,9 +1,9 @@
 namespace PrireFen.Dominio;
 
 // Abastecimentos de combustível.
-public enum StatusAbastecimento { Pendente, Finalizado, Cancelado }
+public enum StatusAbastecimento { Pendente, Finalizado, Cancelado, Afericao }
 
-public enum MomentoMedicao { Abertura, Fechamento }
+public enum MomentoMedicao { Abertura, Fechamento, Avulsa }
 
 // Bico de bomba ligado a um tanque.
 public class Bico : Entidade
@@ -38,4 +38,5 @@ public class Abastecimento : Entidade
     public int? ClienteId { get; set; }
     public StatusAbastecimento Status { get; set; } = StatusAbastecimento.Pendente;
     public string Origem { get; set; } = "Manual";
+    public bool Excluido { get; set; }
 }

@@ -4,13 +4,29 @@ namespace PrireFen.Dominio;
 public enum FormaPagamento
 {
     Dinheiro,
-    CartaoDebito,
-    CartaoCredito,
+    Debito,
+    Credito,
     Pix,
     ValeTroca,
     PagamentoCliente,
     // Crédito de adiantamento do cliente.
     CreditoCliente,
+    Fiado,                  // na conta do cliente
+    Crediario,
+    // Abatimento do fiado por devolução (recebimento sem caixa); a migração
+    // RecebimentoDevolucao procura forma = 9.
+    Devolucao = 9,
+    Cartao,
+    Cheque,
+    ChequeVista,
+    ChequePreDatado,
+    Boleto,
+    Convenio,
+    ValeCliente,
+    Link,                   // link de pagamento
+    Sinal,
+    Misto,                  // mais de uma forma na mesma venda
+    Outro,
 }
 
 public class VendaPagamento

@@ -2,6 +2,11 @@ namespace PrireFen.Dominio;
 
 // ---------- Tabelas de preço ----------
 
+public enum ModoTabelaPreco { }
+
+/// <summary>De onde veio o preço unitário cobrado na linha.</summary>
+public enum OrigemPreco { Normal, Manual, TotalFixo, Codigo, EtiquetaRebaixa, Congelado }
+
 public class TabelaPreco : Entidade
 {
     public string Nome { get; set; } = "";
@@ -51,6 +56,11 @@ public class FaixaQuantidade
 }
 
 // ---------- Promoções de intenção ----------
+
+public enum TipoPromocao { }
+
+// Papel do alvo na promoção.
+public enum PapelAlvo { Gatilho }
 
 public class Promocao : Entidade
 {
@@ -118,6 +128,8 @@ public class PromocaoAlvo
 
 // ---------- Lote de preço ----------
 
+public enum StatusAgendaPreco { Rascunho }
+
 public class LotePreco : Entidade
 {
     public string Nome { get; set; } = "";
@@ -144,6 +156,8 @@ public class LotePrecoItem
 }
 
 // ---------- Etiquetas pendentes ----------
+
+public enum MotivoEtiqueta { }
 
 public class EtiquetaPendente
 {
@@ -187,6 +201,9 @@ public class EtiquetaRebaixa : Entidade
 }
 
 // ---------- Fidelidade (saldo em reais) ----------
+
+/// <summary>Credito (1) é o lote que entra; o índice ux_fidelidade_credito_venda usa esse número.</summary>
+public enum TipoFidelidade { Credito = 1 }
 
 public class FidelidadeMovimento : Entidade
 {

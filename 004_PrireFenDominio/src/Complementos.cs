@@ -52,3 +52,6 @@ public class ProdutoGrupo
     public int GrupoComplementoId { get; set; }
     public int Ordem { get; set; }
 }
+
+// Grupo só de preço não baixa ingrediente do estoque.
+public enum TipoGrupoComplemento { Preco }

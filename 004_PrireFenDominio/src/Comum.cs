@@ -190,6 +190,9 @@ public sealed record Edicao
     private static readonly Lazy<Edicao> _atual = new(() => De(typeof(Edicao).Assembly));
 }
 
+/// <summary>Limites de uma edição. CaixasAbertos: quantos caixas abertos ao mesmo tempo (0 = sem limite).</summary>
+public sealed record LimitesEdicao(int CaixasAbertos);
+
 /// <summary>
 /// Thrown for an unknown or mixed edition. The message tells the user to reinstall.
 /// </summary>

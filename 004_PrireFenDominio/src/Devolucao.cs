@@ -1,5 +1,21 @@
 namespace PrireFen.Dominio;
 
+// De onde o cliente recebe o valor devolvido. AbatimentoFiado = 3 é o que a
+// migração RecebimentoDevolucao procura nas devoluções.
+public enum ReembolsoDevolucao
+{
+    Cartao,                 // estorno feito na maquininha
+    Dinheiro,
+    AbatimentoCrediario,
+    AbatimentoFiado = 3,
+    ValeTroca,
+    Pix,
+    Sinal,
+    Fidelidade,
+    Troca,
+    Multipla,
+}
+
 // Devolução total ou parcial, com ou sem cupom. UsuarioId = quem registrou,
 // AutorizadoPorId = quem liberou.
 public class Devolucao : Entidade

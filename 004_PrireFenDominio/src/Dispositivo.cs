@@ -1,8 +1,21 @@
 namespace PrireFen.Dominio;
 
 // Dispositivos e hardware do ponto de venda.
-public enum TipoDispositivo { Impressora, LeitorSerial, Balanca, Gaveta, Pinpad }
-public enum ConexaoDispositivo { UsbRaw, Rs232, Rede, JavaPos, Bluetooth }
+public enum TipoDispositivo
+{
+    Impressora, LeitorSerial, Balanca, Gaveta, Pinpad,
+    // Automação: acionáveis, os que só enviam eventos e os que esperam retorno.
+    Cancela, Rele, Catraca, Sensor, Leitor, Cam, Tef, CartaoPoscomp, VisorCliente, Outro,
+}
+public enum ConexaoDispositivo
+{
+    UsbRaw, Rs232, Rede, JavaPos, Bluetooth,
+    Nenhuma,        // o dispositivo só envia eventos ao sistema
+    TcpHttp,        // URL http(s)
+    Tcp,            // host:porta, bytes crus
+    Serial,         // porta COM
+    Impressora,     // fila de impressão do Windows, em modo RAW
+}
 
 public class Dispositivo : Entidade
 {
@@ -13,6 +26,7 @@ public class Dispositivo : Entidade
     public string? Parametros { get; set; }        // JSON livre por transporte/driver
     public bool Ativo { get; set; } = true;
     public string? Terminal { get; set; }          // null = compartilhado
+    public string? DriverPlataforma { get; set; }
 
     /// <summary>
     /// Only a hash of the device token is stored here.

@@ -203,6 +203,11 @@ public class CaixaPausa
     public string Tipo { get; set; } = "";                 // pausa, almoco, encontro
 }
 
+public enum StatusDiferenca
+{
+    Pendente,
+}
+
 // Fila de diferença: sobra e falta ficam pendentes até o dono tratar; a recusa
 // de fechamento é consequência disso, não de anomalias soltas
 public class DiferencaCaixa : Entidade

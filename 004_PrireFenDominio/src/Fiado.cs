@@ -33,6 +33,11 @@ public class PlanoCrediario : Entidade
 
 // ---------- Crediário ----------
 
+public enum StatusContrato
+{
+    Aberto,
+}
+
 public class ContratoCrediario : Entidade
 {
     public int ClienteId { get; set; }

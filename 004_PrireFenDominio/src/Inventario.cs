@@ -1,11 +1,13 @@
 namespace PrireFen.Dominio;
 
+public enum StatusInventario { EmContagem, Finalizado, Cancelado }
+
 // Inventário de estoque: congela o saldo do sistema e o operador conta.
 public class Inventario : Entidade
 {
     public string Descricao { get; set; } = "";
     public int? CategoriaId { get; set; }
-    public StatusInventario Status { get; set; } = StatusInventario.Aberto;
+    public StatusInventario Status { get; set; } = StatusInventario.EmContagem;
     public int UsuarioId { get; set; }
     public DateTime? FinalizadoEm { get; set; }
     public string? Observacao { get; set; }

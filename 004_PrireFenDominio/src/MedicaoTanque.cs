@@ -8,6 +8,8 @@ public class Tanque : Entidade
     public Produto? Produto { get; set; }
     public decimal Capacidade { get; set; }
     public bool Ativo { get; set; } = true;
+    public bool Eletrico { get; set; }     // tem medidor eletrônico de nível
+    public bool Excluido { get; set; }
 }
 
 // Medição de tanque na abertura ou no fechamento.

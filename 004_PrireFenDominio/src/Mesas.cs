@@ -48,3 +48,6 @@ public class PedidoMesa
     public int PedidoId { get; set; }
     public int MesaId { get; set; }
 }
+
+// Desenho da mesa na planta; as mesas migradas nascem com 1.
+public enum FormaMesa { Quadrada = 1 }

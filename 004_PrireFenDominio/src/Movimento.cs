@@ -1,5 +1,19 @@
 namespace PrireFen.Dominio;
 
+/// <summary>Ajuste e Inventario levam em Quantidade o novo saldo, não a diferença.</summary>
+public enum TipoMovimento { Entrada, Saida, Ajuste, Inventario, Devolucao }
+
+/// <summary>
+/// Motivo do movimento que não é venda. 1 a 5 são as perdas do índice ix_movimentos_perdas.
+/// </summary>
+public enum MotivoMovimento
+{
+    Perda = 1, Quebra, Vencimento, Furto, Consumo,
+    Devolucao, Transferencia, Inventario, Producao, Calibracao,
+    Fracionamento, DevolucaoFornecedor, SaldoInicial, Cortesia,
+    Ajuste, Venda, Cancelamento
+}
+
 /// <summary>Mudança de preço de um produto, guardada ANTES/DEPOIS para auditoria.</summary>
 public class HistoricoPreco : Entidade
 {

@@ -84,11 +84,18 @@ public class Pedido : Entidade
     /// </summary>
     public decimal Total => Math.Max(0, TotalItens + TaxaEntrega - Desconto);
     /// <summary>
-    /// Only Recebido and Cancelado count as closed. Every other status counts as open, including
+    /// Only Finalizado and Cancelado count as closed. Every other status counts as open, including
     /// any status added to StatusPedido later.
     /// </summary>
-    public bool EmAberto => Status is not (StatusPedido.Recebido
+    public bool EmAberto => Status is not (StatusPedido.Finalizado
         or StatusPedido.Cancelado);
+
+    // Soma das quantidades dos itens não cancelados.
+    public decimal QuantidadeTotal() => Itens
+        .Where(i => i.Status != StatusItemPedido.Cancelado)
+        .Sum(i => i.Quantidade);
+    // Tempo desde a abertura (CriadoEm em UTC).
+    public TimeSpan TempoPendente() => DateTime.UtcNow - CriadoEm;
 }
 
 // Item do pedido (uma linha da comanda).
@@ -170,3 +177,15 @@ public class PedidoItem
     // Complementos do item.
     public List<PedidoItemComplemento> Complementos { get; set; } = [];
 }
+
+// Tipo do pedido; mesa = 2 nos dados legados.
+public enum TipoPedido { Comanda = 1, Mesa = 2, Balcao, Delivery, Retirada, Totem, Web, Aplicativo }
+
+// Fluxo do pedido; 6 e 7 encerram (índice de mesa aberta: status NOT IN (6, 7)).
+public enum StatusPedido { Aberto = 1, EmPreparo, Pronto, SaiuParaEntrega, Entregue, Finalizado = 6, Cancelado = 7 }
+
+// Ordem importa: Pendente < EmPreparo < PedidoPronto < Entregue (1 a 3 estão na fila do preparo).
+public enum StatusItemPedido { Pendente = 1, EmPreparo = 2, PedidoPronto = 3, Entregue, Cancelado }
+
+// Setor legado de preparo; 1 a 3 viraram as estações Cozinha, Bar e Padaria.
+public enum SetorPreparo { Nenhum = 0, Cozinha = 1, Bar = 2, Padaria = 3, Balcao }

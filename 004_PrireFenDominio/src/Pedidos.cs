@@ -129,3 +129,5 @@ public class SolicitacaoMesa : Entidade
     public int? RespondidaPorId { get; set; }
     public string? Motivo { get; set; }                   // motivo da recusa, se for o caso
 }
+
+public enum StatusSolicitacaoMesa { Pendente }

@@ -1,5 +1,20 @@
 namespace PrireFen.Dominio;
 
+/// <summary>
+/// Tipo do item. Os números valem no banco: ck_produtos_tipo usa 2 (combo), 5 (pai de grade, sem pai)
+/// e 6 (composição, o único com Composicao diferente de Nenhuma).
+/// </summary>
+public enum TipoProduto { Mercadoria = 1, Combo, Servico, Insumo, GradePai, Composicao, FolhaRosto }
+
+/// <summary>Política de estoque. Zero = segue a configuração da loja; o combo exige NaoControlar (3).</summary>
+public enum PoliticaEstoque { Livre = 1, Travado, NaoControlar }
+
+/// <summary>Como o item se compõe: pelos componentes na venda ou pela receita (fórmula).</summary>
+public enum ModoComposicao { Nenhuma, NaVenda, Formula }
+
+// Venda por medida.
+public enum ModoMedida { }
+
 public class Produto : Entidade
 {
     public string Codigo { get; set; } = "";

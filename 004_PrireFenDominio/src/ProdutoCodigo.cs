@@ -1,5 +1,11 @@
 namespace PrireFen.Dominio;
 
+/// <summary>
+/// Tipo do código adicional. 1 a 3 são códigos de venda, únicos entre os produtos; 4 e 5 têm a menor
+/// prioridade na leitura; 6 é o código do fornecedor, único só dentro dele.
+/// </summary>
+public enum TipoCodigoProduto { Ean = 1, CaixaInterno }
+
 // Códigos adicionais do produto: EAN alternativo, código de fornecedor, etc.
 public class ProdutoCodigo : Entidade
 {

@@ -1,5 +1,7 @@
 namespace PrireFen.Dominio;
 
+public enum StatusSerie { EmEstoque, Comprado }
+
 // Número de série, um por unidade.
 public class ProdutoSerie : Entidade
 {
@@ -8,7 +10,7 @@ public class ProdutoSerie : Entidade
     /// One row per physical unit, so a serial should not repeat for the same product.
     /// </summary>
     public string Numero { get; set; } = "";
-    public StatusSerie Status { get; set; } = StatusSerie.Disponivel;
+    public StatusSerie Status { get; set; } = StatusSerie.EmEstoque;
     public int? VendaItemId { get; set; }
     public int? NotaEntradaItemId { get; set; }
     public int? DocumentoItemId { get; set; }

@@ -49,3 +49,6 @@ public class Curso : Entidade
     public bool Ativo { get; set; } = true;
     public bool SempreLibera { get; set; }
 }
+
+// Para onde o produto manda o preparo: pelo setor legado ou pela estação (1).
+public enum DestinoPreparo { Setor, Estacao = 1 }

@@ -27,7 +27,7 @@ public class Titulo : Entidade
     /// floored at zero: Valor 100 with ValorPago 120 gives 0, not -20.
     /// </summary>
     public decimal Saldo => Status == StatusTitulo.Cancelado ? 0 : Math.Max(0, Valor - ValorPago);
-    public StatusTitulo Status { get; set; } = StatusTitulo.Aberto;
+    public StatusTitulo Status { get; set; } = StatusTitulo.EmAberto;
     /// <summary>
     /// Uses the local machine date. A title due today is not yet overdue. A zero balance, from
     /// being paid or cancelled, is never overdue.

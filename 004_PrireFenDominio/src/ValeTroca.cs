@@ -1,5 +1,10 @@
 namespace PrireFen.Dominio;
 
+public enum TipoVale
+{
+    Troca,
+}
+
 // Vale gerado em troca de devolução. Saldo é descontado no resgate.
 public class ValeTroca : Entidade
 {

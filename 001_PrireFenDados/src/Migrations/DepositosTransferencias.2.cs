@@ -13,11 +13,7 @@ namespace PrireFen.Dados.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-        }
-
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
+            //UP
         }
     }
 }

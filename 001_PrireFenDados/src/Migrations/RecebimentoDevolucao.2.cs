@@ -6,8 +6,6 @@ using PrireFen.Dados;
 
 namespace PrireFen.Dados.Migrations
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261121052310_RecebimentoDevolucao")]
     public partial class RecebimentoDevolucao : Migration
     {
         /// <summary>

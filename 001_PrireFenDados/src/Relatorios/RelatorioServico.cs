@@ -104,7 +104,7 @@ public partial class RelatorioServico
                 v.Id,
                 v.CriadoEm,
                 Vendedor = v.Usuario.Nome,
-                Cliente = v.Cliente == null ? null : v.Cliente.Nome,
+                Cliente = v.Cliente,
                 v.FormaPagamento,
                 Formas = v.Pagamentos.OrderByDescending(p => p.Valor).Select(p => p.Forma).ToList(),
                 Itens = v.Itens.Count,

@@ -65,7 +65,7 @@ public static class RelatoriosLoja
     {
         var (ini, fim) = Periodo.EmUtc(de, ate);
 
-        var baseQ = db.Vendas.AsNoTracking().Where(v => v.Status == VendaStatus.Ativa && v.CriadoEm >= ini && v.CriadoEm < fim);
+        var baseQ = db.Vendas.AsNoTracking().Where(v => v.Status == StatusVenda.Concluida && v.CriadoEm >= ini && v.CriadoEm < fim);
         // Grouping by UTC date and hour lets each bucket move to its local day in memory. For
         // example, a sale at 01:30 UTC on the 10th falls on the 9th at UTC-3.
         var porDiaHora = baseQ
@@ -77,7 +77,7 @@ public static class RelatoriosLoja
                 g => g.Key,
                 g => (Total: g.Sum(x => x.Total), Qtd: g.Sum(x => x.Qtd)));
 
-        var porDiaHoraForma = db.VendaPagamentos.AsNoTracking().Where(p => p.Venda.Status == VendaStatus.Ativa && p.Venda.CriadoEm >= ini && p.Venda.CriadoEm < fim)
+        var porDiaHoraForma = db.VendaPagamentos.AsNoTracking().Where(p => p.Venda.Status == StatusVenda.Concluida && p.Venda.CriadoEm >= ini && p.Venda.CriadoEm < fim)
             .GroupBy(p => new { Dia = p.Venda.CriadoEm.Date, p.Venda.CriadoEm.Hour, p.Forma })
             .Select(g => new { g.Key.Dia, g.Key.Hour, Forma = g.Key.Forma, Valor = g.Sum(p => p.Valor) })
             .ToList();

@@ -143,7 +143,7 @@ public static partial class AssistenteFerramentas
         // is cut to n.
         var abertos = db.Pedidos.AsNoTracking()
             .Include(p => p.Itens)
-            .Where(p => p.Status == StatusPedido.Aberto || p.Status == StatusPedido.EmAtendimento || p.Status == StatusPedido.AguardandoPagamento || p.Status == StatusPedido.ContaFechada)
+            .Where(p => p.Status != StatusPedido.Finalizado && p.Status != StatusPedido.Cancelado)
             .OrderByDescending(p => p.CriadoEm)
             .ToList();
         var lista = abertos.Select(p => new
@@ -154,7 +154,7 @@ public static partial class AssistenteFerramentas
             situacao = StatusTexto.GetValueOrDefault(p.Status, p.Status.ToString()),
             aberto_ha_minutos = MinutosAbertos(p),
             itens = p.Itens.Count(i => i.Status != StatusItemPedido.Cancelado),
-            itens_pendentes_preparo = p.Itens.Count(i => i.Status == StatusItemPedido.EmPreparo || i.Status == StatusItemPedido.Pronto),
+            itens_pendentes_preparo = p.Itens.Count(i => i.Status == StatusItemPedido.EmPreparo || i.Status == StatusItemPedido.PedidoPronto),
             total = R2(p.Total),
             origem = p.Origem
         }).ToList();
@@ -189,8 +189,8 @@ public static partial class AssistenteFerramentas
         var ini = dia.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
         var fim = ini.AddDays(1);
         var todos = db.Abastecimentos.AsNoTracking().Include(a => a.Bico!.Tanque!.Produto)
-            .Where(a => !a.Excluido && a.DataHora >= ini && a.DataHora < fim)
-            .OrderBy(a => a.Bico!.Tanque!.Numero).ThenBy(a => a.Bico!.Numero).ThenBy(a => a.DataHora)
+            .Where(a => !a.Excluido && a.CriadoEm >= ini && a.CriadoEm < fim)
+            .OrderBy(a => a.Bico!.Tanque!.Numero).ThenBy(a => a.Bico!.Numero).ThenBy(a => a.CriadoEm)
             .ToList();
         // Only tanks that show up in the day's dispensing get a last reading. Any other active
         // tank reaches NivelTanque with a null volume.
@@ -199,16 +199,16 @@ public static partial class AssistenteFerramentas
         // higher Id, so each tank keeps exactly one row and the dictionary below gets no duplicate
         // key.
         var medicoesAntes = db.MedicoesTanque.AsNoTracking()
-            .Where(m => idsTanques.Contains(m.TanqueId) && DateOnly.FromDateTime(m.Data) < dia)
+            .Where(m => idsTanques.Contains(m.TanqueId) && m.Data < dia)
             .GroupBy(m => m.TanqueId).Select(g => g.OrderByDescending(x => x.Data).ThenByDescending(x => x.Id).First()).ToList();
-        var medicoes = medicoesAntes.ToDictionary(m => m.TanqueId, m => new { m.TanqueId, Data = DateOnly.FromDateTime(m.Data), m.Volume });
+        var medicoes = medicoesAntes.ToDictionary(m => m.TanqueId, m => new { m.TanqueId, Data = m.Data, m.Volume });
         var doDia = todos.Select(a => new { a.Status, a.Litros, a.Total, Combustivel = a.Bico!.Tanque!.Produto?.Nome ?? "?", Tanque = a.Bico!.Tanque!.Numero }).ToList();
         object ResumoStatus(StatusAbastecimento s)
         {
             var doStatus = doDia.Where(a => a.Status == s).ToList();
             return new { abastecimentos = doStatus.Count, litros = Q3(doStatus.Sum(a => a.Litros)), total = R2(doStatus.Sum(a => a.Total)) };
         }
-        var vendidos = doDia.Where(a => a.Status == StatusAbastecimento.Vendido).ToList();
+        var vendidos = doDia.Where(a => a.Status == StatusAbastecimento.Finalizado).ToList();
         // Only sold dispensing counts. Average price is total over litres to 3 places, for example
         // 589.90 over 100.000 L gives 5.899. It is 0 when litres round to zero, which avoids
         // dividing by zero.
@@ -219,9 +219,9 @@ public static partial class AssistenteFerramentas
         // key gives one aggregate row. With no pending rows FirstOrDefault yields null, which is
         // reported as zeros.
         var pendentesGeral = db.Abastecimentos.AsNoTracking()
-            .Where(a => !a.Excluido && a.Status == StatusAbastecimento.PreRegistro)
-            .GroupBy(_ => 1).Select(g => new { Qtd = g.Count(), Total = g.Sum(x => x.Total), Mais = g.Min(x => x.DataHora) }).FirstOrDefault();
-        var niveis = db.TanquesAbastecimento.AsNoTracking().Include(t => t.Produto)
+            .Where(a => !a.Excluido && a.Status == StatusAbastecimento.Pendente)
+            .GroupBy(_ => 1).Select(g => new { Qtd = g.Count(), Total = g.Sum(x => x.Total), Mais = g.Min(x => x.CriadoEm) }).FirstOrDefault();
+        var niveis = db.Tanques.AsNoTracking().Include(t => t.Produto)
             .Where(t => !t.Excluido && t.Ativo).OrderBy(t => t.Numero).ToList()
             .Select(t => new NivelTanque(t, medicoes.GetValueOrDefault(t.Id)?.Volume)).ToList();
         var tq = niveis.Select(nivel => {
@@ -254,8 +254,8 @@ public static partial class AssistenteFerramentas
             litros_no_dia = Q3(vendidos.Sum(a => a.Litros)),
             valor_no_dia = R2(vendidos.Sum(a => a.Total)),
             por_combustivel = porCombustivelCortado,
-            vendidos = ResumoStatus(StatusAbastecimento.Vendido),
-            pendentes_de_cobranca_no_dia = ResumoStatus(StatusAbastecimento.PreRegistro),
+            vendidos = ResumoStatus(StatusAbastecimento.Finalizado),
+            pendentes_de_cobranca_no_dia = ResumoStatus(StatusAbastecimento.Pendente),
             afericoes = ResumoStatus(StatusAbastecimento.Afericao),
             cancelados = ResumoStatus(StatusAbastecimento.Cancelado),
             pendentes_de_cobranca_total = new

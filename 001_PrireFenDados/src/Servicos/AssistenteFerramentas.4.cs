@@ -35,7 +35,7 @@ public static partial class AssistenteFerramentas
         var ids = lista.Select(p => p.id).ToList();
         // Sales are looked up only for the listed ids, after the Take.
         var giro = db.VendaItens.AsNoTracking()
-            .Where(i => ids.Contains(i.ProdutoId) && i.Venda.Status == StatusVenda.Finalizada
+            .Where(i => ids.Contains(i.ProdutoId) && i.Venda.Status == StatusVenda.Concluida
                         && i.Venda.CriadoEm >= ini && i.Venda.CriadoEm < fim)
             .GroupBy(i => i.ProdutoId)
             .Select(g => new { g.Key, qtd = g.Sum(i => i.Quantidade) })

@@ -16,8 +16,8 @@ public static partial class AssistenteFerramentas
         var (de, ate, aviso) = NormalizarPeriodo(e.Data("de"), e.Data("ate"), ctx.Hoje, ctx.Hoje.AddDays(30));
 
         // Em aberto = ainda não quitados (saldo > 0).
-        var abertos = db.Titulos.AsNoTracking().Where(t => t.Status == StatusTitulo.Pendente
-                                                    || t.Status == StatusTitulo.PagoParcial);
+        var abertos = db.Titulos.AsNoTracking().Where(t => t.Status == StatusTitulo.EmAberto
+                                                    || t.Status == StatusTitulo.Parcial);
 
         // Overdue is measured against today, not the requested period, so this position ignores
         // de/ate; a bill due today counts as not overdue.
@@ -82,8 +82,8 @@ public static partial class AssistenteFerramentas
             .Select(g => new { g.Key, Total = g.Sum(m => m.Valor) })
             .ToList();
         // A type with no movements in the period has no group, so it reports 0 rather than null.
-        var creditos = movimentos.FirstOrDefault(m => m.Key == TipoMovimentoFinanceiro.Credito)?.Total ?? 0m;
-        var debitos = movimentos.FirstOrDefault(m => m.Key == TipoMovimentoFinanceiro.Debito)?.Total ?? 0m;
+        var creditos = movimentos.FirstOrDefault(m => m.Key == TipoMovimentoFinanceiro.Entrada)?.Total ?? 0m;
+        var debitos = movimentos.FirstOrDefault(m => m.Key == TipoMovimentoFinanceiro.Saida)?.Total ?? 0m;
 
         // Accounts come through a new FinanceiroServico rather than this context, and only the
         // first 20 active ones are kept.

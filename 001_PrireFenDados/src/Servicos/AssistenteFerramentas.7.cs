@@ -65,8 +65,8 @@ namespace PrireFen.Dados.Servicos
             // At most 2000 open orders are loaded, so the reported total tops out at 2000.
             var abertos = db.Pedidos.AsNoTracking()
                 .Include(p => p.Itens)
-                .Where(p => p.Status != PedidoStatus.Concluido
-                         && p.Status != PedidoStatus.Cancelado)
+                .Where(p => p.Status != StatusPedido.Finalizado
+                         && p.Status != StatusPedido.Cancelado)
                 .OrderBy(p => p.CriadoEm)
                 .Take(2000)
                 .ToList();
@@ -75,14 +75,14 @@ namespace PrireFen.Dados.Servicos
             var lista = abertos.Take(limite).Select(p => new {
                 numero            = $"#{p.Id:000000}",
                 cliente           = p.ClienteNome,
-                mesa              = p.NumeroMesa,
+                mesa              = p.Identificador,
                 status            = p.Status.ToString(),
                 dias_pendente     = (int)(agora - p.CriadoEm).TotalDays,
                 tempo_pendente    = p.TempoPendente(),
                 quantidade_itens  = p.QuantidadeTotal(),
                 valor_total       = p.Total,
-                eta_ready         = p.EtaPronto == null ? null
-                               : FormatarDataHora(p.EtaPronto.Value.ToUniversalTime())
+                eta_ready         = p.PrevisaoEm == null ? null
+                               : FormatarDataHora(p.PrevisaoEm.Value.ToUniversalTime())
             }).ToList();
             return Limitar(n => new { total = abertos.Count, itens = lista.Take(n) }, lista.Count);
         }

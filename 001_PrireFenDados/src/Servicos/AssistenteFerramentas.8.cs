@@ -26,7 +26,7 @@ public static partial class AssistenteFerramentas
             .Select(g => g.OrderByDescending(m => m.Data).ThenByDescending(m => m.Id).Select(m => new { m.TanqueId, m.Data, m.Volume }).First()).ToList()
             .ToDictionary(m => m.TanqueId);
         // Only pending and invoiced fuelings count as sold.
-        var vendidos = doDia.Where(a => a.Status is StatusAbastecimento.Pendente or StatusAbastecimento.Faturado).ToList();
+        var vendidos = doDia.Where(a => a.Status is StatusAbastecimento.Pendente or StatusAbastecimento.Finalizado).ToList();
         // Average price is total over litres, e.g. 250.00 / 40 = 6.250; zero litres gives 0
         // instead of dividing by zero.
         var porCombustivel = vendidos.GroupBy(a => a.Combustivel).OrderByDescending(g => g.Sum(a => a.Litros))

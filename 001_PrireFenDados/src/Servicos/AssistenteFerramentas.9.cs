@@ -92,7 +92,7 @@ public static partial class AssistenteFerramentas
 
             // fiado recebido e devolução só mexem na gaveta quando em dinheiro
             var entrouRec = db.Recebimentos.AsNoTracking().Where(r => r.CaixaId == c.Id && r.Forma == FormaPagamento.Dinheiro).Sum(r => (decimal?)r.Valor) ?? 0;
-            var saiuDev = db.Devolucoes.AsNoTracking().Where(d => d.CaixaId == c.Id && d.Reembolso == FormaPagamento.Dinheiro).Sum(d => (decimal?)d.Valor) ?? 0;
+            var saiuDev = db.Devolucoes.AsNoTracking().Where(d => d.CaixaId == c.Id && d.Reembolso == ReembolsoDevolucao.Dinheiro).Sum(d => (decimal?)d.Valor) ?? 0;
 
             var dinheiro = porForma.FirstOrDefault(f => f.Forma == FormaPagamento.Dinheiro)?.Total ?? 0;
             var aberto = c.FechadoEm is null;

@@ -19,32 +19,32 @@ public static class TiposDispositivo
         TipoDispositivo.Rele => "Relé",
         TipoDispositivo.Sensor => "Sensor",
         TipoDispositivo.Balanca => "Balança",
-        TipoDispositivo.GavetaDinheiro => "Gaveta de dinheiro",
-        TipoDispositivo.ImpressoraTermica => "Impressora térmica",
-        TipoDispositivo.LeitorCodigo => "Leitor de código",
+        TipoDispositivo.Gaveta => "Gaveta de dinheiro",
+        TipoDispositivo.Impressora => "Impressora térmica",
+        TipoDispositivo.Leitor => "Leitor de código",
         TipoDispositivo.Catraca => "Catraca",
         _ => "Outro",
     };
 
     public static string Nome(ConexaoDispositivo c) => c switch
     {
-        ConexaoDispositivo.Http => "HTTP (rede)",
+        ConexaoDispositivo.TcpHttp => "HTTP (rede)",
         ConexaoDispositivo.Tcp => "TCP (rede)",
         ConexaoDispositivo.Serial => "Serial (COM)",
-        ConexaoDispositivo.ImpressoraWindows => "Impressora do Windows",
+        ConexaoDispositivo.Impressora => "Impressora do Windows",
         _ => "Nenhuma",
     };
 
     /// <summary>Tipos que recebem um comando para acionar hardware (por botão ou automação).</summary>
     public static bool Acionavel(TipoDispositivo t) => t is TipoDispositivo.Cancela or TipoDispositivo.Rele or TipoDispositivo.Catraca;
     /// <summary>Tipos que possuem regras de automação (reagem a eventos do sistema).</summary>
-    public static bool TemRegras(TipoDispositivo t) => t is TipoDispositivo.Sensor or TipoDispositivo.LeitorCodigo;
+    public static bool TemRegras(TipoDispositivo t) => t is TipoDispositivo.Sensor or TipoDispositivo.Leitor;
     /// <summary>Tipos que podem ser o alvo de uma regra (são acionáveis ou têm o próprio comando disparado).</summary>
-    public static bool PodeSerAlvo(TipoDispositivo t) => Acionavel(t) || t is TipoDispositivo.GavetaDinheiro or TipoDispositivo.CartaoPoscomp;
+    public static bool PodeSerAlvo(TipoDispositivo t) => Acionavel(t) || t is TipoDispositivo.Gaveta or TipoDispositivo.CartaoPoscomp;
     /// <summary>Conexões que dependem do terminal (COM e impressora) — o fluxo da configuração fica restrito a um terminal.</summary>
-    public static bool ConexaoLocal(ConexaoDispositivo c) => c is ConexaoDispositivo.Serial or ConexaoDispositivo.ImpressoraWindows;
+    public static bool ConexaoLocal(ConexaoDispositivo c) => c is ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora;
     /// <summary>Tipos que exigem um terminal: balança e gaveta de dinheiro.</summary>
-    public static bool ExigeTerminal(TipoDispositivo t) => t is TipoDispositivo.Balanca or TipoDispositivo.GavetaDinheiro;
+    public static bool ExigeTerminal(TipoDispositivo t) => t is TipoDispositivo.Balanca or TipoDispositivo.Gaveta;
 }
 
 /// <summary>
@@ -216,8 +216,8 @@ public class ParametrosDispositivo
     /// </summary>
     public ParametrosDispositivo Limpar(TipoDispositivo tipo, ConexaoDispositivo conexao)
     {
-        var http = conexao == ConexaoDispositivo.Http;
-        var porta = conexao is ConexaoDispositivo.Tcp or ConexaoDispositivo.Serial or ConexaoDispositivo.ImpressoraWindows;
+        var http = conexao == ConexaoDispositivo.TcpHttp;
+        var porta = conexao is ConexaoDispositivo.Tcp or ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora;
         var balanca = tipo == TipoDispositivo.Balanca;
 
         if (!http)  Metodo = Cabecalhos = TipoConteudo = Corpo = Autenticacao = Usuario = SenhaProtegida = Url2 = Corpo2 = null;
@@ -225,7 +225,7 @@ public class ParametrosDispositivo
         // asks for its reading through Solicitacao, not through Comando.
         if (!porta || balanca) { Comando = Comando2 = null; if (!balanca) Formato = null; }
         if (!porta) LerResposta = null;
-        if (conexao == ConexaoDispositivo.ImpressoraWindows) LerResposta = null;
+        if (conexao == ConexaoDispositivo.Impressora) LerResposta = null;
         if (conexao != ConexaoDispositivo.Serial) { Baud = BitsDados = null; Paridade = BitsParada = null; DtrRts = null; }
         if (!balanca) { Solicitacao = Protocolo = null; Tentativas = CasasDecimais = null; }
         if (balanca) { Pulso = null; PulsoMs = null; LerResposta = null; Formato = null; }
@@ -238,8 +238,8 @@ public class ParametrosDispositivo
         // condition; a rule with no condition does not count.
         if (Regras == null || !Regras.Any(r => r.Condicao.GetValueOrDefault() == CondicaoRegra.ComandaPaga)) SaidaMinutos = null;
         // Nunca is stored as null, the same as a blank value.
-        if (!TiposDispositivo.Acionavel(tipo) || conexao == ConexaoDispositivo.None || LiberarAoPagar == LiberacaoPagamento.Nunca) LiberarAoPagar = null;
-        if (conexao == ConexaoDispositivo.None) TimeoutMs = null;
+        if (!TiposDispositivo.Acionavel(tipo) || conexao == ConexaoDispositivo.Nenhuma || LiberarAoPagar == LiberacaoPagamento.Nunca) LiberarAoPagar = null;
+        if (conexao == ConexaoDispositivo.Nenhuma) TimeoutMs = null;
         // Without a user name the stored password is dropped too, so a password never stays behind
         // without its user.
         if (string.IsNullOrWhiteSpace(Usuario)) { Usuario = null; SenhaProtegida = null; }

@@ -159,11 +159,11 @@ public class CaixaServico
             ?? throw new RegraNegocioException("Caixa não encontrado.");
 
         var vendasDoCaixa = db.Vendas.AsNoTracking().Where(v => v.CaixaId == caixaId);
-        var vendasAtivas = vendasDoCaixa.Where(v => v.Status == VendaStatus.Ativa);
+        var vendasAtivas = vendasDoCaixa.Where(v => v.Status == StatusVenda.Concluida);
 
         // Vendas com rateio: agrupadas pela forma de cada pagamento.
         var porForma = db.VendaPagamentos.AsNoTracking()
-            .Where(p => p.Venda.CaixaId == caixaId && p.Venda.Status == VendaStatus.Ativa)
+            .Where(p => p.Venda.CaixaId == caixaId && p.Venda.Status == StatusVenda.Concluida)
             .GroupBy(p => p.Forma)
             .Select(g => new { Forma = g.Key, Total = g.Sum(p => p.Valor), Qtd = g.Count() })
             .ToList();
@@ -197,7 +197,7 @@ public class CaixaServico
         return new ResumoCaixa(
             c,
             vendasAtivas.Count(),
-            vendasDoCaixa.Count(v => v.Status == VendaStatus.Cancelada),
+            vendasDoCaixa.Count(v => v.Status == StatusVenda.Cancelada),
             vendasAtivas.Sum(v => (decimal?)v.Total) ?? 0m,
             formas,
             lancamentos.Where(l => l.Tipo == TipoLancamentoCaixa.Suprimento).Sum(l => l.Valor),
@@ -327,10 +327,10 @@ public class CaixaServico
             SELECT x.forma, sum(x.total) AS total FROM (
                 SELECT p.forma, p.valor AS total
                   FROM venda_pagamentos p JOIN vendas v ON v.id = p.venda_id
-                 WHERE v.caixa_id = {id} AND v.status = {(short)VendaStatus.Ativa} AND p.pedido_pagamento_id IS NULL
+                 WHERE v.caixa_id = {id} AND v.status = {(short)StatusVenda.Concluida} AND p.pedido_pagamento_id IS NULL
                 UNION ALL
                 SELECT v.forma_pagamento, v.total FROM vendas v
-                 WHERE v.caixa_id = {id} AND v.status = {(short)VendaStatus.Ativa} AND NOT EXISTS (SELECT 1 FROM venda_pagamentos p WHERE p.venda_id = v.id)
+                 WHERE v.caixa_id = {id} AND v.status = {(short)StatusVenda.Concluida} AND NOT EXISTS (SELECT 1 FROM venda_pagamentos p WHERE p.venda_id = v.id)
                 UNION ALL
                 SELECT forma, valor FROM pedido_pagamentos WHERE caixa_id = {id}
                 UNION ALL
@@ -348,7 +348,7 @@ public class CaixaServico
                 UNION ALL
                 SELECT forma, valor FROM recebimentos WHERE caixa_id = {id} AND recibo_id IS NULL AND devolucao_id IS NULL
                 UNION ALL
-                SELECT b.forma, CASE WHEN t.tipo = {(short)TituloTipo.Receber} THEN b.valor ELSE -b.valor END
+                SELECT b.forma, CASE WHEN t.tipo = {(short)TipoTitulo.Receber} THEN b.valor ELSE -b.valor END
                   FROM baixas_titulo b JOIN titulos t ON t.id = b.titulo_id
                  WHERE b.caixa_id = {id} AND b.recibo_id IS NULL AND NOT b.estornada
                 UNION ALL

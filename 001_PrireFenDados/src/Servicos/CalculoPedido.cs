@@ -23,7 +23,7 @@ public static class CalculoPedido
         var taxa = Math.Round(p.TaxaEntrega, 2);
         // rateio do pedido movido para outro caixa: a entrega só é do pedido de origem — o outro fica sem taxa
         if (taxa > 0 && db.VendaPedidos.AsNoTracking().Any(x => x.PedidoId == p.Id
-            && db.Vendas.Any(v => v.Id == x.VendaId && (int)v.Status == (int)StatusVenda.Aberta && v.TaxaEntrega > 0)))
+            && db.Vendas.Any(v => v.Id == x.VendaId && (int)v.Status == (int)StatusVenda.Concluida && v.TaxaEntrega > 0)))
             taxa = 0;
         // The cap uses the order's own delivery fee, even when the fee was zeroed above for a sale
         // moved to another till.
@@ -92,7 +92,7 @@ public static class CalculoPedido
             .Sum(x => (decimal?)(x.Valor - x.ValorEstornado)) ?? 0;
         if (recebido == 0) return 0;
         var encaminhado = db.VendaPagamentos.AsNoTracking()
-            .Where(v => v.Venda.Status == StatusVenda.Aberta && v.PedidoPagamentoId != null
+            .Where(v => v.Venda.Status == StatusVenda.Concluida && v.PedidoPagamentoId != null
                 && db.PedidoPagamentos.Any(x => x.Id == v.PedidoPagamentoId && x.PedidoId == pedidoId))
             .Sum(v => (decimal?)v.Valor) ?? 0;
         return recebido - encaminhado;
@@ -101,7 +101,7 @@ public static class CalculoPedido
     /// Valor livre de um pagamento do PEDIDO: não encaminhado ao caixa via Recebimentos (VendaPagamento de venda aberta).
     internal static decimal CreditoDisponivel(AppDbContext db, PedidoPagamento pg)
     {
-        var encaminhado = db.VendaPagamentos.AsNoTracking().Where(v => v.PedidoPagamentoId == pg.Id && v.Venda.Status == StatusVenda.Aberta).Sum(v => (decimal?)v.Valor) ?? 0;
+        var encaminhado = db.VendaPagamentos.AsNoTracking().Where(v => v.PedidoPagamentoId == pg.Id && v.Venda.Status == StatusVenda.Concluida).Sum(v => (decimal?)v.Valor) ?? 0;
         // Never below zero, even when more was forwarded than is left.
         return Math.Max(0, pg.Valor - pg.ValorEstornado - encaminhado);
     }

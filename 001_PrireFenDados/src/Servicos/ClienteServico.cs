@@ -34,12 +34,12 @@ public class ClienteServico
     {
         var pagamentosFiado = db.VendaPagamentos
             .Where(p => p.Forma == FormaPagamento.Fiado
-                     && p.Venda.Status == StatusVenda.Finalizada);
+                     && p.Venda.Status == StatusVenda.Concluida);
         // A legacy sale counts only while it has no payment rows, so a sale is never counted both
         // through its Total and through its fiado payments.
         var vendasLegadas = db.Vendas
             .Where(v => v.FormaPagamento == FormaPagamento.Fiado
-                     && v.Status == StatusVenda.Finalizada
+                     && v.Status == StatusVenda.Concluida
                      && !v.Pagamentos.Any()); // vendas antes da reforma, ainda no modelo antigo
         var recebimentos = db.Recebimentos.Where(r => !r.Estornado);
 
@@ -360,7 +360,7 @@ public class ClienteServico
         // For sales with payment rows, only the fiado part is counted. For legacy sales, the whole
         // Total is counted.
         var vendas = db.Vendas.AsNoTracking()
-            .Where(v => v.ClienteId == clienteId && v.Status == StatusVenda.Finalizada
+            .Where(v => v.ClienteId == clienteId && v.Status == StatusVenda.Concluida
                      && (v.Pagamentos.Any(p => p.Forma == FormaPagamento.Fiado)
                       || (v.FormaPagamento == FormaPagamento.Fiado && !v.Pagamentos.Any())))
             .OrderByDescending(v => v.CriadoEm).Take(500)

@@ -76,7 +76,7 @@ public class BaixaDados
     public decimal Principal { get; set; }
     public decimal Juros { get; set; }
     public decimal Desconto { get; set; }
-    public FormaPagamento Forma { get; set; } = FormaPagamento.PIX;
+    public FormaPagamento Forma { get; set; } = FormaPagamento.Pix;
     public int ContaFinanceiraId { get; set; }
     public string? Observacao { get; set; }
     /// <summary>

@@ -93,16 +93,16 @@ public class DevolucaoServico
             .ToList();
         // This sums every kind of refund, including abatimentos.
         var ctx = reembolsos.Sum(a => a.Total);
-        var estPago = reembolsos.Where(a => a.Key == ReembolsoDevolucao.CartaoPago).Sum(a => a.Total);
-        bool fiado = v.ClienteId != null && (v.FormaPagamento == FormaPagamento.ContaDoCliente
-                                             || v.Pagamentos.Any(p => p.Forma == FormaPagamento.ContaDoCliente));
+        var estPago = reembolsos.Where(a => a.Key == ReembolsoDevolucao.Cartao).Sum(a => a.Total);
+        bool fiado = v.ClienteId != null && (v.FormaPagamento == FormaPagamento.Fiado
+                                             || v.Pagamentos.Any(p => p.Forma == FormaPagamento.Fiado));
         // With split payments only the card lines count. With none recorded, the whole total
         // counts when the single form was a card.
         var pagamentos = v.Pagamentos.Count > 0
-            ? v.Pagamentos.Where(p => p.Forma is FormaPagamento.CartaoDebito or FormaPagamento.CartaoCredito).Sum(p => p.Valor)
-            : (v.FormaPagamento is FormaPagamento.CartaoDebito or FormaPagamento.CartaoCredito ? v.Total : 0);
+            ? v.Pagamentos.Where(p => p.Forma is FormaPagamento.Debito or FormaPagamento.Credito).Sum(p => p.Valor)
+            : (v.FormaPagamento is FormaPagamento.Debito or FormaPagamento.Credito ? v.Total : 0);
         // With split payments only the account part counts; otherwise the whole total does.
-        var pago = v.Pagamentos.Count > 0 ? v.Pagamentos.Where(p => p.Forma == FormaPagamento.ContaDoCliente).Sum(p => p.Valor) : v.Total;
+        var pago = v.Pagamentos.Count > 0 ? v.Pagamentos.Where(p => p.Forma == FormaPagamento.Fiado).Sum(p => p.Valor) : v.Total;
         var abatido = reembolsos.Where(a => a.Key == ReembolsoDevolucao.AbatimentoFiado).Sum(a => a.Total);
         // Zero when the sale was not on the account. Otherwise it is capped by both the customer's
         // current balance and the part put on the account minus what was already abated, and never
@@ -173,7 +173,7 @@ public class DevolucaoServico
         // Each sale item may appear once, because each line is checked alone against the same
         // snapshot.
         if (itens.GroupBy(i => i.VendaItemId).Any(g => g.Count() > 1)) throw new RegraNegocioException("Item repetido na devolução.");
-        if (d.Reembolso is not (ReembolsoDevolucao.Dinheiro or ReembolsoDevolucao.ValeTroca or ReembolsoDevolucao.AbatimentoFiado or ReembolsoDevolucao.CartaoPago))
+        if (d.Reembolso is not (ReembolsoDevolucao.Dinheiro or ReembolsoDevolucao.ValeTroca or ReembolsoDevolucao.AbatimentoFiado or ReembolsoDevolucao.Cartao))
             throw new RegraNegocioException("Escolha a forma de reembolso.");
 
         using var db = Banco.Criar();
@@ -203,8 +203,8 @@ public class DevolucaoServico
         var comLote = VendaServico.ComLote(db, venda);
 
         Cliente? cliente = null;
-        if (venda.ClienteId != null && (venda.FormaPagamento == FormaPagamento.ContaDoCliente
-            || venda.Pagamentos.Any(p => p.Forma == FormaPagamento.ContaDoCliente)))
+        if (venda.ClienteId != null && (venda.FormaPagamento == FormaPagamento.Fiado
+            || venda.Pagamentos.Any(p => p.Forma == FormaPagamento.Fiado)))
             cliente = OrdemTravas.Cliente(db, venda.ClienteId.Value) ?? throw new RegraNegocioException("Cliente da venda não encontrado.");
 
         // The snapshot is rebuilt after the sale row is locked, so it counts every return already
@@ -251,7 +251,7 @@ public class DevolucaoServico
                 if (faltando > 0)
                     throw new RegraNegocioException($"Não há dinheiro suficiente no caixa para o reembolso de {neCaixa:C2} (na gaveta: {(neCaixa - faltando):C2}).");
                 break;
-            case ReembolsoDevolucao.CartaoPago:
+            case ReembolsoDevolucao.Cartao:
                 if (!foto.PagaComCartao) throw new RegraNegocioException("Esta venda não foi paga com cartão.");
                 // §3.06: o reembolso do cartão estornado na maquininha vai até o que foi
                 // pago nessa forma, e o que já foi estornado antes não entra de novo.
@@ -343,7 +343,7 @@ public class DevolucaoServico
                 if (!produtos.TryGetValue(produtoId, out var p)) throw new RegraNegocioException("Produto da devolução não encontrado.");
                 // Products outside baixados get no stock movement.
                 if (!baixados.Contains(produtoId)) continue;
-                movimentos.Add(new(p.Id, TipoMovimento.Entrada, qtd) { Documento = doc, Motivo = MotivoMovimento.DevolucaoCliente, Observacao = l.Volta ? "Devolução de cliente" : "Devolução de cliente (avariado)" });
+                movimentos.Add(new(p.Id, TipoMovimento.Entrada, qtd) { Documento = doc, Motivo = MotivoMovimento.Devolucao, Observacao = l.Volta ? "Devolução de cliente" : "Devolução de cliente (avariado)" });
                 // A damaged item enters stock and leaves again as a loss. The history shows both
                 // movements, and the net change is zero.
                 if (!l.Volta)
@@ -363,7 +363,7 @@ public class DevolucaoServico
 
         // Abatimento no fiado: um recebimento que baixa esse valor do saldo do cliente.
         if (abatimento != null && cliente != null)
-            db.Recebimentos.Add(new Recebimento { ClienteId = cliente.Id, Valor = abatimento.Valor, Forma = FormaPagamento.Creditario,
+            db.Recebimentos.Add(new Recebimento { ClienteId = cliente.Id, Valor = abatimento.Valor, Forma = FormaPagamento.Devolucao,
                 CaixaId = null, UsuarioId = d.UsuarioId, Observacao = AbatimentoDevolucao.Observacao(venda.Id, abatimento.Id), DevolucaoId = abatimento.Id });
         var resumo = string.Join(" + ", new[] { abatimento, reembolso }.OfType<Devolucao>().Select(x =>
             $"{x.Valor:N2} {x.Reembolso switch { ReembolsoDevolucao.Dinheiro => "dinheiro", ReembolsoDevolucao.ValeTroca => "vale-troca " + vale!.Codigo, ReembolsoDevolucao.AbatimentoFiado => "abatimento no fiado", _ => "estorno no cartão (feito na maquininha)" }}"

@@ -186,7 +186,7 @@ public class DispositivoServico
                 // Passive devices may keep an optional address. Blank is stored as null.
                 return e.Length == 0 ? null : e;
 
-            case ConexaoDispositivo.Http:
+            case ConexaoDispositivo.TcpHttp:
                 if (!Uri.TryCreate(e, UriKind.Absolute, out var uri) ||
                     (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
                     throw new RegraNegocioException("Informe a URL completa, ex.: http://192.168.0.50/relay/0?turn=on");
@@ -203,7 +203,7 @@ public class DispositivoServico
                 // Normalized so that "com3" is stored as "COM3".
                 return e.ToUpperInvariant();
 
-            case ConexaoDispositivo.WindowsRaw:
+            case ConexaoDispositivo.Impressora:
                 if (tipo is TipoDispositivo.Sensor or TipoDispositivo.Balanca)
                     throw new RegraNegocioException($"{TiposDispositivo.Nome(tipo)} não funciona pela fila de impressão. Use serial ou TCP.");
                 if (e.Length == 0) throw new RegraNegocioException("Escolha a impressora do Windows.");
@@ -237,7 +237,7 @@ public class DispositivoServico
         if (p.TimeoutMs is { } to && (to < 100 || to > 60000))
             throw new RegraNegocioException("O tempo limite deve ficar entre 100 e 60000 ms.");
 
-        if (conexao == ConexaoDispositivo.Http)
+        if (conexao == ConexaoDispositivo.TcpHttp)
         {
             var metodo = p.MetodoEfetivo;
             if (metodo is not ("GET" or "POST" or "PUT")) throw new RegraNegocioException("Método HTTP inválido. Use GET, POST ou PUT.");
@@ -252,7 +252,7 @@ public class DispositivoServico
 
         // Conexões que enviam bytes: os comandos precisam estar no formato escolhido, e o principal só pode ficar
         // vazio para aparelhos que não recebem comando.
-        if (conexao is ConexaoDispositivo.Serial or ConexaoDispositivo.Tcp or ConexaoDispositivo.WindowsRaw && tipo != TipoDispositivo.Balanca)
+        if (conexao is ConexaoDispositivo.Serial or ConexaoDispositivo.Tcp or ConexaoDispositivo.Impressora && tipo != TipoDispositivo.Balanca)
         {
             // Scales skip this block on every connection. Comando2 is parsed only to validate its
             // format, and the result is discarded.
@@ -308,7 +308,7 @@ public class DispositivoServico
     private static string Artigo(TipoDispositivo t) => t switch
     {
         TipoDispositivo.Cancela => "a cancela",
-        TipoDispositivo.Relé => "o relé",
+        TipoDispositivo.Rele => "o relé",
         TipoDispositivo.Balanca => "a balança",
         TipoDispositivo.Gaveta => "a gaveta",
         TipoDispositivo.Impressora => "a impressora",
@@ -522,7 +522,7 @@ public class DispositivoServico
         if (p is null) return new(false, $"Saída negada: comanda {norm} não encontrada.", null);
         if (p.Status == StatusPedido.Cancelado)
             return new(false, $"Saída negada: a comanda {norm} foi cancelada.", null);
-        if (p.Status != StatusPedido.Faturado || p.FechadoEm is not { } pagaEm)
+        if (p.Status != StatusPedido.Finalizado || p.FechadoEm is not { } pagaEm)
             return new(false, $"Saída negada: a comanda {norm} ainda não foi paga.", null);
         // FechadoEm is only relabelled as UTC, not converted, so the stored value must already be
         // UTC for the window to be right.

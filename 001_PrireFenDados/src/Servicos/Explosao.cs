@@ -91,7 +91,7 @@ internal static class Explosao
             // loss outside 0–100 is ignored.
             foreach (var grupo in db.Database.SqlQuery<LinhaComposicao>($"""
                 SELECT c.produto_id, c.componente_id AS parte_id, c.quantidade AS por_unidade
-                  FROM produto_componentes c JOIN produtos p ON p.id = c.produto_id AND p.tipo = {(short)TipoProduto.Mestre}
+                  FROM produto_componentes c JOIN produtos p ON p.id = c.produto_id AND p.tipo = {(short)TipoProduto.Composicao}
                  WHERE c.produto_id = ANY({ids})
                 UNION ALL
                 SELECT r.produto_id, i.insumo_id,

@@ -63,7 +63,7 @@ public class TituloLinha
     public string Situacao => Status switch
     {
         StatusTitulo.Cancelado => "Cancelado",
-        StatusTitulo.Pago       => Tipo == TipoTitulo.Pagar ? "Pago" : "Recebido",
+        StatusTitulo.Quitado    => Tipo == TipoTitulo.Pagar ? "Pago" : "Recebido",
         _ when Vencido          => "Vencido",
         _ when VenceHoje        => "Vence hoje",
         StatusTitulo.Parcial    => "Parcial",

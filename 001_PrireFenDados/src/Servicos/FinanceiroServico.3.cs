@@ -67,7 +67,7 @@ public partial class FinanceiroServico
     /// </summary>
     private static StatusTitulo StatusPorValores(Titulo t)
     {
-        if (t.ValorPago <= 0) return StatusTitulo.Pendente;
+        if (t.ValorPago <= 0) return StatusTitulo.EmAberto;
         if (t.ValorPago < t.Valor) return StatusTitulo.Parcial;
         return StatusTitulo.Quitado;
     }
@@ -172,7 +172,7 @@ public partial class FinanceiroServico
         var cancelados = new List<Titulo>();
         // Only pending instalments with nothing paid are cancelled. Partial, settled or already
         // cancelled instalments of the group are skipped without error.
-        foreach (var c in titulos.Where(x => x.Status == StatusTitulo.Pendente && x.ValorPago == 0))
+        foreach (var c in titulos.Where(x => x.Status == StatusTitulo.EmAberto && x.ValorPago == 0))
         {
             c.Status = StatusTitulo.Cancelado;
             c.CanceladoEm = agora;

@@ -66,7 +66,7 @@ public partial class FinanceiroServico
             SituacaoFiltroTitulo.EmAberto => q.Where(t => t.Status == StatusTitulo.EmAberto || t.Status == StatusTitulo.Parcial),
             SituacaoFiltroTitulo.Aberto => q.Where(t => t.Status == StatusTitulo.EmAberto),
             SituacaoFiltroTitulo.Parcial => q.Where(t => t.Status == StatusTitulo.Parcial),
-            SituacaoFiltroTitulo.Pago => q.Where(t => t.Status == StatusTitulo.Pago),
+            SituacaoFiltroTitulo.Pago => q.Where(t => t.Status == StatusTitulo.Quitado),
             SituacaoFiltroTitulo.Cancelado => q.Where(t => t.Status == StatusTitulo.Cancelado),
             _ => q
         };

@@ -28,8 +28,8 @@ public partial class FinanceiroServico
             .Select(g => new
             {
                 Conta = g.Key,
-                Creditos = g.Sum(x => x.m.Tipo == TipoMovimento.Entrada && x.m.Data <= hoje ? x.m.Valor : 0m),
-                Debitos = g.Sum(x => x.m.Tipo == TipoMovimento.Saida && x.m.Data <= hoje ? x.m.Valor : 0m),
+                Creditos = g.Sum(x => x.m.Tipo == TipoMovimentoFinanceiro.Entrada && x.m.Data <= hoje ? x.m.Valor : 0m),
+                Debitos = g.Sum(x => x.m.Tipo == TipoMovimentoFinanceiro.Saida && x.m.Data <= hoje ? x.m.Valor : 0m),
                 Pendentes = g.Count(x => !x.m.Conciliado)
             })
             .ToDictionary(x => x.Conta);
@@ -76,8 +76,8 @@ public partial class FinanceiroServico
             .Where(m => m.ContaFinanceiraId == contaId && m.Data >= conta.DataSaldoInicial && m.Data < antesDe);
         // The cast to decimal? makes a sum over no rows come back as null instead of failing; ??
         // turns it into zero.
-        var creditos = movimentos.Where(m => m.Tipo == TipoMovimento.Entrada).Sum(m => (decimal?)m.Valor) ?? 0m;
-        var debitos = movimentos.Where(m => m.Tipo == TipoMovimento.Saida).Sum(m => (decimal?)m.Valor) ?? 0m;
+        var creditos = movimentos.Where(m => m.Tipo == TipoMovimentoFinanceiro.Entrada).Sum(m => (decimal?)m.Valor) ?? 0m;
+        var debitos = movimentos.Where(m => m.Tipo == TipoMovimentoFinanceiro.Saida).Sum(m => (decimal?)m.Valor) ?? 0m;
         return R2(conta.SaldoInicial + creditos - debitos);
     }
 

@@ -25,42 +25,42 @@ public partial class FinanceiroServico
         // 1. RECEITAS
         ("1.1.01", "Vendas de mercadorias", NaturezaConta.Receita, GrupoDre.ReceitaBruta),
         ("1.1.02", "Prestação de serviços", NaturezaConta.Receita, GrupoDre.ReceitaBruta),
-        ("1.2.01", "Rendimentos de aplicações", NaturezaConta.Receita, GrupoDre.NaoOperacionais),
-        ("1.2.02", "Juros recebidos", NaturezaConta.Receita, GrupoDre.NaoOperacionais),
-        ("1.2.03", "Descontos obtidos", NaturezaConta.Receita, GrupoDre.NaoOperacionais),
-        ("1.3.01", "Outras receitas não operacionais", NaturezaConta.Receita, GrupoDre.Outros),
+        ("1.2.01", "Rendimentos de aplicações", NaturezaConta.Receita, GrupoDre.ReceitaFinanceira),
+        ("1.2.02", "Juros recebidos", NaturezaConta.Receita, GrupoDre.ReceitaFinanceira),
+        ("1.2.03", "Descontos obtidos", NaturezaConta.Receita, GrupoDre.ReceitaFinanceira),
+        ("1.3.01", "Outras receitas não operacionais", NaturezaConta.Receita, GrupoDre.NaoOperacional),
 
         // 2. DEDUÇÕES
-        ("2.1.01", "Impostos sobre vendas (Simples, ICMS, PIS, COFINS)", NaturezaConta.Despesa, GrupoDre.ImpostosVendas),
-        ("2.1.02", "Devoluções e cancelamentos", NaturezaConta.Despesa, GrupoDre.ImpostosVendas),
+        ("2.1.01", "Impostos sobre vendas (Simples, ICMS, PIS, COFINS)", NaturezaConta.Despesa, GrupoDre.Deducoes),
+        ("2.1.02", "Devoluções e cancelamentos", NaturezaConta.Despesa, GrupoDre.Deducoes),
 
         // 3. CUSTOS
-        ("3.1.01", "Compras de mercadorias para revenda", NaturezaConta.Despesa, GrupoDre.Custos),
+        ("3.1.01", "Compras de mercadorias para revenda", NaturezaConta.Despesa, GrupoDre.Cmv),
 
         // 4. DESPESAS OPERACIONAIS
-        ("4.1.01", "Aluguel", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.1.02", "Energia elétrica", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.1.03", "Água e esgoto", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.1.04", "Internet e telefone", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.1.05", "Manutenção e reparos", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.1.06", "Material de limpeza", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.2.01", "Salários", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.2.02", "Encargos sociais (INSS, FGTS)", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.2.03", "Pró-labore", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.3.01", "Contabilidade", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.3.02", "Material de escritório", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.3.03", "Impostos e taxas (IPTU, alvará)", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.4.01", "Marketing e publicidade", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.4.02", "Fretes e entregas", NaturezaConta.Despesa, GrupoDre.Operacionais),
-        ("4.4.03", "Taxas de cartão e meios de pagamento", NaturezaConta.Despesa, GrupoDre.Operacionais),
+        ("4.1.01", "Aluguel", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.1.02", "Energia elétrica", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.1.03", "Água e esgoto", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.1.04", "Internet e telefone", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.1.05", "Manutenção e reparos", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.1.06", "Material de limpeza", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.2.01", "Salários", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.2.02", "Encargos sociais (INSS, FGTS)", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.2.03", "Pró-labore", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.3.01", "Contabilidade", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.3.02", "Material de escritório", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.3.03", "Impostos e taxas (IPTU, alvará)", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.4.01", "Marketing e publicidade", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.4.02", "Fretes e entregas", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
+        ("4.4.03", "Taxas de cartão e meios de pagamento", NaturezaConta.Despesa, GrupoDre.DespesaOperacional),
 
         // 5. RESULTADO FINANCEIRO
-        ("5.1.01", "Tarifas bancárias", NaturezaConta.Despesa, GrupoDre.Financeiras),
-        ("5.1.02", "Juros pagos", NaturezaConta.Despesa, GrupoDre.Financeiras),
+        ("5.1.01", "Tarifas bancárias", NaturezaConta.Despesa, GrupoDre.DespesaFinanceira),
+        ("5.1.02", "Juros pagos", NaturezaConta.Despesa, GrupoDre.DespesaFinanceira),
 
         // 6./7. NÃO OPERACIONAIS — Outros e IRPJ/CSLL
-        ("6.1.01", "Outras despesas não operacionais", NaturezaConta.Despesa, GrupoDre.Outros),
-        ("7.1.01", "IRPJ e CSLL", NaturezaConta.Despesa, GrupoDre.Irpj),
+        ("6.1.01", "Outras despesas não operacionais", NaturezaConta.Despesa, GrupoDre.NaoOperacional),
+        ("7.1.01", "IRPJ e CSLL", NaturezaConta.Despesa, GrupoDre.ImpostoLucro),
     };
 
     private readonly record struct Fato(DateOnly Data, string Categoria, decimal Entrada, decimal Saida, bool Previsto);

@@ -184,18 +184,18 @@ public partial class FinanceiroServico
         // Any type other than payable is titled receivables.
         var r = new Relatorio
         {
-            Titulo = tipo == TipoTitulo.APagar ? "Contas a pagar" : "Contas a receber",
+            Titulo = tipo == TipoTitulo.Pagar ? "Contas a pagar" : "Contas a receber",
             Periodo = filtro
         };
         r.Colunas.AddRange(new[]
         {
             new Coluna("Vencimento", Formato.Texto, 1.0),
             new Coluna("Descrição", Formato.Texto, 2.6),
-            new Coluna(tipo == TipoTitulo.APagar ? "Fornecedor / favorecido" : "Cliente", Formato.Texto, 2),
+            new Coluna(tipo == TipoTitulo.Pagar ? "Fornecedor / favorecido" : "Cliente", Formato.Texto, 2),
             new Coluna("Parcela", Formato.Texto, 0.7),
             new Coluna("Documento", Formato.Texto, 1.0),
             new Coluna("Valor", Formato.Moeda, 1.0),
-            new Coluna(tipo == TipoTitulo.APagar ? "Pago" : "Recebido", Formato.Moeda, 1.0),
+            new Coluna(tipo == TipoTitulo.Pagar ? "Pago" : "Recebido", Formato.Moeda, 1.0),
             new Coluna("Saldo", Formato.Moeda, 1.0),
             new Coluna("Situação", Formato.Texto, 1.0)
         });

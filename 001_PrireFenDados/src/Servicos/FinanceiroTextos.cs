@@ -42,9 +42,9 @@ public static class FinanceiroTextos
     /// </summary>
     public static string Status(StatusTitulo s, TipoTitulo tipo) => s switch
     {
-        StatusTitulo.Aberto => "Em aberto",
+        StatusTitulo.EmAberto => "Em aberto",
         StatusTitulo.Parcial => "Parcial",
-        StatusTitulo.Baixado => tipo == TipoTitulo.Pagar ? "Pago" : "Recebido",
+        StatusTitulo.Quitado => tipo == TipoTitulo.Pagar ? "Pago" : "Recebido",
         _ => "Cancelado"
     };
 

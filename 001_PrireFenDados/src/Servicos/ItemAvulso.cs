@@ -75,7 +75,7 @@ public static class ItemAvulso
             // WC-AVULSO-3.
             for (var i = 2; usados.Contains(codigo); i++) codigo = $"{CodigoReservado}-{i}";
 
-            produto = new Produto { Codigo = codigo, Nome = Nome, Unidade = "UN", Tipo = TipoProduto.Revenda, PoliticaEstoque = PoliticaEstoque.Livre, Composicao = ModoComposicao.Nenhuma, PrecoVenda = 0, PrecoCusto = 0, EstoqueMinimo = 0, Ativo = true };
+            produto = new Produto { Codigo = codigo, Nome = Nome, Unidade = "UN", Tipo = TipoProduto.Mercadoria, PoliticaEstoque = PoliticaEstoque.Livre, Composicao = ModoComposicao.Nenhuma, PrecoVenda = 0, PrecoCusto = 0, EstoqueMinimo = 0, Ativo = true };
             db.Produtos.Add(produto);
             Auditoria.Registrar(db, usuarioId, "Item avulso criado", $"Produto {codigo} {Nome} (não controla estoque)", "Desktop");
             db.SaveChanges();
@@ -95,7 +95,7 @@ public static class ItemAvulso
     /// the generic one.
     /// </summary>
     private static bool Nosso(Produto p) =>
-        p.Nome == Nome && p.PoliticaEstoque == PoliticaEstoque.Livre && p.Tipo == TipoProduto.Revenda && p.PrecoVenda == 0 && p.PrecoCusto == 0;
+        p.Nome == Nome && p.PoliticaEstoque == PoliticaEstoque.Livre && p.Tipo == TipoProduto.Mercadoria && p.PrecoVenda == 0 && p.PrecoCusto == 0;
 
     /// <summary>Normaliza os espaços da descrição, corta no tamanho máximo e usa um texto padrão se ela vier vazia.</summary>
     public static string Descricao(string? descricao)

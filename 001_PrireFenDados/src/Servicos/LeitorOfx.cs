@@ -153,10 +153,10 @@ public static class LeitorOfx
             }
 
             transacoes.Add(new TransacaoOfx(
-                FitId: fitid,
+                Fitid: fitid,
                 Data: data.Value,
                 Valor: Math.Round(valor, 2),
-                Descricao: Entidades(descricao),
+                Memo: Entidades(descricao),
                 TipoFatura: Valor(bloco, "TRNTYPE")));
         }
 

@@ -904,14 +904,14 @@ public static partial class Licencas
         {
             throw motivo switch
             {
-                MotivoLicenca.OutraInstalacao => new LicencaInvalidaException(motivo,
+                MotivoLicenca.InstalacaoNaoConfere => new LicencaInvalidaException(motivo,
                     "Esta chave foi emitida para outra loja. O código desta instalação é " +
                     $"{CodigoInstalacao.Formatar(codigo)}: " +
                     "envie-o à Obveria para receber a chave certa."),
-                MotivoLicenca.RelogioRetrocedido => new LicencaInvalidaException(motivo,
+                MotivoLicenca.DataDoServidorDivergente => new LicencaInvalidaException(motivo,
                     $"A data do computador principal ({Fmt(l.Bruto)}) é anterior à emissão desta chave " +
                     $"({Fmt(AvaliadorLicenca.EmissaoLocal(dados, l.Fuso))}). Confira a data e a hora do Windows."),
-                MotivoLicenca.LicencaVencida => new LicencaInvalidaException(motivo,
+                MotivoLicenca.VencidaComRelogioVoltado => new LicencaInvalidaException(motivo,
                     $"Esta chave venceu em {Fmt(dados.ValidaAte!.Value)}. Peça a renovação à Obveria."),
                 _ => LicencaInvalidaException.De(motivo),
             };

@@ -38,7 +38,7 @@ internal static class MotorEstoque
     internal static bool AceitaNegativo(AppDbContext db, Produto p) => p.PoliticaEstoque switch
     {
         PoliticaEstoque.Travado => false,
-        PoliticaEstoque.Livre or PoliticaEstoque.SemControle => true,
+        PoliticaEstoque.Livre or PoliticaEstoque.NaoControlar => true,
         _ => LojaPermiteNegativo(db)
     };
 
@@ -302,7 +302,7 @@ internal static class MotorEstoque
             // FEFO: sai primeiro o lote que vence antes. Os vencidos ficam por
             // último, exceto na avaria, em que saem primeiro.
             var hoje = DateOnly.FromDateTime(DateTime.Today);
-            var maisVelhoPrimeiro = m.Motivo == MotivoMovimento.Avaria;
+            var maisVelhoPrimeiro = m.Motivo == MotivoMovimento.Quebra;
             var precisa = -diferenca;
             // Ordem: não vencidos primeiro, depois por validade, criação e id.
             foreach (var l in lotes

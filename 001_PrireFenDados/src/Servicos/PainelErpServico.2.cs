@@ -48,7 +48,7 @@ public partial class PainelErpServico
 
     static PainelErpFinanceiro Financeiro(AppDbContext db, DateOnly hoje, int limite)
     {
-        var abertos = db.Titulos.AsNoTracking().Where(t => (t.Status == StatusTitulo.Aberto || t.Status == StatusTitulo.Parcial) && t.Vencimento <= hoje && t.Valor > t.ValorPago);
+        var abertos = db.Titulos.AsNoTracking().Where(t => (t.Status == StatusTitulo.EmAberto || t.Status == StatusTitulo.Parcial) && t.Vencimento <= hoje && t.Valor > t.ValorPago);
         // Vencida is strictly before today, so a title due today counts as due today, not overdue.
         var grupos = abertos.GroupBy(t => new { t.Tipo, Vencida = t.Vencimento < hoje }).Select(g => new { g.Key.Tipo, g.Key.Vencida, Qtd = g.Count(), Valor = g.Sum(t => t.Valor - t.ValorPago) }).ToList();
         PainelErpContas contas(TipoTitulo tipo)
@@ -83,7 +83,7 @@ public partial class PainelErpServico
     static PainelErpPedidos Pedidos(AppDbContext db)
     {
         var abertos = db.Pedidos.AsNoTracking().Where(p => p.Status != StatusPedido.Entregue && p.Status != StatusPedido.Cancelado)
-                          .Select(p => new { p.Tipo, p.Status, p.CriadoEm, p.TaxaEntrega, p.Desconto, Itens = p.Itens.Where(i => i.Status != StatusPedidoItem.Cancelado).Sum(i => (decimal?)i.Total) ?? 0 }).ToList();
+                          .Select(p => new { p.Tipo, p.Status, p.CriadoEm, p.TaxaEntrega, p.Desconto, Itens = p.Itens.Where(i => i.Status != StatusItemPedido.Cancelado).Sum(i => (decimal?)i.Total) ?? 0 }).ToList();
         var total = abertos.Count;
         // Each order is floored at zero, so a discount larger than items plus delivery fee adds
         // nothing to the total. For example, items 20, fee 5 and discount 30 count as 0, not -5.
@@ -91,7 +91,7 @@ public partial class PainelErpServico
         var retirada = abertos.Count(p => p.Tipo == TipoPedido.Balcao || p.Tipo == TipoPedido.Mesa);
         var comandas = abertos.Count(p => p.Tipo == TipoPedido.Comanda);
         var delivery = abertos.Count(p => p.Tipo == TipoPedido.Delivery || p.Tipo == TipoPedido.Web || p.Tipo == TipoPedido.Aplicativo);
-        var separacao = abertos.Count(p => p.Status == StatusPedido.Separacao);
+        var separacao = abertos.Count(p => p.Status == StatusPedido.EmPreparo);
         var prontos = abertos.Count(p => p.Status == StatusPedido.Pronto);
         // Min throws on an empty list, hence the guard.
         var antigoEm = abertos.Count > 0 ? abertos.Min(p => p.CriadoEm) : (DateTime?)null;
@@ -102,7 +102,7 @@ public partial class PainelErpServico
     {
         // Grouping on a constant gets every aggregate in one query. With no open dispensing the
         // result is null and the fields fall back to zero.
-        var abertos = db.Abastecimentos.AsNoTracking().Where(a => a.Status == StatusAbastecimento.Aberto).GroupBy(_ => 1).Select(g => new { Qtd = g.Count(), Litros = g.Sum(a => a.Litros), Valor = g.Sum(a => a.Total), Min = g.Min(a => a.CriadoEm) }).FirstOrDefault();
+        var abertos = db.Abastecimentos.AsNoTracking().Where(a => a.Status == StatusAbastecimento.Pendente).GroupBy(_ => 1).Select(g => new { Qtd = g.Count(), Litros = g.Sum(a => a.Litros), Valor = g.Sum(a => a.Total), Min = g.Min(a => a.CriadoEm) }).FirstOrDefault();
         DateOnly inicioMes = new(hoje.Year, hoje.Month, 1);
         // Month to date, counting only closed LMC closings.
         var perdas = db.LmcFechamentos.AsNoTracking().Where(l => l.Fechado && l.Data >= inicioMes && l.Data <= hoje).Sum(l => (decimal?)l.PerdasSobras) ?? 0;

@@ -23,7 +23,7 @@ public static partial class PainelLoja
         var (iu, fu) = (Utc(ini), Utc(fim));
         // GroupBy(_ => 1) gets the sum and count in one query. With no rows it returns null.
         var bruto = db.Vendas.AsNoTracking()
-            .Where(x => x.Status == VendaStatus.Concluida && x.CriadoEm >= iu && x.CriadoEm < fu)
+            .Where(x => x.Status == StatusVenda.Concluida && x.CriadoEm >= iu && x.CriadoEm < fu)
             .GroupBy(_ => 1).Select(g => new { Total = g.Sum(x => x.Total), Qtd = g.Count() })
             .FirstOrDefault();
         // The cast to decimal? makes an empty sum return null instead of throwing, so it becomes
@@ -42,7 +42,7 @@ public static partial class PainelLoja
         var ini = Utc(hoje.AddDays(-13));
         var fim = Utc(hoje.AddDays(1));
         var bruto = db.Vendas.AsNoTracking()
-            .Where(v => v.Status == VendaStatus.Concluida && v.CriadoEm >= ini && v.CriadoEm < fim)
+            .Where(v => v.Status == StatusVenda.Concluida && v.CriadoEm >= ini && v.CriadoEm < fim)
             .GroupBy(v => new { v.CriadoEm.Date, v.CriadoEm.Hour })
             .Select(g => new { g.Key.Date, g.Key.Hour, Total = g.Sum(v => v.Total) })
             .ToList();

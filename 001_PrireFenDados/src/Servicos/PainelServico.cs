@@ -36,9 +36,9 @@ public class PainelServico
             baixo.Include(p => p.Categoria).OrderBy(p => p.EstoqueAtual - p.EstoqueMinimo).Take(50).ToList(),
             db.MovimentosEstoque.AsNoTracking().Include(m => m.Produto)
                 .OrderByDescending(m => m.Id).Take(15).ToList(),
-            VendasHoje: db.Vendas.Count(v => v.CriadoEm >= hojeUtc && v.Status == PrireFen.Dominio.VendaStatus.Finalizada),
+            VendasHoje: db.Vendas.Count(v => v.CriadoEm >= hojeUtc && v.Status == PrireFen.Dominio.StatusVenda.Concluida),
             FaturamentoHoje: db.Vendas
-                .Where(v => v.CriadoEm >= hojeUtc && v.Status == PrireFen.Dominio.VendaStatus.Finalizada)
+                .Where(v => v.CriadoEm >= hojeUtc && v.Status == PrireFen.Dominio.StatusVenda.Concluida)
                 .Sum(v => (decimal?)v.Total) ?? 0);
     }
 }

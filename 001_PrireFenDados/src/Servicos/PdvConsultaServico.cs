@@ -43,7 +43,7 @@ public class PdvConsultaServico
 
         using var db = Banco.Criar();
         var ativos = db.Pedidos.AsNoTracking()
-            .Where(p => p.Status != PedidoStatus.Fechado && p.Status != PedidoStatus.Cancelado);
+            .Where(p => p.Status != StatusPedido.Finalizado && p.Status != StatusPedido.Cancelado);
 
         var achados = new List<Pedido>();
         // Exato case-insensitive do ID de exibição ("c7" acha "C7").
@@ -93,7 +93,7 @@ public class PdvConsultaServico
         IQueryable<Abastecimento> q = db.Abastecimentos.AsNoTracking()
             .Include(a => a.Bico).ThenInclude(b => b!.Tanque).ThenInclude(t => t!.Produto);
         q = ids == null
-            ? q.Where(a => a.Status == StatusAbastecimento.Autorizado)
+            ? q.Where(a => a.Status == StatusAbastecimento.Pendente)
             : q.Where(a => ids.Contains(a.Id));
         // At most 300 rows, lowest ids first.
         var rows = q.OrderBy(a => a.Id).Take(300).ToList();
@@ -108,7 +108,7 @@ public class PdvConsultaServico
         // Rows with no nozzle, tank or product are dropped. When specific ids were asked for, any
         // of them no longer Authorised is dropped here too, so a stale screen list cannot return
         // one already integrated.
-        return rows.Where(a => a.Bico?.Tanque?.Produto != null && (ids == null || a.Status == StatusAbastecimento.Autorizado))
+        return rows.Where(a => a.Bico?.Tanque?.Produto != null && (ids == null || a.Status == StatusAbastecimento.Pendente))
             .Select(a => new AbastecimentoPdv(
                 a.Id, a.CriadoEm, a.Bico!.Numero, a.Bico.Bomba, a.Bico.Tanque!.Produto!,
                 a.Litros, a.PrecoLitro, a.Total, a.Placa,

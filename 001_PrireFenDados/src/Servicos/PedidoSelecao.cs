@@ -20,7 +20,7 @@ public static class PedidoTexto
         StatusPedido.Aberto => "Aberto",
         StatusPedido.EmPreparo => "Em preparo",
         StatusPedido.Pronto => "Pronto",
-        StatusPedido.SaiuEntrega => "Saiu para entrega",
+        StatusPedido.SaiuParaEntrega => "Saiu para entrega",
         StatusPedido.Entregue => "Entregue",
         StatusPedido.Finalizado => "Pago",
         StatusPedido.Cancelado => "Cancelado",
@@ -31,7 +31,7 @@ public static class PedidoTexto
     {
         StatusItemPedido.Pendente => "Pendente",
         StatusItemPedido.EmPreparo => "Em preparo",
-        StatusItemPedido.Pronto => "Pronto",
+        StatusItemPedido.PedidoPronto => "Pronto",
         StatusItemPedido.Entregue => "Entregue",
         StatusItemPedido.Cancelado => "Cancelado",
         _ => s.ToString()

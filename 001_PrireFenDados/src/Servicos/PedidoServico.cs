@@ -97,7 +97,7 @@ public partial class PedidoServico
             return null;
         if (ativos.All(s => s >= StatusItemPedido.PedidoPronto)) return StatusPedido.Pronto;
         return ativos.Any(s => s >= StatusItemPedido.EmPreparo)
-            ? StatusPedido.EmPreparo : StatusPedido.Novo;
+            ? StatusPedido.EmPreparo : StatusPedido.Aberto;
     }
 
     /// <summary>Itens visíveis na cozinha: ainda não prontos, dos pedidos não cancelados.</summary>
@@ -130,8 +130,8 @@ public partial class PedidoServico
         return new ResumoPedidos(
             abertos.Count(p => p.Tipo is TipoPedido.Mesa or TipoPedido.Comanda),
             abertos.Count(p => p.Tipo is not (TipoPedido.Mesa or TipoPedido.Comanda)
-                               && (p.Status == StatusPedido.Novo || p.Status == StatusPedido.EmPreparo)),
-            abertos.Count(p => p.Tipo == TipoPedido.Entrega && p.Status == StatusPedido.SaiuParaEntrega),
+                               && (p.Status == StatusPedido.Aberto || p.Status == StatusPedido.EmPreparo)),
+            abertos.Count(p => p.Tipo == TipoPedido.Delivery && p.Status == StatusPedido.SaiuParaEntrega),
             abertos.Sum(p => Math.Max(0, p.Itens + p.TaxaEntrega - p.Desconto)));
     }
 
@@ -277,9 +277,9 @@ public partial class PedidoServico
     {
         // Rejects integer values cast to TipoPedido that are not declared members.
         if (!Enum.IsDefined(tipo)) throw new RegraNegocioException("Tipo de pedido inválido.");
-        if (tipo == TipoPedido.Entrega && dados == null)
+        if (tipo == TipoPedido.Delivery && dados == null)
             throw new RegraNegocioException("Informe os dados da entrega.");
-        if (tipo == TipoPedido.Balcao && dados == null)
+        if (tipo == TipoPedido.Retirada && dados == null)
             throw new RegraNegocioException("Informe o nome de quem vai retirar.");
         string? ident = null;
         if (tipo is TipoPedido.Mesa or TipoPedido.Comanda)
@@ -296,11 +296,11 @@ public partial class PedidoServico
         var p = new Pedido
         {
             Tipo = tipo, Identificador = ident, UsuarioId = usuarioId, Origem = Origem(origem),
-            Status = StatusPedido.Novo
+            Status = StatusPedido.Aberto
         };
         if (dados != null) AplicarDados(db, p, dados, usuarioId, origem);
         // Only types outside Mesa, Comanda and Entrega get a daily senha.
-        if (tipo is not (TipoPedido.Mesa or TipoPedido.Comanda or TipoPedido.Entrega))
+        if (tipo is not (TipoPedido.Mesa or TipoPedido.Comanda or TipoPedido.Delivery))
             p.Senha = ProximaSenha(db);
         db.Pedidos.Add(p);
         // SQLSTATE 23505 is PostgreSQL unique_violation, raised when another terminal opened the
@@ -607,7 +607,7 @@ public partial class PedidoServico
         if (EtapaPago(p) is { } pago)
             return pago switch
             {
-                StatusPedido.Novo => StatusPedido.EmPreparo,
+                StatusPedido.Aberto => StatusPedido.EmPreparo,
                 StatusPedido.EmPreparo => StatusPedido.Pronto,
                 _ => StatusPedido.Entregue
             };
@@ -750,7 +750,7 @@ public partial class PedidoServico
         using var tx = db.Database.BeginTransaction();
         var p = Travar(db, pedidoId);
         ExigirEditavel(p);
-        if (p.Tipo != TipoPedido.Entrega)
+        if (p.Tipo != TipoPedido.Delivery)
             throw new RegraNegocioException("Entregador vale só para delivery.");
         var antes = p.Entregador; p.Entregador = entregador; p.AtualizadoEm = DateTime.UtcNow;
         Auditoria.Registrar(db, usuarioId, "Entregador do pedido",
@@ -919,7 +919,7 @@ public partial class PedidoServico
     {
         if (p.Tipo is TipoPedido.Mesa or TipoPedido.Comanda) return;
         // Stages after Pronto, such as saiu/entregue, are never pulled back by item changes.
-        if (p.Status is not (StatusPedido.Novo or StatusPedido.EmPreparo or StatusPedido.Pronto)) return;
+        if (p.Status is not (StatusPedido.Aberto or StatusPedido.EmPreparo or StatusPedido.Pronto)) return;
         var itens = db.PedidoItens.Where(i => i.PedidoId == p.Id && i.Status != StatusItemPedido.Cancelado
                                               && i.Setor != SetorPreparo.Nenhum).Select(i => i.Status).ToList();
         if (itens.Count == 0) return;
@@ -972,13 +972,13 @@ public partial class PedidoServico
         // At least 8 digits are required once a phone is given at all.
         if (tel != null && SoDigitos(tel).Length < 8)
             throw new RegraNegocioException("Telefone inválido: informe DDD e número.");
-        if (p.Tipo == TipoPedido.Entrega)
+        if (p.Tipo == TipoPedido.Delivery)
         {
             if (nome == null) throw new RegraNegocioException("Informe o nome do cliente.");
             if (tel == null) throw new RegraNegocioException("Informe o telefone do cliente.");
             if (end == null) throw new RegraNegocioException("Informe o endereço de entrega.");
         }
-        if (p.Tipo == TipoPedido.Balcao && nome == null)
+        if (p.Tipo == TipoPedido.Retirada && nome == null)
             throw new RegraNegocioException("Informe o nome de quem vai retirar.");
         p.ClienteNome = nome;
         p.Telefone = tel;
@@ -987,7 +987,7 @@ public partial class PedidoServico
         p.Referencia = referencia;
         p.Observacao = observacao;
         // The fee is forced to zero outside delivery.
-        p.TaxaEntrega = p.Tipo == TipoPedido.Entrega ? Math.Round(d.TaxaEntrega, 2) : 0;   // taxa é de delivery
+        p.TaxaEntrega = p.Tipo == TipoPedido.Delivery ? Math.Round(d.TaxaEntrega, 2) : 0;   // taxa é de delivery
         p.FormaPagamentoPrevista = d.FormaPrevista;
         // Change is kept only for cash or an unset payment method, and only when positive;
         // otherwise it is cleared.
@@ -1007,9 +1007,9 @@ public partial class PedidoServico
         if (cliente != null)
         {
             p.ClienteId = cliente.Id;
-            if (p.Tipo == TipoPedido.Entrega && d.SalvarCliente) AtualizarCliente(db, cliente, tel, end, bairro, usuarioId, origem);
+            if (p.Tipo == TipoPedido.Delivery && d.SalvarCliente) AtualizarCliente(db, cliente, tel, end, bairro, usuarioId, origem);
         }
-        else if (p.Tipo == TipoPedido.Entrega && d.SalvarCliente && tel != null)
+        else if (p.Tipo == TipoPedido.Delivery && d.SalvarCliente && tel != null)
         {
             // um único cliente com o mesmo telefone e o mesmo nome é reaproveitado
             var dono = ClientesComTelefone(db, tel).Where(x => MesmoNome(x.Nome, nome)).OrderBy(x => x.Id).Take(2).ToList();

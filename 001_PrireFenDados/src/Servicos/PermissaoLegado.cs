@@ -12,14 +12,14 @@ internal static class PermissaoLegado
     internal static NivelPermissao Nivel(AppDbContext db, PerfilUsuario perfil, bool podeAutorizar, string chave)
     {
         // This comes first, so an administrator profile passes even keys missing from Perm.
-        if (perfil == PerfilUsuario.ADMINISTRADOR) return NivelPermissao.LIBERAR;
+        if (perfil == PerfilUsuario.Administrador) return NivelPermissao.LIBERAR;
         // These checks take precedence over the later sets, so a Gerente is denied these keys as
         // well.
         if (Administrador.Contains(chave)) return NivelPermissao.NEGAR;
         // "Liberação: Aprovar" só para quem pode autorizar.
         if (chave == Perm.LiberacaoAprovar) return podeAutorizar ? NivelPermissao.LIBERAR : NivelPermissao.NEGAR;
         // Only CAIXA is denied here; any other non-admin profile gets LIBERAR.
-        if (Gestao.Contains(chave)) return perfil == PerfilUsuario.CAIXA ? NivelPermissao.NEGAR : NivelPermissao.LIBERAR;
+        if (Gestao.Contains(chave)) return perfil == PerfilUsuario.Caixa ? NivelPermissao.NEGAR : NivelPermissao.LIBERAR;
         if (Supervisionado.Contains(chave))
             return podeAutorizar ? NivelPermissao.LIBERAR : NivelPermissao.AUTORIZAR;
         // Cancelar item: pede supervisor só quando a regra do PDV o exige.

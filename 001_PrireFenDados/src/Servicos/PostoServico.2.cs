@@ -15,9 +15,9 @@ public partial class PostoServico
     public static string StatusTexto(StatusAbastecimento s) => s switch
     {
         StatusAbastecimento.Pendente => "Pendente",
-        StatusAbastecimento.Vendido => "Vendido",
+        StatusAbastecimento.Finalizado => "Vendido",
         StatusAbastecimento.Cancelado => "Cancelado",
-        StatusAbastecimento.Aferição => "Aferição",
+        StatusAbastecimento.Afericao => "Aferição",
         _ => s.ToString()
     };
 
@@ -85,7 +85,7 @@ public partial class PostoServico
         // O estoque inicial é o que o posto já tem no tanque: vira um movimento
         // de entrada no estoque, sem custo informado.
         if (estoqueInicial > 0)
-            EstoqueServico.Aplicar(db, produto, TipoMovimento.EntradaAjuste, estoqueInicial,
+            EstoqueServico.Aplicar(db, produto, TipoMovimento.Entrada, estoqueInicial,
                 null, null, "Estoque inicial", usuarioId, origem);
         tx.Commit();
         return produto;

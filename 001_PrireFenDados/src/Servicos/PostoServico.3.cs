@@ -200,7 +200,7 @@ public partial class PostoServico
         using var tx = db.Database.BeginTransaction();
         var (a, bico, produto) = TravarAbastecimento(db, abastecimentoId);
         // Billed dispensings are undone through their sale, not here.
-        if (a.Status == StatusAbastecimento.Faturado)
+        if (a.Status == StatusAbastecimento.Finalizado)
             throw new RegraNegocioException($"O abastecimento {a.Id} já foi cobrado (venda {a.VendaId}). Para desfazer, cancele a venda.");
         if (a.Status == StatusAbastecimento.Cancelado) throw new RegraNegocioException("Este abastecimento já está cancelado.");
         // Página já fechada? O cancelamento não reabre sozinho.

@@ -26,7 +26,7 @@ public partial class PostoServico
             if (ultima != null)
             {
                 var desde = ultima.Ref;
-                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.CriadoEm >= desde && (a.Status == StatusAbastecimento.Concluido || a.Status == StatusAbastecimento.Pendente)).Sum(a => a.Litros ?? 0);
+                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.CriadoEm >= desde && (a.Status == StatusAbastecimento.Finalizado || a.Status == StatusAbastecimento.Pendente)).Sum(a => a.Litros);
                 // Deliveries are added only when the product has one active tank; with several,
                 // they are left out.
                 var comprado = irmaos.Count == 1 ? EntradasLmc(db, t.ProdutoId, desde).Sum(e => e.Quantidade ?? 0) : 0; // multi-tanque: não sabe qual recebeu — fica por inventário
@@ -37,7 +37,7 @@ public partial class PostoServico
             else
             { // sem medição: usa o estoque do produto, repartido pelo tanque
                 var cap = irmaos.Sum(x => x.Capacidade);
-                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.Status == StatusAbastecimento.Pendente).Sum(a => a.Litros ?? 0);
+                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.Status == StatusAbastecimento.Pendente).Sum(a => a.Litros);
                 // Splits stock by capacity share: 9,000 L in stock, a 10,000 L tank, 15,000 L
                 // across its tanks, gives 6,000 L.
                 nivel = (cap > 0 ? (t.Produto?.EstoqueAtual ?? 0) * t.Capacidade / cap : 0) - soltoVendido;

@@ -14,7 +14,7 @@ public partial class PostoServico
             .Where(x => x.Ativo && x.Tanque.Ativo).OrderBy(x => x.Numero).ToList();
 
         var (ini, fim) = Periodo.EmUtc(DateTime.Today, DateTime.Today);
-        var hoje = b.Abastecimentos.AsNoTracking().Where(a => a.CriadoEm >= ini && a.CriadoEm < fim && a.Status != StatusAbastecimento.Cancelada)
+        var hoje = b.Abastecimentos.AsNoTracking().Where(a => a.CriadoEm >= ini && a.CriadoEm < fim && a.Status != StatusAbastecimento.Cancelado)
             .Select(a => new { a.BicoId, a.Status, a.Litros, a.Total }).ToList();
 
         // Pending dispenses are counted across all dates, not only today.
@@ -23,7 +23,7 @@ public partial class PostoServico
 
         // Last dispense per nozzle is the highest Id, excluding cancelled ones, from any date, not
         // only today.
-        var ultimosIds = b.Abastecimentos.Where(a => a.Status != StatusAbastecimento.Cancelada)
+        var ultimosIds = b.Abastecimentos.Where(a => a.Status != StatusAbastecimento.Cancelado)
             .GroupBy(a => a.BicoId).Select(g => g.Max(a => a.Id)).ToList();
         var ultimos = Montar(b, b.Abastecimentos.AsNoTracking().Where(a => ultimosIds.Contains(a.Id))).ToDictionary(a => a.BicoId);
 
@@ -31,7 +31,7 @@ public partial class PostoServico
         {
             // Cancelled rows are already excluded by the query; discarded ones are also left out
             // of the nozzle's volume and value.
-            var h = hoje.Where(x => x.BicoId == b2.Id && x.Status != StatusAbastecimento.Descartada).ToList();
+            var h = hoje.Where(x => x.BicoId == b2.Id && x.Status != StatusAbastecimento.Afericao).ToList();
             pend.TryGetValue(b2.Id, out var p);
             return new BicoPainel(b2, ultimos.GetValueOrDefault(b2.Id), p?.Qtd ?? 0, p?.Valor ?? 0, h.Sum(x => x.Litros), h.Sum(x => x.Total));
         }).ToList();
@@ -41,14 +41,14 @@ public partial class PostoServico
         var combustivel = bicos.GroupBy(b => b.Tanque.ProdutoId).Select(g =>
         {
             var ids = g.Select(b => b.Id).ToHashSet();
-            var h = hoje.Where(x => ids.Contains(x.BicoId) && x.Status != StatusAbastecimento.Descartada).ToList();
+            var h = hoje.Where(x => ids.Contains(x.BicoId) && x.Status != StatusAbastecimento.Afericao).ToList();
             var pr = g.First().Tanque.Produto;
             return new CombustivelDia(pr.Id, pr.Nome, pr.Unidade, h.Sum(x => x.Litros), h.Sum(x => x.Total), h.Count, pr.PrecoVenda, pr.EstoqueAtual);
         }).OrderBy(c => c.Nome).ToList();
 
         var niveis = Niveis(b);
-        var cad = hoje.Where(h => h.Status != StatusAbastecimento.Descartada).ToList();
-        return new PainelPosto(cards, niveis, combustivel, cad.Sum(x => x.Litros), cad.Sum(x => x.Total), pend.Values.Sum(x => x.Qtd), pend.Values.Sum(x => x.Valor), niveis.Count(n => n.Baixo), hoje.Count(h => h.Status == StatusAbastecimento.Descartada));
+        var cad = hoje.Where(h => h.Status != StatusAbastecimento.Afericao).ToList();
+        return new PainelPosto(cards, niveis, combustivel, cad.Sum(x => x.Litros), cad.Sum(x => x.Total), pend.Values.Sum(x => x.Qtd), pend.Values.Sum(x => x.Valor), niveis.Count(n => n.Baixo), hoje.Count(h => h.Status == StatusAbastecimento.Afericao));
     }
 
     // Cabeçalho do dashboard: volume e valor de hoje, pendentes em memória e alertas de combustível em baixo.
@@ -56,7 +56,7 @@ public partial class PostoServico
     {
         using var b = Banco.Criar();
         var (ini, fim) = Periodo.EmUtc(DateTime.Today, DateTime.Today);
-        var hoje = b.Abastecimentos.AsNoTracking().Where(a => a.CriadoEm >= ini && a.CriadoEm < fim && (a.Status == StatusAbastecimento.Confirmada || a.Status == StatusAbastecimento.Pendente))
+        var hoje = b.Abastecimentos.AsNoTracking().Where(a => a.CriadoEm >= ini && a.CriadoEm < fim && (a.Status == StatusAbastecimento.Finalizado || a.Status == StatusAbastecimento.Pendente))
             .GroupBy(_ => 1).Select(g => new { Litros = g.Sum(a => a.Litros), Valor = g.Sum(a => a.Total) }).FirstOrDefault();
         var pend = b.Abastecimentos.Count(a => a.Status == StatusAbastecimento.Pendente);
         var alertas = Niveis(b).Count(n => n.Baixo);

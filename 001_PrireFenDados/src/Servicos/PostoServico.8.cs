@@ -28,12 +28,12 @@ public partial class PostoServico
         var tIds = tanquesDb.Select(t => t.Id).ToList();
         var ontem = data.AddDays(-1);
 
-        // Loads today's and yesterday's readings in one query. Readings taken at the Outra moment
+        // Loads today's and yesterday's readings in one query. Readings taken at the Avulsa moment
         // never count as an opening or a closing.
         var medicoes = db.MedicoesTanque.AsNoTracking()
             .Where(m => tIds.Contains(m.TanqueId)
                      && (m.Data == data || m.Data == ontem)
-                     && m.Momento != MomentoMedicao.Outra).ToList();
+                     && m.Momento != MomentoMedicao.Avulsa).ToList();
 
         var tanques = new List<LmcTanque>();
         foreach (var t in tanquesDb)
@@ -161,7 +161,7 @@ public partial class PostoServico
             }
 
             var tot = ds.Sum(a => a.Litros);
-            var afer = ds.Where(a => a.Status == StatusAbastecimento.Aferido).Sum(a => a.Litros);
+            var afer = ds.Where(a => a.Status == StatusAbastecimento.Afericao).Sum(a => a.Litros);
             linhas.Add(new LmcBico(bico.Id, bico.Numero, bico.Bomba, bico.Tanque.Numero, inicio, fim2, tot, afer, tot - afer, ds.Count));
         }
 

@@ -14,24 +14,23 @@ public static class ProdutoRegras
     ///  - Política de estoque que não controla saldo.
     ///  - Serviço (Tipo = 3): não é movimentado fisicamente.
     ///  - Combo (Tipo = 2): não tem estoque próprio, conta o que vende individualmente.
-    ///  - Ingrediente (Tipo = 5): componente de produção, não é vendido nem entra no estoque
-    ///    que a reposição trata.
+    ///  - Pai de grade (Tipo = 5): o saldo fica nas variações, como em Produto.ControlaEstoque.
     ///  - Real/composto (Composicao = 1): formado pelos componentes listados — não é produto de
     ///    estoque físico individual; o que se administra é cada componente.
     /// </summary>
     public static IQueryable<Produto> QueControlam(IQueryable<Produto> q) =>
-        q.Where(p => p.PoliticaEstoque != PoliticaEstoque.NaoControla
+        q.Where(p => p.PoliticaEstoque != PoliticaEstoque.NaoControlar
                     && p.Tipo != TipoProduto.Servico
                     && p.Tipo != TipoProduto.Combo
-                    && p.Tipo != TipoProduto.Ingrediente
-                    && p.Composicao != Composicao.RealECompostoPelosItensAbaixo);
+                    && p.Tipo != TipoProduto.GradePai
+                    && p.Composicao != ModoComposicao.NaVenda);
 
     /// <summary>Deixa só os produtos que já tiveram movimentação de entrada de estoque
     /// (EstoqueAtual. positivo ou algum movimento tipo Entrada/Devolução),
     /// para não mostrar item que nunca foi comprado.</summary>
     public static IQueryable<Produto> QueJaTiveramEntrada(AppDbContext db, IQueryable<Produto> q)
         => q.Where(p => p.EstoqueAtual > 0 || db.MovimentosEstoque.Any(m =>
-            m.ProdutoId == p.Id && (m.Tipo == TipoMovimentoEstoque.Entrada || m.Tipo == TipoMovimentoEstoque.Devolucao)));
+            m.ProdutoId == p.Id && (m.Tipo == TipoMovimento.Entrada || m.Tipo == TipoMovimento.Devolucao)));
 
     /// <summary>Produtos que precisam repor estoque (Ativo, controla estoque e com saldo menor ou
     /// igual ao Estoque Mínimo), já respeitando a regra de que é estoque de verdade. Fonte única
@@ -63,7 +62,7 @@ public static class ProdutoRegras
             ? new HashSet<int>()
             : db.MovimentosEstoque.AsNoTracking()
                 .Where(m => semSaldo.Contains(m.ProdutoId)
-                            && (m.Tipo == TipoMovimentoEstoque.Entrada || m.Tipo == TipoMovimentoEstoque.Devolucao))
+                            && (m.Tipo == TipoMovimento.Entrada || m.Tipo == TipoMovimento.Devolucao))
                 .Select(m => m.ProdutoId).Distinct().ToHashSet();
 
         // Every product is overwritten, the positive-balance ones included, so stale values never

@@ -153,7 +153,7 @@ public static partial class ResolvedorCodigo
         if (p == null) return null;
 
         // Produto pai: volta preenchido, sem quantidade.
-        if (p.Tipo == TipoProduto.Servico) return new(TipoLeitura.Pai, p, 0, null, null, null, null);
+        if (p.Tipo == TipoProduto.GradePai) return new(TipoLeitura.Pai, p, 0, null, null, null, null);
 
         // A hit on the product's own code or barcode reads as one unit.
         var cid = a.CodigoId;

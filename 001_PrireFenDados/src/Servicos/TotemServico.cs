@@ -216,7 +216,7 @@ public class TotemServico
 
     /// <summary>Item de cozinha nasce pendente; o de balcão já está pronto de cara.</summary>
     public static StatusItemPedido StatusInicialItem(SetorPreparo setor) =>
-        setor == SetorPreparo.Balcao ? StatusItemPedido.Pronto : StatusItemPedido.Pendente;
+        setor == SetorPreparo.Balcao ? StatusItemPedido.PedidoPronto : StatusItemPedido.Pendente;
 
     /// <summary>1 vira "001". No painel é o nome da fila: senha 438 dá para ver de longe.</summary>
     public static string FormatarSenha(int? senha) => senha is null ? "—" : senha.Value.ToString("D3");

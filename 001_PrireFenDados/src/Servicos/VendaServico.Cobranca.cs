@@ -277,14 +277,14 @@ public partial class VendaServico
         {
             pedido = OrdemTravas.Pedidos(db, [pid]).SingleOrDefault() ?? throw new RegraNegocioException("Pedido não encontrado.");
             if (!pedido.EmAberto)
-                throw new RegraNegocioException(pedido.Status == StatusPedido.Pago
+                throw new RegraNegocioException(pedido.Status == StatusPedido.Finalizado
                     ? "Este pedido/comanda já foi pago." : "Este pedido/comanda foi cancelado.");
             // Any order payment not fully refunded means part was already received, which this
             // path does not support.
             if (db.PedidoPagamentos.AsNoTracking().Any(x => x.PedidoId == pid && x.Valor > x.ValorEstornado))
                 throw RecursoIndisponivel.Erro("Cobrança de pedido com parte já recebida");
             itensPedido = db.PedidoItens.Include(i => i.Complementos)
-                .Where(i => i.PedidoId == pid && i.Status != StatusPedidoItem.Cancelado).OrderBy(i => i.Id).ToList();
+                .Where(i => i.PedidoId == pid && i.Status != StatusItemPedido.Cancelado).OrderBy(i => i.Id).ToList();
             if (itensPedido.Count == 0 && itensDigitados.Count == 0 && abastecimentoIds.Length == 0)
                 throw new RegraNegocioException("Este pedido não tem itens para cobrar.");
         }
@@ -323,7 +323,7 @@ public partial class VendaServico
         foreach (var p in itens.Select(i => produtos[i]))
         {
             if (!p.Ativo) throw new RegraNegocioException($"\"{p.Nome}\" está inativo.");
-            if (p.Tipo == TipoProduto.PaiVariacoes)
+            if (p.Tipo == TipoProduto.GradePai)
                 throw new RegraNegocioException($"Escolha a cor ou o tamanho de \"{p.Nome}\".");
             if (p.Tipo == TipoProduto.Insumo)
                 throw new RegraNegocioException($"\"{p.Nome}\" é ingrediente e não é vendido.");
@@ -451,14 +451,14 @@ public partial class VendaServico
         // Pedido e abastecimentos fecham dentro da mesma transação da venda.
         if (pedido is not null)
         {
-            pedido.Status = StatusPedido.Pago; pedido.VendaId = venda.Id; pedido.FechadoEm = DateTime.UtcNow;
+            pedido.Status = StatusPedido.Finalizado; pedido.VendaId = venda.Id; pedido.FechadoEm = DateTime.UtcNow;
             pedido.AtualizadoEm = DateTime.UtcNow;
             Auditoria.Registrar(db, o.UsuarioId, "Pedido cobrado",
                 $"Pedido {pedido.Id} ({pedido.Tipo} {pedido.Identificador ?? pedido.Senha?.ToString()}) · venda {venda.Id} · {venda.Total:N2}");
         }
         foreach (var a in abastecimentos)
         {
-            a.Status = StatusAbastecimento.Cobrado; a.VendaId = venda.Id; a.AtualizadoEm = DateTime.UtcNow;
+            a.Status = StatusAbastecimento.Finalizado; a.VendaId = venda.Id; a.AtualizadoEm = DateTime.UtcNow;
         }
         if (abastecimentos.Count > 0)
             Auditoria.Registrar(db, o.UsuarioId, "Abastecimentos cobrados",
@@ -653,7 +653,7 @@ public partial class VendaServico
     /// Etiqueta de produto que não se pesa, com valor fora do preço de tabela além da tolerância de arredondamento.
     /// </summary>
     internal static bool EtiquetaForaDoPreco(ItemVenda i, LinhaPrecificada l, bool pesavel)
-        => i.TotalFixo is { } fixo && !pesavel && l.PrecoTabela > 0 && l.Origem == OrigemPreco.Tabela
+        => i.TotalFixo is { } fixo && !pesavel && l.PrecoTabela > 0 && l.Origem == OrigemPreco.TotalFixo
            && Math.Abs(fixo - Math.Round(i.Quantidade * l.PrecoTabela, 2)) > MotorPreco.ToleranciaEtiqueta(l.PrecoTabela);
 
     /// <summary>

@@ -43,15 +43,15 @@ public partial class VendaServico
         // by this very sale reopen.
         var idsPedido = db.VendaPedidos.AsNoTracking().Where(x => x.VendaId == vendaId).Select(x => x.PedidoId).ToList();
         if (venda.PedidoId is { } pid) idsPedido.Add(pid);
-        foreach (var pedido in OrdemTravas.Pedidos(db, idsPedido).Where(p => p.Status == StatusPedido.Pago && p.VendaId == venda.Id))
+        foreach (var pedido in OrdemTravas.Pedidos(db, idsPedido).Where(p => p.Status == StatusPedido.Finalizado && p.VendaId == venda.Id))
         {
             if (pedido.Identificador is not null
                 && db.Pedidos.Any(p => p.Id != pedido.Id && p.Tipo == pedido.Tipo && p.Identificador == pedido.Identificador
-                    && p.Status != StatusPedido.Pago && p.Status != StatusPedido.Cancelado))
+                    && p.Status != StatusPedido.Finalizado && p.Status != StatusPedido.Cancelado))
             { aviso += $" · pedido {pedido.Id} não reaberto (identificador já em uso por outra comanda)"; continue; }
 
             // Table and tab orders go back to open; the other kinds return to ready for delivery.
-            pedido.Status = pedido.Tipo is TipoPedido.Mesa or TipoPedido.Comanda ? StatusPedido.Aberto : StatusPedido.ProntoParaEntrega;
+            pedido.Status = pedido.Tipo is TipoPedido.Mesa or TipoPedido.Comanda ? StatusPedido.Aberto : StatusPedido.Pronto;
             pedido.VendaId = null; pedido.FechadoEm = null; pedido.AtualizadoEm = DateTime.UtcNow;
             aviso += $" · pedido {pedido.Id} reaberto para cobrança";
         }

@@ -22,7 +22,7 @@ internal static class Drivers
     {
         switch (d.Conexao)
         {
-            case ConexaoDispositivo.Rede:
+            case ConexaoDispositivo.TcpHttp:
             {
                 // The second command goes to Url2 when it is set, otherwise to the main address.
                 var url = segundo ? (p.Url2 ?? d.Endereco) : d.Endereco;
@@ -50,7 +50,7 @@ internal static class Drivers
                 return Enviado(env, resp, p.LerResposta == true);
             }
 
-            case ConexaoDispositivo.ImpressoraRaw:
+            case ConexaoDispositivo.Impressora:
             {
                 var env = Comando(d, p, segundo);
                 if (env.Length == 0)

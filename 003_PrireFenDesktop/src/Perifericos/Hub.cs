@@ -60,7 +60,7 @@ public static class Hub
 
             // Only the first scale on a serial or network connection is read.
             var local = dispositivos.FirstOrDefault(d =>
-                d.Conexao is ConexaoDispositivo.Serial or ConexaoDispositivo.Rede);
+                d.Conexao is ConexaoDispositivo.Serial or ConexaoDispositivo.Tcp);
 
             if (local is null)
             {
@@ -132,7 +132,7 @@ public static class Hub
 
             var desteTerminal = await Task.Run(DesteTerminal);
             var alvos = desteTerminal
-                .Where(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Manual)
+                .Where(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Nenhuma)
                 .ToList();
             if (alvos.Count == 0) return false;
 
@@ -233,7 +233,7 @@ public static class Hub
             // computador NÃO tem gaveta — não acha o aparelho nem por aproximação.
             if (TiposDispositivo.ExigeTerminal(tipo)) return DoCaixa(tipo).dispositivos.Count > 0;
 
-            return DesteTerminal().Any(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Manual);
+            return DesteTerminal().Any(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Nenhuma);
         }
         catch
         {
@@ -250,7 +250,7 @@ public static class Hub
         try
         {
             return DesteTerminal()
-                .Where(d => TiposDispositivo.Acionavel(d.Tipo) && d.Conexao != ConexaoDispositivo.Manual)
+                .Where(d => TiposDispositivo.Acionavel(d.Tipo) && d.Conexao != ConexaoDispositivo.Nenhuma)
                 .OrderBy(d => d.Nome)
                 .ToList();
         }
@@ -358,7 +358,7 @@ public static class Hub
             // Manual devices only send events, so the test reports success without contacting
             // anything. An unsaved device (Id 0) shows the literal "{id}". The cast to object lets
             // the conditional mix int and string.
-            if (d.Conexao == ConexaoDispositivo.Manual)
+            if (d.Conexao == ConexaoDispositivo.Nenhuma)
                 return new ResultadoDispositivo(true,
                     "Este dispositivo não recebe comandos: ele só envia eventos ao "
                     + $"sistema. Gere o token e faça o equipamento enviar POST /api/dispositivos/"
@@ -452,7 +452,7 @@ public static class Hub
     /// </summary>
     private static (List<Dispositivo> dispositivos, List<Dispositivo> semTerminal) DoCaixa(TipoDispositivo tipo)
     {
-        var nessaLoja = DesteTerminal().Where(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Manual).ToList();
+        var nessaLoja = DesteTerminal().Where(d => d.Tipo == tipo && d.Conexao != ConexaoDispositivo.Nenhuma).ToList();
         // From this terminal's list: the first list holds devices explicitly bound to this
         // terminal, the second those with a blank terminal, for the warning.
         return (nessaLoja.Where(d => DispositivoServico.DoTerminalExplicito(d, Terminal)).ToList(),

@@ -160,7 +160,7 @@ internal static class RotasDispositivos
                 return Rotas.Erro(Hub.MensagemModulo(), 403);
             var lista = new DispositivoServico().Listar(true)
                 .Where(d => TiposDispositivo.Acionavel(d.Tipo)
-                         && d.Conexao != TipoConexaoDispositivo.SomenteEvento)
+                         && d.Conexao != ConexaoDispositivo.Nenhuma)
                 .Select(d => new
                 {
                     Id = d.Id,

@@ -215,7 +215,7 @@ internal static class RotasPedidos
                             Cliente = pedido.ClienteNome,
                             pedido.Observacao,
                             Desde = Utc(g.Min(i => i.CriadoEm)),
-                            Pago = pedido.Status == StatusPedido.Pago,
+                            Pago = pedido.Status == StatusPedido.Finalizado,
                             Itens = g.Select(i => new
                             {
                                 i.Id,
@@ -331,8 +331,8 @@ internal static class RotasPedidos
         p.Referencia, p.Entregador,
         p.Total, p.TaxaEntrega,
         Itens = p.Itens.Count(i => i.Status != StatusItemPedido.Cancelado),
-        Pendentes = p.Itens.Count(i => i.Status is StatusItemPedido.NaFila or StatusItemPedido.EmProducao),
-        Prontos = p.Itens.Count(i => i.Status == StatusItemPedido.Pronto
+        Pendentes = p.Itens.Count(i => i.Status is StatusItemPedido.Pendente or StatusItemPedido.EmPreparo),
+        Prontos = p.Itens.Count(i => i.Status == StatusItemPedido.PedidoPronto
             && i.Setor != SetorPreparo.Nenhum),
         CriadoEm = Utc(p.CriadoEm), PrevisaoEm = Utc(p.PrevisaoEm),
         p.FormaPagamentoPrevista, p.TrocoPara,

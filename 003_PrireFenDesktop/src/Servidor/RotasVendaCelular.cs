@@ -259,7 +259,7 @@ internal static class RotasVendaCelular
             Caixa = caixa is null ? null : new
             {
                 caixa.Id, Numero = caixa.Id, AbertoPor = caixa.UsuarioAbertura?.Nome, Desde = caixa.CriadoEm,
-                Dinheiro = Permissao.Nivel(db, usuario, "caixa.ver_esperado") == NivelPermissao.Permitido
+                Dinheiro = Permissao.Nivel(db, usuario, "caixa.ver_esperado") == NivelPermissao.LIBERAR
                     ? new CaixaUso().Resumo(caixa.Id).DinheiroEsperado : (decimal?)null,
             },
             PodeAbrir = caixa is null,
@@ -273,7 +273,7 @@ internal static class RotasVendaCelular
                 Forma = f.ToString(),
                 Nome = FormaPagamentoTexto.Nome(f),
             }),
-            DescontoMaximo = Permissao.Nivel(db, usuario, "venda.desconto") == NivelPermissao.Permitido
+            DescontoMaximo = Permissao.Nivel(db, usuario, "venda.desconto") == NivelPermissao.LIBERAR
                 ? Permissao.Limites(db, usuario).Item2 : 0m,
         };
     }
@@ -319,7 +319,7 @@ internal static class RotasVendaCelular
         using var db = Banco.Criar();
         // Without the venda.desconto permission the limit is 0, so any discount is refused with
         // the shorter message.
-        var maximo = Permissao.Nivel(db, usuario, "venda.desconto") == NivelPermissao.Permitido
+        var maximo = Permissao.Nivel(db, usuario, "venda.desconto") == NivelPermissao.LIBERAR
             ? Permissao.Limites(db, usuario).Item2
             : 0m;
         var bruto = (req.TotalEsperado ?? 0) + req.Desconto;

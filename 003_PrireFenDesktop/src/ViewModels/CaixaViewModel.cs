@@ -181,7 +181,7 @@ public partial class CaixaViewModel : PaginaViewModel
         var pt = CultureInfo.GetCultureInfo("pt-BR");
         // This sums every line of one payment form. For example, debit lines of 30,00 and 20,00
         // give 50,00.
-        decimal Forma(FormaPagamento f) => r.PorForma.Where(x => x.forma == f).Sum(x => x.valor);
+        decimal Forma(FormaPagamento f) => r.PorForma.Where(x => x.Forma == f).Sum(x => x.Total);
         var linha = $"Conte o dinheiro da gaveta. O sistema espera {r.DinheiroEsperado.ToString("C2", pt)} em dinheiro.";
         if (!simples) return linha;
         return linha +
@@ -241,7 +241,7 @@ public partial class CaixaViewModel : PaginaViewModel
         }
         var r = PromptWindow.Pedir($"Cancelar venda nº {v.Id}",
             $"Total {v.Total:C2}. Os produtos voltam para o estoque" +
-            (v.Pagamentos.Any(p => p.Forma == FormaPagamento.Troca) ? ", o saldo dos vales usados é devolvido" : "") +
+            (v.Pagamentos.Any(p => p.Forma == FormaPagamento.ValeTroca) ? ", o saldo dos vales usados é devolvido" : "") +
             (v.PedidoId != null ? " e a comanda volta a ficar em aberto" : "") + ".",
             rotuloObs: "MOTIVO DO CANCELAMENTO *");
         // Without a reason, whether the prompt was cancelled or the reason is null, nothing is

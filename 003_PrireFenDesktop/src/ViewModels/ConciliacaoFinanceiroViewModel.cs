@@ -62,7 +62,7 @@ public partial class ConciliacaoFinanceiroViewModel : AbaFinanceiroViewModel
         OnPropertyChanged(nameof(Contas));
         if (Conta is null)
         {
-            var inicial = Contas.FirstOrDefault(c => c.Tipo == TipoContaFinanceira.Corrente)
+            var inicial = Contas.FirstOrDefault(c => c.Tipo == TipoContaFinanceira.ContaCorrente)
                 ?? Contas.FirstOrDefault();
             if (inicial is not null) Conta = inicial;
         }

@@ -154,7 +154,7 @@ public partial class ContasFinanceiroViewModel : AbaFinanceiroViewModel
     [RelayCommand]
     private async Task Receita()
     {
-        if (Janela(() => FinanceiroLancamentoWindow.Abrir(TipoMovimentoFinanceiro.Receita, ContaSelecionada?.Conta,
+        if (Janela(() => FinanceiroLancamentoWindow.Abrir(TipoMovimentoFinanceiro.Entrada, ContaSelecionada?.Conta,
                 Pai.ContasAtivas, Pai.Planos, Pai.Centros, Pai.Neutros)))
             await DepoisDeMudarAsync(cadastros: false);
     }
@@ -162,7 +162,7 @@ public partial class ContasFinanceiroViewModel : AbaFinanceiroViewModel
     [RelayCommand]
     private async Task Despesa()
     {
-        if (Janela(() => FinanceiroLancamentoWindow.Abrir(TipoMovimentoFinanceiro.Despesa, ContaSelecionada?.Conta,
+        if (Janela(() => FinanceiroLancamentoWindow.Abrir(TipoMovimentoFinanceiro.Saida, ContaSelecionada?.Conta,
                 Pai.ContasAtivas, Pai.Planos, Pai.Centros, Pai.Neutros)))
             await DepoisDeMudarAsync(cadastros: false);
     }

@@ -247,7 +247,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         if (LoteSelecionado is not { } lt) return;
         // An expired lot is written off as Vencido; any other lot chosen here is written off as
         // Avariado.
-        var motivo = lt.Vencido ? MotivoMovimento.Vencido : MotivoMovimento.Avariado;
+        var motivo = lt.Vencido ? MotivoMovimento.Vencimento : MotivoMovimento.Quebra;
         // The lot, its expiry date and its status go into the note so the loss record can be
         // traced back to the lot.
         var obs = $"Lote {lt.Lote} — validade {lt.Validade:dd/MM/yyyy} ({lt.SituacaoTexto})";

@@ -13,7 +13,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
 {
     // ---------------- Perdas ----------------
     public List<OpcaoMotivo> MotivosPerda { get; } = new List<MotivoMovimento>
-        { MotivoMovimento.Perda, MotivoMovimento.Vencimento, MotivoMovimento.Avaria, MotivoMovimento.Devolucao, MotivoMovimento.Ajuste }
+        { MotivoMovimento.Perda, MotivoMovimento.Vencimento, MotivoMovimento.Quebra, MotivoMovimento.Devolucao, MotivoMovimento.Ajuste }
         .Select(m => new OpcaoMotivo(m, ControleEstoqueServico.NomeMotivo(m))).ToList();
 
     public string BuscaPerda { get; set => SetProp(ref field, value); } = "";
@@ -354,7 +354,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         // The status is read again from the service instead of trusted from the cached summary, so
         // a stocktake finished elsewhere is rejected here.
         var atual = await Task.Run(() => _s.ObterInventario(inv.Id));
-        if (atual.StatusEnum == InventarioStatus.Finalizado)
+        if (atual.StatusEnum == StatusInventario.Finalizado)
         {
             throw new RegraNegocioException("Este inventário já foi finalizado.");
         }

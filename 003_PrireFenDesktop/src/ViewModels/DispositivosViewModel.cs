@@ -47,7 +47,7 @@ public class DispositivoLinha(Dispositivo d, EventoDispositivo? ultimo)
 
     /// <summary>Tem um comando de saída (cancela, catraca, gaveta) que pode ser acionado agora.</summary>
     public bool Acionavel => TemConexao && (TiposDispositivo.Acionavel(Dispositivo.Tipo)
-        || Dispositivo.Tipo == TipoDispositivo.GavetaEletronica);
+        || Dispositivo.Tipo == TipoDispositivo.Gaveta);
 
     /// <summary>
     /// An inactive device reports "inactive" even when its last event exists.
@@ -105,7 +105,7 @@ public class DispositivoLinha(Dispositivo d, EventoDispositivo? ultimo)
     {
         TipoDispositivo.Cancela => "Abrir cancela",
         TipoDispositivo.Catraca => "Liberar catraca",
-        TipoDispositivo.GavetaEletronica => "Abrir gaveta",
+        TipoDispositivo.Gaveta => "Abrir gaveta",
         _ => "Acionar",
     };
 
@@ -116,11 +116,11 @@ public class DispositivoLinha(Dispositivo d, EventoDispositivo? ultimo)
     {
         TipoDispositivo.Cancela => "\uE804",
         TipoDispositivo.Balanca => "\uE8EF",
-        TipoDispositivo.Leitora => "\uE701",
+        TipoDispositivo.Leitor => "\uE701",
         TipoDispositivo.Sensor => "\uE945",
-        TipoDispositivo.GavetaEletronica => "\uE8C7",
+        TipoDispositivo.Gaveta => "\uE8C7",
         TipoDispositivo.Catraca => "\uE716",
-        TipoDispositivo.ImpressoraBarras => "\uE8EC",
+        TipoDispositivo.Impressora => "\uE8EC",
         TipoDispositivo.VisorCliente => "\uE749",
         _ => "\uE772",
     };

@@ -51,9 +51,9 @@ public static class PedidosTons
     /// </summary>
     public static string Tom(StatusPedido s) => s switch
     {
-        StatusPedido.NovoPedido => "info",
+        StatusPedido.Aberto => "info",
         StatusPedido.EmPreparo => "alerta",
-        StatusPedido.ProntoParaEntrega => "verde",
+        StatusPedido.Pronto => "verde",
         StatusPedido.SaiuParaEntrega => "roxo",
         StatusPedido.Cancelado => "perigo",
         _ => "neutro",
@@ -62,9 +62,9 @@ public static class PedidosTons
     public static string Tom(StatusItemPedido s) => s switch
     {
         StatusItemPedido.EmPreparo => "alerta",
-        StatusItemPedido.Pronto => "verde",
+        StatusItemPedido.PedidoPronto => "verde",
         StatusItemPedido.Cancelado => "perigo",
-        StatusItemPedido.Novo => "info",
+        StatusItemPedido.Pendente => "info",
         _ => "neutro",
     };
 
@@ -104,11 +104,11 @@ public class CartaoComanda
     /// Cancelled items are excluded from the count and from ItensTexto.
     /// </summary>
     public int QtdItens => Pedido.Itens.Count(i => i.Status != StatusItemPedido.Cancelado);
-    public int Pendentes => Pedido.Itens.Count(i => i.Status is StatusItemPedido.Novo or StatusItemPedido.EmPreparo);
+    public int Pendentes => Pedido.Itens.Count(i => i.Status is StatusItemPedido.Pendente or StatusItemPedido.EmPreparo);
     /// <summary>
     /// Ready items with no sector are not counted as waiting to be served.
     /// </summary>
-    public int Prontos => Pedido.Itens.Count(i => i.Status == StatusItemPedido.Pronto && i.Setor != Setores.Nenhum);
+    public int Prontos => Pedido.Itens.Count(i => i.Status == StatusItemPedido.PedidoPronto && i.Setor != SetorPreparo.Nenhum);
 
     /// <summary>
     /// These classes raise no change notifications, so elapsed times refresh only when a binding

@@ -246,7 +246,7 @@ public partial class PedidosViewModel : PaginaViewModel
             var etapas = lista.Select(p => p.EmAberto ? (StatusPedido?)p.Status : PedidoServico.EtapaPago(p)).Where(e => e != null).ToList();
             // Pendente is counted as "em preparo", and cancelled orders are left out of the total.
             ResumoPedidos = lista.Count == 0 ? ""
-                : $"{lista.Count} pedido(s) · {etapas.Count(e => e is StatusPedido.EmPreparo or StatusPedido.Pendente)} em preparo · {etapas.Count(e => e == StatusPedido.Pronto)} pronto(s) · {etapas.Count(e => e == StatusPedido.SaiuEntrega)} em rota · {lista.Where(p => p.Status != StatusPedido.Cancelado).Sum(p => p.Total):C2}";
+                : $"{lista.Count} pedido(s) · {etapas.Count(e => e is StatusPedido.EmPreparo or StatusPedido.Aberto)} em preparo · {etapas.Count(e => e == StatusPedido.Pronto)} pronto(s) · {etapas.Count(e => e == StatusPedido.SaiuParaEntrega)} em rota · {lista.Where(p => p.Status != StatusPedido.Cancelado).Sum(p => p.Total):C2}";
         });
     }
 
@@ -268,7 +268,7 @@ public partial class PedidosViewModel : PaginaViewModel
         DadosPedido? dados = null;
         if (t != TipoPedido.Balcao)
         {
-            dados = PedidosDadosWindow.Pedir(t);
+            dados = PedidosDadosWindow.Pedir(t, null);
             if (dados == null) return;                  // cancelou
         }
         await ExecutarAsync(async () =>
@@ -319,7 +319,7 @@ public partial class PedidosViewModel : PaginaViewModel
         });
         var validos = lista.Where(p => p.Status != StatusPedido.Cancelado).ToList();
         rel.Resumo.Add(("Pedidos", lista.Count.ToString()));
-        rel.Resumo.Add(("Pagos", validos.Count(p => p.Status == StatusPedido.Pago).ToString()));
+        rel.Resumo.Add(("Pagos", validos.Count(p => p.Status == StatusPedido.Finalizado).ToString()));
         rel.Resumo.Add(("Em aberto", validos.Count(p => p.EmAberto).ToString()));
         rel.Resumo.Add(("Cancelados", lista.Count(p => p.Status == StatusPedido.Cancelado).ToString()));
         rel.Resumo.Add(("Taxas de entrega", validos.Sum(p => p.TaxaEntrega).ToString("C2")));
@@ -692,7 +692,7 @@ public partial class PedidosViewModel : PaginaViewModel
         string? entregador = null;
         // The courier is asked for only when moving to SaiuEntrega with none set. Otherwise null
         // is passed and the existing name stays.
-        if (prox == StatusPedido.SaiuEntrega && string.IsNullOrWhiteSpace(p.Entregador))
+        if (prox == StatusPedido.SaiuParaEntrega && string.IsNullOrWhiteSpace(p.Entregador))
         {
             var pedido = PromptWindow.Pedir("Saiu para entrega", $"{PedidoTexto.Rotulo(p)} — quem vai entregar?", null, "ENTREGADOR *");
             if (pedido?.Texto is not { } e) return;
@@ -704,8 +704,8 @@ public partial class PedidosViewModel : PaginaViewModel
             var novo = await Task.Run(() => _s.AlterarStatus(p.Id, prox, uid, entregador));
             await RecarregarAsync(p.Id);
             Mensagem = $"{PedidoTexto.Rotulo(novo)}: {PedidoTexto.Status(prox).ToLowerInvariant()}" +
-                       (novo.Status == StatusPedido.Pago ? " (já pago)." : ".");
-            if (prox == StatusPedido.SaiuEntrega
+                       (novo.Status == StatusPedido.Finalizado ? " (já pago)." : ".");
+            if (prox == StatusPedido.SaiuParaEntrega
                 && Dialogo.Confirmar("Imprimir o comprovante de entrega para o entregador?"))
                 await Imprimir(novo, PedidosImpressao.Modelo.Pedido);
         });
@@ -774,11 +774,11 @@ public partial class PedidosViewModel : PaginaViewModel
         if (Atual is not { } p || Aba == 2) return;
         // Pago is tested first so a paid order gets its own message. Any other order that is not
         // open is reported as cancelled.
-        if (p.Status == StatusPedido.Pago) { Dialogo.Info("Este pedido já foi pago."); return; }
+        if (p.Status == StatusPedido.Finalizado) { Dialogo.Info("Este pedido já foi pago."); return; }
         if (!p.EmAberto) { Dialogo.Info("Este pedido foi cancelado."); return; }
         if (!p.Itens.Any(i => i.Status != StatusItemPedido.Cancelado)) { Dialogo.Info("O pedido não tem itens para cobrar."); return; }
         // Items still Aguardando or Preparo only ask for confirmation; they do not block payment.
-        if (p.Itens.Any(i => i.Status is StatusItemPedido.Aguardando or StatusItemPedido.Preparo)
+        if (p.Itens.Any(i => i.Status is StatusItemPedido.Pendente or StatusItemPedido.EmPreparo)
             && !Dialogo.Confirmar("Ainda há itens em preparo na cozinha. Cobrar mesmo assim?")) return;
         await Navegacao.CobrarPedidoAsync(p.Id);
     }
@@ -853,7 +853,7 @@ public partial class PedidosViewModel : PaginaViewModel
                     {
                         PedidoId = g.Key, Rotulo = PedidoTexto.Rotulo(p), Tipo = PedidoTexto.Tipo(p.Tipo).ToUpperInvariant(),
                         Cliente = p.ClienteNome, Observacao = p.Observacao, Desde = g.Min(i => i.CriadoEm),
-                        Pago = p.Status == StatusPedido.Pago,
+                        Pago = p.Status == StatusPedido.Finalizado,
                         Itens = g.OrderBy(i => i.CriadoEm).ThenBy(i => i.Id).Select(i => new ItemCozinha { Item = i }).ToList()
                     };
                 })

@@ -173,7 +173,7 @@ public partial class PostoViewModel : PaginaViewModel
         // Only pending records and aferições can be cancelled here. A sold record must be undone
         // by cancelling its sale.
         if (a.Status is not (StatusAbastecimento.Pendente or StatusAbastecimento.Afericao))
-            throw new RegraNegocioException(a.Status == StatusAbastecimento.Vendido
+            throw new RegraNegocioException(a.Status == StatusAbastecimento.Finalizado
                 ? $"O abastecimento {a.Id} já foi cobrado (venda {a.VendaId}). Para desfazer, cancele a venda no caixa."
                 : "Este abastecimento já está cancelado.");
         await CancelarAbastecimentoAsync(a);
@@ -229,7 +229,7 @@ public partial class PostoViewModel : PaginaViewModel
         Recarregar(Historico, lista);
         // Sold and pending records are totalled together, and aferições separately. Cancelled
         // records count only in the number of registros.
-        var vendidos = lista.Where(a => a.Status is StatusAbastecimento.Vendido or StatusAbastecimento.Pendente).ToList();
+        var vendidos = lista.Where(a => a.Status is StatusAbastecimento.Finalizado or StatusAbastecimento.Pendente).ToList();
         ResumoHistorico = $"{lista.Count} registro(s) · vendidos/pendentes: {vendidos.Sum(a => a.Litros):N3} L · R$ {vendidos.Sum(a => a.Total):N2} · aferições: {lista.Where(a => a.Status == StatusAbastecimento.Afericao).Sum(a => a.Litros):N3} L";
     }
 

@@ -20,7 +20,7 @@ public partial class PostoViewModel : PaginaViewModel
         var d = DateOnly.FromDateTime(DataMedicao);
 
         // Se já existe a mesma medição (tanque + data + momento), é a que vale: pergunta antes de substituir.
-        if (m.Momento != MomentoMedicao.Nenhuma
+        if (m.Momento != MomentoMedicao.Avulsa
             && Medicoes.Any(x => x.TanqueId == t.Id && x.Momento == m.Momento)
             && !Dialogo.Confirmar($"Já existe a medição de {m.Nome.ToLowerInvariant()} do tanque {t.Numero} neste dia. Substituir?"))
             return;

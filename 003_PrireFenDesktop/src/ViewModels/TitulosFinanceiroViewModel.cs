@@ -183,7 +183,7 @@ public partial class TitulosFinanceiroViewModel : AbaFinanceiroViewModel
     /// <summary>
     /// Cancelling needs an open title with nothing paid yet.
     /// </summary>
-    private bool PodeCancelar() => Selecionado is { Status: StatusTitulo.Aberto, ValorPago: 0 };
+    private bool PodeCancelar() => Selecionado is { Status: StatusTitulo.EmAberto, ValorPago: 0 };
 
     [RelayCommand]
     private async Task Novo()

@@ -89,7 +89,7 @@ public partial class UsuariosViewModel : PaginaViewModel
                 Id = Selecionado?.Id ?? 0,
                 Login = Login,
                 Nome = Nome,
-                Perfil = PerfilIndice switch { 0 => PerfilUsuario.Admin, 2 => PerfilUsuario.Caixa, _ => PerfilUsuario.Operador },
+                Perfil = PerfilIndice switch { 0 => PerfilUsuario.Administrador, 2 => PerfilUsuario.Caixa, _ => PerfilUsuario.Operador },
                 AcessoMobile = AcessoMobile,
                 Ativo = Ativo,
                 PodeAutorizar = PodeAutorizar,
@@ -186,7 +186,7 @@ public partial class UsuariosViewModel : PaginaViewModel
         Editando = value != null;
         Login = value?.Login ?? "";
         Nome = value?.Nome ?? "";
-        PerfilIndice = value?.Perfil switch { PerfilUsuario.Admin => 0, PerfilUsuario.Caixa => 2, _ => 1 };
+        PerfilIndice = value?.Perfil switch { PerfilUsuario.Administrador => 0, PerfilUsuario.Caixa => 2, _ => 1 };
         AcessoMobile = value?.AcessoMobile ?? false;
         Ativo = value?.Ativo ?? true;
         PodeAutorizar = value?.PodeAutorizar ?? false;

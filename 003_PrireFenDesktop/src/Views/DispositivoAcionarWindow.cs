@@ -191,8 +191,8 @@ public class DispositivoAcionarWindow : Window
 
     private static string Acao(Dispositivo d) => d.Tipo switch
     {
-        TipoDispositivo.CancelaAbrir => "Abrir cancela",
-        TipoDispositivo.CatracaLiberar => "Liberar catraca",
+        TipoDispositivo.Cancela => "Abrir cancela",
+        TipoDispositivo.Catraca => "Liberar catraca",
         _ => "Acionar"
     };
 
@@ -200,8 +200,8 @@ public class DispositivoAcionarWindow : Window
     {
         var icone = d.Tipo switch
         {
-            TipoDispositivo.CancelaAbrir => "\uE804",
-            TipoDispositivo.CatracaLiberar => "\uE716",
+            TipoDispositivo.Cancela => "\uE804",
+            TipoDispositivo.Catraca => "\uE716",
             _ => "\uE945"
         };
 

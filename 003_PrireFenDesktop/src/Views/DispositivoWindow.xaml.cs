@@ -149,7 +149,7 @@ public partial class DispositivoWindow : Window
 
         new("Gaveta via impressora térmica de rede (TCP 9100)",
             "Impressora térmica ligada na rede (porta RAW 9100) com a gaveta no conector DK. O comando ESC/POS vai direto para o IP da impressora. Informe o computador do caixa dessa gaveta: só ele a abre ao finalizar uma venda.",
-            () => new Dispositivo { Nome = "Gaveta do caixa", Tipo = TipoDispositivo.Gaveta, Conexao = ConexaoDispositivo.TcpTexto, Endereco = "192.168.0.100:9100", Terminal = Sessao.Terminal },
+            () => new Dispositivo { Nome = "Gaveta do caixa", Tipo = TipoDispositivo.Gaveta, Conexao = ConexaoDispositivo.Tcp, Endereco = "192.168.0.100:9100", Terminal = Sessao.Terminal },
             () => new ParametrosDispositivo { Comando = "1B 70 00 19 FA", Formato = FormatoCarga.Bytes, TimeoutMs = 3000 }),
 
         new("Cancela via relé IP (HTTP)",
@@ -159,7 +159,7 @@ public partial class DispositivoWindow : Window
 
         new("Relé de rede por TCP (comando em texto)",
             "Módulos de relé Ethernet que aceitam comandos simples por TCP (ex.: porta 6722, \"11\" liga e \"21\" desliga o relé 1). Confira os comandos no manual.",
-            () => new Dispositivo { Nome = "Relé 1", Tipo = TipoDispositivo.Rele, Conexao = ConexaoDispositivo.TcpTexto, Endereco = "192.168.0.60:6722" },
+            () => new Dispositivo { Nome = "Relé 1", Tipo = TipoDispositivo.Rele, Conexao = ConexaoDispositivo.Tcp, Endereco = "192.168.0.60:6722" },
             () => new ParametrosDispositivo { Comando = "11", Formato = FormatoCarga.Texto, Pulso = true, PulsoMs = 1000, Comando2 = "21", TimeoutMs = 3000 }),
 
         new("Relé USB/serial (módulo LCUS)",
@@ -397,7 +397,7 @@ public partial class DispositivoWindow : Window
         }
         // This mirrors SecaoBytes' visibility (raw connection and not a scale), so command fields
         // hidden on screen are never saved.
-        if (conexao is ConexaoDispositivo.TcpTexto or ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora
+        if (conexao is ConexaoDispositivo.Tcp or ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora
             && tipo != TipoDispositivo.Balanca)
         {
             p.Comando = Comando.Text.Trim();
@@ -516,14 +516,14 @@ public partial class DispositivoWindow : Window
             PreencherSugestoesEndereco(c);
             _conexaoAnterior = c;
         }
-        var cru = c is ConexaoDispositivo.TcpTexto or ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora;
+        var cru = c is ConexaoDispositivo.Tcp or ConexaoDispositivo.Serial or ConexaoDispositivo.Impressora;
         var balanca = tipo == TipoDispositivo.Balanca;
 
         LinhaEndereco.Visibility = V(c != ConexaoDispositivo.Nenhuma);
         (RotuloEndereco.Text, DicaEndereco.Text) = c switch
         {
             ConexaoDispositivo.TcpHttp => ("URL *", "Endereço completo do comando, ex.: http://192.168.0.50/relay/0?turn=on"),
-            ConexaoDispositivo.TcpTexto => ("HOST:PORTA *", "IP e porta do equipamento ou do conversor serial-rede, ex.: 192.168.0.60:6722"),
+            ConexaoDispositivo.Tcp => ("HOST:PORTA *", "IP e porta do equipamento ou do conversor serial-rede, ex.: 192.168.0.60:6722"),
             ConexaoDispositivo.Serial => ("PORTA SERIAL *", Hub.PortasSeriais() is { Length: > 0 } pcom ? "Portas neste computador: " + string.Join(", ", pcom) + "." : "Nenhuma porta COM encontrada neste computador (confira o driver do cabo USB-serial)."),
             ConexaoDispositivo.Impressora => ("IMPRESSORA DO WINDOWS *", "Fila de impressão onde a gaveta está ligada (o comando vai em modo RAW)."),
             _ => ("ENDEREÇO", ""),

@@ -22,11 +22,11 @@ public class FinanceiroLancamentoWindow : FinanceiroJanela
     private FinanceiroLancamentoWindow(TipoMovimentoFinanceiro tipo, ContaFinanceira conta,
         IReadOnlyList<ContaFinanceira> contas, IReadOnlyList<PlanoConta> planos,
         IReadOnlyList<CentroCusto> centros, PlanosNeutros neutros)
-        : base(tipo == TipoMovimentoFinanceiro.Receita ? "Lançar receita" : "Lançar despesa",
-            tipo == TipoMovimentoFinanceiro.Receita
+        : base(tipo == TipoMovimentoFinanceiro.Entrada ? "Lançar receita" : "Lançar despesa",
+            tipo == TipoMovimentoFinanceiro.Entrada
                 ? "Venda de balcão, entrada avulsa… Cai na conta escolhida já baixado, sem guia."
                 : "Despesa à vista (energia, frete, material).",
-            tipo == TipoMovimentoFinanceiro.Receita ? "Lançar receita" : "Lançar despesa")
+            tipo == TipoMovimentoFinanceiro.Entrada ? "Lançar receita" : "Lançar despesa")
     {
         _tipo = tipo;
 
@@ -47,14 +47,14 @@ public class FinanceiroLancamentoWindow : FinanceiroJanela
         _valor = Valor();
         _descricao = Texto(200, "Opcional");
 
-        var natureza = tipo == TipoMovimentoFinanceiro.Receita ? NaturezaConta.Receita : NaturezaConta.Despesa;
+        var natureza = tipo == TipoMovimentoFinanceiro.Entrada ? NaturezaConta.Receita : NaturezaConta.Despesa;
         // Non-neutral active plans of the matching nature come first, then neutral ones. Income
         // lists every active neutral plan, while expense lists only RepassePdv. Nothing is
         // preselected, so the plan stays optional.
         _plano = Combo(
             planos.Where(p => p.Ativo && p.Natureza == natureza && !neutros.Contem(p.Id))
                 .Concat(planos.Where(p => p.Ativo && neutros.Contem(p.Id) &&
-                    (tipo == TipoMovimentoFinanceiro.Receita || p.Id == neutros.RepassePdv)))
+                    (tipo == TipoMovimentoFinanceiro.Entrada || p.Id == neutros.RepassePdv)))
                 .ToList(),
             null, "Nome");
         _centro = Combo(centros.Where(c => c.Ativo).ToList(), null, "Nome");

@@ -33,7 +33,7 @@ public class FinanceiroPlanoWindow : FinanceiroJanela
         _codigo = Texto(20, "Ex.: 3.99.02");
         _nome = Texto(120);
         _natureza = Enum(NaturezaConta.Despesa);
-        _grupo = Enum(GrupoDre.DespesaFixa);
+        _grupo = Enum(GrupoDre.DespesaOperacional);
         _ativa = new CheckBox { Content = "Ativa" };
 
         // This runs before the group's SelectionChanged handler is attached, so loading an
@@ -52,7 +52,7 @@ public class FinanceiroPlanoWindow : FinanceiroJanela
             _codigo.Text = codigoSugerido ?? "";
             _nome.Text = "";
             _natureza.SelectedItem = NaturezaConta.Despesa;
-            _grupo.SelectedItem = GrupoDre.DespesaFixa;
+            _grupo.SelectedItem = GrupoDre.DespesaOperacional;
             _ativa.IsChecked = true;
         }
 
@@ -61,7 +61,7 @@ public class FinanceiroPlanoWindow : FinanceiroJanela
         {
             // NaturezaDoGrupo can return null for a group. In that case the nature the user chose
             // is left unchanged.
-            if (FinanceiroTextos.NaturezaDoGrupo(LerEnum<GrupoDre>(_grupo, GrupoDre.DespesaFixa)) is { } natureza)
+            if (FinanceiroTextos.NaturezaDoGrupo(LerEnum<GrupoDre>(_grupo, GrupoDre.DespesaOperacional)) is { } natureza)
             {
                 SelecionarEnum(_natureza, natureza);
             }
@@ -95,7 +95,7 @@ public class FinanceiroPlanoWindow : FinanceiroJanela
             Codigo = _codigo.Text,
             Nome = _nome.Text,
             Natureza = LerEnum<NaturezaConta>(_natureza, NaturezaConta.Despesa),
-            GrupoDre = LerEnum<GrupoDre>(_grupo, GrupoDre.DespesaFixa),
+            GrupoDre = LerEnum<GrupoDre>(_grupo, GrupoDre.DespesaOperacional),
             Ativo = _ativa.IsChecked == true
         };
 

@@ -198,7 +198,7 @@ public partial class LicencaWindow : Window
             // counted only if a lost module is "pedidos" or "totem".
             if (perdidos.Any(m => m.Chave is "pedidos" or "totem"))
             {
-                var abertas = key.Pedidos.AsNoTracking().Count(p => p.Status != Dominio.PedidoStatus.Finalizado && p.Status != Dominio.PedidoStatus.Cancelado);
+                var abertas = key.Pedidos.AsNoTracking().Count(p => p.Status != Dominio.StatusPedido.Finalizado && p.Status != Dominio.StatusPedido.Cancelado);
                 if (abertas > 0) itens.Add(abertas == 1 ? "1 comanda ou pedido em aberto" : $"{abertas} comandas ou pedidos em aberto");
             }
             if (perdidos.Any(m => m.Chave == "posto"))

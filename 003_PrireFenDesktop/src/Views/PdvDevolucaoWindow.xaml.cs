@@ -53,7 +53,7 @@ public partial class PdvDevolucaoWindow : Window
     /// </summary>
     private ReembolsoDevolucao Reembolso =>
         RDinheiro.IsChecked == true ? ReembolsoDevolucao.Dinheiro
-        : RFiado.IsChecked == true ? ReembolsoDevolucao.Fiado
+        : RFiado.IsChecked == true ? ReembolsoDevolucao.AbatimentoFiado
         : RCartao.IsChecked == true ? ReembolsoDevolucao.Cartao
         : ReembolsoDevolucao.ValeTroca;
 
@@ -194,7 +194,7 @@ public partial class PdvDevolucaoWindow : Window
         {
             ReembolsoDevolucao.Dinheiro => "O valor sai da gaveta do caixa aberto neste computador (reduz o dinheiro esperado).",
             ReembolsoDevolucao.ValeTroca => "Gera um vale-troca com código impresso no comprovante; o cliente usa como pagamento (F11).",
-            ReembolsoDevolucao.Fiado => "Abate o valor da dívida do cliente no fiado (sem mexer no caixa).",
+            ReembolsoDevolucao.AbatimentoFiado => "Abate o valor da dívida do cliente no fiado (sem mexer no caixa).",
             _ => "Só registra: o estorno deve ser feito na maquininha do cartão (TEF integrado requer integração homologada).",
         };
         // A preview built from the selected quantities replaces the generic hint.
@@ -225,7 +225,7 @@ public partial class PdvDevolucaoWindow : Window
             return null;
 
         // The tab alone covers the amount only when nothing is left over.
-        if (Reembolso == ReembolsoDevolucao.Fiado)
+        if (Reembolso == ReembolsoDevolucao.AbatimentoFiado)
             return resto > 0
                 ? $"O cliente deve só {abatido:C2}: escolha dinheiro ou vale-troca para os {resto:C2} restantes (o abatimento é feito junto)."
                 : null;
@@ -296,7 +296,7 @@ public partial class PdvDevolucaoWindow : Window
         var (abatido, resto) = info.Dividir(total);
 
         // These are the same limits the preview explains, so Previa supplies the message.
-        if ((reembolso == ReembolsoDevolucao.Fiado && resto > 0)
+        if ((reembolso == ReembolsoDevolucao.AbatimentoFiado && resto > 0)
             || (reembolso == ReembolsoDevolucao.Cartao && resto > info.CartaoDisponivel))
         {
             Dialogo.Info(Previa() ?? "Escolha outra forma de reembolso.");
@@ -382,7 +382,7 @@ public partial class PdvDevolucaoWindow : Window
             ReembolsoDevolucao.ValeTroca => $"\n\nVale-troca: {resultado.Vale.Codigo} — {resultado.Vale.Valor:C2}"
                 + (resultado.Vale.ValidoAte is DateOnly validade ? $", válido até {validade:dd/MM/yyyy}" : "")
                 + ".",
-            ReembolsoDevolucao.Fiado => "\n\nO valor foi abatido da dívida do cliente no fiado.",
+            ReembolsoDevolucao.AbatimentoFiado => "\n\nO valor foi abatido da dívida do cliente no fiado.",
             _ => $"\n\nFaça o estorno de {resultado.Devolucao.Valor:C2} na maquininha do cartão.",
         };
 

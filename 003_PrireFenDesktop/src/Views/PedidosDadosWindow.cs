@@ -107,13 +107,13 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
         Corpo.Children.Add(Lado(Grupo("Taxa de entrega", _taxa), Grupo("Troco para (opcional)", _troco)));
         _forma = new ComboBox();
         _forma.Items.Add("A combinar");
-        _forma.Items.Add(FormaPagamento.Dinheiro.Rotulo());
-        _forma.Items.Add(FormaPagamento.Pix.Rotulo());
-        _forma.Items.Add(FormaPagamento.Cartao.Rotulo());
-        _forma.Items.Add(FormaPagamento.Link.Rotulo());
+        _forma.Items.Add(FormaPagamento.Dinheiro.Nome());
+        _forma.Items.Add(FormaPagamento.Pix.Nome());
+        _forma.Items.Add(FormaPagamento.Cartao.Nome());
+        _forma.Items.Add(FormaPagamento.Link.Nome());
         // These indexes must follow the order of the items added above and the switch in
         // Confirmar.
-        _forma.SelectedIndex = atual?.FormaPrevista switch
+        _forma.SelectedIndex = atual?.FormaPagamentoPrevista switch
         {
             FormaPagamento.Dinheiro => 1, FormaPagamento.Pix => 2, FormaPagamento.Cartao => 3, FormaPagamento.Link => 4, _ => 0
         };
@@ -136,7 +136,7 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
             _referencia.Text = atual.Referencia;
             // The > 0 test is false for null, so .Value is reached only when a value is present.
             if (atual.TrocoPara > 0) _troco.Text = Numero.TextoMoeda(atual.TrocoPara!.Value);
-            if (atual.PrevisaoMinutos != null) _previsao.Text = atual.PrevisaoMinutos.ToString();
+            if (atual.PrevisaoEm is { } prev && prev > DateTime.UtcNow) _previsao.Text = ((int)Math.Ceiling((prev - DateTime.UtcNow).TotalMinutes)).ToString();
             _obs.Text = atual.Observacao;
             // Set after the phone text so the link survives the TextChanged raised by the prefill.
             // Stored as digits only so it compares equal to Digitos() regardless of mask.
@@ -153,12 +153,12 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
 
     private static string TituloDe(TipoPedido t, Pedido? atual) => atual != null
         ? "Dados — " + PedidoTexto.Rotulo(atual)
-        : t switch { TipoPedido.Delivery => "Novo delivery", TipoPedido.Encomenda => "Nova encomenda para retirada", _ => "Novo pedido de balcão" };
+        : t switch { TipoPedido.Delivery => "Novo delivery", TipoPedido.Retirada => "Nova encomenda para retirada", _ => "Novo pedido de balcão" };
 
     private static string MensagemDe(TipoPedido t) => t switch
     {
         TipoPedido.Delivery => "Digite o telefone e tecle Enter: se o cliente já comprou, nome e endereço são preenchidos.",
-        TipoPedido.Encomenda => "O cliente recebe uma senha do dia para retirar o pedido no balcão.",
+        TipoPedido.Retirada => "O cliente recebe uma senha do dia para retirar o pedido no balcão.",
         _ => "Dados opcionais do cliente e observações para a cozinha.",
     };
 
@@ -283,7 +283,7 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
             if (string.IsNullOrWhiteSpace(dados.Endereco)) { _endereco.Focus(); throw new RegraNegocioException("Informe o endereço de entrega."); }
         }
         // Pickup orders need only a name. Counter orders need no field at all.
-        if (_tipo == TipoPedido.Encomenda && string.IsNullOrWhiteSpace(dados.ClienteNome))
+        if (_tipo == TipoPedido.Retirada && string.IsNullOrWhiteSpace(dados.ClienteNome))
         {
             _nome.Focus();
             throw new RegraNegocioException("Informe o nome de quem vai retirar.");

@@ -98,8 +98,8 @@ public sealed class PedidosDestinoWindow : PedidosJanelaBase
         // A typed number wins over any selection.
         if (_numero is not null && !string.IsNullOrWhiteSpace(_numero.Text))
         {
-            // With the default Comanda segment checked, the type is Avulso.
-            _resultado = new Destino(null, _mesa?.IsChecked == true ? TipoPedido.Mesa : TipoPedido.Avulso, _numero.Text.Trim());
+            // With the default Comanda segment checked, the type is Comanda.
+            _resultado = new Destino(null, _mesa?.IsChecked == true ? TipoPedido.Mesa : TipoPedido.Comanda, _numero.Text.Trim());
             Close();
             return;
         }

@@ -230,11 +230,11 @@ public static class PedidosImpressao
         if (p.TaxaEntrega > 0) doc.Blocks.Add(P("Taxa de entrega: " + p.TaxaEntrega.ToString("N2", PtBr)));
         doc.Blocks.Add(P("TOTAL R$ " + p.Total.ToString("N2", PtBr), true, TextAlignment.Left, 13));
         // A paid order shows the marker in place of the planned payment method.
-        if (p.Status == StatusPedido.Pago)
+        if (p.Status == StatusPedido.Finalizado)
             doc.Blocks.Add(P("*** PAGO ***", true, TextAlignment.Center, 12));
         else if (p.FormaPagamentoPrevista is { } forma)
             doc.Blocks.Add(P("Pagamento: " + FormaPagamentoTexto.Nome(forma)));
-        if (p.Status != StatusPedido.Pago && p.TrocoPara is { } troco)
+        if (p.Status != StatusPedido.Finalizado && p.TrocoPara is { } troco)
             doc.Blocks.Add(P("Troco para " + troco.ToString("N2", PtBr) + " -> levar " + Math.Max(0, troco - p.Total).ToString("N2", PtBr), true));
         doc.Blocks.Add(P("Documento sem valor fiscal", false, TextAlignment.Center, 9));
         return doc;

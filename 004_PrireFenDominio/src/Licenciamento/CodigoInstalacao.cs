@@ -47,6 +47,41 @@ public static partial class CodigoInstalacao
     /// <summary>O código do servidor como se digita — <c>SRV1-XXXX</c> (EPIC-004 §B.2).</summary>
     public static bool TentarNormalizarServidor(string? digitado, out string codigo) => Normalizar(digitado, TamanhoServidor, out codigo);
 
+    // Prefixo com que o código do servidor é ditado (SRV1-XXXX).
+    private const string PrefixoServidor = "SRV1";
+
+    /// <summary>
+    /// Tira traços e espaços, passa a maiúsculas, troca O por 0 e I, L por 1 e tira o prefixo do
+    /// servidor. Só aceita o tamanho pedido, as letras do alfabeto e o verificador certo; o código
+    /// sai sem traços (vazio quando falha).
+    /// </summary>
+    private static bool Normalizar(string? digitado, int tamanho, out string codigo)
+    {
+        codigo = "";
+        if (digitado is null) return false;
+        var s = new StringBuilder(digitado.Length);
+        foreach (var c in digitado)
+        {
+            if (c == '-' || char.IsWhiteSpace(c)) continue;
+            s.Append(char.ToUpperInvariant(c) switch { 'O' => '0', 'I' or 'L' => '1', var m => m });
+        }
+        var texto = s.ToString();
+        if (tamanho == TamanhoServidor && texto.Length == PrefixoServidor.Length + tamanho && texto.StartsWith(PrefixoServidor, StringComparison.Ordinal))
+            texto = texto[PrefixoServidor.Length..];
+        if (texto.Length != tamanho) return false;
+
+        var valores = new int[tamanho];
+        for (var i = 0; i < tamanho; i++)
+        {
+            valores[i] = Alfabeto.IndexOf(texto[i]);
+            if (valores[i] < 0) return false;
+        }
+        if (Verificador(valores.AsSpan(0, tamanho - 1)) != valores[tamanho - 1]) return false;
+
+        codigo = texto;
+        return true;
+    }
+
     /// <summary>
     /// Each character takes the next 5 bits of the hash, read through a 16-bit window so bits can
     /// cross a byte boundary. For i = 1, bits 5 to 9 are read: the window is hash[0]&lt;&lt;8 |

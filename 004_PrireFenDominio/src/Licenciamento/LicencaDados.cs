@@ -117,12 +117,12 @@ public sealed class LicencaInvalidaException(MotivoLicenca motivo, string mensag
         MotivoLicenca.Incompleta => "A chave está incompleta ou mudou ao ser copiada. Copie de novo, inteira, ou use o arquivo .wclic.",
         MotivoLicenca.Adulterada => "Esta chave não é válida: foi alterada ou não foi emitida pela Obveria.",
         MotivoLicenca.DadosInvalidos => "A chave está com dados inválidos. Peça outra à Obveria.",
-        MotivoLicenca.OutraLoja => "Esta chave foi emitida para outra loja.",
-        MotivoLicenca.DataAnteriorAEmissao => "A data do computador principal é anterior à emissão desta chave. Confira a data e a hora do Windows.",
-        MotivoLicenca.Vencida => "Esta chave já venceu. Peça a renovação à Obveria.",
-        MotivoLicenca.MaisAntiga => "Já existe uma chave mais nova instalada. Esta não pode substituí-la.",
+        MotivoLicenca.InstalacaoNaoConfere => "Esta chave foi emitida para outra loja.",
+        MotivoLicenca.DataDoServidorDivergente => "A data do computador principal é anterior à emissão desta chave. Confira a data e a hora do Windows.",
+        MotivoLicenca.VencidaComRelogioVoltado => "Esta chave já venceu. Peça a renovação à Obveria.",
+        MotivoLicenca.EmissaoMaisAntiga => "Já existe uma chave mais nova instalada. Esta não pode substituí-la.",
         MotivoLicenca.SemChaveDeProducao => "Esta cópia do programa é de demonstração e não aceita chave de licença.",
-        MotivoLicenca.Cancelada => "Esta chave foi cancelada pela Obveria. Peça outra.",
+        MotivoLicenca.LicencaCancelada => "Esta chave foi cancelada pela Obveria. Peça outra.",
         _ => "Chave de licença inválida.",
     };
 

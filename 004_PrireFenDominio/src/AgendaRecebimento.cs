@@ -1,0 +1,7 @@
+namespace PrireFen.Dominio;
+
+// Recebimento previsto na agenda.
+public class AgendaRecebimento : Entidade
+{
+    public DateOnly Previsto { get; set; }
+}

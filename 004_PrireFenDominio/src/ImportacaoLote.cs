@@ -1,0 +1,6 @@
+namespace PrireFen.Dominio;
+
+// Importação de cadastro em lote.
+public class ImportacaoLote : Entidade
+{
+}

@@ -1,0 +1,4 @@
+namespace PrireFen.Dominio;
+
+// Momento da contagem do caixa.
+public enum MomentoContagem { }

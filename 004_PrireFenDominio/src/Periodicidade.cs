@@ -1,0 +1,4 @@
+namespace PrireFen.Dominio;
+
+// De quanto em quanto tempo a recorrência gera o título.
+public enum Periodicidade { }

@@ -1,0 +1,4 @@
+namespace PrireFen.Dominio;
+
+// Situação do recebível de cartão.
+public enum StatusRecebivel { Previsto }

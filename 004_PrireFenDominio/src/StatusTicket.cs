@@ -1,0 +1,8 @@
+namespace PrireFen.Dominio;
+
+// Situação do ticket de preparo.
+public enum StatusTicket
+{
+    Pendente,
+    Preparando,
+}

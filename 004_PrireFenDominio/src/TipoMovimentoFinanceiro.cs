@@ -1,0 +1,4 @@
+namespace PrireFen.Dominio;
+
+// Sentido do movimento na conta financeira.
+public enum TipoMovimentoFinanceiro { Entrada, Saida }

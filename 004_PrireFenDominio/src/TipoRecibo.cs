@@ -1,0 +1,6 @@
+namespace PrireFen.Dominio;
+
+// Tipo do recibo de caixa.
+public enum TipoRecibo
+{
+}

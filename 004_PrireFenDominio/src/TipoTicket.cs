@@ -1,0 +1,6 @@
+namespace PrireFen.Dominio;
+
+// Tipo do ticket de preparo.
+public enum TipoTicket
+{
+}

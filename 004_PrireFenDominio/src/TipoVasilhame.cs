@@ -1,0 +1,4 @@
+namespace PrireFen.Dominio;
+
+// Tipo do movimento de vasilhame/casco.
+public enum TipoVasilhame { }
