@@ -17,6 +17,14 @@ public partial class AppDbContext : DbContext
         modelBuilder.Entity<LogAuditoria>().ToTable("log_auditoria");
         modelBuilder.Entity<AutorizacaoSupervisor>().ToTable("autorizacoes_supervisor");
         modelBuilder.Entity<UsoAssistente>().ToTable("uso_assistente");
+        // Chaves dos ON CONFLICT dos serviços: um saldo por depósito e produto, um lote por número, uma contagem por produto.
+        modelBuilder.Entity<SaldoDeposito>().HasIndex(x => new { x.DepositoId, x.ProdutoId }).IsUnique();
+        modelBuilder.Entity<Lote>().HasIndex(x => new { x.ProdutoId, x.Numero }).IsUnique();
+        modelBuilder.Entity<InventarioItem>().HasIndex(x => new { x.InventarioId, x.ProdutoId }).IsUnique();
+        // Nomes e códigos únicos que os cadastros do financeiro conferem e cuja violação eles traduzem.
+        modelBuilder.Entity<PlanoConta>().HasIndex(x => x.Codigo).IsUnique();
+        modelBuilder.Entity<ContaFinanceira>().HasIndex(x => x.Nome).IsUnique();
+        modelBuilder.Entity<CentroCusto>().HasIndex(x => x.Nome).IsUnique();
         ConfigurarFase2(modelBuilder);
     }
 

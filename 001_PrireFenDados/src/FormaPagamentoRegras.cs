@@ -24,7 +24,7 @@ public static class FormaPagamentoRegras
 
     /// <summary>Não entra dinheiro na boca do caixa: gera recebível (aparece nas telas de
     /// receber no prazo, nunca no caixa aberto).</summary>
-    public static bool EhPrazo(FormaPagamento f) => f is FormaPagamento.Crediario or FormaPagamento.Boleto;
+    public static bool EhPrazo(FormaPagamento f) => f is FormaPagamento.Fiado or FormaPagamento.Crediario or FormaPagamento.Boleto;
 
     /// <summary>Se pode cobrir um recebimento em baixa. Hoje coincide com QueEntram, mas
     /// é outra norma: loja que não for recibo-livre pode deixar de aceitar dinheiro à vista
@@ -37,8 +37,9 @@ public static class FormaPagamentoRegras
     public static bool ExigeCliente(FormaPagamento f) => EhPrazo(f) || f is FormaPagamento.Convenio or FormaPagamento.ValeCliente;
 
     /// <summary>
-    /// The PDV offers the money-in methods plus Crediario and ChequePreDatado; Boleto, although a
-    /// term method, is not offered there.
+    /// The PDV offers the money-in methods plus fiado, the store voucher, the generic card (phone
+    /// sale), Crediario and ChequePreDatado; Boleto, although a term method, is not offered there.
     /// </summary>
-    public static bool DisponivelNoPdv(FormaPagamento f) => EntraDinheiro(f) || f is FormaPagamento.Crediario or FormaPagamento.ChequePreDatado;
+    public static bool DisponivelNoPdv(FormaPagamento f) => EntraDinheiro(f) || f is FormaPagamento.Fiado or FormaPagamento.ValeTroca
+        or FormaPagamento.Cartao or FormaPagamento.Crediario or FormaPagamento.ChequePreDatado;
 }

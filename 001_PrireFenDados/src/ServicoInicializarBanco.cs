@@ -28,7 +28,8 @@ public sealed class AtualizacaoBancoException : Exception
 
     /// <summary>Diz se vale mandar tentar de novo como está, sem o cliente mexer em nada.</summary>
     public bool PodeRepetir => Motivo is not MotivoAtualizacaoBanco.ComandoFaltando
-        and not MotivoAtualizacaoBanco.BancoInacessivel;
+        and not MotivoAtualizacaoBanco.BancoInacessivel
+        and not MotivoAtualizacaoBanco.ProgramaAntigo and not MotivoAtualizacaoBanco.BancoMaisNovo;
 }
 
 /// <summary>Prazos e destino do backup usados na manutenção do banco.</summary>

@@ -66,7 +66,7 @@ namespace PrireFen.Desktop
                 {
                     // If the user cancels here, the app exits with the normal code. Only a
                     // database that fails to prepare exits with 1.
-                    if (!ConexaoWindow.Abrir(Banco.ErroConfig, modal: false)) { Shutdown(); return; }
+                    if (!ConexaoWindow.Abrir(Banco.ErroConfig, permitirCancelar: false)) { Shutdown(); return; }
                 }
 
                 Banco.FixarTerminal(); // o aparelho, nas consultas de estado

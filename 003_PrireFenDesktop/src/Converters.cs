@@ -99,3 +99,55 @@ public static class TipoMovimentoTexto
         _ => "Ajuste",
     };
 }
+
+/// <summary>Marca o RadioButton do valor de enum igual ao parâmetro; marcado, devolve esse valor.</summary>
+public class EnumIgualConverter : IValueConverter
+{
+    /// <summary>
+    /// The parameter is the member's name, compared with the value's name.
+    /// </summary>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is Enum e && parameter is string nome && e.ToString() == nome;
+
+    /// <summary>
+    /// Only a checked button writes back; unchecking leaves the value as it is.
+    /// </summary>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        var tipo = Nullable.GetUnderlyingType(targetType) ?? targetType;
+        return value is true && parameter is string nome && tipo.IsEnum
+            ? Enum.Parse(tipo, nome)
+            : Binding.DoNothing;
+    }
+}
+
+/// <summary>Verdadeiro quando o número é zero.</summary>
+public class IgualZeroConverter : IValueConverter
+{
+    /// <summary>
+    /// Anything that is not a number (null, text) gives false.
+    /// </summary>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => ComoNumero(value) == 0m;
+
+    /// <summary>O valor como decimal, quando é um número.</summary>
+    internal static decimal? ComoNumero(object value) => value switch
+    {
+        decimal d => d,
+        int or long or short or byte or double or float => System.Convert.ToDecimal(value, CultureInfo.InvariantCulture),
+        _ => null,
+    };
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Verdadeiro quando o número é negativo.</summary>
+public class MenorQueZeroConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => IgualZeroConverter.ComoNumero(value) < 0m;
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}

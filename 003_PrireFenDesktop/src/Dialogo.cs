@@ -42,6 +42,18 @@ namespace PrireFen.Desktop
             => Mostrar(msg, "Obveria Commerce", MessageBoxButton.YesNo, MessageBoxImage.Question,
                       MessageBoxResult.No) == MessageBoxResult.Yes;
 
+        /// <summary>
+        /// Pergunta com Sim, Não e Cancelar: true no Sim, false no Não e null no Cancelar (ou Esc).
+        /// </summary>
+        public static bool? Pergunta(string msg)
+            => Mostrar(msg, "Obveria Commerce", MessageBoxButton.YesNoCancel, MessageBoxImage.Question,
+                      MessageBoxResult.Cancel) switch
+            {
+                MessageBoxResult.Yes => true,
+                MessageBoxResult.No => false,
+                _ => null,
+            };
+
         /// <summary>Regra de negócio violada volta como aviso; erro de verdade, como mensagem curta
         /// (stack trace não aparece a um cliente de bancada). Falha de gravação no banco sai em PT-BR.</summary>
         public static void Erro(Exception ex)

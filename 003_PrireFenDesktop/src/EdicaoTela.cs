@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 
 namespace PrireFen.Desktop;
@@ -15,6 +16,11 @@ public static partial class EdicaoTela
     private static bool? _forcado;
 
     internal static void Forcar(bool? simples) => _forcado = simples;
+
+    /// <summary>
+    /// Há chave de licença valendo nesta loja (a leitura dos módulos guarda a situação por 30 s).
+    /// </summary>
+    private static bool TemChave() => Modulos.Licenca.Licenca is not null;
 
     /// <summary>
     /// Simple unless forced: a free edition without an installed key. This is read on every call,

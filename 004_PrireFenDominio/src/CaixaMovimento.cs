@@ -1,22 +1,25 @@
 namespace PrireFen.Dominio;
 
-// Forma de pagamento na venda.
+// Forma de pagamento na venda. Os números seguem o CASE de reembolso de
+// CaixaServico.EsperadoPorForma (dinheiro 1, pix 4, fiado 5, vale-troca 6,
+// crediário 7, sinal 12) e a migração RecebimentoDevolucao (forma = 9).
 public enum FormaPagamento
 {
-    Dinheiro,
+    Dinheiro = 1,
     Debito,
     Credito,
     Pix,
-    ValeTroca,
-    PagamentoCliente,
-    // Crédito de adiantamento do cliente.
-    CreditoCliente,
     Fiado,                  // na conta do cliente
+    ValeTroca,
     Crediario,
+    PagamentoCliente,
     // Abatimento do fiado por devolução (recebimento sem caixa); a migração
     // RecebimentoDevolucao procura forma = 9.
     Devolucao = 9,
     Cartao,
+    // Crédito de adiantamento do cliente.
+    CreditoCliente,
+    Sinal,
     Cheque,
     ChequeVista,
     ChequePreDatado,
@@ -24,7 +27,6 @@ public enum FormaPagamento
     Convenio,
     ValeCliente,
     Link,                   // link de pagamento
-    Sinal,
     Misto,                  // mais de uma forma na mesma venda
     Outro,
 }

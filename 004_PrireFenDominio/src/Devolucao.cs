@@ -1,17 +1,18 @@
 namespace PrireFen.Dominio;
 
 // De onde o cliente recebe o valor devolvido. AbatimentoFiado = 3 é o que a
-// migração RecebimentoDevolucao procura nas devoluções.
+// migração RecebimentoDevolucao procura nas devoluções; o CASE de reembolso de
+// CaixaServico.EsperadoPorForma lê 1, 2, 3, 5, 6, 7 e 8 e deixa o cartão (4) de fora.
 public enum ReembolsoDevolucao
 {
-    Cartao,                 // estorno feito na maquininha
-    Dinheiro,
-    AbatimentoCrediario,
-    AbatimentoFiado = 3,
+    Dinheiro = 1,
     ValeTroca,
+    AbatimentoFiado = 3,
+    Cartao,                 // estorno feito na maquininha
+    AbatimentoCrediario,
     Pix,
-    Sinal,
     Fidelidade,
+    Sinal,
     Troca,
     Multipla,
 }

@@ -6,6 +6,7 @@ public class TarefaExecucao
     public string Nome { get; set; } = "";
     public string? Terminal { get; set; }             // computador que rodou
     public string? Erro { get; set; }                 // null = deu certo
+    public DateTime? UltimoSucesso { get; set; }      // UTC; null = nunca deu certo
 }
 
 // Tarefa da loja: repor, conferir, etiquetar.

@@ -99,9 +99,10 @@ namespace PrireFen.Dados.Migrations
                 });
 
             migrationBuilder.CreateIndex(
-                name: "ix_saldos_deposito_deposito_id",
+                name: "ix_saldos_deposito_deposito_id_produto_id",
                 table: "saldos_deposito",
-                column: "deposito_id");
+                columns: new[] { "deposito_id", "produto_id" },
+                unique: true);
 
             migrationBuilder.CreateIndex(
                 name: "ix_saldos_deposito_produto_id",

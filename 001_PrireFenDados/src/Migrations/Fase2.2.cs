@@ -817,7 +817,8 @@ namespace PrireFen.Dados.Migrations
                 {
                     nome = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: false),
                     terminal = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: true),
-                    erro = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: true)
+                    erro = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: true),
+                    ultimo_sucesso = table.Column<DateTime>(type: "timestamp with time zone", nullable: true)
                 },
                 constraints: table =>
                 {

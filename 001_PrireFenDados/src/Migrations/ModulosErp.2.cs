@@ -789,6 +789,18 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
             column: "tanque_id");
 
         migrationBuilder.CreateIndex(
+            name: "ix_centros_custo_nome",
+            table: "centros_custo",
+            column: "nome",
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "ix_contas_financeiras_nome",
+            table: "contas_financeiras",
+            column: "nome",
+            unique: true);
+
+        migrationBuilder.CreateIndex(
             name: "ix_devolucao_itens_devolucao_id",
             table: "devolucao_itens",
             column: "devolucao_id");
@@ -799,9 +811,10 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
             column: "venda_id");
 
         migrationBuilder.CreateIndex(
-            name: "ix_inventario_itens_inventario_id",
+            name: "ix_inventario_itens_inventario_id_produto_id",
             table: "inventario_itens",
-            column: "inventario_id");
+            columns: new[] { "inventario_id", "produto_id" },
+            unique: true);
 
         migrationBuilder.CreateIndex(
             name: "ix_inventario_itens_produto_id",
@@ -814,9 +827,10 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
             column: "produto_id");
 
         migrationBuilder.CreateIndex(
-            name: "ix_lotes_produto_id",
+            name: "ix_lotes_produto_id_numero",
             table: "lotes",
-            column: "produto_id");
+            columns: new[] { "produto_id", "numero" },
+            unique: true);
 
         migrationBuilder.CreateIndex(
             name: "ix_medicoes_tanque_tanque_id",
@@ -842,6 +856,12 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
             name: "ix_pedido_itens_produto_id",
             table: "pedido_itens",
             column: "produto_id");
+
+        migrationBuilder.CreateIndex(
+            name: "ix_plano_contas_codigo",
+            table: "plano_contas",
+            column: "codigo",
+            unique: true);
 
         migrationBuilder.CreateIndex(
             name: "ix_tanques_produto_id",

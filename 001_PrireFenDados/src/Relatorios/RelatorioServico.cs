@@ -211,6 +211,80 @@ public partial class RelatorioServico
 
     private static Relatorio ProdutosVendidos(DateTime de, DateTime ate) => Ler(db => ProdutosVendidos(db, de, ate));
 
+    /// <summary>
+    /// Mais vendidos: quantidade e valor de cada produto nas vendas concluídas do período, do maior
+    /// valor para o menor. O lucro só soma os itens com custo gravado; os sem custo ficam de fora
+    /// da conta (não viram custo zero) e aparecem à parte no resumo.
+    /// </summary>
+    private static Relatorio ProdutosVendidos(AppDbContext db, DateTime de, DateTime ate)
+    {
+        var (ini, fim) = Periodo.EmUtc(de, ate);
+
+        var itens = db.VendaItens.AsNoTracking()
+            .Where(i => i.Venda!.Status == StatusVenda.Concluida && i.Venda.CriadoEm >= ini && i.Venda.CriadoEm < fim);
+
+        var porProduto = itens.GroupBy(i => i.ProdutoId).Select(g => new
+        {
+            ProdutoId = g.Key,
+            Qtd = g.Sum(i => i.Quantidade),
+            Total = g.Sum(i => i.Total),
+            ComCusto = g.Where(i => i.CustoUnitario != null).Sum(i => (decimal?)i.Total) ?? 0,
+            Custo = g.Where(i => i.CustoUnitario != null).Sum(i => (decimal?)(i.Quantidade * i.CustoUnitario)) ?? 0,
+        });
+
+        var linhas = porProduto.OrderByDescending(x => x.Total).ThenBy(x => x.ProdutoId).Take(Limite).ToList();
+        var ids = linhas.Select(x => x.ProdutoId).ToList();
+        var produtos = db.Produtos.AsNoTracking().Where(p => ids.Contains(p.Id))
+            .Select(p => new { p.Id, p.Codigo, p.Nome, p.Unidade, Categoria = p.Categoria != null ? p.Categoria.Nome : null })
+            .ToDictionary(p => p.Id);
+
+        var r = new Relatorio
+        {
+            Titulo = "Produtos mais vendidos",
+            Periodo = TextoPeriodo(de, ate),
+        };
+        r.Colunas.AddRange(
+        [
+            new("Código", Formato.Texto, 0.9), new("Produto", Formato.Texto, 2.6),
+            new("Categoria", Formato.Texto, 1.2), new("Un", Formato.Texto, 0.5),
+            new("Qtd", Formato.Quantidade, 0.8), new("Vendido", Formato.Moeda, 1.0),
+            new("Lucro", Formato.Moeda, 1.0), new("Margem", Formato.Percentual, 0.8),
+        ]);
+
+        foreach (var x in linhas)
+        {
+            produtos.TryGetValue(x.ProdutoId, out var p);
+            // Sem nenhum item com custo, lucro e margem ficam em branco.
+            decimal? lucro = x.ComCusto > 0 ? x.ComCusto - x.Custo : null;
+            decimal? margem = lucro is { } l && x.ComCusto > 0 ? Math.Round(l / x.ComCusto * 100, 1) : null;
+            r.Linhas.Add(
+            [
+                p?.Codigo, p?.Nome ?? $"Produto {x.ProdutoId}", p?.Categoria, p?.Unidade,
+                x.Qtd, x.Total, lucro, margem,
+            ]);
+        }
+
+        // Totais do período todo, não só do que coube na lista.
+        var geral = itens.GroupBy(_ => 1).Select(g => new
+        {
+            Total = g.Sum(i => i.Total),
+            ComCusto = g.Where(i => i.CustoUnitario != null).Sum(i => (decimal?)i.Total) ?? 0,
+            Custo = g.Where(i => i.CustoUnitario != null).Sum(i => (decimal?)(i.Quantidade * i.CustoUnitario)) ?? 0,
+        }).FirstOrDefault();
+
+        r.TotalLinhas = porProduto.Count();
+        r.Resumo.Add(("Produtos vendidos", N(r.TotalLinhas)));
+        r.Resumo.Add(("Valor vendido", M(geral?.Total ?? 0)));
+        if (geral is { ComCusto: > 0 })
+        {
+            r.Resumo.Add(("Lucro estimado", $"{M(geral.ComCusto - geral.Custo)} (sobre {M(geral.ComCusto)} com custo cadastrado)"));
+            r.Resumo.Add(("Margem", (Math.Round((geral.ComCusto - geral.Custo) / geral.ComCusto * 100, 1)).ToString("N1", CultureInfo.GetCultureInfo("pt-BR")) + "%"));
+        }
+        if (geral is not null && geral.Total - geral.ComCusto != 0)
+            r.Resumo.Add(("Vendido sem custo (fora do lucro)", M(geral.Total - geral.ComCusto)));
+        return r;
+    }
+
     private static Relatorio Caixas(DateTime de, DateTime ate) => Ler(db => Caixas(db, de, ate));
 
     /// <summary>

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using PrireFen.Dominio;
 using static PrireFen.Dados.Relatorios.BuilderRelatorio;
 namespace PrireFen.Dados.Relatorios;
-public enum Formato { Texto, Inteiro, Moeda, Quantidade, Percentual, DataHora, Data }
+// Formato: a declaração completa está em Relatorio.cs.
 /// <summary>
 /// Each report exposes its key, name, group, module and permission. Gerar receives the filter and a
 /// row limit from the caller.

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using PrireFen.Dados.Servicos;
-using PrireFen.Dados.Vendas;
 using PrireFen.Dominio;
 
 namespace PrireFen.Dados.Relatorios;
@@ -47,7 +46,7 @@ public static class RelatoriosLoja
         if ((ate - de).TotalDays > 3660) throw new RegraNegocioException("Período máximo: 10 anos.");
 
         // Leitura com tempo limitado: um relatório longo não segura a base.
-        var rel = LeituraLimitada.Executar(maxSegundos: 120, db => VendasPorDia(db, de.Date, ate.Date));
+        var rel = LeituraLimitada.Executar(segundos: 120, db => VendasPorDia(db, de.Date, ate.Date));
         rel.Empresa = new ConfiguracaoServico().Obter("empresa.nome") ?? "";
 
         return rel;

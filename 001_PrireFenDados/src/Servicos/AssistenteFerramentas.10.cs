@@ -45,6 +45,13 @@ public static partial class AssistenteFerramentas
         bool cortou = false;
         var contasPagar = Cortar(pagar, n, ref cortou);
         var contasReceber = Cortar(receber, n, ref cortou);
+        // Em aberto de cada tipo, com a parte vencida antes de hoje.
+        var totaisAbertos = db.Titulos.AsNoTracking()
+            .Where(t => (t.Status == StatusTitulo.EmAberto || t.Status == StatusTitulo.Parcial) && t.Valor > t.ValorPago)
+            .GroupBy(t => new { t.Tipo, Vencido = t.Vencimento < hoje })
+            .Select(g => new TotalTitulos(g.Key.Tipo, g.Key.Vencido, g.Count(), g.Sum(t => t.Valor - t.ValorPago)))
+            .ToList();
+        object ResumoAbertos(TipoTitulo tipo) => TotaisDoTipo(totaisAbertos, tipo);
         return new
         {
             hoje = Iso(hoje),

@@ -21,11 +21,11 @@ public static partial class AssistenteFerramentas
         // The default window runs from 29 days before today through today, which is 30 calendar
         // days when both ends are counted.
         var (de, ate, aviso) = NormalizarPeriodo(e.Data("de"), e.Data("ate"),
-            de: ctx.Hoje.AddDays(-29), ate: ctx.Hoje);
+            padraoDe: ctx.Hoje.AddDays(-29), padraoAte: ctx.Hoje);
         var limite = e.Inteiro("limite", padrao: 10, min: 1, max: MaxLimite);
         // Only "quantidade" switches the ranking. A missing, null or any other value falls back to
         // revenue.
-        var porQuantidade = string.Equals(e.Texto("ordenar_por")?.Trim(), "quantidade", StringComparison.OrdinalIgnoreCase);
+        var porQuantidade = string.Equals(e.Texto("por")?.Trim(), "quantidade", StringComparison.OrdinalIgnoreCase);
 
         var (ini, fim) = Utc(de, ate);
 
@@ -83,16 +83,20 @@ public static partial class AssistenteFerramentas
             };
         }).ToList();
 
-        return Limitar(n => new
+        return Limitar(n =>
         {
-            periodo = new { de = Iso(de), ate = Iso(ate) },
-            aviso,
-            criterio = porQuantidade ? "quantidade" : "faturamento",
-            faturamento_total_itens = R2(totalGeral),
-            produtos_distintos_vendidos = produtosDistintos,
-            ranking = Cortar(itens, n, out var cortou),
-            lista_truncada = cortou ? true : (bool?)null,
-            observacao = itens.Count == 0 ? "Nenhum produto vendido no período." : null
+            var cortou = false;
+            return new
+            {
+                periodo = new { de = Iso(de), ate = Iso(ate) },
+                aviso,
+                criterio = porQuantidade ? "quantidade" : "faturamento",
+                faturamento_total_itens = R2(totalGeral),
+                produtos_distintos_vendidos = produtosDistintos,
+                ranking = Cortar(itens, n, ref cortou),
+                lista_truncada = cortou ? true : (bool?)null,
+                observacao = itens.Count == 0 ? "Nenhum produto vendido no período." : null
+            };
         }, itens.Count);
     }
 }

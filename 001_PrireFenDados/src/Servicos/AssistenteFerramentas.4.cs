@@ -78,7 +78,7 @@ public static partial class AssistenteFerramentas
 
     private static string ProdutosBuscar(AppDbContext db, Entrada e, ContextoFerramenta ctx)
     {
-        var texto = (e.Texto("texto") ?? "").Trim();
+        var texto = (e.Texto("busca") ?? "").Trim();
         // Trim runs first so spaces don't count toward the 2-character minimum or the 60 cap.
         if (texto.Length > 60) texto = texto[..60];
         if (texto.Length < 2)

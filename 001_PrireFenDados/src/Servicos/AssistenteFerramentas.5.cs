@@ -15,8 +15,8 @@ public static partial class AssistenteFerramentas
     /// </summary>
     private static string CaixaResumo(AppDbContext db, Entrada e, ContextoFerramenta ctx)
     {
-        // Without a "data" argument the context's current day is used.
-        var data = e.Data("data") ?? ctx.Hoje;
+        // Without a "de" argument the context's current day is used.
+        var data = e.Data("de") ?? ctx.Hoje;
         var (ini, fim) = Utc(data, data);
         // Caixa aberto antes mas sem fechamento ainda também considera o dia — assim
         // dá pra ver "qual caixa está aberto agora" mesmo sem nada fechado.
@@ -30,14 +30,17 @@ public static partial class AssistenteFerramentas
             .ToList();
         var resumo = caixas.Select(c =>
         {
-            // Cancelled coupons are left out. The query stays deferred, so each Count and Sum
+            // Cancelled sales are left out. The query stays deferred, so each Count and Sum
             // below is a separate database query per register.
-            var vendas = db.Cupons.AsNoTracking().Where(u => u.CaixaId == c.Id && !u.Cancelado);
+            var vendas = db.Vendas.AsNoTracking().Where(u => u.CaixaId == c.Id && u.Status != StatusVenda.Cancelada);
             // The nullable cast turns an empty sum into null, then 0, instead of throwing. A
-            // coupon matching several methods adds its whole Total to each.
-            decimal Soma(string meio) => vendas.Where(u => u.MeiosPagamento.Contains(meio)).Sum(u => (decimal?)u.Total) ?? 0m;
+            // sale paid with several methods adds its whole Total to each; a sale without
+            // payment rows counts by the method stored on it.
+            decimal Soma(FormaPagamento meio) => vendas.Where(u => u.Pagamentos.Any(p => p.Forma == meio) || (!u.Pagamentos.Any() && u.FormaPagamento == meio)).Sum(u => (decimal?)u.Total) ?? 0m;
+            // Pago em parcelas (mais de uma) nas vendas dadas.
+            decimal Parcelado(IQueryable<Venda> q) => db.VendaPagamentos.AsNoTracking().Where(p => p.Parcelas > 1 && q.Any(v => v.Id == p.VendaId)).Sum(p => (decimal?)p.Valor) ?? 0m;
             // diferenca is counted minus expected, e.g. 510 − 500 = 10, and stays null until a
-            // count exists. parcelado is ParcelasTotal of all coupons minus that of coupons
+            // count exists. parcelado is what all sales paid in instalments minus that of sales
             // involving cash, e.g. 300 − 50 = 250.
             return new
             {
@@ -50,13 +53,13 @@ public static partial class AssistenteFerramentas
                 diferenca = c.ValorContado is { } vc ? Ar(vc - c.ValorEsperado) : (decimal?)null,
                 resumo = new
                 {
-                    dinheiro = Soma("dinheiro"), pix = Soma("pix"), debito = Soma("debito"), credito = Soma("credito"),
-                    parcelado = Math.Round((vendas.Sum(u => (decimal?)u.ParcelasTotal) ?? 0m) - (vendas.Where(u => u.MeiosPagamento.Contains("dinheiro")).Sum(u => (decimal?)u.ParcelasTotal) ?? 0m), 2),
+                    dinheiro = Soma(FormaPagamento.Dinheiro), pix = Soma(FormaPagamento.Pix), debito = Soma(FormaPagamento.Debito), credito = Soma(FormaPagamento.Credito),
+                    parcelado = Math.Round(Parcelado(vendas) - Parcelado(vendas.Where(u => u.Pagamentos.Any(p => p.Forma == FormaPagamento.Dinheiro))), 2),
                 },
                 documento = "Detalhamento completo dos cupons e fluxo do caixa (PDF) — o(s) botão(ões) de baixar PDF ficam abaixo da sua resposta, não e necessario descrever o conteudo do PDF nem todos os itens do caixa como texto so se pedirem"
             };
         }).ToList();
-        return Limitar(i => new { resumo[i].caixaId, resumo[i].terminal, resumo[i].aberto, resumo[i].fechado, resumo[i].operador, resumo[i].fechou,
-            resumo[i].qtdVendas, resumo[i].valorAbertura, resumo[i].valorContado, resumo[i].valorEsperado, resumo[i].diferenca, resumo[i].resumo, resumo[i].documento }, resumo.Count);
+        // Limitar passa quantos caixas cabem: a lista vai cortada nesse número.
+        return Limitar(n => resumo.Take(n).ToList(), resumo.Count);
     }
 }

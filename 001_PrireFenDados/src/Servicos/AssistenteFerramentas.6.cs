@@ -141,8 +141,8 @@ public static partial class AssistenteFerramentas
                 desconto = x.Desconto,
             }).ToList(),
             movimentosNoPeriodo = new { creditos, debitos },
-            contasCaixaBanco = contas?.Select(c => new { nome = c.Nome, tipo = c.Tipo.ToLabel(), saldo = c.Saldo }).ToList(),
-            fiado,
+            contasCaixaBanco = contas?.Select(c => new { nome = c.Conta.Nome, tipo = c.TipoNome, saldo = c.Saldo }).ToList(),
+            fiado = new { clientes_devendo = fiado.Qtd, valor = fiado.Valor },
         }, Math.Max(pagar.Count, receber.Count));
     }
 }

@@ -9,7 +9,7 @@ namespace PrireFen.Dados.Servicos
         private static string ValidadeProxima(
             AppDbContext db, Entrada e, ContextoFerramenta ctx)
         {
-            int dias   = e.Inteiro("dias", 30, 1, 365);
+            int dias   = e.Inteiro("dias_a_frente", 30, 1, 365);
             int limite = e.Inteiro("limite", 30, 1, MaxLimite);
             // The cutoff is inclusive: with dias = 30, a lot expiring exactly 30 days after today
             // is listed.

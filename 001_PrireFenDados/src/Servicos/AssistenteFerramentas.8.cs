@@ -49,6 +49,29 @@ public static partial class AssistenteFerramentas
         var estoquePorCombustivel = niveis.Where(n => n.Tanque.Produto != null).GroupBy(n => n.Tanque.ProdutoId)
             .Select(g => new { combustivel = g.First().Tanque.Produto!.Nome, tanques = g.Count(), capacidade_total_litros = Q3(g.Sum(n => n.Tanque.Capacidade)), estoque_do_produto_no_sistema_litros = Q3(g.First().Tanque.Produto!.EstoqueAtual) })
             .ToList();
+        // O resumo com as listas cortadas em n (o Limitar reduz n até caber).
+        object MontarResumo(int n)
+        {
+            var truncada = false;
+            return new
+            {
+                data = Iso(data),
+                abastecimentos_no_dia = doDia.Count,
+                litros_vendidos = Q3(vendidos.Sum(a => a.Litros)),
+                valor_vendido = R2(vendidos.Sum(a => a.Total)),
+                por_combustivel = Cortar(porCombustivel, n, ref truncada),
+                pendentes_de_cobranca = new
+                {
+                    abastecimentos = pendentesGeral?.Qtd ?? 0,
+                    total = R2(pendentesGeral?.Total ?? 0m),
+                    mais_antigo = pendentesGeral == null ? null : Iso(DiaLocal(pendentesGeral.Mais))
+                },
+                tanques = Cortar(tq, n, ref truncada),
+                estoque_por_combustivel = estoquePorCombustivel,
+                lista_truncada = truncada ? true : (bool?)null,
+                observacao = doDia.Count == 0 && tq.Count == 0 ? "Sem tanques cadastrados nem abastecimentos (o módulo Posto pode não estar em uso)." : null
+            };
+        }
         return Limitar(MontarResumo, (Math.Max(porCombustivel.Count, tq.Count)));
     }
 }

@@ -76,7 +76,7 @@ public class AutorizacaoServico
 
     /// <summary>
     /// Confere o crachá lido num usuário que pode autorizar. Os crachás são salvos com
-    /// salt aleatório (Argon2id), então não dá para comparar por igualdade — é preciso
+    /// salt aleatório (PBKDF2), então não dá para comparar por igualdade — é preciso
     /// varrer: <c>Verify</c> é deliberadamente lento, por isso a checagem de leve
     /// paralelismo só nos usuários que de fato têm crachá e podem autorizar, e o parar
     /// assim que achar.
@@ -116,7 +116,7 @@ public class AutorizacaoServico
         return sup;
     }
 
-    /// <summary>Autorização por login e senha de um supervisor (uma consulta só, logo Argon2id síncrono).</summary>
+    /// <summary>Autorização por login e senha de um supervisor (uma consulta só, logo PBKDF2 síncrono).</summary>
     public Usuario? AutorizarPorSenha(string login, string senha, string acao, string? detalhes,
         int? solicitanteId, string terminal, string? permissao = null)
     {

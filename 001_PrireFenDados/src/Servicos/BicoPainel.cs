@@ -18,4 +18,7 @@ public record BicoPainel(
     public decimal Preco => Bico.Tanque?.Produto?.PrecoVenda ?? 0;
 
     public string Unidade => Bico.Tanque?.Produto?.Unidade ?? "L";
+
+    /// <summary>O último abastecimento do bico enquanto ainda espera cobrança; nulo se já foi cobrado.</summary>
+    public AbastecimentoInfo? Venda => Ultimo is { Status: StatusAbastecimento.Pendente } ? Ultimo : null;
 }

@@ -127,13 +127,4 @@ public static class CalculoPedido
     }
 }
 
-/// Totais mostrados ao cliente e passados ao caixa.
-public record TotalPedido(
-    decimal Subtotal,
-    decimal Pago,
-    decimal TaxaEntrega,
-    decimal Desconto,
-    decimal TaxaServico,
-    decimal CreditoOutrasVendas,
-    decimal Total
-);
+// TotalPedido: a declaração completa está em TotalPedido.cs.

@@ -52,22 +52,7 @@ public class EdicaoTituloDados
     public string? Observacao { get; set; }
 }
 
-/// <summary>Filtros da lista de contas a pagar/receber.</summary>
-public class FiltroTitulos
-{
-    public TipoTitulo Tipo { get; set; }
-    public SituacaoFiltroTitulo Situacao { get; set; }
-    public DateOnly? VencimentoDe { get; set; }
-    public DateOnly? VencimentoAte { get; set; }
-    public string? Busca { get; set; }
-    public bool SomenteVencidos { get; set; }
-    public int? FornecedorId { get; set; }
-    public int? ClienteId { get; set; }
-    /// <summary>
-    /// Without an explicit value, at most 3000 is passed as the limit.
-    /// </summary>
-    public int Limite { get; set; } = 3000;
-}
+// FiltroTitulos: a declaração completa está em FinanceiroServico.4.cs.
 
 public class BaixaDados
 {

@@ -13,7 +13,7 @@ public sealed class ContingenciaServico : IContingencia
     public LeituraCodigo Ler(string texto) => throw RecursoIndisponivel.Erro(Nome);
     public DadosPreco DadosDePreco(IReadOnlyCollection<int> produtoIds) => throw RecursoIndisponivel.Erro(Nome);
     public string Enfileirar(VendaRequisicao r, decimal total) => throw RecursoIndisponivel.Erro(Nome);
-    public (int vendas, decimal total) Pendentes() => (0, 0);
+    public (int quantidade, decimal total) Pendentes() => (0, 0);
 }
 
 public static class Contingencia

@@ -29,6 +29,98 @@ public partial class ControleEstoqueServico
         => ListarInventariosPorId(inventarioId)
             ?? throw new RegraNegocioException("Inventário não encontrado.");
 
+    /// <summary>O resumo de um inventário, ou null quando ele não existe.</summary>
+    public InventarioResumo? ListarInventariosPorId(int inventarioId)
+    {
+        using var db = Banco.Criar();
+        return Resumos(db, db.Inventarios.AsNoTracking().Where(i => i.Id == inventarioId)).FirstOrDefault();
+    }
+
+    /// <summary>Inventários para a lista: os em contagem primeiro e depois os mais recentes. Sem
+    /// <paramref name="incluirEncerrados"/>, só os em contagem.</summary>
+    public List<InventarioResumo> ListarInventarios(bool incluirEncerrados = false, int limite = 200)
+    {
+        using var db = Banco.Criar();
+        var q = db.Inventarios.AsNoTracking().Where(i => incluirEncerrados || i.Status == StatusInventario.EmContagem);
+        return Resumos(db, q.OrderBy(i => i.Status != StatusInventario.EmContagem)
+            .ThenByDescending(i => i.CriadoEm).ThenByDescending(i => i.Id).Take(limite));
+    }
+
+    /// <summary>Cabeçalhos da consulta, na ordem dela, com os totais dos itens (<see cref="Stats"/>) somados no
+    /// banco: sobra e falta valem (contado − sistema na contagem) × custo atual do produto.</summary>
+    private static List<InventarioResumo> Resumos(AppDbContext db, IQueryable<Inventario> q)
+    {
+        var cabecalhos = q.Select(i => new
+        {
+            i.Id, i.Descricao, i.Status, i.CategoriaId,
+            Categoria = db.Categorias.Where(c => c.Id == i.CategoriaId).Select(c => c.Nome).FirstOrDefault(),
+            i.CriadoEm, i.FinalizadoEm,
+            Usuario = db.Usuarios.Where(u => u.Id == i.UsuarioId).Select(u => u.Nome).FirstOrDefault(),
+            i.Observacao
+        }).ToList();
+        var ids = cabecalhos.Select(c => c.Id).ToList();
+        var stats = (from it in db.InventarioItens.AsNoTracking()
+                     join p in db.Produtos.AsNoTracking() on it.ProdutoId equals p.Id
+                     where ids.Contains(it.InventarioId)
+                     group new { it.Contado, it.SaldoSistema, p.PrecoCusto } by it.InventarioId into g
+                     select new
+                     {
+                         Id = g.Key,
+                         Total = g.Count(),
+                         Contados = g.Sum(x => x.Contado != null ? 1 : 0),
+                         Divergentes = g.Sum(x => x.Contado != null && x.Contado != x.SaldoSistema ? 1 : 0),
+                         Sobras = g.Sum(x => x.Contado > x.SaldoSistema ? (x.Contado!.Value - x.SaldoSistema) * x.PrecoCusto : 0m),
+                         Faltas = g.Sum(x => x.Contado < x.SaldoSistema ? (x.SaldoSistema - x.Contado!.Value) * x.PrecoCusto : 0m),
+                     })
+            .ToDictionary(x => x.Id, x => new Stats(x.Total, x.Contados, x.Divergentes, x.Sobras, x.Faltas));
+        return cabecalhos.Select(c =>
+        {
+            var s = stats.GetValueOrDefault(c.Id);
+            return new InventarioResumo(c.Id, c.Descricao, c.Status, c.CategoriaId, c.Categoria, c.CriadoEm, c.FinalizadoEm,
+                c.Usuario, c.Observacao, s.Total, s.Contados, s.Divergentes, Math.Round(s.Sobras, 2), Math.Round(s.Faltas, 2));
+        }).ToList();
+    }
+
+    /// <summary>Abre uma contagem, geral ou de uma categoria: lista os produtos ativos do escopo que controlam
+    /// estoque, cada um com o saldo de agora (a primeira contagem do item grava o saldo daquele momento).
+    /// Um escopo só tem um inventário em contagem por vez.</summary>
+    public InventarioResumo NovoInventario(string? descricao, int? categoriaId, string? observacao, int usuarioId,
+        string origem = "Desktop")
+    {
+        using var db = Banco.Criar();
+        using var tx = db.Database.BeginTransaction();
+        // Duas aberturas ao mesmo tempo esperam uma pela outra: a segunda já enxerga a primeira.
+        db.Database.ExecuteSqlInterpolated($"SELECT pg_advisory_xact_lock({TravaAberturaInventario})");
+        string? categoria = null;
+        if (categoriaId is int cid)
+            categoria = db.Categorias.AsNoTracking().Where(c => c.Id == cid).Select(c => c.Nome).FirstOrDefault()
+                ?? throw new RegraNegocioException("Categoria não encontrada.");
+        if (db.Inventarios.Any(i => i.Status == StatusInventario.EmContagem && i.CategoriaId == categoriaId))
+            throw new RegraNegocioException(categoria == null
+                ? "Já há um inventário geral em contagem. Finalize ou cancele esse antes de abrir outro."
+                : $"Já há um inventário da categoria {categoria} em contagem. Finalize ou cancele esse antes de abrir outro.");
+
+        var inv = new Inventario
+        {
+            Descricao = Limpo(descricao, 100)
+                ?? (categoria == null ? "Inventário geral" : "Inventário — " + categoria) + $" {DateTime.Now:dd/MM/yyyy}",
+            CategoriaId = categoriaId, UsuarioId = usuarioId, Observacao = Limpo(observacao, 500),
+            Status = StatusInventario.EmContagem
+        };
+        var produtos = ProdutoRegras.QueControlam(db.Produtos.AsNoTracking().Where(p => p.Ativo));
+        if (categoriaId is int cat) produtos = produtos.Where(p => p.CategoriaId == cat);
+        inv.Itens.AddRange(produtos.OrderBy(p => p.Id).Select(p => new { p.Id, p.EstoqueAtual }).ToList()
+            .Select(p => new InventarioItem { ProdutoId = p.Id, SaldoSistema = p.EstoqueAtual }));
+        db.Inventarios.Add(inv);
+        // Grava antes da auditoria: o número do inventário vai no texto.
+        db.SaveChanges();
+        Auditoria.Registrar(db, usuarioId, "Inventário aberto",
+            $"#{inv.Id} {inv.Descricao} · {(categoria == null ? "geral" : "categoria " + categoria)} · {inv.Itens.Count} item(ns)", origem);
+        db.SaveChanges();
+        tx.Commit();
+        return ListarInventariosPorId(inv.Id)!;
+    }
+
     /// <summary>Itens de um inventário, sem rastreamento.</summary>
     static IQueryable<InventarioItem> Itens(AppDbContext db, int inventarioId)
         => db.InventarioItens.AsNoTracking().Where(i => i.InventarioId == inventarioId);
@@ -213,8 +305,9 @@ ON CONFLICT (inventario_id, produto_id) DO UPDATE
         return Projetar(db, Itens(db, inventarioId).Where(i => i.ProdutoId == produtoId)).First();
     }
 
-    /// <summary>Zera a contagem de um item (bipou errado, recontagem). Volta a ficar pendente.</summary>
-    public void LimparContagem(int inventarioId, int produtoId, int usuarioId)
+    /// <summary>Zera a contagem de um item (bipou errado, recontagem). Volta a ficar pendente; devolve a linha
+    /// como ficou (null se o produto não está no inventário).</summary>
+    public ItemInventarioInfo? LimparContagem(int inventarioId, int produtoId, int usuarioId)
     {
         using var db = Banco.Criar();
         using var tx = db.Database.BeginTransaction();
@@ -225,6 +318,7 @@ ON CONFLICT (inventario_id, produto_id) DO UPDATE
         // not, overwrites it with the stock at that time.
         db.Database.ExecuteSqlInterpolated($@"UPDATE inventario_itens SET contado = NULL, contado_em = NULL, usuario_id = {usuarioId} WHERE inventario_id = {inventarioId} AND produto_id = {produtoId}");
         tx.Commit();
+        return Projetar(db, Itens(db, inventarioId).Where(i => i.ProdutoId == produtoId)).FirstOrDefault();
     }
 
     private static void ExigirAberto(Inventario inv)
@@ -737,6 +831,25 @@ ON CONFLICT (inventario_id, produto_id) DO UPDATE
             aVencer.Count, Math.Round(aVencer.Sum(x => x.Valor), 2));
     }
 
+    /// <summary>Cartões do topo da página: lotes com saldo que vencem de hoje a 7 dias, lotes já vencidos com saldo,
+    /// valor ao custo das perdas do mês e inventários em contagem.</summary>
+    public ResumoControleEstoque ResumoPainel()
+    {
+        using var db = Banco.Criar();
+        var hoje = Hoje;
+        var em7 = hoje.AddDays(7);
+        var lotes = db.Lotes.AsNoTracking().Where(l => l.Ativo && l.Quantidade > 0 && l.Validade != null);
+        var inicioMes = DateTime.SpecifyKind(new DateTime(hoje.Year, hoje.Month, 1), DateTimeKind.Local).ToUniversalTime();
+        var perdasMes = db.MovimentosEstoque.AsNoTracking()
+            .Where(m => m.Tipo == TipoMovimento.Saida && MotivosPerdaArr.Contains(m.Motivo) && m.CriadoEm >= inicioMes)
+            .Sum(m => (decimal?)(m.Quantidade * (m.CustoUnitario ?? 0))) ?? 0;
+        return new ResumoControleEstoque(
+            lotes.Count(l => l.Validade >= hoje && l.Validade <= em7),
+            lotes.Count(l => l.Validade < hoje),
+            Math.Round(perdasMes, 2),
+            db.Inventarios.Count(i => i.Status == StatusInventario.EmContagem));
+    }
+
     // ---------------------------------------------------------------- Perdas e quebras
 
     /// <summary>Baixa por vencimento de um lote — por inteiro quando a quantidade não é informada.</summary>
@@ -840,6 +953,37 @@ ON CONFLICT (inventario_id, produto_id) DO UPDATE
         perdas.GroupBy(p => (p.ProdutoId, p.Codigo, p.Produto))
             .Select(g => new PerdaAgrupada(g.Key.Codigo + " " + g.Key.Produto, g.Count(), g.Sum(x => x.Quantidade), g.Sum(x => x.Valor)))
             .OrderByDescending(g => g.Valor).ToList();
+
+    /// <summary>Perdas do período (dias locais, os dois inclusive): as saídas com motivo de perda, mais recentes
+    /// primeiro, com o lote e quem registrou. Busca pelo código ou código de barras exatos, ou pelo pedaço do
+    /// nome ou do código.</summary>
+    public List<PerdaInfo> ListarPerdas(DateTime de, DateTime ate, MotivoMovimento? motivo = null, int? produtoId = null,
+        string? busca = null, int limite = 5000)
+    {
+        var ini = DateTime.SpecifyKind(de.Date, DateTimeKind.Local).ToUniversalTime();
+        var fim = DateTime.SpecifyKind(ate.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+        using var db = Banco.Criar();
+        var q = db.MovimentosEstoque.AsNoTracking()
+            .Where(m => m.Tipo == TipoMovimento.Saida && MotivosPerdaArr.Contains(m.Motivo) && m.CriadoEm >= ini && m.CriadoEm < fim);
+        if (motivo is { } mt)
+            q = q.Where(m => m.Motivo == mt);
+        if (produtoId is { } pid)
+            q = q.Where(m => m.ProdutoId == pid);
+        if (!string.IsNullOrWhiteSpace(busca))
+        {
+            var t = busca.Trim();
+            // Os curingas do LIKE digitados valem como texto, como na busca do catálogo.
+            var padrao = "%" + t.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+            q = q.Where(m => m.Produto.Codigo == t || m.Produto.CodigoBarras == t
+                || EF.Functions.ILike(m.Produto.Nome, padrao) || EF.Functions.ILike(m.Produto.Codigo, padrao));
+        }
+        return q.OrderByDescending(m => m.CriadoEm).ThenByDescending(m => m.Id).Take(limite)
+            .Select(m => new PerdaInfo(m.Id, m.CriadoEm, m.ProdutoId, m.Produto.Codigo, m.Produto.Nome, m.Produto.Unidade,
+                m.Motivo, m.Quantidade, m.CustoUnitario ?? 0,
+                db.Lotes.Where(l => l.Id == m.LoteId).Select(l => l.Numero).FirstOrDefault(),
+                m.Usuario != null ? m.Usuario.Nome : null, m.Origem, m.Observacao))
+            .ToList();
+    }
 
     /// <summary>Relatório de perdas do período — para o gestor e para a contabilidade: o que saiu e por
     /// qual motivo, e quanto isso custou ao custo de compra. Mesmo visual dos demais relatórios.</summary>

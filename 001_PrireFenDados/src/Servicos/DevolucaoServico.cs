@@ -351,7 +351,7 @@ public class DevolucaoServico
                 else if (p.ControlaLote || comLote.Contains((item.Id, p.Id))) lotes.Add((item.Id, p.Id, qtd));
             }
         }
-        MotorEstoque.Aplicar(db, produtos, movimentos, d.UsuarioId, "Devolução", devolvendo: true, naoPodeNegativar: false, zerarSaldoExato: true);
+        MotorEstoque.Aplicar(db, produtos, movimentos, d.UsuarioId, "Devolução", forcarNegativo: true, moverLotes: false, desfazendo: true);
         foreach (var (itemId, produtoId, qtd) in lotes) MotorEstoque.DevolverLotes(db, itemId, produtoId, qtd);
         PrecificacaoServico.EstornarUso(db, venda, lancar.ToDictionary(l => l.I.VendaItemId, l => l.Q));
         GanchosVenda.Comissao.Estornar(db, venda, oit);

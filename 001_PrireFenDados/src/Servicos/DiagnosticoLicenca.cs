@@ -2,8 +2,7 @@ using PrireFen.Dominio.Licenciamento;
 
 namespace PrireFen.Dados.Servicos;
 
-/// <summary>Estado da licenca neste computador.</summary>
-public enum EstadoLicenca { Valida, Desenvolvimento, EmCarencia, Vencida, Bloqueada }
+// EstadoLicenca: a declaração completa está em Interfaces.cs.
 
 /// <summary>Se o sistema pode rodar e por que.</summary>
 public sealed record SituacaoLicenca
@@ -53,7 +52,8 @@ public sealed record SituacaoLicenca
     /// atrasado, ou licenca valida a 7 dias ou menos do fim.</summary>
     public bool AvisarAdministrador =>
         Disponivel
-        && (Estado is EstadoLicenca.EmCarencia or EstadoLicenca.Vencida or EstadoLicenca.Bloqueada
+        && (Estado is EstadoLicenca.EmCarencia or EstadoLicenca.Bloqueada
             || BloqueioPendente || RelogioAtrasado
-            || (Estado == EstadoLicenca.Valida && (LojaJaExistia || DiasRestantes <= 7)));
+            || (Estado is EstadoLicenca.Avaliacao or EstadoLicenca.Licenciada or EstadoLicenca.AVencer
+                && (LojaJaExistia || DiasRestantes <= 7)));
 }

@@ -587,6 +587,36 @@ public class DispositivoServico
         db.SaveChanges();
     }
 
+    // Log de eventos do período (dias locais, inclusive), mais recentes primeiro, com o nome do aparelho e de quem
+    // acionou, na hora local. Filtra por dispositivo, só falhas e texto (tipo ou detalhes); no máximo `limite` linhas.
+    public List<EventoLinha> ListarEventos(DateTime de, DateTime ate, int? dispositivoId, bool somenteFalhas, string? busca, int limite)
+    {
+        var (ini, fim) = Periodo.EmUtc(de, ate);
+        using var db = Banco.Criar();
+        var q = db.EventosDispositivo.AsNoTracking().Where(e => e.CriadoEm >= ini && e.CriadoEm < fim);
+        if (dispositivoId is { } id) q = q.Where(e => e.DispositivoId == id);
+        if (somenteFalhas) q = q.Where(e => !e.Sucesso);
+        if (!string.IsNullOrWhiteSpace(busca))
+        {
+            // Os curingas do LIKE digitados valem como texto.
+            var t = busca.Trim();
+            var padrao = "%" + t.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+            q = q.Where(e => EF.Functions.ILike(e.Tipo, padrao) || (e.Detalhes != null && EF.Functions.ILike(e.Detalhes, padrao)));
+        }
+        return (from e in q.OrderByDescending(e => e.Id).Take(Math.Max(0, limite))
+                join d in db.Dispositivos on e.DispositivoId equals d.Id into ds
+                from d in ds.DefaultIfEmpty()
+                join u in db.Usuarios on e.UsuarioId equals (int?)u.Id into us
+                from u in us.DefaultIfEmpty()
+                orderby e.Id descending
+                select new EventoLinha(e.Id, e.CriadoEm, e.DispositivoId, d != null ? d.Nome : "#" + e.DispositivoId,
+                    e.Tipo, e.Detalhes ?? "", e.Sucesso, u != null ? u.Nome : ""))
+            .AsEnumerable()
+            // A hora vai no fuso local: a grade e a exportação mostram como está.
+            .Select(x => x with { CriadoEm = DateTime.SpecifyKind(x.CriadoEm, DateTimeKind.Utc).ToLocalTime() })
+            .ToList();
+    }
+
     // Grava o evento sem deixar a falha do registro interromper a resposta (o teste ou o acionamento já ocorreu).
     public static void TentarRegistrarEvento(int dispositivoId, string tipo, string? detalhes, bool sucesso, int? usuarioId)
     {
@@ -622,15 +652,6 @@ public class DispositivoServico
     private static readonly int[] Bauds = [110, 300, 600, 1200, 2400, 4800, 9600, 14400, 19200, 38400, 57600, 115200];
 }
 
-public sealed record DispositivoResumo(
-    int Id, string Nome, TipoDispositivo Tipo, ConexaoDispositivo Conexao, string? Endereco, string? Terminal,
-    string? DriverPlataforma, bool Ativo, bool TemToken, string? UltimoEvento, DateTime? UltimoEventoEm, bool? UltimoSucesso)
-{
-    public DispositivoResumo(Dispositivo d, EventoDispositivo? ultimo) : this(
-        d.Id, d.Nome, d.Tipo, d.Conexao, d.Endereco, d.Terminal, d.DriverPlataforma, d.Ativo, d.TokenHash != null,
-        ultimo?.Tipo, ultimo?.CriadoEm, ultimo?.Sucesso)
-    { }
-}
+// DispositivoResumo: a declaração usada pelos chamadores está em AutomacaoRepo.cs.
 
-public sealed record EventoSensorAceito(
-    Dispositivo Dispositivo, string Tipo, string? Valor, IReadOnlyList<Dispositivo> Alvos, string? Saida = null, string? SaidaNegada = null);
+// EventoSensorAceito: a declaração usada pelos chamadores está em AutomacaoRepo.cs.

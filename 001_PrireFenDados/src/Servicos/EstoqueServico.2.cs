@@ -108,14 +108,15 @@ public class EstoqueServico
         decimal? custoUnitario, string? documento, string? observacao,
         int? usuarioId = null, string origem = "Desktop")
     {
-        // The LMC check is left to the caller. Movimentar performs it for entries only.
+        // The LMC check is left to the caller. Movimentar performs it for entries only. Os lotes também
+        // ficam com o chamador (entrada de lote, perda, baixa pelo vencimento): o motor não mexe neles aqui.
         var resultado = MotorEstoque.Aplicar(db, new Dictionary<int, Produto> { [p.Id] = p },
         [
             new MovimentoLote(p.Id, tipo, quantidade)
             {
                 Custo = custoUnitario, Documento = documento, Observacao = observacao
             }
-        ], usuarioId, origem, auto: false, exigirLmc: false, recalcularLmcSeNecessario: false);
+        ], usuarioId, origem, forcarNegativo: false, moverLotes: false);
         // No movement back means the product does not control stock.
         return resultado.Movimentos.Count == 1
             ? resultado.Movimentos[0]
@@ -187,7 +188,8 @@ public class EstoqueServico
             });
         }
         // Every item goes to the engine in one call after all the lots are prepared.
-        MotorEstoque.Aplicar(db, produtos, movimentos, usuarioId);
+        // Os lotes já receberam a quantidade em SomarAoLote: o motor não mexe neles de novo.
+        MotorEstoque.Aplicar(db, produtos, movimentos, usuarioId, "Desktop", forcarNegativo: false, moverLotes: false);
         return (fornecedor, doc);
     }
 

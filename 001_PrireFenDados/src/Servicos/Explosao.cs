@@ -78,6 +78,25 @@ internal static class Explosao
         return linhas.Select((l, i) => new ComponenteExplodido(l.produto.Id, l.quantidade, l.produto.PrecoCusto, valores[i])).ToList();
     }
 
+    /// <summary>
+    /// Todos os produtos que a operação toca: os informados, os complementos que consomem estoque e as
+    /// partes das composições em qualquer nível, para travar tudo de uma vez antes de ler o saldo. As
+    /// composições ficam na memória do contexto, que a explosão usa depois.
+    /// </summary>
+    internal static HashSet<int> IdsEnvolvidos(AppDbContext db, IEnumerable<int> produtos, IReadOnlyList<PedidoItemComplemento> complementos)
+    {
+        var memoria = Memorias.GetOrCreateValue(db);
+        var todos = produtos.ToHashSet();
+        todos.UnionWith(complementos.Where(Consome).Select(c => c.ProdutoId!.Value));
+        Carregar(db, memoria, todos);
+        // Composições já carregadas antes neste contexto não voltam ao banco: a árvore é percorrida aqui.
+        var fila = new Queue<int>(todos);
+        while (fila.Count > 0)
+            foreach (var parte in memoria.Partes.GetValueOrDefault(fila.Dequeue()) ?? [])
+                if (todos.Add(parte.ProdutoId)) fila.Enqueue(parte.ProdutoId);
+        return todos;
+    }
+
     private static void Carregar(AppDbContext db, Memoria memoria, HashSet<int> todos)
     {
         for (var nivel = 0; nivel < Niveis; nivel++)

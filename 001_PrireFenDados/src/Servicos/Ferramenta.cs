@@ -17,7 +17,11 @@ public record FerramentaAssistente(
     /// <see langword="true"/> quando o resultado desta ferramenta expõe números de custo
     /// (faturamento/lucro) que nem todo usuário pode ver.
     /// </summary>
-    bool ExigeCustos = false);
+    bool ExigeCustos = false)
+{
+    /// <summary>Assunto da ferramenta (Vendas, Produtos, Financeiro, Pedidos), que agrupa a lista.</summary>
+    public string Assunto { get; init; } = "";
+}
 
 /// <summary>Contexto para a execução das ferramentas.</summary>
 public record ContextoFerramenta(bool PodeVerCustos, DateOnly Hoje)

@@ -238,6 +238,30 @@ namespace PrireFen.Dados.Servicos
                                                         IntervaloDias = c.IntervaloDias,
                                                         Origem = "Entrada de nota"
                                                     };
+        /// <summary>
+        /// Entrada da nota no estoque e as contas a pagar dela, numa só transação: ou a nota entra
+        /// com os títulos, ou nada entra. Devolve os títulos lançados (um por parcela).
+        /// </summary>
+        public List<Titulo> EntradaNotaComContas(int? fornecedorId, string? documento, IReadOnlyList<ItemEntradaNota> itens,
+                                                 ContasDaNota contas, int usuarioId)
+        {
+            if (itens.Count == 0) throw new RegraNegocioException("Adicione ao menos um item.");
+            // Parcelas conferidas antes de abrir o banco.
+            CalcularParcelas(contas.ValorTotal, contas.Parcelas, contas.PrimeiroVencimento, contas.IntervaloDias);
+
+            using var b = Banco.Criar();
+            using var tx = b.Database.BeginTransaction();
+            ExigirGestao(b, usuarioId);
+            var (fornecedor, doc) = EstoqueServico.AplicarEntradaNota(b, fornecedorId, documento, itens, usuarioId);
+            var titulos = CriarTitulos(b, TituloDaNota(fornecedor?.Id, fornecedor?.Nome, doc, contas), usuarioId);
+            Auditoria.Registrar(b, usuarioId, "Entrada por nota",
+                $"{doc ?? "(sem número)"} · {fornecedor?.Nome ?? "sem fornecedor"} · {itens.Count} item(ns) · " +
+                $"{titulos.Count} conta(s) a pagar de {contas.ValorTotal:N2}", "Desktop");
+            b.SaveChanges();
+            tx.Commit();
+            return titulos;
+        }
+
         //  CONFERÊNCIA DAS CONTAS
         public int? PlanoCompraMercadorias()
         {

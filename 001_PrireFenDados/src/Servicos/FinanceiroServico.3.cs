@@ -323,4 +323,114 @@ public partial class FinanceiroServico
             return db.Clientes.AsNoTracking().Where(x => x.Id == c).Select(x => x.Nome).FirstOrDefault();
         return t.PessoaNome;
     }
+
+    /// <summary>
+    /// Parcelas de um lançamento: o total em centavos dividido igualmente e a diferença de
+    /// centavos na 1ª (100,00 em 3 = 33,34 + 33,33 + 33,33). Intervalo 0 = mensal, no mesmo dia
+    /// do 1º vencimento (31/01 → 28/02 → 31/03); senão, a cada tantos dias.
+    /// </summary>
+    public static List<ParcelaPrevista> CalcularParcelas(decimal valorTotal, int parcelas, DateOnly primeiroVencimento, int intervaloDias = 0)
+    {
+        var total = R2(valorTotal);
+        if (total <= 0) throw new RegraNegocioException("Informe um valor maior que zero.");
+        if (parcelas < 1) throw new RegraNegocioException("Informe o número de parcelas (1 ou mais).");
+        if (parcelas > LimiteParcelas) throw new RegraNegocioException($"O número de parcelas pode ser no máximo {LimiteParcelas}.");
+        if (intervaloDias < 0) throw new RegraNegocioException("O intervalo entre as parcelas não pode ser negativo.");
+        if (intervaloDias > 366) throw new RegraNegocioException("O intervalo entre as parcelas pode ser no máximo 366 dias.");
+
+        var demais = Math.Floor(total / parcelas * 100m) / 100m;
+        if (demais <= 0) throw new RegraNegocioException($"O valor {total:C2} não dá para {parcelas} parcelas.");
+        var primeira = total - demais * (parcelas - 1);
+
+        var lista = new List<ParcelaPrevista>(parcelas);
+        try
+        {
+            for (var i = 0; i < parcelas; i++)
+                lista.Add(new ParcelaPrevista(i + 1,
+                    intervaloDias > 0 ? primeiroVencimento.AddDays(i * intervaloDias) : primeiroVencimento.AddMonths(i),
+                    i == 0 ? primeira : demais));
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            throw new RegraNegocioException("O vencimento das parcelas passa da maior data aceita.");
+        }
+        return lista;
+    }
+
+    /// <summary>O que não depende do banco: descrição, datas e parcelas.</summary>
+    private static List<ParcelaPrevista> ValidarDados(NovoTituloDados d)
+    {
+        if (!Enum.IsDefined(d.Tipo)) throw new RegraNegocioException("Informe se é conta a pagar ou a receber.");
+        if (string.IsNullOrWhiteSpace(d.Descricao)) throw new RegraNegocioException("Informe a descrição.");
+        if (d.Descricao.Trim().Length > 150) throw new RegraNegocioException("A descrição pode ter no máximo 150 caracteres.");
+        if (d.PrimeiroVencimento < d.Emissao) throw new RegraNegocioException("O vencimento não pode ser anterior à emissão.");
+        return CalcularParcelas(d.ValorTotal, d.Parcelas, d.PrimeiroVencimento, d.IntervaloDias);
+    }
+
+    /// <summary>Confere um lançamento sem gravar e devolve as parcelas que ele terá (prévia das telas).</summary>
+    public List<ParcelaPrevista> Validar(NovoTituloDados d)
+    {
+        var parcelas = ValidarDados(d);
+        using var db = Banco.Criar();
+        ValidarPessoa(db, d.Tipo, d.Tipo == TipoTitulo.Pagar ? d.FornecedorId : null,
+            d.Tipo == TipoTitulo.Receber ? d.ClienteId : null, d.PessoaNome);
+        ValidarClassificacao(db, d.Tipo, d.PlanoContaId, d.CentroCustoId);
+        return parcelas;
+    }
+
+    /// <summary>Lança um título a pagar ou a receber, em uma ou mais parcelas (um título por parcela).</summary>
+    public List<Titulo> Criar(NovoTituloDados d, int usuarioId)
+    {
+        using var db = Banco.Criar();
+        ExigirGestao(db, usuarioId);
+        var titulos = CriarTitulos(db, d, usuarioId);
+        // Títulos e auditoria num só SaveChanges: ou tudo, ou nada.
+        db.SaveChanges();
+        return titulos;
+    }
+
+    /// <summary>
+    /// Parte reutilizável: valida e acrescenta os títulos num db já aberto, sem salvar. As parcelas
+    /// de um mesmo lançamento ficam ligadas pelo mesmo Grupo.
+    /// </summary>
+    internal static List<Titulo> CriarTitulos(AppDbContext db, NovoTituloDados d, int usuarioId)
+    {
+        var parcelas = ValidarDados(d);
+        // Fornecedor só em conta a pagar e cliente só em conta a receber, como na edição.
+        var fid = d.Tipo == TipoTitulo.Pagar ? d.FornecedorId : null;
+        var cid = d.Tipo == TipoTitulo.Receber ? d.ClienteId : null;
+        var pessoa = ValidarPessoa(db, d.Tipo, fid, cid, d.PessoaNome);
+        ValidarClassificacao(db, d.Tipo, d.PlanoContaId, d.CentroCustoId);
+
+        var grupo = parcelas.Count > 1 ? Guid.NewGuid() : (Guid?)null;
+        var descricao = d.Descricao.Trim();
+        var origem = Limpo(d.Origem, 40) ?? "Manual";
+        var titulos = parcelas.Select(p => new Titulo
+        {
+            Tipo = d.Tipo,
+            Documento = Limpo(d.Documento, 60),
+            FornecedorId = fid,
+            ClienteId = cid,
+            PessoaNome = Limpo(d.PessoaNome, 100),
+            PlanoContaId = d.PlanoContaId,
+            CentroCustoId = d.CentroCustoId,
+            Emissao = d.Emissao,
+            Vencimento = p.Vencimento,
+            Valor = p.Valor,
+            Status = StatusTitulo.EmAberto,
+            Descricao = descricao,
+            Parcela = p.Numero,
+            TotalParcelas = parcelas.Count,
+            Grupo = grupo,
+            VendaId = d.VendaId,
+            Observacao = Limpo(d.Observacao, 500),
+            Origem = origem,
+            UsuarioId = usuarioId
+        }).ToList();
+        db.Titulos.AddRange(titulos);
+        Auditoria.Registrar(db, usuarioId, d.Tipo == TipoTitulo.Pagar ? "Conta a pagar lançada" : "Conta a receber lançada",
+            $"{descricao} · {(pessoa is null ? "" : pessoa + " · ")}{titulos.Sum(x => x.Valor):N2} em {titulos.Count}x · " +
+            $"1º vencimento {parcelas[0].Vencimento:dd/MM/yyyy} · origem: {origem}");
+        return titulos;
+    }
 }

@@ -3,38 +3,7 @@ using PrireFen.Dominio;
 
 namespace PrireFen.Dados.Servicos;
 
-/// <summary>Linha de título para a grade (já com o nome do fornecedor/cliente e da conta).</summary>
-public class TituloLinha
-{
-    public int Id { get; set; }
-    public TipoTitulo Tipo { get; set; }
-    public StatusTitulo Status { get; set; }
-    public string Descricao { get; set; } = "";
-    public string? Documento { get; set; }
-    public int? FornecedorId { get; set; }
-    public int? ClienteId { get; set; }
-    public string? PessoaNome { get; set; }
-    /// <summary>Fornecedor/cliente (cadastrado) ou o nome em texto livre do título.</summary>
-    public string Pessoa { get; set; } = "";
-    public int PlanoContaId { get; set; }
-    public string? Plano { get; set; }
-    public int? CentroCustoId { get; set; }
-    public string? CentroCusto { get; set; }
-    public DateOnly Emissao { get; set; }
-    public DateOnly Vencimento { get; set; }
-    public decimal Valor { get; set; }
-    public decimal ValorPago { get; set; }
-    public decimal JurosPagos { get; set; }
-    public decimal DescontosConcedidos { get; set; }
-    public int Parcela { get; set; }
-    public int TotalParcelas { get; set; }
-    public Guid? Grupo { get; set; }
-    public string Origem { get; set; } = "";
-    public string? Observacao { get; set; }
-    public DateTime? CanceladoEm { get; set; }
-    public string? MotivoCancelamento { get; set; }
-    public DateTime CriadoEm { get; set; }
-}
+// TituloLinha: a declaração completa está em FinanceiroRelatorios.cs.
 
 /// <summary>Filtro da tela de Contas a Pagar/Receber.</summary>
 public class FiltroTitulos
@@ -113,9 +82,9 @@ public partial class FinanceiroServico
         PessoaNome = t.PessoaNome,
         Pessoa = t.Fornecedor != null ? t.Fornecedor.Nome : (t.Cliente != null ? t.Cliente.Nome : (t.PessoaNome ?? "")),
         PlanoContaId = t.PlanoContaId,
-        Plano = t.PlanoConta != null ? t.PlanoConta.Codigo + " " + t.PlanoConta.Nome : null,
+        Plano = t.PlanoConta != null ? t.PlanoConta.Codigo + " " + t.PlanoConta.Nome : "",
         CentroCustoId = t.CentroCustoId,
-        CentroCusto = t.CentroCusto != null ? t.CentroCusto.Nome : null,
+        CentroCusto = t.CentroCusto != null ? t.CentroCusto.Nome : "",
         Emissao = t.Emissao,
         Vencimento = t.Vencimento,
         Valor = t.Valor,

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using PrireFen.Dominio;
@@ -280,5 +281,72 @@ public partial class FinanceiroServico
         db.CentrosCusto.Remove(c);
         Auditoria.Registrar(db, usuarioId, "Centro de custo excluído", c.Nome);
         db.SaveChanges();
+    }
+
+    // ============================== Padrões ==============================
+
+    /// <summary>Chave do bloqueio (pg_advisory_xact_lock) que faz dois terminais criarem os padrões um de cada vez.</summary>
+    private const long TravaPadroes = 4_620_050_001;
+
+    /// <summary>
+    /// Garante o plano de contas padrão (só na primeira vez: depois o plano é do lojista, e o que ele
+    /// apagar não volta) e os dois planos neutros do sistema, ligados nas configurações. Roda uma
+    /// vez por banco em cada execução do programa.
+    /// </summary>
+    public static void GarantirPadroes()
+    {
+        var banco = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Banco.ConnectionString)));
+        if (_padroesCriadosEm == banco) return;
+
+        using var db = Banco.Criar();
+        using var tx = db.Database.BeginTransaction();
+        db.Database.ExecuteSql($"SELECT pg_advisory_xact_lock({TravaPadroes})");
+
+        var config = db.Configuracoes
+            .Where(c => c.Chave == ChavePadroes || c.Chave == ChavePlanoRepassePdv || c.Chave == ChavePlanoDepositoCaixa)
+            .ToDictionary(c => c.Chave);
+        var codigos = db.PlanoContas.Select(p => p.Codigo).ToHashSet();
+        if (!config.ContainsKey(ChavePadroes))
+        {
+            // Código já usado pelo lojista fica como está.
+            foreach (var (codigo, nome, natureza, grupo) in PlanoPadrao)
+                if (codigos.Add(codigo))
+                    db.PlanoContas.Add(new PlanoConta { Codigo = codigo, Nome = nome, Natureza = natureza, GrupoDre = grupo });
+            db.Configuracoes.Add(new Configuracao { Chave = ChavePadroes, Valor = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture) });
+        }
+        GarantirNeutro(db, config, codigos, ChavePlanoRepassePdv, NomeRepassePdv, "9.1.01");
+        GarantirNeutro(db, config, codigos, ChavePlanoDepositoCaixa, NomeDepositoCaixa, "9.1.02");
+        db.SaveChanges();
+        tx.Commit();
+        _padroesCriadosEm = banco;
+    }
+
+    /// <summary>
+    /// Um plano neutro: o já ligado na configuração, ou o de mesmo nome, ou um novo no primeiro
+    /// código livre a partir do sugerido. Fica fora da DRE (não operacional, sempre excluído pelo
+    /// cálculo) e aceita crédito ou débito.
+    /// </summary>
+    private static void GarantirNeutro(AppDbContext db, Dictionary<string, Configuracao> config, HashSet<string> codigos,
+        string chave, string nome, string codigo)
+    {
+        config.TryGetValue(chave, out var c);
+        if (c is not null && int.TryParse(c.Valor, NumberStyles.None, CultureInfo.InvariantCulture, out var id)
+            && db.PlanoContas.Any(p => p.Id == id))
+            return;
+
+        var plano = db.PlanoContas.FirstOrDefault(p => p.Nome == nome);
+        if (plano is null)
+        {
+            var prefixo = codigo[..(codigo.LastIndexOf('.') + 1)];
+            var n = int.Parse(codigo[prefixo.Length..], CultureInfo.InvariantCulture);
+            while (!codigos.Add(codigo)) codigo = prefixo + (++n).ToString("00", CultureInfo.InvariantCulture);
+            plano = new PlanoConta { Codigo = codigo, Nome = nome, Natureza = NaturezaConta.Receita, GrupoDre = GrupoDre.NaoOperacional };
+            db.PlanoContas.Add(plano);
+            // O Id do plano novo vai para a configuração.
+            db.SaveChanges();
+        }
+        var valor = plano.Id.ToString(CultureInfo.InvariantCulture);
+        if (c is null) db.Configuracoes.Add(new Configuracao { Chave = chave, Valor = valor });
+        else c.Valor = valor;
     }
 }

@@ -31,4 +31,48 @@ public partial class GraficoServico
     /// Runs the Resumo overload that takes an argument through LeituraLimitada.Executar with 10.
     /// </summary>
     public ResumoGrafico Resumo() => LeituraLimitada.Executar(10, Resumo);
+
+    /// <summary>
+    /// Vendas concluídas dos últimos 14 dias (dia local), os 5 produtos que mais venderam no mês, o
+    /// faturamento do mês já sem as devoluções e a margem bruta do mês: (receita − custo) ÷ receita.
+    /// O custo de cada item é o gravado na venda; item antigo sem esse dado usa o custo atual do cadastro.
+    /// </summary>
+    private static ResumoGrafico Resumo(AppDbContext db)
+    {
+        var hoje = DateTime.Today;
+        var inicioMes = new DateTime(hoje.Year, hoje.Month, 1);
+        DateTime Utc(DateTime local) => DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
+
+        // O banco agrupa por hora em UTC; a passagem para o dia local é feita em memória, senão uma
+        // venda da noite cai no dia seguinte do gráfico.
+        var (ini, fim) = (Utc(hoje.AddDays(-13)), Utc(hoje.AddDays(1)));
+        var porHora = db.Vendas.AsNoTracking()
+            .Where(v => v.Status == StatusVenda.Concluida && v.CriadoEm >= ini && v.CriadoEm < fim)
+            .GroupBy(v => new { v.CriadoEm.Date, v.CriadoEm.Hour })
+            .Select(g => new { g.Key.Date, g.Key.Hour, Total = g.Sum(v => v.Total) })
+            .ToList();
+        var porDia = porHora
+            .GroupBy(x => DateTime.SpecifyKind(x.Date.AddHours(x.Hour), DateTimeKind.Utc).ToLocalTime().Date)
+            .ToDictionary(g => g.Key, g => g.Sum(x => x.Total));
+        var dias = Enumerable.Range(0, 14).Select(i => hoje.AddDays(-13 + i))
+            .Select(d => new PontoGrafico(d.ToString("dd/MM"), porDia.GetValueOrDefault(d))).ToList();
+
+        // Itens das vendas concluídas do mês, com o custo gravado ou o atual.
+        var (iniMes, fimMes) = (Utc(inicioMes), Utc(hoje.AddDays(1)));
+        var itens = from i in db.VendaItens.AsNoTracking()
+                    join v in db.Vendas.AsNoTracking() on i.VendaId equals v.Id
+                    join p in db.Produtos.AsNoTracking() on i.ProdutoId equals p.Id
+                    where v.Status == StatusVenda.Concluida && v.CriadoEm >= iniMes && v.CriadoEm < fimMes
+                    select new { i.ProdutoId, p.Nome, i.Total, Custo = i.Quantidade * (i.CustoUnitario ?? p.PrecoCusto) };
+        var top = itens.GroupBy(x => new { x.ProdutoId, x.Nome })
+            .Select(g => new { g.Key.Nome, Total = g.Sum(x => x.Total) })
+            .OrderByDescending(x => x.Total).Take(5).ToList()
+            .Select(x => new PontoGrafico(x.Nome, x.Total)).ToList();
+        var custoMes = itens.Sum(x => (decimal?)x.Custo) ?? 0m;
+
+        // Receita do mês já sem descontos (o total da venda) e sem as devoluções do período.
+        var (faturamento, _) = PainelLoja.Vendido(db, inicioMes, hoje.AddDays(1));
+        var margem = faturamento > 0 ? Math.Round((faturamento - custoMes) / faturamento * 100, 1) : 0m;
+        return new ResumoGrafico(dias, top, faturamento, margem);
+    }
 }

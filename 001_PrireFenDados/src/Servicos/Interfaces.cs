@@ -5,7 +5,7 @@ namespace PrireFen.Dados.Servicos;
 /// </summary>
 public enum ModoAbastecimento { Valor = 1, Litros = 2, Encerrante = 3 }
 public enum ModoEtiquetaBalanca { Preco = 1, Peso = 2 }
-public enum CondicaoRegra { ComandaPaga = 1 }
+public enum CondicaoRegra { ComandaPaga = 1, ComandaTemValoresPagos = ComandaPaga }
 /// <summary>
 /// Each member is a distinct bit that can be combined, for example Mesa | Delivery = 18. The
 /// highest bit, 512, fits in short.
@@ -27,7 +27,10 @@ public enum TipoCodigoInterno
     Documento = 79, Suspensa = 83, PreVenda = 80, Agendamento = 65, Comanda = 77, Cupom = 86, Carne = 67, OrdemServico = 69, Entrega = 82, TicketTroca = 84, Vale = 71
 }
 public enum JanelaLoja { Hoje, Semana, Mes }
-public enum LiberacaoPagamento { Nunca, ComandaOuPedido, QualquerVenda }
+/// <summary>
+/// Nao, Comanda, Sempre e Qualquer são outros nomes dos mesmos valores.
+/// </summary>
+public enum LiberacaoPagamento { Nunca, ComandaOuPedido, QualquerVenda, Nao = Nunca, Comanda = ComandaOuPedido, Sempre = QualquerVenda, Qualquer = QualquerVenda }
 public interface IFidelidadeVenda
 {
     decimal SaldoDisponivel(AppDbContext db, int clienteId);
@@ -51,7 +54,7 @@ public interface IContingencia
 public enum EstadoConexao { Online, Instavel, Contingencia, Sincronizando }
 public enum EstadoLicenca { Avaliacao, Licenciada, AVencer, EmCarencia, Bloqueada }
 public enum FiltroItensInventario { Todos, Pendentes, Contados, Divergentes }
-public enum FormatoCarga { Hex, Texto }
+public enum FormatoCarga { Hex, Texto, Bytes = Hex }
 public interface ICreditoVenda
 {
     SimulacaoCrediario Simular(AppDbContext db, int planoId, decimal valor, int parcelas, DateOnly hoje, int? diaFixo);
@@ -81,7 +84,12 @@ public enum NaturezaItem { Mercadoria, Servico, Kit, Ingrediente, FeitoAoVender,
 /// </summary>
 public enum SituacaoConciliacao { JaImportado = 1, Correspondencia = 2, Nova = 3, AnteriorAoSaldoInicial = 4 }
 public enum SituacaoFiltroTitulo { EmAberto, Aberto, Parcial, Pago, Cancelado, Todos }
-public enum SituacaoPeso { Estavel, Instavel, Negativo, Sobrecarga, Invalido }
+/// <summary>
+/// Ok, Transitorio e Desconhecido são outros nomes de Estavel, Instavel e Invalido; Indisponivel é a
+/// balança que não pôde ser lida.
+/// </summary>
+public enum SituacaoPeso { Estavel, Instavel, Negativo, Sobrecarga, Invalido, Indisponivel,
+    Ok = Estavel, Transitorio = Instavel, Desconhecido = Invalido }
 public enum TipoLeitura { Nenhum, Produto, Embalagem, BalancaPreco, BalancaPeso, Rebaixa, Serie, Pai, Interno }
 public enum TipoOpcao { SimNao, Texto, Inteiro, Decimal, Escolha, Segredo }
 public enum UsoLeitura { Venda, Estoque }

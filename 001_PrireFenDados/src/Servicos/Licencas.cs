@@ -368,19 +368,19 @@ public static partial class Licencas
     private static SituacaoLicenca Avaliar(Leitura l, RegistroInstalacao inst,
         RegistroEstado estado, LicencaDados lic, MotivoLicenca? problema, DateOnly piso) => AvaliadorLicenca.Avaliar(
         new AvaliadorLicenca.Entrada(
-            AgoraEfetivo: l.Bruto >= piso ? l.AgoraLocal : piso.ToDateTime(TimeOnly.FromDateTime(l.AgoraLocal)),
-            PisoVigente: piso,
-            InstalacaoId: inst.Id,
-            CriadaEm: inst.CriadaEm,
-            Integra: inst.Integra,
-            MarcaJaExistia: inst.LojaJaExistia,
+            Agora: l.Bruto >= piso ? l.AgoraLocal : piso.ToDateTime(TimeOnly.FromDateTime(l.AgoraLocal)),
+            Hoje: piso,
+            Instalacao: inst.Id,
+            InstalacaoCriadaEm: inst.CriadaEm,
+            InstalacaoIntegra: inst.Integra,
+            LojaJaExistia: inst.LojaJaExistia,
             Licenca: lic,
-            Problema: problema,
-            Fechamento: estado?.Bloqueio,
-            MarcaUltimaVaga: estado?.Caixas ?? 0,
-            ComputadorAgoraBruto: l.Bruto,
+            ProblemaDaChave: problema,
+            BloqueioAplicado: estado?.Bloqueio,
+            CaixasDaUltimaLicenca: estado?.Caixas ?? 0,
+            DataDoServidor: l.Bruto,
             SemChaveDeProducao: SemChaveDeProducao,
-            CodigoDoServidor: CodigoDoServidor));
+            CodigoServidor: CodigoDoServidor));
 
     private static bool PodeTransitar(MotivoLicenca? problema)
         => !SemChaveDeProducao && problema != MotivoLicenca.Adulterada;
@@ -417,7 +417,7 @@ public static partial class Licencas
     /// <summary>Como <see cref="Sincronizar"/>, mas diz se algo mudou.</summary>
     internal static bool SincronizarAgora()
     {
-        if (VigiaBanco.Estado != EstadoBanco.Pronto)
+        if (VigiaBanco.Estado != EstadoBanco.Normal)
         {
             return false;
         }

@@ -14,7 +14,15 @@ public record LmcBico(
     decimal Bruto,
     decimal Afericao,
     decimal Vendas,
-    int    Abastecimentos);
+    int    Abastecimentos)
+{
+    /// <summary>Volume do dia pelos encerrantes do bico (fechamento − abertura).</summary>
+    public decimal Calculado => EncerranteFechamento - EncerranteAbertura;
+
+    /// <summary>Os encerrantes não batem com os litros registrados (cancelamento no meio
+    /// da sequência ou encerrante ajustado).</summary>
+    public bool Divergente => Calculado != Bruto;
+}
 
 public record LmcTanque(
     int     TanqueId,
@@ -22,7 +30,16 @@ public record LmcTanque(
     decimal Capacidade,
     decimal? Abertura,
     string  OrigemAbertura,
-    decimal? Fechamento);
+    decimal? Fechamento)
+{
+    /// <summary>Abertura para a conta estimada: tanque sem medição conta zero.</summary>
+    public decimal MedicaoInicial => Abertura ?? 0m;
+
+    /// <summary>A abertura não veio da medição de abertura do próprio dia.</summary>
+    public bool AberturaEstimada => OrigemAbertura != "medição de abertura";
+
+    public string Descricao => $"tanque {Numero}";
+}
 
 public record LmcEntrada(
     DateTime CriadoEm,

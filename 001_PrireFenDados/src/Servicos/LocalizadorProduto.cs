@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PrireFen.Dominio;
-using PrireFen.Dominio.Auxiliares;
 
 namespace PrireFen.Dados.Servicos;
 
@@ -37,9 +36,9 @@ public static class LocalizadorProduto
         if (codigo != null)
         {
             // Código certo na finalidade errada.
-            var permitido = uso == UsoLeitura.Pesquisa ? codigo.Venda : codigo.Compra;
+            var permitido = uso == UsoLeitura.Venda ? codigo.Venda : codigo.Compra;
             if (!permitido)
-                throw new RegraNegocioException(uso == UsoLeitura.Pesquisa
+                throw new RegraNegocioException(uso == UsoLeitura.Venda
                     ? $"O código {codigo.Codigo} de \"{leitura.Produto.Nome}\" é só de compra."
                     : $"O código {codigo.Codigo} de \"{leitura.Produto.Nome}\" é só de venda.");
         }
@@ -97,7 +96,7 @@ public static class LocalizadorProduto
             (EF.Functions.ILike(p.Nome, padrao) || EF.Functions.ILike(p.Codigo, padrao)));
 
         // Na pesquisa, folha de rosto não aparece.
-        if (uso == UsoLeitura.Pesquisa) q = q.Where(p => p.Tipo != TipoProduto.FolhaRosto);
+        if (uso == UsoLeitura.Venda) q = q.Where(p => p.Tipo != TipoProduto.FolhaRosto);
 
         // Id as the last key keeps equal names in a fixed order, so Take cuts the same rows each
         // time.

@@ -330,7 +330,7 @@ internal static class MotorEstoque
     internal static void DevolverLotes(AppDbContext db, int vendaItemId, decimal quantidade)
     {
         var produtoId = db.VendaItens.AsNoTracking()
-            .Where(i => i.Id == vendaItemId).Select(i => i.ProdutoId).FirstOrDefault()
+            .Where(i => i.Id == vendaItemId).Select(i => (int?)i.ProdutoId).FirstOrDefault()
             ?? throw new RegraNegocioException("Item da venda não encontrado.");
         DevolverLotes(db, vendaItemId, produtoId, quantidade);
     }

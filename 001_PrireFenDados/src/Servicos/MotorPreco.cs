@@ -46,7 +46,7 @@ public static class MotorPreco
 			// 5.00 normal, unit 4.50, dm 1.00 → tot 8.00, adds 1.00.
 			desconto += Math.Max(0, Math.Round(l.Quantidade * (normal + l.AcrescimoUnitario), 2) - tot - dm);
 			out_.Add(new(l.Indice, l.ProdutoId, l.Quantidade,
-				Math.Round(normal, 4), Math.Round(unit, 4), dm, dpc, tot, origem));
+				Math.Round(normal, 4), Math.Round(unit, 4), dm, dpc, tot, origem, null, "", null));
 		}
 		return new(out_, out_.Sum(l => l.Total), desconto, 0,
 			Array.Empty<string>(), c.MomentoUtc);

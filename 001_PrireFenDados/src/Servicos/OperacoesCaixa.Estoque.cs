@@ -43,6 +43,23 @@ internal static partial class EstoqueDepositos
         return lista.ToDictionary(d => d.Id);
     }
 
+    /// <summary>
+    /// Os saldos por depósito de cada produto pedido, rastreados para quem vai mexer neles, com os recém-incluídos
+    /// ainda não gravados. Todo produto pedido tem a sua lista, vazia se não houver saldo.
+    /// </summary>
+    internal static Dictionary<int, List<SaldoDeposito>> Saldos(AppDbContext db, IEnumerable<int> produtoIds)
+    {
+        var ids = produtoIds.Distinct().ToList();
+        var lidos = db.SaldosDeposito.Where(s => ids.Contains(s.ProdutoId)).OrderBy(s => s.DepositoId).ToList();
+        var novos = db.SaldosDeposito.Local
+            .Where(s => ids.Contains(s.ProdutoId) && db.Entry(s).State == EntityState.Added && !lidos.Contains(s));
+        var todos = lidos.Concat(novos).ToList();
+        return ids.ToDictionary(id => id, id => todos.Where(s => s.ProdutoId == id).ToList());
+    }
+
+    /// <summary>Os saldos por depósito de um produto.</summary>
+    internal static Dictionary<int, List<SaldoDeposito>> Saldos(AppDbContext db, int produtoId) => Saldos(db, new[] { produtoId });
+
     /// <summary>Quanto dos saldos está num depósito que não vende: só isso o cliente não pode tocar.</summary>
     internal static decimal Indisponivel(IEnumerable<SaldoDeposito> linhas, IReadOnlyDictionary<int, DepositoMotor> depositos) =>
         Math.Max(0m, linhas.Where(l => depositos.TryGetValue(l.DepositoId, out var d) && !d.Vendavel && !d.Padrao)

@@ -80,22 +80,42 @@ public partial class PainelErpServico
 
     public static string NomeMotivo(MotivoMovimento m) => ControleEstoqueServico.NomeMotivo(m);
 
+    /// <summary>
+    /// Perdas do mês até hoje (saídas com motivo de perda), a custo do movimento, e o mesmo por motivo,
+    /// do maior valor para o menor. O mês começa à meia-noite local do dia 1.
+    /// </summary>
+    static PainelErpPerdas Perdas(AppDbContext db, DateOnly hoje)
+    {
+        var inicioMes = DateTime.SpecifyKind(new DateTime(hoje.Year, hoje.Month, 1), DateTimeKind.Local).ToUniversalTime();
+        var fim = DateTime.SpecifyKind(hoje.AddDays(1).ToDateTime(TimeOnly.MinValue), DateTimeKind.Local).ToUniversalTime();
+        var motivos = MotivosPerda.ToArray();
+        var porMotivo = db.MovimentosEstoque.AsNoTracking()
+            .Where(m => m.Tipo == TipoMovimento.Saida && motivos.Contains(m.Motivo) && m.CriadoEm >= inicioMes && m.CriadoEm < fim)
+            .GroupBy(m => m.Motivo)
+            .Select(g => new { Motivo = g.Key, Valor = g.Sum(m => m.Quantidade * (m.CustoUnitario ?? 0)), Qtd = g.Count() })
+            .ToList()
+            .Select(x => new PainelErpPerdaMotivo(x.Motivo, NomeMotivo(x.Motivo), Math.Round(x.Valor, 2), x.Qtd))
+            .OrderByDescending(x => x.Valor).ThenByDescending(x => x.Lancamentos).ToList();
+        return new PainelErpPerdas(porMotivo.Sum(x => x.Lancamentos), Math.Round(porMotivo.Sum(x => x.Valor), 2), porMotivo);
+    }
+
     static PainelErpPedidos Pedidos(AppDbContext db)
     {
-        var abertos = db.Pedidos.AsNoTracking().Where(p => p.Status != StatusPedido.Entregue && p.Status != StatusPedido.Cancelado)
+        var abertos = db.Pedidos.AsNoTracking().Where(p => p.Status != StatusPedido.Finalizado && p.Status != StatusPedido.Cancelado)
                           .Select(p => new { p.Tipo, p.Status, p.CriadoEm, p.TaxaEntrega, p.Desconto, Itens = p.Itens.Where(i => i.Status != StatusItemPedido.Cancelado).Sum(i => (decimal?)i.Total) ?? 0 }).ToList();
         var total = abertos.Count;
         // Each order is floored at zero, so a discount larger than items plus delivery fee adds
         // nothing to the total. For example, items 20, fee 5 and discount 30 count as 0, not -5.
         var valor = Math.Round(abertos.Sum(p => Math.Max(0, p.Itens + p.TaxaEntrega - p.Desconto)), 2);
-        var retirada = abertos.Count(p => p.Tipo == TipoPedido.Balcao || p.Tipo == TipoPedido.Mesa);
-        var comandas = abertos.Count(p => p.Tipo == TipoPedido.Comanda);
+        var comandasMesas = abertos.Count(p => p.Tipo == TipoPedido.Comanda || p.Tipo == TipoPedido.Mesa);
         var delivery = abertos.Count(p => p.Tipo == TipoPedido.Delivery || p.Tipo == TipoPedido.Web || p.Tipo == TipoPedido.Aplicativo);
-        var separacao = abertos.Count(p => p.Status == StatusPedido.EmPreparo);
+        var balcaoTotem = abertos.Count(p => p.Tipo == TipoPedido.Balcao || p.Tipo == TipoPedido.Totem || p.Tipo == TipoPedido.Retirada);
         var prontos = abertos.Count(p => p.Status == StatusPedido.Pronto);
+        // Entregue e ainda não finalizado: falta cobrar.
+        var aCobrar = abertos.Count(p => p.Status == StatusPedido.Entregue);
         // Min throws on an empty list, hence the guard.
         var antigoEm = abertos.Count > 0 ? abertos.Min(p => p.CriadoEm) : (DateTime?)null;
-        return new PainelErpPedidos(total, valor, retirada, comandas, delivery, separacao, prontos, antigoEm);
+        return new PainelErpPedidos(total, valor, comandasMesas, delivery, balcaoTotem, prontos, aCobrar, antigoEm);
     }
 
     static PainelErpPosto Posto(AppDbContext db, DateOnly hoje)

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Microsoft.EntityFrameworkCore;
 
 namespace PrireFen.Dados.Servicos;
 
@@ -30,6 +31,29 @@ public static partial class PdvRegras
     {
         using var db = Banco.Criar();
         return Ler(db);
+    }
+
+    /// <summary>As regras do PDV no contexto de quem já está operando (uma consulta só).</summary>
+    public static Regras Ler(AppDbContext db)
+    {
+        var chaves = new[]
+        {
+            DescontoMaxPercentualChave, ExigirSupervisorCancelarItemChave, SangriaMaxSemSupervisorChave,
+            EtiquetaBalancaModoChave, ValidadeValeDiasChave,
+        };
+        var valores = db.Configuracoes.AsNoTracking().Where(c => chaves.Contains(c.Chave))
+            .ToDictionary(c => c.Chave, c => c.Valor);
+        string? Valor(string chave) => valores.GetValueOrDefault(chave)?.Trim();
+
+        // Chave ausente ou ilegível fica no padrão; a tela de regras grava "true"/"false" e "peso"/"preco".
+        return new Regras(
+            LerDecimal(Valor(DescontoMaxPercentualChave)) ?? DescontoMaxPadrao,
+            string.Equals(Valor(ExigirSupervisorCancelarItemChave), "true", StringComparison.OrdinalIgnoreCase),
+            LerDecimal(Valor(SangriaMaxSemSupervisorChave)) ?? SangriaMaxPadrao,
+            string.Equals(Valor(EtiquetaBalancaModoChave), "peso", StringComparison.OrdinalIgnoreCase)
+                ? ModoEtiquetaBalanca.Peso : ModoEtiquetaBalanca.Preco,
+            int.TryParse(Valor(ValidadeValeDiasChave), NumberStyles.Integer, CultureInfo.InvariantCulture, out var dias) && dias >= 0
+                ? dias : ValidadeValePadrao);
     }
 
     /// <summary>Lê o número canonicamente (ponto), aceitando o "10,5" legado da digitação

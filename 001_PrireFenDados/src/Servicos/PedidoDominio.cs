@@ -54,6 +54,23 @@ public class FiltroPedidos
     public bool IncluirPagosEmAndamento { get; set; }
 
     public int Limite { get; set; } = 500;
+
+    /// <summary>
+    /// Filtro de uma situação da aba de pedidos: "andamento" (o padrão, também para texto vazio ou
+    /// desconhecido: os abertos e os pagos ainda no preparo), "prontos", "rota" (saiu para entrega)
+    /// ou "hoje" (todos os do dia, inclusive pagos e cancelados).
+    /// </summary>
+    public static FiltroPedidos PorSituacao(string? situacao) => (situacao ?? "").Trim().ToLowerInvariant() switch
+    {
+        "prontos" => new() { Status = [StatusPedido.Pronto], IncluirPagosEmAndamento = true },
+        "rota" => new() { Status = [StatusPedido.SaiuParaEntrega] },
+        "hoje" => new() { De = DateTime.Today, Ate = DateTime.Today },
+        _ => new()
+        {
+            Status = [StatusPedido.Aberto, StatusPedido.EmPreparo, StatusPedido.Pronto, StatusPedido.SaiuParaEntrega, StatusPedido.Entregue],
+            IncluirPagosEmAndamento = true
+        }
+    };
 }
 
 /// <summary>

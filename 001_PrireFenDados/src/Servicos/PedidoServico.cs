@@ -81,6 +81,68 @@ public partial class PedidoServico
         return id > 0 ? Obter(id) : null;
     }
 
+    /// <summary>
+    /// Comandas e mesas abertas, com os itens, em ordem de número (ou só as abertas do
+    /// <paramref name="tipo"/> informado). <paramref name="usuarioId"/>: só as que ele abriu.
+    /// </summary>
+    public List<Pedido> ListarAbertos(TipoPedido? tipo = null, int? usuarioId = null)
+    {
+        using var db = Banco.Criar();
+        var q = db.Pedidos.AsNoTracking().Include(p => p.Itens.OrderBy(i => i.Id))
+            .Where(p => p.Status != StatusPedido.Cancelado && p.Status != StatusPedido.Finalizado);
+        q = tipo is { } t
+            ? q.Where(p => p.Tipo == t)
+            : q.Where(p => p.Tipo == TipoPedido.Comanda || p.Tipo == TipoPedido.Mesa);
+        if (usuarioId is { } u) q = q.Where(p => p.UsuarioId == u);
+        // Ordenação em memória: o número como texto poria "10" antes de "9".
+        return q.AsSplitQuery().ToList()
+            .OrderBy(p => p.Tipo).ThenBy(p => ChaveOrdem(p.Identificador)).ThenBy(p => p.Id).ToList();
+    }
+
+    /// <summary>
+    /// Pedidos do filtro, com os itens, mais novos primeiro. Sem tipos, vêm os da aba de pedidos
+    /// (balcão, retirada, delivery, totem…): comandas e mesas têm a lista delas.
+    /// Com <see cref="FiltroPedidos.IncluirPagosEmAndamento"/>, o pedido já pago entra enquanto a
+    /// etapa dos itens (<see cref="EtapaPago(Pedido)"/>) for um dos status pedidos.
+    /// </summary>
+    public List<Pedido> Listar(FiltroPedidos f)
+    {
+        var tipos = (f.Tipos ?? Enum.GetValues<TipoPedido>()
+            .Where(t => t is not (TipoPedido.Mesa or TipoPedido.Comanda)).ToArray()).ToList();
+        var status = f.Status?.ToList();
+        var pagos = f.IncluirPagosEmAndamento && status != null && !status.Contains(StatusPedido.Finalizado);
+        // o pago sai do andamento como o item sai da tela da cozinha: depois de 16 horas
+        var desdePago = DateTime.UtcNow.AddHours(-16);
+        using var db = Banco.Criar();
+        var q = db.Pedidos.AsNoTracking().Where(p => tipos.Contains(p.Tipo));
+        if (status != null)
+            q = q.Where(p => status.Contains(p.Status)
+                             || (pagos && p.Status == StatusPedido.Finalizado && p.CriadoEm >= desdePago));
+        if (f.De != null || f.Ate != null)
+        {
+            var (de, ate) = Periodo.EmUtc(f.De ?? f.Ate!.Value, f.Ate ?? f.De!.Value);
+            q = q.Where(p => p.CriadoEm >= de && p.CriadoEm < ate);
+        }
+        var t = f.Busca?.Trim() ?? "";
+        if (t.Length > 0)
+        {
+            // nome, telefone ou endereço contendo o texto; número exato do pedido, da senha ou da comanda
+            var padrao = "%" + Escapar(t) + "%";
+            int? numero = t.All(char.IsDigit) && int.TryParse(t, out var n) ? n : null;
+            q = q.Where(p => EF.Functions.ILike(p.ClienteNome!, padrao) || EF.Functions.ILike(p.Telefone!, padrao)
+                             || EF.Functions.ILike(p.Endereco!, padrao) || p.Identificador == t
+                             || (numero != null && (p.Id == numero || p.Senha == numero)));
+        }
+        var lista = q.Include(p => p.Itens.OrderBy(i => i.Id))
+            .OrderByDescending(p => p.CriadoEm).ThenByDescending(p => p.Id)
+            .Take(Math.Clamp(f.Limite, 1, 5000))
+            .AsSplitQuery().ToList();
+        if (!pagos) return lista;
+        // Pago só fica enquanto os itens estão numa etapa pedida (ex.: "prontos" = pago e pronto).
+        return lista.Where(p => p.Status != StatusPedido.Finalizado
+                                || (EtapaPago(p) is { } etapa && status!.Contains(etapa))).ToList();
+    }
+
     /// <summary>Etapa de um pedido já pago no caixa, conforme os itens. <c>null</c> quando não se aplica.</summary>
     public static StatusPedido? EtapaPago(Pedido p) => EtapaPago(p.Tipo, p.Status, p.Itens);
 
@@ -598,6 +660,56 @@ public partial class PedidoServico
     }
 
     /// <summary>
+    /// Passa itens inteiros de uma comanda/mesa para outra aberta. A origem continua aberta com o
+    /// que sobrou; item cancelado não se transfere. Só comandas e mesas.
+    /// </summary>
+    public void TransferirItens(int origemId, IReadOnlyList<int> itemIds, int destinoId, int? usuarioId,
+        string? origem = "Desktop")
+    {
+        if (origemId == destinoId) throw new RegraNegocioException("Escolha outra comanda/mesa como destino.");
+        var ids = itemIds.Distinct().ToList();
+        if (ids.Count == 0) throw new RegraNegocioException("Selecione os itens a transferir.");
+        using var db = Banco.Criar();
+        using var tx = db.Database.BeginTransaction();
+        // trava nos dois, em ordem de id, como no Juntar
+        var (o, d) = TravarPar(db, origemId, destinoId);
+        ExigirEditavel(o);
+        ExigirEditavel(d);
+        if (o.Tipo is not (TipoPedido.Mesa or TipoPedido.Comanda)
+            || d.Tipo is not (TipoPedido.Mesa or TipoPedido.Comanda))
+            throw new RegraNegocioException("Só é possível transferir itens entre comandas e mesas.");
+        var itens = db.PedidoItens.Where(i => i.PedidoId == origemId && ids.Contains(i.Id)).ToList();
+        if (itens.Count != ids.Count)
+            throw new RegraNegocioException("Um dos itens não está mais nesta comanda/mesa. Atualize a tela.");
+        if (itens.Any(i => i.Status == StatusItemPedido.Cancelado))
+            throw new RegraNegocioException("Item cancelado não pode ser transferido.");
+        var agora = DateTime.UtcNow;
+        foreach (var i in itens) { i.PedidoId = destinoId; i.AtualizadoEm = agora; }
+        o.AtualizadoEm = agora;
+        d.AtualizadoEm = agora;
+        Auditoria.Registrar(db, usuarioId, "Itens transferidos",
+            $"{PedidoTexto.Rotulo(o)} (nº {o.Id}) → {PedidoTexto.Rotulo(d)} (nº {d.Id}) · {itens.Count} item(ns) · {itens.Sum(i => i.Total):N2}",
+            Origem(origem));
+        db.SaveChanges();
+        tx.Commit();
+    }
+
+    /// <summary>Etapas do pedido pelo tipo, em ordem. Comanda e mesa têm uma só: ficam abertas até a cobrança.</summary>
+    public static IReadOnlyList<StatusPedido> Fluxo(TipoPedido tipo) => tipo switch
+    {
+        TipoPedido.Mesa or TipoPedido.Comanda => FluxoComanda,
+        TipoPedido.Delivery => FluxoDelivery,
+        _ => FluxoBalcao
+    };
+
+    private static readonly StatusPedido[] FluxoComanda = [StatusPedido.Aberto];
+    private static readonly StatusPedido[] FluxoDelivery =
+        [StatusPedido.Aberto, StatusPedido.EmPreparo, StatusPedido.Pronto, StatusPedido.SaiuParaEntrega, StatusPedido.Entregue];
+    // balcão, retirada, totem, web e aplicativo: o cliente busca o pedido pronto
+    private static readonly StatusPedido[] FluxoBalcao =
+        [StatusPedido.Aberto, StatusPedido.EmPreparo, StatusPedido.Pronto, StatusPedido.Entregue];
+
+    /// <summary>
     /// Próximo status no fluxo do pedido; para pedido já pago, a próxima etapa conforme os itens.
     /// <c>null</c> quando não há próxima etapa.
     /// </summary>
@@ -930,6 +1042,79 @@ public partial class PedidoServico
             : itens.Any(s => s >= StatusItemPedido.EmPreparo) ? StatusPedido.EmPreparo
             : p.Status == StatusPedido.Pronto ? StatusPedido.EmPreparo : p.Status;
         if (novo != p.Status) { p.Status = novo; p.AtualizadoEm = DateTime.UtcNow; db.SaveChanges(); }
+    }
+
+    /// <summary>
+    /// Lança os itens no pedido já travado: preço vigente do cadastro (ou o da etiqueta de balança),
+    /// setor de preparo do produto e uma rodada nova. Estoque que não cobre a quantidade vira aviso,
+    /// sem impedir: a baixa só acontece na venda.
+    /// </summary>
+    private static ResultadoItens AdicionarCore(AppDbContext db, Pedido p, IReadOnlyList<ItemPedidoNovo> itens,
+        int? usuarioId, string? origem)
+    {
+        ExigirEditavel(p);
+        var ids = itens.Select(i => i.ProdutoId).Distinct().ToList();
+        var produtos = db.Produtos.AsNoTracking().Where(x => ids.Contains(x.Id)).ToDictionary(x => x.Id);
+        var agora = DateTime.UtcNow;
+        var envio = Guid.NewGuid();
+        var rodada = (db.PedidoItens.Where(i => i.PedidoId == p.Id).Max(i => (int?)i.Sequencia) ?? 0) + 1;
+        var novos = new List<PedidoItem>();
+        foreach (var n in itens)
+        {
+            if (!produtos.TryGetValue(n.ProdutoId, out var prod) || !prod.Ativo)
+                throw new RegraNegocioException("Produto não encontrado ou inativo. Atualize a lista de produtos.");
+            decimal qtd, preco, total;
+            if (n.Etiqueta != null)
+            {
+                // a etiqueta manda na quantidade e no valor
+                var et = LerEtiqueta(db, n.Etiqueta)
+                         ?? throw new RegraNegocioException("Etiqueta de balança inválida. Leia a etiqueta de novo.");
+                if (et.Produto.Id != prod.Id)
+                    throw new RegraNegocioException($"A etiqueta lida é de \"{et.Produto.Nome}\", não de \"{prod.Nome}\".");
+                (qtd, preco, total) = (et.Quantidade, et.PrecoUnitario, et.Total);
+            }
+            else
+            {
+                qtd = n.Quantidade;
+                preco = Math.Round(prod.PrecoVenda, 2);
+                total = Math.Round(qtd * preco, 2, MidpointRounding.AwayFromZero);
+            }
+            novos.Add(new PedidoItem
+            {
+                PedidoId = p.Id,
+                ProdutoId = prod.Id,
+                Descricao = prod.Nome.Length > 120 ? prod.Nome[..120] : prod.Nome,
+                Unidade = string.IsNullOrWhiteSpace(prod.Unidade) ? "UN" : prod.Unidade,
+                Quantidade = qtd,
+                PrecoUnitario = preco,
+                PrecoTabela = preco,
+                Total = total,
+                Observacao = Limpo(n.Observacao),
+                Setor = prod.Setor,
+                // sem setor de preparo (ou do balcão) não passa pela cozinha: já nasce pronto
+                Status = prod.Setor is SetorPreparo.Nenhum or SetorPreparo.Balcao
+                    ? StatusItemPedido.PedidoPronto : StatusItemPedido.Pendente,
+                CriadoEm = agora,
+                UsuarioId = usuarioId,
+                EnvioId = envio,
+                Sequencia = rodada,
+            });
+        }
+        var avisos = new List<string>();
+        foreach (var g in novos.GroupBy(i => i.ProdutoId))
+        {
+            var prod = produtos[g.Key];
+            var qtd = g.Sum(i => i.Quantidade);
+            if (prod.ControlaEstoque && prod.Disponivel < qtd)
+                avisos.Add($"Estoque de \"{prod.Nome}\": {Math.Max(0, prod.Disponivel):0.###} {prod.Unidade} disponível(is) para {qtd:0.###} lançado(s).");
+        }
+        db.PedidoItens.AddRange(novos);
+        p.AtualizadoEm = agora;
+        // Gravado antes de SincronizarStatus, que relê os itens do banco: item novo pendente
+        // devolve ao preparo um pedido que estava pronto.
+        db.SaveChanges();
+        SincronizarStatus(db, p);
+        return new ResultadoItens(novos, avisos);
     }
 
     /// <summary>

@@ -164,6 +164,16 @@ public partial class PostoServico
         return s;
     }
 
+    /// <summary>Combustíveis: produtos vendidos em litros ou m³ e os que já têm tanque, por nome.</summary>
+    public List<Produto> ListarCombustiveis(bool incluirInativos = false)
+    {
+        using var db = Banco.Criar();
+        return [.. db.Produtos.AsNoTracking()
+            .Where(p => incluirInativos || p.Ativo)
+            .Where(p => UnidadesCombustivel.Contains(p.Unidade.Trim().ToUpper()) || db.Tanques.Any(t => t.ProdutoId == p.Id))
+            .OrderBy(p => p.Nome)];
+    }
+
     // --- Tanques ---
 
     public List<Tanque> ListarTanques(bool incluirInativos = false)

@@ -249,6 +249,25 @@ public partial class PostoServico
     }
 
     /// <summary>
+    /// Marca um abastecimento PENDENTE como vendido (cobrado fora da fila do caixa). Só muda o
+    /// status — litros e encerrante ficam como estão, e o LMC não se altera.
+    /// </summary>
+    public void Conferir(int abastecimentoId)
+    {
+        using var db = Banco.Criar();
+        using var tx = db.Database.BeginTransaction();
+        var (a, bico, produto) = TravarAbastecimento(db, abastecimentoId);
+        if (a.Status != StatusAbastecimento.Pendente)
+            throw new RegraNegocioException($"O abastecimento {a.Id} não está mais pendente ({StatusTexto(a.Status).ToLowerInvariant()}).");
+        a.Status = StatusAbastecimento.Finalizado;
+        a.AtualizadoEm = DateTime.UtcNow;
+        Auditoria.Registrar(db, null, "Abastecimento marcado como vendido",
+            $"Nº {a.Id} · bico {bico.Numero} · {produto.Nome} · {a.Litros.ToString("N3", PtBr)} {produto.Unidade} · {a.Total.ToString("N2", PtBr)}");
+        db.SaveChanges();
+        tx.Commit();
+    }
+
+    /// <summary>
     /// Trava as linhas do bico e do abastecimento (SELECT ... FOR UPDATE, com tracking) e lê o
     /// combustível do tanque do bico.
     /// </summary>

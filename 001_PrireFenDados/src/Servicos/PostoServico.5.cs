@@ -29,7 +29,7 @@ public partial class PostoServico
                 var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.CriadoEm >= desde && (a.Status == StatusAbastecimento.Finalizado || a.Status == StatusAbastecimento.Pendente)).Sum(a => a.Litros);
                 // Deliveries are added only when the product has one active tank; with several,
                 // they are left out.
-                var comprado = irmaos.Count == 1 ? EntradasLmc(db, t.ProdutoId, desde).Sum(e => e.Quantidade ?? 0) : 0; // multi-tanque: não sabe qual recebeu — fica por inventário
+                var comprado = irmaos.Count == 1 ? EntradasLmc(db, t.ProdutoId, desde).Sum(e => e.Quantidade) : 0; // multi-tanque: não sabe qual recebeu — fica por inventário
                 nivel = ultima.M.Volume - soltoVendido + comprado;
                 var de = DateTime.SpecifyKind(desde, DateTimeKind.Utc).ToLocalTime();
                 origem = soltoVendido == 0 && comprado == 0 ? $"medição de {de:dd/MM HH:mm}" : $"estimado: medição de {de:dd/MM HH:mm} − {soltoVendido.ToString("N0", PtBr)} abastecidos" + (comprado > 0 ? " + " + comprado.ToString("N0", PtBr) + " recebidos" : "");

@@ -55,13 +55,13 @@ public partial class PostoServico
 
         // This is false when the fuel has no tanks, because a page with no tanks has no opening
         // reading.
-        var aberturaCompleta = tanques.Count > 0 && tanques.All(t => t.MedicaoInicialEhDo == "medição de abertura");
+        var aberturaCompleta = tanques.Count > 0 && tanques.All(t => t.OrigemAbertura == "medição de abertura");
         decimal estoqueAbertura;
 
         if (aberturaCompleta)
         {
-            // Every tank has an opening reading on this branch, so EstoqueAbertura is set.
-            estoqueAbertura = tanques.Sum(t => t.EstoqueAbertura!.Value);
+            // Every tank has an opening reading on this branch, so Abertura is set.
+            estoqueAbertura = tanques.Sum(t => t.Abertura!.Value);
         }
         else
         {
@@ -87,18 +87,18 @@ public partial class PostoServico
 
         // The closing total is null unless every tank has today's closing reading. It is also null
         // when there are no tanks.
-        decimal? somaFim = tanques.Count == 0 || !tanques.All(t => t.FechamentoDoDia is not null)
+        decimal? somaFim = tanques.Count == 0 || !tanques.All(t => t.Fechamento is not null)
             ? null
-            : tanques.Sum(t => t.FechamentoDoDia!.Value);
+            : tanques.Sum(t => t.Fechamento!.Value);
         if (somaFim is null && tanques.Count > 0)
-            avisos.Add($"Falta a medição de fechamento de: {string.Join(", ", tanques.Where(t => t.FechamentoDoDia is null).Select(t => t.Descricao))}.");
+            avisos.Add($"Falta a medição de fechamento de: {string.Join(", ", tanques.Where(t => t.Fechamento is null).Select(t => t.Descricao))}.");
 
         // Entradas de combustível
         var entradas = EntradasLmc(db, produtoId, ini, fim)
             .Include(m => m.Fornecedor)
             .OrderBy(m => m.Id)
             .ToList()
-            .Select(m => new LmcEntrada(m.CriadoEm, m.Fornecedor?.Nome, m.Documento, m.Quantidade))
+            .Select(m => new LmcEntrada(m.CriadoEm, m.Documento, m.Fornecedor?.Nome, m.Quantidade))
             .ToList();
         var volumeRecebido = entradas.Sum(e => e.Volume);
 
@@ -166,7 +166,7 @@ public partial class PostoServico
         }
 
         var vendasBruto = linhas.Sum(l => l.Calculado);
-        var afericoes   = linhas.Sum(l => l.Aferido);
+        var afericoes   = linhas.Sum(l => l.Afericao);
         // Calibration litres are part of the nozzle totals but not of sales. For example, 1000 L
         // pumped with 20 L calibrated gives 980 L sold.
         var vendido = vendasBruto - afericoes;
@@ -178,7 +178,7 @@ public partial class PostoServico
         var estoqueEscritural = estoqueAbertura + volumeRecebido - vendido;
         // Losses are not computed when there is no stored previous closing and no tank has any
         // initial reading.
-        var semAbertura = !aberturaCompleta && tanques.All(t => t.EstoqueAbertura is null);
+        var semAbertura = !aberturaCompleta && tanques.All(t => t.Abertura is null);
 
         // Measured minus book stock, so a negative value is a loss. For example, 10000 + 5000 −
         // 8000 = 7000 book stock; a measured 6950 gives −50.

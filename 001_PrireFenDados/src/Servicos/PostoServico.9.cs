@@ -41,7 +41,7 @@ public partial class PostoServico
     /// exactly to be excluded.
     /// </summary>
     private static IQueryable<MovimentoEstoque> EntradasLmc(AppDbContext db, int produtoId,
-        DateTime iniUtc, DateTime? fimUtc) =>
+        DateTime iniUtc, DateTime? fimUtc = null) =>
         db.MovimentosEstoque.AsNoTracking().Where(m =>
             m.ProdutoId == produtoId && m.Tipo == TipoMovimento.Entrada && m.CriadoEm >= iniUtc
             && (fimUtc == null || m.CriadoEm < fimUtc)

@@ -56,6 +56,22 @@ public partial class ProdutoServico
     }
 
     /// <summary>
+    /// Produto ativo pelo que o operador leu ou digitou: código, código de barras, código adicional ou
+    /// etiqueta, pelo mesmo resolvedor do PDV. Código de produto pai, de impresso do sistema ou que não
+    /// acha produto devolve null.
+    /// </summary>
+    public Produto? ObterPorCodigo(string codigo)
+    {
+        using var db = Banco.Criar();
+        var leitura = ResolvedorCodigo.Ler(db, codigo);
+        if (leitura is null || leitura.Produto is null || leitura.Tipo is TipoLeitura.Nenhum or TipoLeitura.Pai or TipoLeitura.Interno)
+            return null;
+        var produto = leitura.Produto;
+        ProdutoRegras.PreencherEntrada(db, [produto]);
+        return produto;
+    }
+
+    /// <summary>
     /// Próximo código depois do maior código completamente numérico, com ao menos 5
     /// dígitos. Letras e traços ficam de lado, então um catálogo misto entra na numeração
     /// sem o operador ter que se preocupar. A coluna guarda texto e a ordem certa é
@@ -203,6 +219,24 @@ public partial class ProdutoServico
             EstoqueServico.Aplicar(db, p, TipoMovimento.Entrada, estoqueInicial, null, null, "Estoque inicial", usuarioId, origem);
         tx.Commit();
         return p;
+    }
+
+    /// <summary>SaveChanges do cadastro: o código ou o código de barras gravado por outro terminal entre a conferência e a
+    /// gravação (índice único) e as regras CHECK do banco viram mensagem de operação.</summary>
+    static void Gravar(AppDbContext db)
+    {
+        try
+        {
+            db.SaveChanges();
+        }
+        catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: "23505" })
+        {
+            throw new RegraNegocioException("O código ou o código de barras acabou de ser gravado em outro produto. Confira e salve de novo.");
+        }
+        catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: "23514" } pg)
+        {
+            throw new RegraNegocioException("Cadastro recusado pelas regras do banco de dados: " + pg.ConstraintName);
+        }
     }
 
     /// <summary>

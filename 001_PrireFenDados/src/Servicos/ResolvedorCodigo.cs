@@ -21,7 +21,7 @@ public static partial class ResolvedorCodigo
 
         // Código interno de caixa: reconhecido antes de qualquer consulta a produtos.
         if (CodigoInterno.TentarLer(t, out var codigoCaixa))
-            return new(TipoLeitura.CodigoInterno, null, 0, null, null, null, null, codigoCaixa);
+            return new(TipoLeitura.Interno, null, 0, null, null, null, null, codigoCaixa);
 
         // 1) Código EXATO, como digitado e em maiúsculas.
         var exato = Exato(db, t);
@@ -188,7 +188,7 @@ public static partial class ResolvedorCodigo
         var p = Produto(db, ativas[0].ProdutoId);
 
         // Returns the stored number, which can differ in case from what was typed.
-        return p == null ? null : new(TipoLeitura.NumeroSerie, p, 1, null, null, null, ativas[0].Numero);
+        return p == null ? null : new(TipoLeitura.Serie, p, 1, null, null, null, ativas[0].Numero);
     }
 
     // ------------------------------------------------------------------ etiqueta de balança
@@ -262,6 +262,22 @@ public static partial class ResolvedorCodigo
         var q = Math.Round(valor / p.PrecoVenda, 3);
         if (q < 0.001m) q = 0.001m;
         return new(TipoLeitura.BalancaPreco, p, q, null, valor, null, null);
+    }
+
+    /// <summary>
+    /// Produto ativo da etiqueta de balança pelo código do item (os 5 dígitos da etiqueta): o código
+    /// exato primeiro, depois o mesmo número com outros zeros à esquerda ("00123" acha "123").
+    /// O item de venda avulsa não é resultado de leitura.
+    /// </summary>
+    internal static Produto? ProdutoBalanca(AppDbContext db, string codigo)
+    {
+        if (codigo.Length == 0) return null;
+        var candidatos = codigo.All(char.IsAsciiDigit) ? Variantes(codigo).Append(codigo).Distinct().ToArray() : [codigo];
+        var avulso = ItemAvulso.ProdutoId(db);
+        return db.Produtos.AsNoTracking().Include(p => p.Categoria)
+            .Where(p => p.Ativo && candidatos.Contains(p.Codigo) && p.Id != avulso)
+            .OrderBy(p => p.Codigo == codigo ? 0 : 1).ThenBy(p => p.Codigo.Length).ThenBy(p => p.Id)
+            .FirstOrDefault();
     }
 
     /// <summary>Produto vendido por peso: marcado como pesável ou com unidade KG ou G.</summary>

@@ -33,12 +33,12 @@ public sealed record ResumoLoja(
     PeriodoLoja Mes,
     IReadOnlyList<(FormaPagamento Forma, decimal Total, int Quantidade)> Formas,
     IReadOnlyList<PontoGrafico> MaisVendidos,
-    LucroEstimado Lucro,
+    LucroEstimado? Lucro,       // nulo para quem não vê custo
     IReadOnlyList<Produto> Acabando,
     int AcabandoTotal,
     decimal FiadoAReceber,
     int ClientesDevendo,        // com fiado não pago
-    IReadOnlyList<(string Nome, decimal Total)> MaioresFiados,
+    IReadOnlyList<(string Nome, decimal Devendo)> MaioresFiados,
     bool CaixaAberto,
     decimal? DinheiroNoCaixa,
     IReadOnlyList<PontoGrafico> Ultimos14Dias,

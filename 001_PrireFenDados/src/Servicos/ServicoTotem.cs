@@ -45,3 +45,10 @@ public record ConfigTotem(
 
 public record ResumoTotemHoje(
     int Pedidos, decimal Total, int? UltimaSenha, int ProdutosNoCardapio);
+
+/// <summary>
+/// O que o totem abre: o cardápio congelado no início, a configuração exibida e o nome da
+/// empresa no topo da tela e no comprovante.
+/// </summary>
+public record TotemPreparo(
+    IReadOnlyList<ItemCardapioTotem> Cardapio, ConfigTotem Config, string Empresa);

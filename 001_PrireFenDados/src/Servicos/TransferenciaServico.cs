@@ -175,6 +175,54 @@ public class TransferenciaServico
             .ToList();
     }
 
+    /// <summary>Produtos com saldo no depósito, por nome. O padrão mostra o saldo calculado (consolidado menos os
+    /// outros depósitos). Busca pelo código ou código de barras exatos, ou pelo pedaço do nome ou do código.</summary>
+    public List<SaldoDepositoInfo> SaldosPorProduto(int depositoId, string? busca = null)
+    {
+        using var db = Banco.Criar();
+        var padraoId = EstoqueDepositos.PadraoId(db);
+        var dep = db.Depositos.AsNoTracking().FirstOrDefault(d => d.Id == depositoId)
+                  ?? throw new RegraNegocioException("Depósito não encontrado.");
+        var linhas = depositoId == padraoId
+            ? SaldoPadrao(db, padraoId)
+            : from s in db.SaldosDeposito.AsNoTracking()
+              join p in db.Produtos.AsNoTracking() on s.ProdutoId equals p.Id
+              where s.DepositoId == depositoId && s.Quantidade > 0
+              select new SaldoCalculado { P = p, Qtd = s.Quantidade };
+        if (!string.IsNullOrWhiteSpace(busca))
+        {
+            var t = busca.Trim();
+            // Os curingas do LIKE digitados valem como texto, como na busca do catálogo.
+            var padrao = "%" + t.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+            linhas = linhas.Where(x => x.P.Codigo == t || x.P.CodigoBarras == t
+                || EF.Functions.ILike(x.P.Nome, padrao) || EF.Functions.ILike(x.P.Codigo, padrao));
+        }
+        return linhas.OrderBy(x => x.P.Nome).ThenBy(x => x.P.Id)
+            .Select(x => new { x.P.Id, x.P.Codigo, x.P.Nome, x.P.Unidade, x.Qtd, x.P.EstoqueAtual, x.P.PrecoCusto })
+            .ToList()
+            .Select(x => new SaldoDepositoInfo(x.Id, x.Codigo, x.Nome, x.Unidade, dep.Id, dep.Nome, dep.Padrao,
+                x.Qtd, x.EstoqueAtual, x.PrecoCusto))
+            .ToList();
+    }
+
+    /// <summary>Transferências do período (dias locais, os dois inclusive), as mais recentes primeiro, até 1.000.
+    /// Com <paramref name="depositoId"/>, só as que saíram dele ou entraram nele.</summary>
+    public List<TransferenciaInfo> Historico(DateTime de, DateTime ate, int? depositoId = null, int limite = 1000)
+    {
+        var ini = DateTime.SpecifyKind(de.Date, DateTimeKind.Local).ToUniversalTime();
+        var fim = DateTime.SpecifyKind(ate.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+        using var db = Banco.Criar();
+        var q = db.TransferenciasEstoque.AsNoTracking().Where(t => t.CriadoEm >= ini && t.CriadoEm < fim);
+        if (depositoId is int did)
+            q = q.Where(t => t.OrigemId == did || t.DestinoId == did);
+        return q.OrderByDescending(t => t.CriadoEm).ThenByDescending(t => t.Id).Take(limite)
+            .Select(t => new TransferenciaInfo(t.Id, t.CriadoEm, t.ProdutoId, t.Produto!.Codigo, t.Produto.Nome, t.Produto.Unidade,
+                t.Origem!.Nome, t.Destino!.Nome, t.Quantidade,
+                db.Usuarios.Where(u => u.Id == t.UsuarioId).Select(u => u.Nome).FirstOrDefault() ?? "",
+                t.Observacao ?? ""))
+            .ToList();
+    }
+
     /// <summary>Quantos depósitos ativos existem (para decidir se a origem pode ser "Todos").</summary>
     public int DepositosAtivos()
     {

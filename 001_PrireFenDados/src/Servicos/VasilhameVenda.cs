@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using PrireFen.Dominio;
 
 namespace PrireFen.Dados.Servicos;

@@ -80,15 +80,16 @@ public partial class VendaServico
     {
         if (r.Chave == Guid.Empty)
             throw new RegraNegocioException("Venda sem chave. Feche e abra a tela de venda e tente de novo.");
-        // Only one whole order is supported: no split part and no amount different from what is
-        // due.
-        if (r.Pedidos.Count > 1 || r.Pedidos.Any(c => c.Parcela.HasValue || c.Valor != c.ACobrar))
+        // Only one whole order is supported: no split part (items or person) and no amount
+        // different from what is due (service fee or credit).
+        if (r.Pedidos.Count > 1 || r.Pedidos.Any(c => c.Itens is not null || c.Pessoa.HasValue
+                                                   || c.TaxaServicoPercentual.HasValue || c.CreditoUsar.HasValue))
             throw RecursoIndisponivel.Erro("Cobrança de várias comandas, por item ou com taxa de serviço");
-        if (r.DocumentoId.HasValue || r.Itens.Any(i => i.DocumentoId.HasValue))
+        if (r.DocumentoId.HasValue || r.Itens.Any(i => i.DocumentoItemId.HasValue))
             throw RecursoIndisponivel.Erro("Cobrança de orçamento ou condicional");
-        if (r.OrdemServicoId.HasValue || r.Itens.Any(i => i.OrdemServicoId.HasValue))
+        if (r.OrdemServicoId.HasValue || r.Itens.Any(i => i.OrdemServicoItemId.HasValue))
             throw RecursoIndisponivel.Erro("Cobrança de ordem de serviço");
-        if (r.AgendamentoId.HasValue || r.Itens.Any(i => i.AgendamentoId.HasValue))
+        if (r.AgendamentoId.HasValue || r.Itens.Any(i => i.PacoteSaldoId.HasValue))
             throw RecursoIndisponivel.Erro("Cobrança de agendamento ou pacote");
         if (r.Entrega is not null || r.Itens.Any(i => i.Entrega != default))
             throw RecursoIndisponivel.Erro("Entrega da venda");
@@ -691,7 +692,7 @@ public partial class VendaServico
         // Cada lote consumido vira uma linha em VendaItemLote: o cancelamento e a devolução sabem qual lote cada baixa tirou.
         foreach (var par in linhas.GroupBy(l => forcarOrigem && l.DaOrigem).OrderByDescending(g => g.Key))
         {
-            var resultado = MotorEstoque.Aplicar(db, produtos, Saidas(venda, par, produtos), usuarioId, origem: "Venda", baixar: par.Key);
+            var resultado = MotorEstoque.Aplicar(db, produtos, Saidas(venda, par, produtos), usuarioId, origem: "Venda", forcarNegativo: par.Key);
             db.VendaItemLotes.AddRange(resultado.Lotes.Where(x => x.VendaItemId is not null)
                 .GroupBy(x => (x.VendaItemId, x.ProdutoId, x.LoteId)).Select(g => new VendaItemLote
                 {

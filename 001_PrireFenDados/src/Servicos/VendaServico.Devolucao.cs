@@ -75,7 +75,7 @@ public partial class VendaServico
             .Select(g => new MovimentoLote(g.Key, TipoMovimento.Entrada, g.Sum(x => x.Quantidade))
             {
                 Documento = $"Venda {venda.Id}", Observacao = "Cancelamento de venda"
-            }).ToList(), usuarioId, origem: "Venda", baixar: false, devolverCusto: false, loteNovo: true);
+            }).ToList(), usuarioId, origem: "Venda", forcarNegativo: false, moverLotes: false, desfazendo: true);
         // Lots go back per item, for products that control lots or that had lots recorded at sale
         // time.
         foreach (var x in linhas.Where(x => produtos[x.ProdutoId].ControlaLote || comLote.Contains((x.item.Id, x.ProdutoId))))
@@ -93,15 +93,16 @@ public partial class VendaServico
                 vale.AtualizadoEm = DateTime.UtcNow;
             }
 
-        PrecificacaoServico.EstornarUso(db, venda);
+        PrecificacaoServico.EstornarUso(db, venda, venda.Itens.ToDictionary(i => i.Id, i => i.Quantidade));
         EntregaVenda.CancelarDaVenda(db, venda);
         VasilhameVenda.Estornar(db, venda);
         Creditos.Atual.CancelarDaVenda(db, venda, usuarioId);
         DocumentoVendaServico.EstornarVenda(db, venda);
         OsVenda.EstornarVenda(db, venda);
         GanchosVenda.Pacote.Estornar(db, venda);
-        GanchosVenda.Comissao.Estornar(db, venda);
-        Fidelidade.Atual.Estornar(db, venda);
+        // Cancelamento estorna a venda inteira: não há devolução a informar.
+        GanchosVenda.Comissao.Estornar(db, venda, null!);
+        Fidelidade.Atual.Estornar(db, venda, null!);
         venda.Status = StatusVenda.Cancelada;
         venda.CanceladaEm = DateTime.UtcNow;
         venda.UsuarioCancelamentoId = usuarioId;

@@ -1,5 +1,4 @@
 using PrireFen.Dominio;
-using static PrireFen.Dados.Servicos.Restricoes;
 
 namespace PrireFen.Dados.Servicos;
 /// <summary>

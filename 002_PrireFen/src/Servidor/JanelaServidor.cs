@@ -130,6 +130,24 @@ public partial class JanelaServidor : Window
         if (IsLoaded && _modo == Modo.Instalar) AtualizarAvisosInstalacao();
     }
 
+    /// <summary>
+    /// Avisos do formulário de instalação: a pasta escolhida já tem um banco (oferece reaproveitar)
+    /// e sobrou o serviço do Windows de uma instalação incompleta (oferece remover).
+    /// </summary>
+    private void AtualizarAvisosInstalacao()
+    {
+        var pasta = CampoPasta.Text.Trim();
+        int? existente = null;
+        try { if (pasta.Length > 0) existente = InstaladorServidor.BancoExistente(pasta); }
+        catch { /* caminho inválido: o instalador recusa ao validar a pasta */ }
+        AvisoDadosExistentes.Visibility = existente != null ? Visibility.Visible : Visibility.Collapsed;
+
+        bool orfao;
+        try { orfao = _estado == null && InstaladorServidor.ServicoExiste(E); }
+        catch { orfao = false; }
+        AvisoOrfao.Visibility = orfao ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private void MostrarProgresso(string titulo)
     {
         _modo = Modo.Instalando;

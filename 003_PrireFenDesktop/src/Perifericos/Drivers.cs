@@ -15,9 +15,26 @@ namespace PrireFen.Desktop.Perifericos;
 internal static class Drivers
 {
     /// <summary>
-    /// Envia o comando do dispositivo pela conexão configurada e devolve o resultado da operação.
+    /// Envia o comando do dispositivo. Com o pulso ligado no cadastro, espera o intervalo e envia o
+    /// segundo comando (desliga o relé, fecha a cancela); <paramref name="pulsar"/> falso envia só o primeiro.
     /// </summary>
     public static async Task<ResultadoDispositivo> EnviarAsync(Dispositivo d, ParametrosDispositivo p,
+        ContextoEnvio ctx, bool pulsar = true)
+    {
+        var primeiro = await EnviarComandoAsync(d, p, ctx, segundo: false);
+        if (!primeiro.Sucesso || !pulsar || p.Pulso != true) return primeiro;
+
+        await Task.Delay(p.PulsoMsEfetivo);
+        var segundo = await EnviarComandoAsync(d, p, ctx, segundo: true);
+        return segundo.Sucesso
+            ? segundo with { Mensagem = $"{primeiro.Mensagem} · após {p.PulsoMsEfetivo} ms: {segundo.Mensagem}" }
+            : ResultadoDispositivo.Falha($"O primeiro comando saiu, mas o segundo do pulso falhou: {segundo.Mensagem}", segundo.Resposta);
+    }
+
+    /// <summary>
+    /// Envia o comando do dispositivo pela conexão configurada e devolve o resultado da operação.
+    /// </summary>
+    private static async Task<ResultadoDispositivo> EnviarComandoAsync(Dispositivo d, ParametrosDispositivo p,
         ContextoEnvio ctx, bool segundo)
     {
         switch (d.Conexao)

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.Builder;
 
 namespace PrireFen.Desktop.Servidor;
 
@@ -83,7 +84,7 @@ internal static class Rotas
                 var token = ServidorMobile.CriarSessao(u.Id);
                 return Microsoft.AspNetCore.Http.Results.Ok(new { token, nome = u.Nome, perfil = u.PerfilTexto });
             }
-            catch (PrireFen.Dominio.RegraNegocioException ex) when (PrireFen.Dados.VigiaBanco.Estado != PrireFen.Dados.EstadoBanco.OK)
+            catch (PrireFen.Dominio.RegraNegocioException ex) when (PrireFen.Dados.VigiaBanco.Estado != PrireFen.Dados.EstadoBanco.Normal)
             {
                 // 503 (e não 401): o banco está fora, não é senha errada.
                 return Erro(ex.Message, 503);

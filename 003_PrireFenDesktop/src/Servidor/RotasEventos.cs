@@ -145,7 +145,7 @@ internal static class RotasEventos
                     {
                         // Assíncrono para que a consulta da sessão não bloqueie
                         // a transmissão.
-                        var u = await Task.Run(() => ServidorMobile.UsuarioDaSessao(token, tocar: false));
+                        var u = await Task.Run(() => ServidorMobile.UsuarioDaSessao(token, renovar: false));
                         if (u is null || canais.Any(c => !Permitido(u, c))) return;
                         conferir = DateTime.UtcNow + Revalidacao;
                     }

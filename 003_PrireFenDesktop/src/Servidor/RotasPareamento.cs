@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using PrireFen.Dominio;
 using PrireFen.Dados.Servicos;
-using PrireFen.Dados.Repositorios;
 using Microsoft.Extensions.Primitives;
 
 namespace PrireFen.Desktop.Servidor;

@@ -2,6 +2,7 @@ namespace PrireFen.Desktop.Servidor;
 
 using System;
 using System.Linq;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
 using AbastecimentoInfo = PrireFen.Dados.Servicos.AbastecimentoInfo;
@@ -53,7 +54,7 @@ internal static class RotasPosto
             var ab = new Dados.Servicos.PostoServico().Registrar(
                 new Dados.Servicos.NovoAbastecimento(req.BicoId, modo, req.Quantia, req.Placa, req.Km, null, afericao),
                 usuarioId: u.Id, origem: "Mobile",
-                aprovadorId: afericao ? u.Id : null);
+                autorizadoPorId: afericao ? u.Id : null);
             return Results.Ok(new
             {
                 ab.Id,
@@ -114,5 +115,5 @@ internal static class RotasPosto
     private static IResult Posto(HttpContext ctx, Func<Dominio.Usuario, IResult> acao)
         => Rotas.Autenticado(ctx, u => Dados.Servicos.Modulos.Ativo("posto")
             ? acao(u)
-            : Rotas.Erro(Desktop.AvisoModulo.Texto("posto", "O módulo Posto de combustível está desligado. Peça ao administrador para ativá-lo."), 403));
+            : Rotas.Erro(AvisoModulo.Texto("posto", "O módulo Posto de combustível está desligado. Peça ao administrador para ativá-lo."), 403));
 }

@@ -19,7 +19,7 @@ namespace PrireFen.Desktop.Servidor;
 internal static class RotasVendaCelular
 {
     /// <summary>A edição que sobe na hora da partida.</summary>
-    internal static Edicao EdicaoServida { get; set; } = new() { Nome = "Core" };
+    internal static Edicao EdicaoServida { get; set; } = Edicao.Atual;
 
     /// <summary>A loja está no modo simples? Por padrão, segue a edição gratuita.</summary>
     internal static Func<bool> ModoSimples { get; set; } = () => EdicaoServida.Gratuita;
@@ -72,10 +72,9 @@ internal static class RotasVendaCelular
         api.MapGet("/venda/codigo", (string? c, HttpContext ctx) => Vendedor(ctx, u =>
         {
             var leitura = ResolvedorCodigo.Ler(c ?? "");
-            // Codes read as a service order, a tab or a ready card are not products sold here, so
-            // they answer as not found.
-            if (leitura.Produto is null || leitura.Tipo is TipoLeitura.NaoReconhecido
-                or TipoLeitura.OrdemServico or TipoLeitura.Comanda or TipoLeitura.CartaoPronto)
+            // Codes read as a service order, a tab or a ready card carry no product, so they answer
+            // as not found.
+            if (leitura?.Produto is null || leitura.Tipo is TipoLeitura.Nenhum)
                 return Rotas.Erro($"Não achei o código {(c ?? "").Trim()}.", 404);
             if (leitura.Produto.Tipo is TipoProduto.Servico or TipoProduto.Combo)
                 return Rotas.Erro($"\"{leitura.Produto.Nome}\" não é vendido assim. Escolha pela busca.", 404);

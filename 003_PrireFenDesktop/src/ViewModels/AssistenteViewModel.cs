@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrireFen.Desktop.Assistente;
-using PrireFen.Desktop.Servicos;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 

@@ -101,7 +101,7 @@ public partial class CaixaViewModel : PaginaViewModel
         if (r == null || Carregando) return;
         var terminal = Sessao.Terminal;
         // An empty amount opens the till with a starting float of zero.
-        var valor = r.Value.valor ?? 0;
+        var valor = r.Value.Valor ?? 0;
         int usuario = Sessao.UsuarioId;
         // The busy flag is handled here by hand so that a failure shows its own message and skips
         // the reload. The finally block clears the flag before the reload below.
@@ -141,7 +141,7 @@ public partial class CaixaViewModel : PaginaViewModel
     {
         var r = PromptWindow.Pedir(titulo, msg, "VALOR (R\u2060$)", "DESCRIÇÃO (OPCIONAL)");
         if (r == null || Resumo == null || Carregando) return;
-        var valor = r.Value.valor ?? 0;
+        var valor = r.Value.Valor ?? 0;
 
         // Retirada acima do limite das regras do PDV pede supervisor; dentro do limite
         // segue sem pedir nada.
@@ -154,7 +154,7 @@ public partial class CaixaViewModel : PaginaViewModel
             && !Supervisor.Pode(Sessao.Usuario))
         {
             liberou = Autorizacao.SolicitarPermissao(new("caixa.sangria"), "Retirar dinheiro acima do limite",
-                $"Retirada de {valor:C2}" + (r.Value.obs != null ? $" · {r.Value.obs}" : ""));
+                $"Retirada de {valor:C2}" + (r.Value.Texto != null ? $" · {r.Value.Texto}" : ""));
             // Closing the authorization window without approval drops the withdrawal and records
             // nothing.
             if (liberou == null) return;
@@ -163,7 +163,7 @@ public partial class CaixaViewModel : PaginaViewModel
         await ExecutarAsync(async () =>
         {
             await Task.Run(() =>
-                new CaixaServico().Lancar(caixaId, tipo, valor, r.Value.obs, usuario, liberou));
+                new CaixaServico().Lancar(caixaId, tipo, valor, r.Value.Texto, usuario, liberou));
             // The drawer opens only after the withdrawal is saved without an exception. Adding
             // cash never opens it.
             if (tipo == TipoLancamentoCaixa.Sangria)
@@ -198,8 +198,8 @@ public partial class CaixaViewModel : PaginaViewModel
             "DINHEIRO CONTADO (R\u2060$)", "OBSERVAÇÃO (OPCIONAL)");
         if (r == null || Carregando) return;
         int caixaId = Resumo.Caixa.Id;
-        decimal contado = r.Value.valor ?? 0;
-        string? obs = r.Value.obs;
+        decimal contado = r.Value.Valor ?? 0;
+        string? obs = r.Value.Texto;
         int usuario = Sessao.UsuarioId;
         Caixa fechado;
         Carregando = true;
@@ -243,10 +243,10 @@ public partial class CaixaViewModel : PaginaViewModel
             $"Total {v.Total:C2}. Os produtos voltam para o estoque" +
             (v.Pagamentos.Any(p => p.Forma == FormaPagamento.ValeTroca) ? ", o saldo dos vales usados é devolvido" : "") +
             (v.PedidoId != null ? " e a comanda volta a ficar em aberto" : "") + ".",
-            rotuloObs: "MOTIVO DO CANCELAMENTO *");
+            rotuloValor: null, rotuloTexto: "MOTIVO DO CANCELAMENTO *");
         // Without a reason, whether the prompt was cancelled or the reason is null, nothing is
         // cancelled.
-        if (r?.obs is not string motivo) return;
+        if (r?.Texto is not string motivo) return;
 
         // Cancelar uma venda antiga reverte estoque e volta a conta a "pagar": dono ou
         // supervisor autorizam, pelo supervisor no login ou pelo autorizador avulso.

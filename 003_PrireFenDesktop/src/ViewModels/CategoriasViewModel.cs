@@ -33,7 +33,7 @@ public partial class CategoriasViewModel : PaginaViewModel
         {
             // Inactive categories are listed too. Listar runs off the UI thread, and Itens is
             // filled only after the await returns.
-            var categorias = await Task.Run(() => _servico.Listar(somenteAtivas: false));
+            var categorias = await Task.Run(() => _servico.Listar(incluirInativas: true));
             Itens.Clear();
             foreach (var c in categorias) Itens.Add(c);
         });

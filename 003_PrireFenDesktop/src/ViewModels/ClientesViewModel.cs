@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PrireFen.Dados;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 
@@ -48,6 +49,13 @@ public partial class ClientesViewModel : PaginaViewModel
 
     [ObservableProperty]
     private string _totalAReceber = "";
+
+    public ClientesViewModel()
+    {
+        _servico = new ClienteServico();
+        // O fiado se recebe nas formas em que o dinheiro entra de fato (a mesma regra do Receber).
+        FormasRecebimento = FormaPagamentoRegras.QueEntram;
+    }
 
     /// <summary>
     /// Counts the loads. A result is applied only if no newer load started while it was running.

@@ -147,10 +147,10 @@ public partial class ConciliacaoFinanceiroViewModel : AbaFinanceiroViewModel
             Itens.Add(new ItemConciliacaoViewModel(it,
                 it.Transacao.Valor > 0 ? opCredito : opDebito, neutros));
 
-        var repetidos = itens.Count(i => i.Situacao == SituacaoConciliacao.JaImportada);
+        var repetidos = itens.Count(i => i.Situacao == SituacaoConciliacao.JaImportado);
         var correspondentes = itens.Count(i => i.Situacao == SituacaoConciliacao.Correspondencia);
-        var semMatch = itens.Count(i => i.Situacao == SituacaoConciliacao.SemCorrespondencia);
-        var anteriores = itens.Count(i => i.Situacao == SituacaoConciliacao.AnteriorAoSaldo);
+        var semMatch = itens.Count(i => i.Situacao == SituacaoConciliacao.Nova);
+        var anteriores = itens.Count(i => i.Situacao == SituacaoConciliacao.AnteriorAoSaldoInicial);
         // Counted on the view models, not on the service items, because Incluir is decided by
         // ItemConciliacaoViewModel.
         var inseguros = Itens.Count(i => i.EhNova && !i.Incluir);

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using PrireFen.Desktop.Views;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
-using PrireFen.Dominio.Contas;
 
 namespace PrireFen.Desktop.ViewModels;
 

@@ -78,7 +78,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         var (qtd, obs) = res.Value;
         await ExecutarAsync(async () =>
         {
-            await Task.Run(() => _s.RegistrarPerda(l.ProdutoId, MotivoMovimento.Vencimento, qtd, l.Id, obs));
+            await Task.Run(() => _s.RegistrarPerda(l.ProdutoId, MotivoMovimento.Vencimento, qtd, l.Id, obs, Sessao.UsuarioId));
             // The Core load is used because this already runs inside ExecutarAsync.
             await CarregarValidadeCoreAsync();
         });
@@ -96,7 +96,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         var (qtd, motivo) = res.Value;
         await ExecutarAsync(async () =>
         {
-            await Task.Run(() => _s.AjustarSaldoLote(l.Id, qtd, motivo));
+            await Task.Run(() => _s.AjustarLote(l.Id, qtd, motivo, Sessao.UsuarioId));
             await CarregarValidadeCoreAsync();
         });
     }
@@ -116,8 +116,25 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ---------- Perdas ----------
-    public IReadOnlyList<OpcaoMotivo> MotivosFormulario { get; }
-    public IReadOnlyList<OpcaoMotivo> MotivosFiltro { get; }
+    public IReadOnlyList<OpcaoMotivo> MotivosFormulario { get; } = ControleEstoqueServico.MotivosPerda
+        .Select(m => new OpcaoMotivo(m, ControleEstoqueServico.NomeMotivo(m))).ToList();
+
+    /// <summary>O primeiro, sem motivo, é "todos" no filtro; o formulário não o tem, toda perda leva motivo.</summary>
+    public IReadOnlyList<OpcaoMotivo> MotivosFiltro { get; } = new[] { new OpcaoMotivo(null, "Todos os motivos") }
+        .Concat(ControleEstoqueServico.MotivosPerda.Select(m => new OpcaoMotivo(m, ControleEstoqueServico.NomeMotivo(m))))
+        .ToList();
+
+    /// <summary>Motivo de perda nas listas de escolha (null = todos, no filtro).</summary>
+    public sealed record OpcaoMotivo(MotivoMovimento? Motivo, string Nome)
+    {
+        public override string ToString() => Nome;
+    }
+
+    /// <summary>Lote na escolha da perda (null = automático, vence primeiro, sai primeiro).</summary>
+    public sealed record OpcaoLote(int? LoteId, string Nome)
+    {
+        public override string ToString() => Nome;
+    }
     public ObservableCollection<OpcaoLote> LotesPerda { get; } = [];
     public bool TemProdutoPerda => ProdutoPerda is not null;
     public bool ProdutoPerdaComLote => ProdutoPerda?.ControlaLote == true;
@@ -216,7 +233,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
                 + $"Valor ao custo: {Math.Round(qtd * p.PrecoCusto, 2):C2}. A quantidade sai do estoque.")) return;
         await ExecutarAsync(async () =>
         {
-            await Task.Run(() => _s.RegistrarPerda(p.Id, motivo, qtd, lote, obs));
+            await Task.Run(() => _s.RegistrarPerda(p.Id, motivo, qtd, lote, obs, Sessao.UsuarioId));
             // The form is cleared before the reload, so a failed reload still leaves it ready for
             // the next entry.
             LimparPerda();
@@ -335,7 +352,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         await ExecutarAsync(async () =>
         {
             var (obs, catId, marca) = dados.Value;
-            await Task.Run(() => _s.NovoInventario(obs, catId, marca));
+            await Task.Run(() => _s.NovoInventario(obs, catId, marca, Sessao.UsuarioId));
             await CarregarInventariosAsync();
         });
     }
@@ -418,7 +435,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     {
         var onde = FiltroItens switch
         {
-            FiltroItensInventario.NaoContados => "não contados",
+            FiltroItensInventario.Pendentes => "não contados",
             FiltroItensInventario.Contados => "contados",
             FiltroItensInventario.Divergentes => "com divergência",
             _ => "no inventário",
@@ -435,16 +452,16 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         if (string.IsNullOrEmpty(termo)) return;
         await ExecutarAsync(async () =>
         {
-            var item = await Task.Run(() => _s.BuscarItemContagem(inv.Id, termo));
+            var item = await Task.Run(() => _s.LocalizarParaContagem(inv.Id, termo, 1).FirstOrDefault());
             InventarioAtual = _s.ObterInventario(inv.Id); // pode ter sido fechado pelo celular
             ItemContagem = item;
             // An item already counted comes back with its previous count filled in, so Enter with
             // a new value replaces it.
-            QtdContagem = item is null ? "" : item.Contado ? Numero.QtdEntrada(item.QtdContada!.Value) : "";
+            QtdContagem = item?.Contado is { } contado ? Numero.Qtd(contado) : "";
             StatusContagemErro = false;
             StatusContagem = item is null
                 ? $"Nenhum produto da contagem para “{termo}”. Código inexistente, ou fora do escopo da contagem."
-                : $"{item.Produto} · estoque {Numero.Qtd(item.EstoqueAtual)} {item.Unidade}" + (item.Contado ? $" · contado {Numero.Qtd(item.QtdContada!.Value)}" : "") + ". Digite a contagem e Enter confirma.";
+                : $"{item.Produto} · estoque {Numero.Qtd(item.EstoqueAtual)} {item.Unidade}" + (item.Contado is { } jaContado ? $" · contado {Numero.Qtd(jaContado)}" : "") + ". Digite a contagem e Enter confirma.";
             PedirFoco?.Invoke("qtdContagem");
             // The list row is only refreshed while this inventory is still the selected one.
             if (InventarioSelecionado?.Id == inv.Id) AtualizarResumo(InventarioAtual);

@@ -2,11 +2,9 @@ using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using PrireFen.Dados.Produtos;
 using PrireFen.Dados.Relatorios;
 using PrireFen.Dados.Servicos;
 using PrireFen.Desktop.Views;
-using PrireFen.Dominio.Estoque;
 
 namespace PrireFen.Desktop.ViewModels;
 
@@ -111,7 +109,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
                 var f = FiltroItens;
                 // Under any other filter, a row that was not already listed stays out of the grid
                 // after counting.
-                if (f is FiltroItensInventario.NaoContados or FiltroItensInventario.Divergentes)
+                if (f is FiltroItensInventario.Pendentes or FiltroItensInventario.Divergentes)
                 {
                     ItensInventario.Insert(0, novo);
                 }
@@ -166,7 +164,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
             try
             {
                 var (novo, atual) = await Task.Run(() =>
-                    (_s.LimparContagem(inv.Id, item.ProdutoId), _s.ObterInventario(inv.Id)));
+                    (_s.LimparContagem(inv.Id, item.ProdutoId, Sessao.UsuarioId)!, _s.ObterInventario(inv.Id)));
                 var idx = ItensInventario.ToList().FindIndex(i => i.ProdutoId == novo.ProdutoId);
                 // Unlike a count, an undone row that is not in the filtered grid is not inserted.
                 if (idx >= 0)
@@ -305,7 +303,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         {
             try
             {
-                await Task.Run(() => _s.CancelarInventario(inv.Id, Sessao.UsuarioId, "Desktop", string.IsNullOrWhiteSpace(motivo) ? null : motivo.Trim()));
+                await Task.Run(() => _s.CancelarInventario(inv.Id, string.IsNullOrWhiteSpace(motivo) ? null : motivo.Trim(), Sessao.UsuarioId, "Desktop"));
                 await CarregarInventariosCoreAsync();
                 PedirFoco?.Invoke("codigoContagem");
             }
@@ -387,4 +385,8 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
             AbrirArquivo(caminho);
         });
     }
+
+    /// <summary>Abre o arquivo salvo no programa padrão do Windows (leitor de PDF, planilha).</summary>
+    private static void AbrirArquivo(string caminho) =>
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(caminho) { UseShellExecute = true });
 }

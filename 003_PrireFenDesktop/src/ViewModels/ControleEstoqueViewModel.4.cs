@@ -38,9 +38,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         if (_depositosCarregados) CarregarDetalheDepositoAsync();
     }
 
-    [ObservableProperty] private PrireFen.Dados.Servicos.ResumoValidade _resumo30 = new();
-    [ObservableProperty] private string _rodapeLotes;
-    [ObservableProperty] private string _textoVazioLotes;
+    // Resumo30, RodapeLotes e TextoVazioLotes: a declaração completa está em ControleEstoqueViewModel.cs.
 
     partial void OnAbaValidadeChanged(bool value)
     {
@@ -54,13 +52,16 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Perdas (descarte) =====
-    [ObservableProperty] private string _buscaProdutoPerda;
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(TemProdutoPerda))][NotifyPropertyChangedFor(nameof(InfoProdutoPerda))] private Produto _produtoPerda;
-    [ObservableProperty] private OpcaoMotivo _motivoPerda;
-    [ObservableProperty] private string _qtdPerda;
-    [ObservableProperty] private string _obsPerda;
-    [ObservableProperty] private OpcaoLote _lotePerda;
-    [ObservableProperty] private string _previaPerda;
+    // Os campos do formulário de perda: a declaração completa está em ControleEstoqueViewModel.cs.
+
+    partial void OnProdutoPerdaChanged(Produto? value)
+    {
+        AtualizarPreviaPerda();
+        // ProdutoPerdaComLote depende do produto: a mudança é avisada à mão.
+        OnPropertyChanged(nameof(ProdutoPerdaComLote));
+    }
+
+    partial void OnQtdPerdaChanged(string? value) => AtualizarPreviaPerda();
 
     // ===== Aba Histórico de Perdas =====
     [ObservableProperty] private DateTime _perdaDe = DateTime.Today.AddDays(-30);
@@ -68,10 +69,29 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     /// The loss-history filter defaults to the last 30 days through today.
     /// </summary>
     [ObservableProperty] private DateTime _perdaAte = DateTime.Today;
-    [ObservableProperty] private OpcaoMotivo _filtroMotivo;
     [ObservableProperty] private string _buscaPerdas = string.Empty;
-    [ObservableProperty] private bool _agruparPorProduto;
-    [ObservableProperty] private string _totalPerdas;
+    // FiltroMotivo, AgruparPorProduto e TotalPerdas: a declaração completa está em ControleEstoqueViewModel.cs.
+
+    // Os filtros do histórico só recarregam depois que a aba já carregou uma vez.
+    partial void OnPerdaDeChanged(DateTime value)
+    {
+        if (_perdasCarregadas) _ = CarregarPerdasAsync();
+    }
+
+    partial void OnPerdaAteChanged(DateTime value)
+    {
+        if (_perdasCarregadas) _ = CarregarPerdasAsync();
+    }
+
+    partial void OnFiltroMotivoChanged(OpcaoMotivo? value)
+    {
+        if (_perdasCarregadas) _ = CarregarPerdasAsync();
+    }
+
+    partial void OnBuscaPerdasChanged(string value)
+    {
+        if (_perdasCarregadas) _ = CarregarPerdasAsync();
+    }
 
     partial void OnAbaPerdasChanged(bool value)
     {
@@ -79,16 +99,26 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Inventário =====
-    [ObservableProperty] private bool _mostrarEncerrados;
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(TemInventario))] private InventarioResumo _inventarioSelecionado;
-    /// <summary>
-    /// Changing the current stocktake refreshes both InventarioAberto and TemInventario.
-    /// </summary>
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(InventarioAberto))][NotifyPropertyChangedFor(nameof(TemInventario))] private InventarioResumo _inventarioAtual;
-    [ObservableProperty] private FiltroItensInventario _filtroItens = FiltroItensInventario.Todos;
+    // MostrarEncerrados, InventarioSelecionado, InventarioAtual, FiltroItens, RodapeItens e ZerarNaoContados:
+    // a declaração completa está em ControleEstoqueViewModel.cs.
     [ObservableProperty] private string _buscaItens = string.Empty;
-    [ObservableProperty] private string _rodapeItens;
-    [ObservableProperty] private bool _zerarNaoContados;
+
+    partial void OnMostrarEncerradosChanged(bool value)
+    {
+        // Só recarrega depois que a lista de inventários carregou uma vez.
+        if (_inventarioCarregado) _ = CarregarInventariosAsync();
+    }
+
+    partial void OnInventarioSelecionadoChanged(InventarioResumo? value)
+    {
+        // _trocandoSelecao: a seleção feita pelo código não passa pela troca de inventário.
+        if (!_trocandoSelecao) AoSelecionarInventario(value);
+    }
+
+    partial void OnBuscaItensChanged(string value)
+    {
+        if (InventarioAtual != null) _ = CarregarItensAsync();
+    }
 
     partial void OnAbaInventarioChanged(bool value)
     {
@@ -96,11 +126,13 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Contagem (coletor) =====
-    [ObservableProperty] private string _codigoContagem;
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(TemItemContagem))] private ItemInventarioInfo _itemContagem;
-    [ObservableProperty] private string _qtdContagem;
-    [ObservableProperty] private bool _somarContagem;
+    // CodigoContagem, ItemContagem, QtdContagem, SomarContagem, StatusContagem e StatusContagemErro: a
+    // declaração completa está em ControleEstoqueViewModel.cs.
     [ObservableProperty] private bool _leituraRapida = true;
-    [ObservableProperty] private string _statusContagem;
-    [ObservableProperty] private bool _statusContagemErro;
+
+    partial void OnLeituraRapidaChanged(bool value)
+    {
+        // Leitura rápida soma cada leitura; desligá-la deixa SomarContagem como está.
+        if (value) SomarContagem = true;
+    }
 }

@@ -240,7 +240,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(BaixarVencimentoCommand), nameof(AjustarLoteCommand))]
     private LoteInfo? _loteSelecionado;
-    [ObservableProperty] private ResumoControleEstoque _painel = new();
+    [ObservableProperty] private ResumoControleEstoque _painel = new(0, 0, 0, 0);
     [ObservableProperty] private ResumoValidade? _resumo30;
     [ObservableProperty] private string? _rodapeLotes;
     [ObservableProperty] private string? _textoVazioLotes;
@@ -276,10 +276,9 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     [ObservableProperty] private OpcaoLote? _lotePerda;
     [ObservableProperty] private string? _previaPerda;
 
-    [ObservableProperty] private DateTime _perdaDe;
-    [ObservableProperty] private DateTime _perdaAte;
+    // PerdaDe e PerdaAte: a declaração completa (com o período inicial) está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private OpcaoMotivo? _filtroMotivo;
-    [ObservableProperty] private string? _buscaPerdas;
+    // BuscaPerdas: a declaração completa está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private bool _agruparPorProduto;
     [ObservableProperty] private string? _totalPerdas;
 
@@ -287,7 +286,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
 
     [ObservableProperty] private bool _mostrarEncerrados;
 
-    public ObservableCollection<InventarioResumo> Inventarios { get; } = new();
+    // Inventarios: a declaração está em ControleEstoqueViewModel.2.cs.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TemInventario))]
     private InventarioResumo? _inventarioSelecionado;
@@ -299,7 +298,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     private InventarioResumo? _inventarioAtual;
 
     [ObservableProperty] private FiltroItensInventario _filtroItens = FiltroItensInventario.Todos;
-    [ObservableProperty] private string? _buscaItens;
+    // BuscaItens: a declaração completa está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private string? _rodapeItens;
     [ObservableProperty] private bool _zerarNaoContados;
 
@@ -309,7 +308,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     private ItemInventarioInfo? _itemContagem;
     [ObservableProperty] private string? _qtdContagem;
     [ObservableProperty] private bool _somarContagem;
-    [ObservableProperty] private bool _leituraRapida;
+    // LeituraRapida: a declaração completa (ligada de início) está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private string? _statusContagem;
     [ObservableProperty] private bool _statusContagemErro;
 

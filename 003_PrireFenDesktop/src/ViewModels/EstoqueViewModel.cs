@@ -57,7 +57,7 @@ public partial class EstoqueViewModel : PaginaViewModel
         var t = System.Enum.TryParse<TipoMovimento>(tipo, out var parsed)
             ? parsed : TipoMovimento.Entrada;
 
-        if (MovimentoWindow.Abrir(tipo: t)) await CarregarAsync();
+        if (MovimentoWindow.Abrir(null, tipo: t)) await CarregarAsync();
     }
 
     [RelayCommand]

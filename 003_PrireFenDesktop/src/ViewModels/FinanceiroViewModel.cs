@@ -92,8 +92,8 @@ public partial class FinanceiroViewModel : PaginaViewModel
         // All six queries run in one background task. The properties are assigned after the await,
         // on the calling thread.
         var (contas, planos, centros, fornecedores, clientes, neutros) = await Task.Run(() =>
-            (svc.ListarContas(false).Select(c => c.Conta).ToList(), svc.ListarPlanos(ativos: true),
-             svc.ListarCentros(ativos: true), svc.ListarFornecedores(), svc.ListarClientes(),
+            (svc.ListarContas(false).Select(c => c.Conta).ToList(), svc.ListarPlanos(incluirInativos: false),
+             svc.ListarCentros(incluirInativos: false), svc.ListarFornecedores(), svc.ListarClientes(),
              svc.ObterPlanosNeutros()));
         Neutros = neutros;
         ContasAtivas = contas;

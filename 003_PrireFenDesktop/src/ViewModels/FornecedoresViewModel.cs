@@ -28,7 +28,7 @@ public partial class FornecedoresViewModel : PaginaViewModel
     {
         // Inactive suppliers are listed too, so they can still be selected and edited. The query
         // runs off the UI thread, and the collection is only refilled after the await.
-        var lista = await Task.Run(() => _servico.Listar(somenteAtivos: false));
+        var lista = await Task.Run(() => _servico.Listar(incluirInativos: true));
         Itens.Clear();
         foreach (var f in lista) Itens.Add(f);
     });

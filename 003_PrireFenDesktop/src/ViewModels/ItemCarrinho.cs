@@ -58,6 +58,12 @@ public partial class ItemCarrinho : ObservableObject
     /// <summary>Liga a linha ao abastecimento da bomba. <c>null</c> = não veio de bomba nenhuma.</summary>
     public int? AbastecimentoId { get; init; }
 
+    /// <summary>A linha veio de uma comanda ou de um abastecimento: o preço e a quantidade são os de lá.</summary>
+    public bool DaOrigem => PedidoItemId != null || AbastecimentoId != null;
+
+    /// <summary>Etiqueta de rebaixa lida no código; o desconto dela entra no preço da venda.</summary>
+    public int? EtiquetaRebaixaId { get; init; }
+
     /// <summary>Por peso, e a quantidade veio da balança.</summary>
     public bool Pesado { get; init; }
 
@@ -97,7 +103,7 @@ public partial class ItemCarrinho : ObservableObject
 
         // QuantidadeEmbalagem counts packages, e.g. 24 units with a factor of 12 → 2. It is
         // rounded to 4 decimals and stays null when no package was used.
-        var item = new ItemVenda(Produto.Id, Quantidade) { TotalFixo = TotalFixo, CodigoId = Embalagem?.Id, QuantidadeEmbalagem = Embalagem is { } emb ? Math.Round(Quantidade / emb.Fator, 4) : null };
+        var item = new ItemVenda(Produto.Id, Quantidade) { TotalFixo = TotalFixo, CodigoId = Embalagem?.Id, EtiquetaRebaixaId = EtiquetaRebaixaId, QuantidadeEmbalagem = Embalagem is { } emb ? Math.Round(Quantidade / emb.Fator, 4) : null };
         return [item];
     }
 }

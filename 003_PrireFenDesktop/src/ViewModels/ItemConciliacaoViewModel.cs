@@ -51,7 +51,7 @@ public partial class ItemConciliacaoViewModel : ObservableObject
         SituacaoConciliacao.Correspondencia =>
             $"{Item.MovimentoData:dd/MM} · {Item.MovimentoDescricao}",
         SituacaoConciliacao.JaImportado => "Esta linha já foi importada nesta conta",
-        SituacaoConciliacao.AnteriorAoSaldo => "Anterior à data do saldo inicial da conta: o valor já está no saldo inicial",
+        SituacaoConciliacao.AnteriorAoSaldoInicial => "Anterior à data do saldo inicial da conta: o valor já está no saldo inicial",
         _ => "",
     };
 

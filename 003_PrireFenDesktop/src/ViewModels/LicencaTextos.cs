@@ -127,9 +127,9 @@ public static class LicencaTextos
     /// </summary>
     private static string MotivoDoPrazo(SituacaoLicenca s) => s.Motivo switch
     {
-        MotivoBloqueio.PrazoExtraEncerrado when s.CarenciaAte is { } carencia && carencia != s.ValidaAte =>
+        MotivoBloqueio.LicencaVencida when s.CarenciaAte is { } carencia && carencia != s.ValidaAte =>
             $"A licença venceu em {Data(s.ValidaAte)} e o prazo extra terminou em {Data(carencia)}.",
-        MotivoBloqueio.PrazoExtraEncerrado => "A licença venceu em " + Data(s.ValidaAte) + ".",
+        MotivoBloqueio.LicencaVencida => "A licença venceu em " + Data(s.ValidaAte) + ".",
         _ => s.PrazoEncerradoEm is { } p
             ? (s.LojaJaExistia
                 ? "O prazo para ativar a licença terminou em " + Data(p) + "."
@@ -171,9 +171,9 @@ public static class LicencaTextos
         {
             (titulo, texto, tom) = s.Estado switch
             {
-                EstadoLicenca.Valida => ("Licença ativa", "Tudo certo com a licença desta loja.", TomBom),
+                EstadoLicenca.Licenciada => ("Licença ativa", "Tudo certo com a licença desta loja.", TomBom),
 
-                EstadoLicenca.VenceEmBreve => ("Licença ativa",
+                EstadoLicenca.AVencer => ("Licença ativa",
                     $"Sua licença vence {EmDias(s.DiasRestantes.GetValueOrDefault())} ({Data(s.ValidaAte)}). Peça a renovação à Obveria para nada parar.", TomAtencao),
 
                 EstadoLicenca.EmCarencia => ("Licença vencida",
@@ -190,7 +190,7 @@ public static class LicencaTextos
             };
         }
 
-        if (s is not null && s.Estado == EstadoLicenca.Ausente && s.LojaJaExistia && !s.Bloqueada)
+        if (s is not null && s.Estado == EstadoLicenca.Avaliacao && s.LojaJaExistia && !s.Bloqueada)
             botaoObveria = "Enviar código à Obveria";
 
         var avisos = new List<string>();
@@ -217,10 +217,10 @@ public static class LicencaTextos
         // label.
         var suporte = icones.Count == 0 ? "" : "Para o suporte: " + string.Join(" · ", icones) + ".";
 
-        // Contact is requested for every state other than Valida, and also when blocked, when the
+        // Contact is requested for every state other than Licenciada, and also when blocked, when the
         // clock is behind or when the key has a problem.
         return new Painel(titulo, texto, tom, Detalhes(s), avisos, suporte, botaoObveria,
-            PedirContato: s.Estado != EstadoLicenca.Valida || s.Bloqueada
+            PedirContato: s.Estado != EstadoLicenca.Licenciada || s.Bloqueada
                           || s.RelogioAtrasado || s.ProblemaDaChave is not null);
     }
     /// <summary>
@@ -236,22 +236,22 @@ public static class LicencaTextos
             return "Os módulos opcionais desta loja estão bloqueados. Vendas e caixa continuam funcionando.";
 
         if (s.BloqueioPendente)
-            return (s.Motivo == MotivoBloqueio.PrazoExtraEncerrado
+            return (s.Motivo == MotivoBloqueio.LicencaVencida
                        ? "O prazo da licença terminou."
                        : s.LojaJaExistia
                            ? "O prazo para ativar a licença terminou."
                            : "O período de avaliação terminou.") +
                    " Os módulos opcionais serão bloqueados quando os caixas forem fechados.";
 
-        // States not listed here, such as Valida or a trial with more than 7 days left, give null
+        // States not listed here, such as Licenciada or a trial with more than 7 days left, give null
         // and show no banner.
         var texto = s.Estado switch
         {
-            EstadoLicenca.VenceEmBreve => $"Sua licença vence {EmDias(s.DiasRestantes.GetValueOrDefault())} ({Data(s.ValidaAte)}).",
+            EstadoLicenca.AVencer => $"Sua licença vence {EmDias(s.DiasRestantes.GetValueOrDefault())} ({Data(s.ValidaAte)}).",
             EstadoLicenca.EmCarencia => $"Sua licença venceu em {Data(s.ValidaAte)}. Os módulos continuam funcionando até {Data(s.CarenciaAte)}.",
-            EstadoLicenca.Ausente when s.LojaJaExistia =>
+            EstadoLicenca.Avaliacao when s.LojaJaExistia =>
                 $"Ative a licença desta loja até {Data(s.ValidaAte)} ({Faltam(s.DiasRestantes.GetValueOrDefault()).ToLower(Br)}).",
-            EstadoLicenca.Ausente when s.DiasRestantes is <= 7 =>
+            EstadoLicenca.Avaliacao when s.DiasRestantes is <= 7 =>
                 $"O período de avaliação termina {EmDias(s.DiasRestantes.GetValueOrDefault())} ({Data(s.ValidaAte)}).",
             _ => null
         };

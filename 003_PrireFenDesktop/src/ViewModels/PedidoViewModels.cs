@@ -3,7 +3,6 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrireFen.Dados.Servicos;
-using PrireFen.Desktop.Servicos;
 using PrireFen.Dominio;
 
 namespace PrireFen.Desktop.ViewModels;
@@ -95,7 +94,7 @@ public class CartaoComanda
     /// Without an Identificador the order Id is shown.
     /// </summary>
     public string Numero => Pedido.Identificador ?? Pedido.Id.ToString();
-    public bool EhMesa => Pedido.Tipo == TipoPedido.Comanda;
+    public bool EhMesa => Pedido.Tipo == TipoPedido.Mesa;
 
     /// <summary>Valor cobrável desde o início da comanda (o caixa recebe aos poucos).</summary>
     public decimal Total => Pedido.Total;

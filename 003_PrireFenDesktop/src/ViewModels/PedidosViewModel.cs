@@ -308,8 +308,8 @@ public partial class PedidosViewModel : PaginaViewModel
         };
         rel.Colunas.AddRange(new[]
         {
-            new Coluna("Nº", Formato.Numero, 0.6), new Coluna("Tipo", flex: 0.9), new Coluna("Identificação", flex: 1.4),
-            new Coluna("Cliente", flex: 1.6), new Coluna("Status", flex: 1.1), new Coluna("Entregador", flex: 1.1),
+            new Coluna("Nº", Formato.Inteiro, 0.6), new Coluna("Tipo", Peso: 0.9), new Coluna("Identificação", Peso: 1.4),
+            new Coluna("Cliente", Peso: 1.6), new Coluna("Status", Peso: 1.1), new Coluna("Entregador", Peso: 1.1),
             new Coluna("Aberto em", Formato.DataHora, 1.2), new Coluna("Total", Formato.Moeda, 1)
         });
         foreach (var p in lista) rel.Linhas.Add(new object[]
@@ -376,6 +376,9 @@ public partial class PedidosViewModel : PaginaViewModel
     // o próximo estado do fluxo
     public string ProximoTexto => Atual != null && PedidoServico.ProximoStatus(Atual) is { } prox
         ? PedidoTexto.Status(prox) + " →" : "";
+    public bool TemProximo => Atual != null && PedidoServico.ProximoStatus(Atual) != null;
+    // já pago no caixa, com itens ainda no preparo: só avança pelas etapas dos itens
+    public bool AtualPagoEmAndamento => Atual != null && PedidoServico.EtapaPago(Atual) != null;
     public bool TemDadosEntrega => !string.IsNullOrWhiteSpace(AtualEntrega);
     public string AtualEntrega => Atual == null ? "" : string.Join("\n", new[]
     {
@@ -503,8 +506,8 @@ public partial class PedidosViewModel : PaginaViewModel
         {
             prod = etiqueta.Produto;
             // A label carries its own quantity. Any typed quantity is ignored here, and the raw
-            // text is kept as CodigoLido.
-            novo = new ItemPedidoNovo(prod.Id, etiqueta.Quantidade, obs, CodigoLido: busca);
+            // text is kept as Etiqueta.
+            novo = new ItemPedidoNovo(prod.Id, etiqueta.Quantidade, obs, Etiqueta: busca);
         }
         else
         {
@@ -615,7 +618,7 @@ public partial class PedidosViewModel : PaginaViewModel
         if (marcados.Count == 0 && ItemSelecionado is { Cancelado: false } sel) marcados.Add(sel);
         if (marcados.Count == 0) { Dialogo.Info("Selecione na lista os itens que vão para outra comanda/mesa (Ctrl+clique marca vários)."); return; }
         var destino = PedidosDestinoWindow.Escolher($"Transferir {marcados.Count} item(ns) de {PedidoTexto.Rotulo(p)}",
-            "Escolha a comanda/mesa de destino ou digite um número novo (ela será aberta).", p.Id);
+            "Escolha a comanda/mesa de destino ou digite um número novo (ela será aberta).", p.Id, permitirNova: true);
         if (destino == null) return;
         await ExecutarAsync(async () =>
         {
@@ -641,8 +644,8 @@ public partial class PedidosViewModel : PaginaViewModel
     {
         if (Atual is not { } p || !AtualEhComanda) return;
         var destino = PedidosDestinoWindow.Escolher($"Juntar {PedidoTexto.Rotulo(p)}",
-            "Todos os itens desta comanda/mesa passam para a escolhida abaixo, e esta será encerrada.", p.Id, incluirNovo: false);
-        // incluirNovo: false, so only an existing order can be the target; without a PedidoId
+            "Todos os itens desta comanda/mesa passam para a escolhida abaixo, e esta será encerrada.", p.Id, permitirNova: false);
+        // permitirNova: false, so only an existing order can be the target; without a PedidoId
         // nothing happens.
         if (destino?.PedidoId is not { } did) return;
         await ExecutarAsync(async () =>

@@ -33,6 +33,14 @@ public partial class LinhaAbastecimento : ObservableObject
 /// <summary>Opção do filtro de status do abastecimento.</summary>
 public record OpcaoStatusAbastecimento(string Nome, StatusAbastecimento? Status)
 {
+    /// <summary>Opções do filtro; a primeira (todos os status) é a inicial.</summary>
+    public static IReadOnlyList<OpcaoStatusAbastecimento> Todos { get; } =
+    [
+        new("Todos", null),
+        .. new[] { StatusAbastecimento.Pendente, StatusAbastecimento.Finalizado, StatusAbastecimento.Afericao, StatusAbastecimento.Cancelado }
+            .Select(s => new OpcaoStatusAbastecimento(PostoServico.StatusTexto(s), s))
+    ];
+
     /// <summary>
     /// Overrides the record's generated ToString so lists show only Nome.
     /// </summary>
@@ -42,5 +50,10 @@ public record OpcaoStatusAbastecimento(string Nome, StatusAbastecimento? Status)
 /// <summary>Opção de momento da medição do abastecimento.</summary>
 public record OpcaoMomentoMedicao(string Nome, MomentoMedicao Momento)
 {
+    /// <summary>Abertura, fechamento e avulsa, nessa ordem (a sugestão do momento conta com ela).</summary>
+    public static IReadOnlyList<OpcaoMomentoMedicao> Todos { get; } =
+        [.. new[] { MomentoMedicao.Abertura, MomentoMedicao.Fechamento, MomentoMedicao.Avulsa }
+            .Select(m => new OpcaoMomentoMedicao(PostoServico.MomentoTexto(m), m))];
+
     public override string ToString() => Nome;
 }

@@ -185,7 +185,7 @@ public partial class PostoViewModel : PaginaViewModel
     {
         var linha = $"Nº {a.Id} · bico {a.BicoNumero} · {a.Combustivel} · {a.Litros:N3} L · R$ {a.Total:N2}";
         var motivo = PromptWindow.Pedir("Cancelar abastecimento", linha + "\n\nUse apenas para registro digitado errado. Se for o último do bico, o encerrante volta.",
-            rotulo: "MOTIVO DO CANCELAMENTO")?.Item2;
+            null, "MOTIVO DO CANCELAMENTO")?.Item2;
         // A null result means the prompt was dismissed, and nothing is cancelled.
         if (motivo is null) return;
         var sup = Autorizacao.SolicitarPermissao(new PermissaoChave("posto.cancelar_abastecimento"), "Cancelar abastecimento", linha);
@@ -205,7 +205,8 @@ public partial class PostoViewModel : PaginaViewModel
     Task ConverterAfericao(LinhaAbastecimento? l) => ExecutarAsync(async () =>
     {
         if (l == null) return;
-        await Task.Run(() => _s.ConverterEmAfericao(l.Dados.Id));
+        var uid = Sessao.UsuarioId;
+        await Task.Run(() => _s.ConverterEmAfericao(l.Dados.Id, uid));
         Dialogo.Info("Convertido em aferição — o abastecimento deixou de ser cobrável.");
         await CarregarBicosEClientesAsync(recarregarClientes: false);
         await CarregarAbastecimentosAsync();
@@ -240,8 +241,8 @@ public partial class PostoViewModel : PaginaViewModel
         if (Historico.Count == 0) throw new RegraNegocioException("Busque os abastecimentos antes de exportar.");
         var rel = new Relatorio { Titulo = "Abastecimentos", Periodo = $"{HistoricoDe:dd/MM/yyyy} a {HistoricoAte:dd/MM/yyyy}" };
         // The column order must match the value order of each row added below.
-        rel.Colunas.AddRange([new Coluna("Nº", Formato.Inteiro), new Coluna("Data/hora", Formato.DataHora), new Coluna("Bico", Formato.Inteiro), new Coluna("Combustível", largura: 2),
-            new Coluna("Litros", Formato.Quantidade), new Coluna("Preço", Formato.Quantidade), new Coluna("Total", Formato.Dinheiro),
+        rel.Colunas.AddRange([new Coluna("Nº", Formato.Inteiro), new Coluna("Data/hora", Formato.DataHora), new Coluna("Bico", Formato.Inteiro), new Coluna("Combustível", Peso: 2),
+            new Coluna("Litros", Formato.Quantidade), new Coluna("Preço", Formato.Quantidade), new Coluna("Total", Formato.Moeda),
             new Coluna("Enc. inicial", Formato.Quantidade), new Coluna("Enc. final", Formato.Quantidade), new Coluna("Situação"), new Coluna("Frentista"),
             new Coluna("Placa"), new Coluna("Cliente"), new Coluna("Venda", Formato.Inteiro)]);
         foreach (var a in Historico)

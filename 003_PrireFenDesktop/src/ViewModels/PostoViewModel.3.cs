@@ -206,7 +206,7 @@ public partial class PostoViewModel : PaginaViewModel
     public ObservableCollection<Bico> BicosCad { get; } = [];
     public ObservableCollection<HistoricoPreco> HistoricoPrecos { get; } = [];
 
-    public IReadOnlyList<CombustivelModelo> Modelos { get; } = CombustivelModelo.Todos;
+    public IReadOnlyList<CombustivelModelo> Modelos { get; } = PostoServico.Modelos;
 
     private async Task CarregarCadastrosAsync()
     {
@@ -343,4 +343,76 @@ public partial class PostoViewModel : PaginaViewModel
         BicoAtivo = true;
         OnPropertyChanged(nameof(TituloBico));
     }
+
+    [RelayCommand]
+    private Task SalvarBico() => ExecutarAsync(async () =>
+    {
+        Sessao.ExigirGestao();
+        if (!int.TryParse(BicoNumero.Trim(), out var numero) || numero <= 0)
+            throw new RegraNegocioException("Número do bico inválido.");
+        int? bomba = null;
+        if (!string.IsNullOrWhiteSpace(BicoBomba))
+        {
+            if (!int.TryParse(BicoBomba.Trim(), out var nb) || nb <= 0)
+                throw new RegraNegocioException("Número da bomba inválido.");
+            bomba = nb;
+        }
+        var tanque = BicoTanque ?? throw new RegraNegocioException("Escolha o tanque do bico.");
+        decimal encerrante = 0;
+        // The starting meter reading is only taken for a new nozzle (Id 0). Existing nozzles send
+        // 0 here, and their reading is changed through AjustarEncerrante.
+        if (BicoEdicaoId == 0)
+        {
+            if (string.IsNullOrWhiteSpace(BicoEncerrante))
+                throw new RegraNegocioException("Informe o encerrante inicial (totalizador da bomba).");
+            encerrante = Numero.Ler(BicoEncerrante, "Encerrante inicial");
+        }
+
+        var dados = new Bico
+        {
+            Id = BicoEdicaoId, Numero = numero, Bomba = bomba, TanqueId = tanque.Id,
+            EncerranteAtual = encerrante, Ativo = BicoAtivo
+        };
+        // Values are copied to locals so the background task doesn't read view-model properties.
+        var uid = Sessao.UsuarioId;
+        var bico = await Task.Run(() => _s.SalvarBico(dados, uid));
+        // Reloading replaces the list items, so the saved nozzle is selected again by Id.
+        await CarregarCadastrosAsync();
+        BicoCadSelecionado = BicosCad.FirstOrDefault(x => x.Id == bico.Id);
+        await CarregarBicosEClientesAsync(false);
+    });
+
+    [RelayCommand]
+    private Task ExcluirBico() => ExecutarAsync(async () =>
+    {
+        Sessao.ExigirGestao();
+        if (BicoEdicaoId == 0) throw new RegraNegocioException("Selecione o bico.");
+        if (!Dialogo.Confirmar($"Excluir o bico {BicoNumero}?")) return;
+        var id = BicoEdicaoId;
+        var uid = Sessao.UsuarioId;
+        await Task.Run(() => _s.ExcluirBico(id, uid));
+        // Clears the edit Id so the form no longer refers to the deleted nozzle.
+        BicoEdicaoId = 0;
+        await CarregarCadastrosAsync();
+        await CarregarBicosEClientesAsync(false);
+    });
+
+    [RelayCommand]
+    private Task AjustarEncerrante() => ExecutarAsync(async () =>
+    {
+        // Adjusting the meter needs administrator rights, not just management rights.
+        Sessao.ExigirAdministrador();
+        if (BicoEdicaoId == 0) throw new RegraNegocioException("Selecione o bico.");
+        var r = Views.PromptWindow.Pedir($"Ajustar encerrante",
+                $"Bico {BicoNumero} · encerrante atual {BicoEncerrante}. Use após troca ou manutenção do totalizador da bomba.",
+                "NOVO ENCERRANTE", "MOTIVO");
+        // Cancelling or leaving the new value empty ends the command without an error.
+        if (r is not { Valor: { } novo }) return;
+        if (string.IsNullOrWhiteSpace(r.Value.Texto)) throw new RegraNegocioException("Informe o motivo do ajuste.");
+        var id = BicoEdicaoId; var uid = Sessao.UsuarioId; var motivo = r.Value.Texto!;
+        await Task.Run(() => _s.AjustarEncerrante(id, novo, motivo, uid));
+        await CarregarCadastrosAsync();
+        BicoCadSelecionado = BicosCad.FirstOrDefault(x => x.Id == id);
+        await CarregarBicosEClientesAsync(false);
+    });
 }

@@ -7,7 +7,7 @@ namespace PrireFen.Desktop.ViewModels;
 /// <summary>Abastecimento de veículo: bicos, tanques, LMC e cadastros do posto.</summary>
 public partial class PostoViewModel : PaginaViewModel
 {
-    [ObservableProperty] private bool _bicoAtivo;
+    // _bicoAtivo: a declaração completa está em PostoViewModel.cs.
 
     /// <summary>Cliente que representa a venda sem cliente identificado.</summary>
     private static readonly Cliente SemCliente = new() { Id = 0, Nome = "(sem cliente)" };

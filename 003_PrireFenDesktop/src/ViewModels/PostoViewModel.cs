@@ -219,7 +219,7 @@ public partial class PostoViewModel : PaginaViewModel
         // Users without manager rights are moved back to Pista before loading, so LMC or Cadastros
         // data is never loaded for them.
         if (!Sessao.PodeGerenciar && (AbaLmc || AbaCadastros)) AbaPista = true;
-        await CarregarBicosEClientesAsync(silencioso: true);
+        await CarregarBicosEClientesAsync(recarregarClientes: true);
         await CarregarAbaAsync();
     });
 
@@ -230,7 +230,7 @@ public partial class PostoViewModel : PaginaViewModel
         : CarregarPistaAsync();
 
     [RelayCommand] private void LancarAbastecimento() { AbaAbastecimentos = true; FocarQuantia?.Invoke(); }
-    [RelayCommand] private Task Atualizar() => ExecutarAsync(async () => { await CarregarBicosEClientesAsync(silencioso: true); await CarregarAbaAsync(); });
+    [RelayCommand] private Task Atualizar() => ExecutarAsync(async () => { await CarregarBicosEClientesAsync(recarregarClientes: true); await CarregarAbaAsync(); });
 
     /// <summary>Recarrega sem o caixa ocupado e sem avisar em pop-up.</summary>
     public async Task AtualizarSilenciosoAsync()
@@ -241,7 +241,7 @@ public partial class PostoViewModel : PaginaViewModel
         try
         {
             if (AbaPista) { await CarregarPistaAsync(); return; }
-            await CarregarBicosEClientesAsync(silencioso: false);
+            await CarregarBicosEClientesAsync(recarregarClientes: false);
             await CarregarPendentesAsync();
         }
         catch { /* falha silenciosa: a próxima atualização tenta de novo */ }
@@ -273,10 +273,9 @@ public partial class PostoViewModel : PaginaViewModel
     private Task CobrarDoBico(BicoPainel? card) => ExecutarAsync(async () =>
     {
         if (card is null || card.Venda is null) return;
-        var confirma = Dialogo.Pergunta(
-            $"Cobrar o abastecimento já feito no Bico {card.Bico.Numero}?\n\n{card.Venda.Quantidade:HH:mm} · {card.Produto}");
-        // A null answer from the dialog is treated as a refusal.
-        if (confirma is null || confirma.Value is false) return;
+        var confirma = Dialogo.Confirmar(
+            $"Cobrar o abastecimento já feito no Bico {card.Bico.Numero}?\n\n{card.Venda.CriadoEm.ToLocalTime():HH:mm} · {card.Combustivel}");
+        if (!confirma) return;
         await Task.Run(() => _s.Conferir(card.Venda.Id));
         Notificar("Abastecimento marcado como vendido.");
         // Reloads the panel so the card no longer offers a sale that has already been charged.

@@ -117,7 +117,7 @@ public partial class ProdutosViewModel : PaginaViewModel
     [RelayCommand]
     private async Task Novo()
     {
-        if (ProdutoWindow.Abrir()) await CarregarAsync();
+        if (ProdutoWindow.Abrir(null)) await CarregarAsync();
     }
 
     [RelayCommand(CanExecute = nameof(TemSelecionado))]

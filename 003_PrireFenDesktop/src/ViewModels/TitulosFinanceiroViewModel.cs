@@ -22,11 +22,11 @@ public partial class TitulosFinanceiroViewModel : AbaFinanceiroViewModel
         Situacoes =
         [
             new OpcaoSituacao("Em aberto", SituacaoFiltroTitulo.EmAberto),
-            new OpcaoSituacao("Só abertos (sem baixa)", SituacaoFiltroTitulo.SoAbertos),
-            new OpcaoSituacao("Parciais", SituacaoFiltroTitulo.Parciais),
+            new OpcaoSituacao("Só abertos (sem baixa)", SituacaoFiltroTitulo.Aberto),
+            new OpcaoSituacao("Parciais", SituacaoFiltroTitulo.Parcial),
             new OpcaoSituacao(tipo == TipoTitulo.Pagar ? "Pagos" : "Recebidos",
-                SituacaoFiltroTitulo.Quitados),
-            new OpcaoSituacao("Cancelados", SituacaoFiltroTitulo.Cancelados),
+                SituacaoFiltroTitulo.Pago),
+            new OpcaoSituacao("Cancelados", SituacaoFiltroTitulo.Cancelado),
             new OpcaoSituacao("Todos", SituacaoFiltroTitulo.Todos),
         ];
         // The first option is the default, and the quick-period and clear actions reset to index

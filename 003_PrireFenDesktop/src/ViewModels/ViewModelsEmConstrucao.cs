@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 using PrireFen.Dados;
 using PrireFen.Desktop.Views;
-using PrireFen.Dominio.Entidades;
-using PrireFen.Dominio.Interfaces;
 // Páginas que AINDA não estão prontas: mostram o aviso de "em construção"
 // em vez de fingir que funcionam com dado de mentira.
 

@@ -47,7 +47,7 @@ public partial class AvisoBancoWindow : Window
     }
 
     /// <summary>
-    /// Idempotente por estado: chegando Disponivel, fecha; nos demais estados, abre
+    /// Idempotente por estado: chegando Normal, fecha; nos demais estados, abre
     /// (ou reaproveita a janela já aberta).
     /// </summary>
     internal static void Aplicar()
@@ -55,7 +55,7 @@ public partial class AvisoBancoWindow : Window
         var estado = VigiaBanco.Estado;
         var texto = VigiaBanco.Texto;
 
-        if (estado == EstadoBanco.Disponivel)
+        if (estado == EstadoBanco.Normal)
         {
             if (_aberta is { } w)
             {
@@ -117,7 +117,7 @@ public partial class AvisoBancoWindow : Window
 
     private async void Preencher(EstadoBanco estado, string texto)
     {
-        var ficar = estado == EstadoBanco.InicializarAoLiberar;
+        var ficar = estado == EstadoBanco.ProgramaAntigo;
         // After a staff login, the caixa text and close button are shown even with a totem on
         // screen.
         var emTotem = EmTotem() && !_liberado;
@@ -131,7 +131,7 @@ public partial class AvisoBancoWindow : Window
         BotaoFechar.Visibility = emTotem ? Visibility.Collapsed : Visibility.Visible;
         if (emTotem) BotaoAtualizar.Visibility = Visibility.Collapsed;
         AjustarAltura();
-        // The update offer appears only in InicializarAoLiberar and only outside totem mode.
+        // The update offer appears only in ProgramaAntigo and only outside totem mode.
         if (!ficar || emTotem) return;
 
         // Oferece instalar a nova versão na hora, quando houver.

@@ -3,13 +3,12 @@ namespace PrireFen.Desktop.Views;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Dados.Repositorios;
 using Dominio;
 
 public partial class CaixaView : UserControl
 {
     /// <summary>
-    /// Only loads the XAML; LateralConteudo starts as an empty panel.
+    /// Only loads the XAML; everything on the page is bound to CaixaViewModel.
     /// </summary>
     public CaixaView()
     {

@@ -2,7 +2,6 @@ namespace PrireFen.Desktop.Views;
 
 using System.Windows;
 using System.Windows.Controls;
-using Dados.Repositorios;
 using Dominio;
 
 public partial class CategoriasView : UserControl

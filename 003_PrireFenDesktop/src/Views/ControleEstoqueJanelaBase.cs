@@ -124,7 +124,7 @@ public abstract class ControleEstoqueJanelaBase : Window
         if (string.IsNullOrWhiteSpace(texto)) return null;
         IReadOnlyList<Produto> lista = Array.Empty<Produto>();
 
-        bool ok = Dialogo.Tentar(() => lista = LocalizadorProduto.Localizar(texto, UsoLeitura.Consulta, 50).Lista);
+        bool ok = Dialogo.Tentar(() => lista = LocalizadorProduto.Localizar(texto, UsoLeitura.Estoque, 50).Lista);
         if (!ok) return null;
         if (lista.Count == 0)
             Dialogo.Info("Nenhum produto encontrado.");

@@ -21,7 +21,7 @@ public class DispositivoTokenWindow : Window
 
     /// <summary>URL de POST do evento e onde ela deve ser chamada. O acionamento passa pelo
     /// servidor HTTP do PrireFen (/api/dispositivos).</summary>
-    public static (string url, string nota) UrlEvento(int id)
+    public static (string Url, string Nota) UrlEvento(int id)
     {
         var caminho = $"/api/dispositivos/{id}/evento";
 

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PrireFen.Dados.Comuns;
 using PrireFen.Dados.Servicos;
 using PrireFen.Desktop.Perifericos;
 using PrireFen.Dominio;
@@ -337,6 +336,19 @@ public partial class DispositivoWindow : Window
 
     ConexaoDispositivo ConexaoAtual
         => (Conexao.SelectedItem as Opcao<ConexaoDispositivo>)?.Valor ?? ConexaoDispositivo.Nenhuma;
+
+    /// <summary>
+    /// Conexões aceitas para o tipo, nas regras do cadastro (DispositivoServico): só sensor, leitor e outro
+    /// ficam sem conexão; balança só por serial ou TCP; sensor não usa a fila de impressão.
+    /// </summary>
+    static IEnumerable<ConexaoDispositivo> ConexoesPara(TipoDispositivo tipo) => tipo switch
+    {
+        TipoDispositivo.Balanca => [ConexaoDispositivo.Serial, ConexaoDispositivo.Tcp],
+        TipoDispositivo.Sensor => [ConexaoDispositivo.Nenhuma, ConexaoDispositivo.TcpHttp, ConexaoDispositivo.Tcp, ConexaoDispositivo.Serial],
+        TipoDispositivo.Leitor or TipoDispositivo.Outro =>
+            [ConexaoDispositivo.Nenhuma, ConexaoDispositivo.TcpHttp, ConexaoDispositivo.Tcp, ConexaoDispositivo.Serial, ConexaoDispositivo.Impressora],
+        _ => [ConexaoDispositivo.TcpHttp, ConexaoDispositivo.Tcp, ConexaoDispositivo.Serial, ConexaoDispositivo.Impressora],
+    };
 
     /// <summary>Conexões que fazem sentido em cada tipo; mantém a desejada se ela estiver entre elas.</summary>
     void PreencherConexoes(TipoDispositivo tipo, ConexaoDispositivo desejada)

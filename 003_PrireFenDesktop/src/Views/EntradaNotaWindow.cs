@@ -83,7 +83,7 @@ public class EntradaNotaWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
 
-        var fornecedores = new FornecedorServico().Listar(somenteAtivos: false);
+        var fornecedores = new FornecedorServico().Listar(incluirInativos: true);
         // This placeholder with Id 0 is preselected, so the supplier is optional.
         fornecedores.Insert(0, new Fornecedor { Id = 0, Nome = "(sem fornecedor)" });
         _fornecedor.ItemsSource = fornecedores;
@@ -407,7 +407,7 @@ public class EntradaNotaWindow : Window
         }
         Dialogo.Tentar(() =>
         {
-            var localizacao = LocalizadorProduto.Localizar(texto, UsoLeitura.Pesquisa, limite: 50);
+            var localizacao = LocalizadorProduto.Localizar(texto, UsoLeitura.Estoque, limite: 50);
             Produto? p = localizacao.Lista.Count switch
             {
                 0 => throw new RegraNegocioException($"Nenhum produto encontrado para \"{texto}\". Cadastre-o primeiro em Produtos."),
@@ -420,7 +420,7 @@ public class EntradaNotaWindow : Window
             // When the scanned code itself carries a quantity (quantity barcode or scale label),
             // it is multiplied by the typed prefix and rounded to 3 decimals. For example, "2*"
             // with a label of 0.750 gives 1.5.
-            if (localizacao.Leitura.Tipo is TipoLeitura.ProdutoComQuantidade or TipoLeitura.Balanca)
+            if (localizacao.Leitura.Tipo is TipoLeitura.Embalagem or TipoLeitura.BalancaPeso or TipoLeitura.BalancaPreco)
                 qtd = Math.Round(qtd * localizacao.Leitura.Quantidade, 3);
             // Scanning a product already in the grid adds to that line's quantity. The line's
             // existing cost, lot and expiry are kept.

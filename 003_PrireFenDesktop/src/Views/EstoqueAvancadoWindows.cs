@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using PrireFen.Dados.Servicos;
-using PrireFen.Desktop.Comum;
 using PrireFen.Dominio;
 
 namespace PrireFen.Desktop.Views;
@@ -159,7 +158,7 @@ public sealed class ControleEstoqueDepositoWindow : ControleEstoqueJanelaBase
     private (string Nome, bool Ativo)? _resultado;
 
     /// <summary>Mostra a janela; retorna o nome/ativo informados, ou null se cancelada.</summary>
-    public static (string Nome, bool Ativo)? Pedir(string titulo, string nome, bool ativo, bool padrao)
+    public static (string Nome, bool Ativo)? Pedir(string titulo, string nome = "", bool ativo = true, bool padrao = false)
     {
         var janela = new ControleEstoqueDepositoWindow(titulo, nome, ativo, padrao);
         janela.ShowDialog();

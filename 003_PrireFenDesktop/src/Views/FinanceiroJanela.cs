@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using PrireFen.Dados.Servicos;
+using PrireFen.Dominio;
 
 namespace PrireFen.Desktop.Views;
 
@@ -12,11 +14,11 @@ public abstract class FinanceiroJanela : Window
     private readonly Button _ok;
     private bool _ocupado;
 
-    protected FinanceiroJanela(string titulo, string subtitulo, string textoOk, double largura = 540)
+    protected FinanceiroJanela(string titulo, string subtitulo, string textoOk, double comprimento = 540)
     {
         Style = (Style)FindResource("JanelaBase");
         Background = (Brush)FindResource("Cartao");
-        Title = titulo; Width = largura; SizeToContent = SizeToContent.Height;
+        Title = titulo; Width = comprimento; SizeToContent = SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize; ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // The dialog is owned by the window that is active, so CenterOwner places it over that
@@ -155,6 +157,16 @@ public abstract class FinanceiroJanela : Window
         // nothing is.
         return Combo(itens, itens.FirstOrDefault(i => EqualityComparer<T>.Default.Equals(i.Valor, selecionado)) ?? itens.FirstOrDefault());
     }
+
+    /// <summary>Combo com todos os valores do enum pelo nome legível, começando em <paramref name="selecionado"/>.</summary>
+    protected static ComboBox Enum<T>(T selecionado) where T : struct, System.Enum =>
+        ComboEnum(System.Enum.GetValues<T>(), selecionado, v => v switch
+        {
+            NaturezaConta n => FinanceiroTextos.Natureza(n),
+            GrupoDre g => FinanceiroTextos.Grupo(g),
+            TipoContaFinanceira c => FinanceiroTextos.TipoConta(c),
+            _ => v.ToString()
+        });
 
     /// <summary>
     /// The default is returned when nothing is selected or when the "(nenhum)" entry is selected.

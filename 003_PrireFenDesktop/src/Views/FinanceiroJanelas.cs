@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using PrireFen.Dados;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 
@@ -38,6 +39,134 @@ public partial class FinanceiroTituloWindow : FinanceiroJanela
         IReadOnlyList<PlanoConta> planos, IReadOnlyList<CentroCusto> centros,
         IReadOnlyList<Fornecedor> fornecedores, IReadOnlyList<Cliente> clientes)
         => new FinanceiroTituloWindow(tipo, editar, planos, centros, fornecedores, clientes).Mostrar();
+
+    private FinanceiroTituloWindow(TipoTitulo tipo, TituloLinha? editar,
+        IReadOnlyList<PlanoConta> planos, IReadOnlyList<CentroCusto> centros,
+        IReadOnlyList<Fornecedor> fornecedores, IReadOnlyList<Cliente> clientes)
+        : base(editar is null
+                ? (tipo == TipoTitulo.Pagar ? "Nova conta a pagar" : "Nova conta a receber")
+                : (tipo == TipoTitulo.Pagar ? "Editar conta a pagar" : "Editar conta a receber"),
+            editar is null
+                ? "Em mais de uma parcela, cada parcela vira um título com o próprio vencimento."
+                : $"Parcela {editar.ParcelaTexto} · {editar.Situacao}. Forma de pagamento e conta ficam na baixa.",
+            editar is null ? "Lançar" : "Salvar", comprimento: 640)
+    {
+        _tipo = tipo;
+        _editar = editar;
+        var pagar = tipo == TipoTitulo.Pagar;
+
+        _descricao = Texto(150, editar?.Descricao);
+        _documento = Texto(60, editar?.Documento);
+
+        // Caixa editável: escolhe do cadastro ou digita um nome livre.
+        _pessoa = new ComboBox
+        {
+            IsEditable = true, MaxDropDownHeight = 360, DisplayMemberPath = "Nome",
+            ItemsSource = pagar ? fornecedores : clientes
+        };
+        object? pessoaCadastro = editar is null ? null
+            : pagar ? fornecedores.FirstOrDefault(f => f.Id == editar.FornecedorId)
+                    : clientes.FirstOrDefault(c => c.Id == editar.ClienteId);
+        if (pessoaCadastro is not null) _pessoa.SelectedItem = pessoaCadastro;
+        else _pessoa.Text = editar?.Pessoa ?? "";
+        _pessoaInicial = (editar?.Pessoa ?? "").Trim();
+
+        // Plano do lado do título (despesa a pagar, receita a receber); o plano atual do título
+        // entra mesmo inativo, para a edição não perder a classificação.
+        var natureza = pagar ? NaturezaConta.Despesa : NaturezaConta.Receita;
+        var listaPlanos = planos.Where(p => p.Ativo && p.Natureza == natureza).ToList();
+        PlanoConta? planoAtual = null;
+        if (editar?.PlanoContaId is int pid)
+        {
+            planoAtual = planos.FirstOrDefault(p => p.Id == pid);
+            if (planoAtual is null)
+            {
+                var partes = (editar.Plano ?? "").Split(' ', 2);
+                planoAtual = new PlanoConta { Id = pid, Codigo = partes[0], Nome = partes.Length > 1 ? partes[1] : "" };
+            }
+            if (!listaPlanos.Contains(planoAtual)) listaPlanos.Insert(0, planoAtual);
+        }
+        var opcoesPlano = ComNenhum(listaPlanos, "(sem classificação)");
+        _plano = Combo(opcoesPlano, (object?)planoAtual ?? opcoesPlano[0]);
+
+        var listaCentros = centros.Where(c => c.Ativo).ToList();
+        CentroCusto? centroAtual = null;
+        if (editar?.CentroCustoId is int cid)
+        {
+            centroAtual = centros.FirstOrDefault(c => c.Id == cid) ?? new CentroCusto { Id = cid, Nome = editar.CentroCusto ?? "" };
+            if (!listaCentros.Contains(centroAtual)) listaCentros.Insert(0, centroAtual);
+        }
+        var opcoesCentro = ComNenhum(listaCentros);
+        _centro = Combo(opcoesCentro, (object?)centroAtual ?? opcoesCentro[0]);
+
+        var hoje = DateOnly.FromDateTime(DateTime.Today);
+        _emissao = Data(editar?.Emissao ?? hoje);
+        _valor = Valor(editar?.Valor);
+        _vencimento = Data(editar?.Vencimento ?? hoje);
+        _parcelas = Texto(3, "1");
+        _intervalo = new ComboBox { ItemsSource = new[] { "Mensal (mesmo dia do mês)", "A cada N dias" }, SelectedIndex = 0 };
+        _dias = Texto(3, "30");
+        _obs = Texto(500, editar?.Observacao);
+        _obs.TextWrapping = TextWrapping.Wrap;
+        _obs.AcceptsReturn = true;
+        _obs.MinHeight = 54;
+
+        // Prévia das parcelas: número, vencimento e valor de cada uma.
+        var linha = new FrameworkElementFactory(typeof(TextBlock));
+        linha.SetValue(TextBlock.MarginProperty, new Thickness(0, 1, 0, 1));
+        linha.SetBinding(TextBlock.TextProperty, new System.Windows.Data.MultiBinding
+        {
+            StringFormat = "{0}ª parcela · {1:dd/MM/yyyy} · {2:C2}",
+            Bindings =
+            {
+                new System.Windows.Data.Binding(nameof(ParcelaPrevista.Numero)),
+                new System.Windows.Data.Binding(nameof(ParcelaPrevista.Vencimento)),
+                new System.Windows.Data.Binding(nameof(ParcelaPrevista.Valor))
+            }
+        });
+        _previa = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = linha } };
+        _previaInfo = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
+        _previaBorda = new Border
+        {
+            Background = (Brush)FindResource("Fundo"), BorderBrush = (Brush)FindResource("Borda"),
+            BorderThickness = new Thickness(1), Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 0, 12),
+            Child = new ScrollViewer { Content = _previa, MaxHeight = 160, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+            Visibility = Visibility.Collapsed
+        };
+        _diasCampo = Campo("INTERVALO (DIAS)", _dias);
+        _diasCampo.Visibility = Visibility.Collapsed;
+        _painelParcelas = new StackPanel();
+        _painelParcelas.Children.Add(Colunas(Campo("Nº DE PARCELAS", _parcelas), Campo("PERIODICIDADE", _intervalo), _diasCampo));
+        _painelParcelas.Children.Add(_previaInfo);
+        _painelParcelas.Children.Add(_previaBorda);
+        if (editar is not null) _painelParcelas.Visibility = Visibility.Collapsed;
+
+        Adicionar(Campo("DESCRIÇÃO *", _descricao));
+        Adicionar(Colunas(Campo(pagar ? "FORNECEDOR / FAVORECIDO" : "CLIENTE", _pessoa), Campo("DOCUMENTO", _documento)));
+        Adicionar(Colunas(Campo("PLANO DE CONTAS", _plano), Campo("CENTRO DE CUSTO", _centro)));
+        Adicionar(Colunas(Campo("EMISSÃO *", _emissao),
+            Campo(editar is null ? "VALOR TOTAL (R\u2060$) *" : "VALOR (R\u2060$) *", _valor),
+            Campo(editar is null ? "1º VENCIMENTO *" : "VENCIMENTO *", _vencimento)));
+        Adicionar(_painelParcelas);
+        Adicionar(Campo("OBSERVAÇÃO", _obs, 4));
+
+        // A prévia só existe no lançamento; na edição o título já tem a sua parcela.
+        if (editar is null)
+        {
+            _valor.TextChanged += (_, _) => AtualizarPrevia();
+            _parcelas.TextChanged += (_, _) => AtualizarPrevia();
+            _dias.TextChanged += (_, _) => AtualizarPrevia();
+            _vencimento.SelectedDateChanged += (_, _) => AtualizarPrevia();
+            _intervalo.SelectionChanged += (_, _) =>
+            {
+                _diasCampo.Visibility = _intervalo.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+                AtualizarPrevia();
+            };
+            AtualizarPrevia();
+        }
+
+        Loaded += (_, _) => _descricao.Focus();
+    }
 
     /// <summary>
     /// Zero unless the day-interval option (index 1) is chosen and the days box parses. A bad or
@@ -176,6 +305,45 @@ public partial class FinanceiroBaixaWindow : FinanceiroJanela
     public static bool Abrir(TituloLinha titulo, IReadOnlyList<ContaFinanceira> contas)
         => new FinanceiroBaixaWindow(titulo, contas).Mostrar();
 
+    private FinanceiroBaixaWindow(TituloLinha titulo, IReadOnlyList<ContaFinanceira> contas)
+        : base(titulo.Tipo == TipoTitulo.Pagar ? "Pagar conta" : "Receber conta",
+            $"{titulo.Descricao} · {titulo.PessoaTexto} · parcela {titulo.ParcelaTexto} · vencimento {titulo.Vencimento:dd/MM/yyyy}",
+            titulo.Tipo == TipoTitulo.Pagar ? "Confirmar pagamento" : "Confirmar recebimento")
+    {
+        // Sem conta não há onde lançar o movimento da baixa.
+        if (contas.Count == 0)
+            throw new RegraNegocioException("Cadastre ao menos uma conta financeira (aba Contas) antes de baixar títulos.");
+        _titulo = titulo;
+        var pagar = titulo.Tipo == TipoTitulo.Pagar;
+
+        _data = Data(DateOnly.FromDateTime(DateTime.Today));
+        _conta = Combo(contas, contas.FirstOrDefault(c => c.Tipo == TipoContaFinanceira.Caixa) ?? contas[0], "Nome");
+        _forma = ComboEnum(FormaPagamentoRegras.QueEntram, FormaPagamento.Pix, FormaPagamentoTexto.Nome);
+        _principal = Valor(titulo.Saldo);
+        _juros = Valor();
+        _desconto = Valor();
+        _obs = Texto(300);
+        _total = new TextBlock { FontWeight = FontWeights.SemiBold, FontSize = 18 };
+        _situacao = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
+
+        var resumo = Colunas(Info("VALOR DO TÍTULO", titulo.Valor), Info(pagar ? "JÁ PAGO" : "JÁ RECEBIDO", titulo.ValorPago),
+            Info("SALDO", titulo.Saldo));
+        resumo.Margin = new Thickness(0, 0, 0, 14);
+        Adicionar(resumo);
+        Adicionar(Colunas(Campo("DATA *", _data), Campo("CONTA *", _conta), Campo("FORMA *", _forma)));
+        Adicionar(Colunas(Campo("VALOR A QUITAR (R\u2060$) *", _principal), Campo("JUROS / MULTA", _juros), Campo("DESCONTO", _desconto)));
+        Adicionar(Campo(pagar ? "TOTAL QUE SAI DA CONTA" : "TOTAL QUE ENTRA NA CONTA", _total, 4));
+        Adicionar(_situacao);
+        Adicionar(Campo("OBSERVAÇÃO", _obs, 4));
+
+        _principal.TextChanged += (_, _) => Atualizar();
+        _juros.TextChanged += (_, _) => Atualizar();
+        _desconto.TextChanged += (_, _) => Atualizar();
+        Atualizar();
+
+        Loaded += (_, _) => { _principal.Focus(); _principal.SelectAll(); };
+    }
+
     private StackPanel Info(string rotulo, decimal valor)
     {
         var painel = new StackPanel();
@@ -256,6 +424,27 @@ public partial class FinanceiroCancelarWindow : FinanceiroJanela
         return janela.Mostrar() ? janela.Cancelados : 0;
     }
 
+    private FinanceiroCancelarWindow(TituloLinha t)
+        : base(t.Tipo == TipoTitulo.Pagar ? "Cancelar conta a pagar" : "Cancelar conta a receber",
+            $"{t.Descricao} · parcela {t.ParcelaTexto} · {t.Valor:C2} · vencimento {t.Vencimento:dd/MM/yyyy}. " +
+            "O título sai das contas em aberto; o histórico fica guardado.",
+            "Confirmar cancelamento", comprimento: 500)
+    {
+        _t = t;
+        _motivo = Texto(300);
+        // Só faz sentido quando o lançamento tem outras parcelas.
+        _demais = new CheckBox
+        {
+            Content = "Cancelar também as demais parcelas em aberto deste lançamento",
+            Visibility = t.TotalParcelas > 1 && t.Grupo is not null ? Visibility.Visible : Visibility.Collapsed
+        };
+
+        Adicionar(Campo("MOTIVO *", _motivo));
+        Adicionar(_demais);
+
+        Loaded += AoCarregar;
+    }
+
     protected override async Task SalvarAsync()
     {
         var motivo = _motivo.Text;
@@ -289,6 +478,29 @@ public partial class FinanceiroContaWindow : FinanceiroJanela
     private readonly CheckBox _ativa;
 
     public static bool Abrir(ContaFinanceira? editar) => new FinanceiroContaWindow(editar).Mostrar();
+
+    private FinanceiroContaWindow(ContaFinanceira? editar)
+        : base(editar is null ? "Nova conta financeira" : "Editar conta financeira",
+            "Onde o dinheiro da empresa fica: caixa, conta no banco, poupança, cartão ou cofre.", "Salvar")
+    {
+        _editar = editar;
+        _nome = Texto(80, editar?.Nome);
+        _tipo = Enum(editar?.Tipo ?? TipoContaFinanceira.ContaCorrente);
+        _banco = Texto(60, editar?.Banco);
+        _agencia = Texto(10, editar?.Agencia);
+        _numero = Texto(20, editar?.Numero);
+        _saldo = Valor(editar?.SaldoInicial);
+        _dataSaldo = Data(editar?.DataSaldoInicial ?? DateOnly.FromDateTime(DateTime.Today));
+        _ativa = new CheckBox { Content = "Ativa", IsChecked = editar?.Ativo ?? true, Margin = new Thickness(0, 4, 0, 0) };
+
+        Adicionar(Colunas(Campo("NOME *", _nome), Campo("TIPO *", _tipo)));
+        Adicionar(Colunas(Campo("BANCO", _banco), Campo("AGÊNCIA", _agencia), Campo("NÚMERO DA CONTA", _numero)));
+        Adicionar(Colunas(Campo("SALDO INICIAL (R\u2060$)", _saldo), Campo("DATA DO SALDO INICIAL *", _dataSaldo)));
+        Adicionar(Nota("O saldo inicial é o que havia na conta no começo dessa data. Lançamentos anteriores a ela não somam no saldo."));
+        Adicionar(_ativa);
+
+        Loaded += AoCarregar;
+    }
 
     protected override async Task SalvarAsync()
     {

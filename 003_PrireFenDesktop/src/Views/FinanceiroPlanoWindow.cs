@@ -43,16 +43,16 @@ public class FinanceiroPlanoWindow : FinanceiroJanela
         {
             _codigo.Text = editar.Codigo;
             _nome.Text = editar.Nome;
-            _natureza.SelectedItem = editar.Natureza;
-            _grupo.SelectedItem = editar.GrupoDre;
+            SelecionarEnum(_natureza, editar.Natureza);
+            SelecionarEnum(_grupo, editar.GrupoDre);
             _ativa.IsChecked = editar.Ativo;
         }
         else
         {
             _codigo.Text = codigoSugerido ?? "";
             _nome.Text = "";
-            _natureza.SelectedItem = NaturezaConta.Despesa;
-            _grupo.SelectedItem = GrupoDre.DespesaOperacional;
+            SelecionarEnum(_natureza, NaturezaConta.Despesa);
+            SelecionarEnum(_grupo, GrupoDre.DespesaOperacional);
             _ativa.IsChecked = true;
         }
 

@@ -43,7 +43,7 @@ public partial class LoginWindow : Window
         {
             // Read on the UI thread before moving to the background.
             string login = Login.Text, senha = SenhaLogin.Password;
-            Sessao.Usuario = await Task.Run(() => _usuarios.Autenticar(login, senha));
+            Sessao.Usuario = await Task.Run(() => _usuarios.Autenticar(login, senha, false));
             DialogResult = true;
         }
         catch (RegraNegocioException ex)

@@ -150,9 +150,9 @@ public partial class PdvAutorizacaoWindow : Window
             // Everything the service needs is read on the UI thread before the work moves off it.
             var acao = _acao;
             var detalhes = _detalhes;
-            var solicitante = Sessao.Id;
+            var solicitante = Sessao.Usuario?.Id;
             var terminal = Sessao.Terminal;
-            var permissao = _permissao.Valor();
+            var permissao = _permissao.Valor;
             supervisor = await Task.Run<Usuario?>(() => porCracha
                 ? new AutorizacaoServico().AutorizarPorCracha(cracha, acao, detalhes, solicitante, terminal, permissao)
                 : new AutorizacaoServico().AutorizarPorSenha(login, senha, acao, detalhes, solicitante, terminal, permissao));

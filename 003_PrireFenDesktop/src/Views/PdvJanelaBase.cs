@@ -59,16 +59,16 @@ public abstract class PdvJanelaBase : Window
     /// <summary>
     /// cancelar makes Esc press this button. A primary button is at least 120 wide.
     /// </summary>
-    protected Button Botao(string texto, bool primario = false, bool cancelar = false)
+    protected Button Botao(string texto, bool destaque = false, bool cancelar = false)
     {
         var botao = new Button
         {
             Content = texto,
             IsCancel = cancelar,
-            MinWidth = primario ? 120 : 0,
+            MinWidth = destaque ? 120 : 0,
             Margin = new Thickness(8, 0, 0, 0),
         };
-        if (primario)
+        if (destaque)
             botao.Style = (Style)FindResource("BotaoPrimario");
         return botao;
     }

@@ -290,7 +290,7 @@ public partial class PdvPagamentoWindow : Window
 
                 linha = new Linha
                 {
-                    Pagamento = new PagamentoNovo(_forma, valor, Bandeira: rede, Nsu: nsu, Parcelas: parcelas),
+                    Pagamento = new PagamentoNovo(_forma, valor, Bandeira: rede, Autorizacao: nsu, Parcelas: parcelas),
                     Nome = _forma.Nome(),
                     Detalhe = detalhe.Count == 0
                         ? _forma == FormaPagamento.Pix ? "confira o recebimento no app do banco" : "sem NSU"

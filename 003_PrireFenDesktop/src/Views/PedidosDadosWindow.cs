@@ -101,7 +101,7 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
         _taxa = Campo(12, true);
         // In delivery, a fee already on the order wins when it is above 0; otherwise Config.Taxa
         // is used. A null fee fails the > 0 test. Other order types start at 0.
-        _taxa.Text = Numero.TextoMoeda(tipo == TipoPedido.Delivery ? (atual?.TaxaEntrega > 0 ? atual.TaxaEntrega : Config.Taxa) : 0m);
+        _taxa.Text = Numero.Moeda(tipo == TipoPedido.Delivery ? (atual?.TaxaEntrega > 0 ? atual.TaxaEntrega : Config.Taxa) : 0m);
         _troco = Campo(12, true);
         _previsao = Campo(5, true);
         Corpo.Children.Add(Lado(Grupo("Taxa de entrega", _taxa), Grupo("Troco para (opcional)", _troco)));
@@ -135,7 +135,7 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
             _bairro.Text = atual.Bairro;
             _referencia.Text = atual.Referencia;
             // The > 0 test is false for null, so .Value is reached only when a value is present.
-            if (atual.TrocoPara > 0) _troco.Text = Numero.TextoMoeda(atual.TrocoPara!.Value);
+            if (atual.TrocoPara > 0) _troco.Text = Numero.Moeda(atual.TrocoPara!.Value);
             if (atual.PrevisaoEm is { } prev && prev > DateTime.UtcNow) _previsao.Text = ((int)Math.Ceiling((prev - DateTime.UtcNow).TotalMinutes)).ToString();
             _obs.Text = atual.Observacao;
             // Set after the phone text so the link survives the TextChanged raised by the prefill.

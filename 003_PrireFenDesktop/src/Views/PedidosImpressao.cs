@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Medias = System.Windows.Controls;
-using PrireFen.Dados.Banco;
+using static PrireFen.Dados.Banco;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 

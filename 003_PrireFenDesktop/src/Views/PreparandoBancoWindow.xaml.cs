@@ -249,13 +249,13 @@ public partial class PreparandoBancoWindow : Window
     {
         var (titulo, texto) = f.Motivo switch
         {
-            MotivoAtualizacaoBanco.VersaoMaisNova =>
+            MotivoAtualizacaoBanco.Cancelada =>
                 ("Banco de dados não atualizado", "Esta versão do programa só abre depois da atualização."),
             MotivoAtualizacaoBanco.Ocupado =>
                 ("Outro computador está com a vez", "Aguarde e tente de novo."),
-            MotivoAtualizacaoBanco.VersaoAntiga or MotivoAtualizacaoBanco.VersaoDesconhecida =>
+            MotivoAtualizacaoBanco.ProgramaAntigo or MotivoAtualizacaoBanco.BancoMaisNovo =>
                 ("Este programa precisa ser atualizado", "O banco da loja já está na versão nova."),
-            MotivoAtualizacaoBanco.ErroDeConexaoDuranteAtualizacao =>
+            MotivoAtualizacaoBanco.Interrompida =>
                 ("A atualização foi interrompida", "A conexão com o servidor caiu."),
             _ => ("O banco de dados não foi atualizado", "Seus dados estão seguros."),
         };

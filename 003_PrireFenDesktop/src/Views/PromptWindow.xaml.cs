@@ -18,7 +18,7 @@ public class PromptWindow : Window
 
     /// <summary>Retorna null se o usuário cancelar.</summary>
     public static (decimal? Valor, string? Texto)? Pedir(
-        string titulo, string mensagem, string? rotuloValor, string? rotuloTexto)
+        string titulo, string mensagem, string? rotuloValor, string? rotuloTexto = null)
     {
         var janela = new PromptWindow(titulo, mensagem, rotuloValor, rotuloTexto)
         {

@@ -49,7 +49,7 @@ public partial class ReajusteWindow : Window
             }
             // The two radio buttons are exclusive, so "not sale price" means cost price.
             var quantos = new ProdutoServico()
-                .Reajustar(_ids, percentual, sobreCusto: SobreVenda.IsChecked != true, Sessao.UsuarioId);
+                .Reajustar(_ids, percentual, aplicarNoCusto: SobreVenda.IsChecked != true, Sessao.UsuarioId);
             Dialogo.Info($"{quantos} produto(s) reajustado(s).");
             // Reached only if Reajustar did not throw; this closes the dialog and makes Abrir
             // return true.

@@ -39,7 +39,7 @@ public partial class SeletorCliente : UserControl
 
     /// <summary>Busca quem aparece na lista, junto com o saldo devedor de cada um.</summary>
     internal Func<string, List<ClienteSaldo>> Procurar { get; set; } =
-        texto => new ClienteServico().Buscar(texto, somenteAtivos: false, limite: Linhas + 1);
+        texto => new ClienteServico().Buscar(texto, somenteDevedores: false, limite: Linhas + 1);
 
     public SeletorCliente()
     {

@@ -62,6 +62,8 @@ public partial class TotemEstado : ObservableObject
     public string LocalTexto => ParaViagem == true ? "Para viagem" : ParaViagem == false ? "Comer aqui" : "Escolher";
     public bool ComerAqui => ParaViagem == false;
     public bool ParaViagemMarcado => ParaViagem == true;
+    /// <summary>O cliente já escolheu comer aqui ou levar.</summary>
+    public bool LocalDefinido => ParaViagem != null;
 
     /// <summary>Nome informado pelo cliente (opcional).</summary>
     [ObservableProperty]

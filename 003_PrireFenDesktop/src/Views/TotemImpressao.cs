@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using PrireFen.Dados.Banco;
+using static PrireFen.Dados.Banco;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 

@@ -1,7 +1,6 @@
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PrireFen.Dados.Servicos;
-using PrireFen.Dominio.Entidades;
 
 namespace PrireFen.Desktop.Views;
 
@@ -41,7 +40,7 @@ public class TotemCategoria
     /// The "all" button gets no initials, but its colour still comes from Nome.
     /// </summary>
     public string Iniciais => Todas ? "" : TotemCores.Iniciais(Nome);
-    public SolidColorBrush CorForte => TotemCores.Para(Nome).forte;
+    public SolidColorBrush CorForte => TotemCores.Para(Nome).Fundo;
     /// <summary>
     /// Only exactly one is singular, so zero reads "0 itens".
     /// </summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PrireFen.Desktop.Dialogos;
-using PrireFen.Desktop.Services;
 using PrireFen.Desktop.ViewModels;
 
 namespace PrireFen.Desktop.Views;

@@ -1,0 +1,9 @@
+namespace PrireFen.Dados.Relatorios;
+
+/// <summary>
+/// Apoio à montagem dos relatórios do catálogo por grupo (<see cref="IRelatorio"/>), importado com
+/// <c>using static</c> em Relatorios.cs. Os grupos (RelVenda, RelDinheiro…) ainda não têm relatórios.
+/// </summary>
+public static class BuilderRelatorio
+{
+}
