@@ -1,5 +1,7 @@
 using Npgsql;
 using PrireFen.Dados;
+using PrireFen.Dados.Servicos;
+using PrireFen.Dominio;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,6 +40,27 @@ public static class BancoDeTeste
         b.Database = nome;
         b.Pooling = false;
         return b.ConnectionString;
+    }
+
+    private static readonly Lazy<Usuario> _admin = new(() =>
+    {
+        Garantir();
+        var usuarios = new UsuarioServico();
+        return usuarios.ExisteAlgumUsuario()
+            ? usuarios.Listar().First(u => u.Perfil == PerfilUsuario.Administrador && u.Ativo)
+            : usuarios.CriarPrimeiroAdministrador("admin", "Administrador", "Senha@123", "Loja dos Testes");
+    });
+
+    /// <summary>O administrador do banco compartilhado (o primeiro usuário, criado como o programa cria).</summary>
+    public static Usuario Admin => _admin.Value;
+
+    /// <summary>Roda a ação com o programa ligado a outro banco e volta ao compartilhado.</summary>
+    public static void EmOutroBanco(string connectionString, Action acao)
+    {
+        var principal = Garantir();
+        Banco.Usar(connectionString);
+        try { acao(); }
+        finally { Banco.Usar(principal); }
     }
 
     /// <summary>Um valor escalar lido direto no banco compartilhado.</summary>
