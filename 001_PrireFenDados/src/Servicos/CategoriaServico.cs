@@ -39,6 +39,8 @@ public class CategoriaServico
     {
         using var db = Banco.Criar();
         Categoria c = db.Categorias.Find(id) ?? throw new RegraNegocioException("Categoria não encontrada.");
+        // Os produtos dela ficam sem categoria: carregados, o EF anula a chave ao remover.
+        db.Produtos.Where(p => p.CategoriaId == id).Load();
         db.Categorias.Remove(c);
         Auditoria.Registrar(db, usuarioId, "Categoria excluída", c.Nome, origem: "Desktop");
         db.SaveChanges();
