@@ -27,14 +27,23 @@ public class ControleEstoqueTestes
         var tarde = s.EntradaLote(p.Id, "tarde", null, Hoje.AddDays(60), 5, 4m, "NF 9", null, Admin);
         var cedo = s.EntradaLote(p.Id, "cedo", Hoje.AddDays(-5), Hoje.AddDays(10), 5, null, null, null, Admin);
         Assert.Equal("TARDE", tarde.Numero);
-        Assert.Equal(10, Saldo(p.Id));
+        // A entrada de mercadoria da tela de movimento também leva lote.
+        var estoque = new EstoqueServico();
+        var m = estoque.Movimentar(p.Id, TipoMovimento.Entrada, 2, null, null, null, Admin, "Desktop", "meio", Hoje.AddDays(20));
+        Assert.Equal(12, Saldo(p.Id));
 
-        new EstoqueServico().Movimentar(p.Id, TipoMovimento.Saida, 7, usuarioId: Admin);
+        estoque.Movimentar(p.Id, TipoMovimento.Saida, 8, usuarioId: Admin);
 
-        var lotes = s.ListarLotes(p.Id, incluirZerados: true).ToDictionary(l => l.Id, l => l.Quantidade);
-        Assert.Equal((0m, 3m), (lotes[cedo.Id], lotes[tarde.Id]));
-        Assert.Equal(3, Saldo(p.Id));
-        Assert.Single(s.ListarLotes(null, p.Codigo, venceEmDias: 90));
+        var lotes = s.ListarLotes(p.Id, incluirZerados: true).ToDictionary(l => l.Numero, l => l.Quantidade);
+        Assert.Equal((0m, 0m, 4m), (lotes["CEDO"], lotes["MEIO"], lotes["TARDE"]));
+        Assert.Equal(m.LoteId, s.ListarLotes(p.Id, incluirZerados: true).Single(l => l.Numero == "MEIO").Id);
+        Assert.Equal(4, Saldo(p.Id));
+        var lista = s.ListarLotes(null, p.Codigo, venceEmDias: 90);
+        Assert.Equal(tarde.Id, Assert.Single(lista).Id);
+        var arquivo = Path.Combine(Path.GetTempPath(), $"lotes-{Guid.NewGuid():N}.csv");
+        new CsvRelatorio().Salvar(s.RelatorioLotes(lista, "teste"), arquivo);
+        Assert.Contains("TARDE", File.ReadAllText(arquivo));
+        File.Delete(arquivo);
     }
 
     [Fact]
@@ -99,6 +108,10 @@ public class ControleEstoqueTestes
         Assert.Equal(2, rel.Linhas.Count);
         Assert.Contains(rel.Resumo, r => r.Item1 == "Total ao custo" && r.Item2.Contains("10,00"));
         Assert.True(s.ResumoPainel().PerdasMesValor >= 10);
+        var arquivo = Path.Combine(Path.GetTempPath(), $"perdas-{p.Id}.pdf");
+        new PdfRelatorio().Salvar(s.RelatorioPerdas(DateTime.Today, DateTime.Today, null, p.Codigo, true), arquivo);
+        Assert.True(new FileInfo(arquivo).Length > 0);
+        File.Delete(arquivo);
 
         // Mais que o saldo, motivo que não é perda e período passado.
         Assert.Throws<RegraNegocioException>(() => s.RegistrarPerda(p.Id, MotivoMovimento.Perda, 7, null, null, Admin));
@@ -149,15 +162,21 @@ public class ControleEstoqueTestes
         new EstoqueServico().Movimentar(a.Id, TipoMovimento.Saida, 2, usuarioId: Admin);
         Assert.Equal((8m, 10m), (s.ObterItem(inv.Id, a.Id)!.Contado, s.ObterItem(inv.Id, a.Id)!.SaldoSistema));
 
-        var r = s.FinalizarInventario(inv.Id, false, Admin);
+        Assert.Equal((1, 1, 10m), (s.ObterInventario(inv.Id).Contados, s.ObterInventario(inv.Id).Pendentes, s.ObterInventario(inv.Id).ValorFaltas));
 
-        Assert.Equal(1, r.Ajustados);
-        Assert.Equal((6m, 4m), (Saldo(a.Id), Saldo(b.Id)));
+        var r = s.FinalizarInventario(inv.Id, zerarNaoContados: true, Admin);
+
+        // O contado menos a venda feita durante a contagem; o não contado, zerado a pedido.
+        Assert.Equal((2, 1), (r.Ajustados, r.Zerados));
+        Assert.Equal((6m, 0m), (Saldo(a.Id), Saldo(b.Id)));
         var mov = new EstoqueServico().ListarMovimentos(DateTime.Today, DateTime.Today, a.Id)[0];
         Assert.Equal((TipoMovimento.Inventario, $"INV {inv.Id}"), (mov.Tipo, mov.Documento));
         Assert.Equal(StatusInventario.Finalizado, s.ObterInventario(inv.Id).Status);
         Assert.Throws<RegraNegocioException>(() => s.Contar(inv.Id, a.Id, 1, false, Admin));
-        Assert.NotEmpty(s.RelatorioInventario(inv.Id, false).Linhas);
+        var arquivo = Path.Combine(Path.GetTempPath(), $"inventario-{inv.Id}.pdf");
+        new PdfRelatorio().Salvar(s.RelatorioInventario(inv.Id, false), arquivo);
+        Assert.True(new FileInfo(arquivo).Length > 0);
+        File.Delete(arquivo);
     }
 
     [Fact]

@@ -42,6 +42,12 @@ public class ProdutosTestes
         var achado = Assert.Single(servico.Listar(ean));
         Assert.Equal(p.Id, achado.Id);
         Assert.Equal(4, achado.EstoqueAtual);
+        // Abaixo do mínimo aparece em "repor"; o que nunca teve entrada, não.
+        p.EstoqueMinimo = 5;
+        servico.Salvar(p, new HashSet<string> { "EstoqueMinimo" }, 0, Admin);
+        var nunca = Novo();
+        Assert.Contains(servico.Listar(p.Codigo, somenteEstoqueBaixo: true), x => x.Id == p.Id);
+        Assert.Empty(servico.Listar(nunca.Codigo, somenteEstoqueBaixo: true));
         Assert.Equal(p.Id, servico.ObterPorCodigo(ean)!.Id);
 
         // Com movimento (o estoque inicial), só inativa; sem movimento, some.
@@ -132,6 +138,10 @@ public class ProdutosTestes
         Assert.Throws<RegraNegocioException>(() =>
             estoque.Movimentar(p.Id, TipoMovimento.Saida, 0, usuarioId: Admin));
         Assert.Equal(2, new ProdutoServico().Obter(p.Id)!.EstoqueAtual);
+        // Com a política "livre" o produto aceita ficar negativo.
+        p.PoliticaEstoque = PoliticaEstoque.Livre;
+        new ProdutoServico().Salvar(p, new HashSet<string> { "PoliticaEstoque" }, 0, Admin);
+        Assert.Equal(-1, estoque.Movimentar(p.Id, TipoMovimento.Saida, 3, usuarioId: Admin).SaldoPosterior);
     }
 
     [Fact]
@@ -140,13 +150,19 @@ public class ProdutosTestes
         BancoDeTeste.Garantir();
         var f = new FornecedorServico().Salvar(new Fornecedor { Nome = "Fornecedor " + Unico(), Ativo = true }, Admin);
         var a = Novo(estoque: 1);
-        var b = Novo();
+        var b = Novo(lote: true);
+        var validade = DateOnly.FromDateTime(DateTime.Today.AddDays(90));
 
-        var n = new EstoqueServico().EntradaNota(f.Id, " 123 ", [new(a.Id, 5, 4m), new(b.Id, 2, null)], Admin);
+        var n = new EstoqueServico().EntradaNota(f.Id, " 123 ", [new(a.Id, 5, 4m), new(b.Id, 2, null, "n1", validade)], Admin);
 
         Assert.Equal(2, n);
         var produtos = new ProdutoServico();
         Assert.Equal((6m, 2m), (produtos.Obter(a.Id)!.EstoqueAtual, produtos.Obter(b.Id)!.EstoqueAtual));
+        var lote = Assert.Single(new ControleEstoqueServico().ListarLotes(b.Id));
+        Assert.Equal(("N1", 2m, validade), (lote.Numero, lote.Quantidade, lote.Validade));
+        // Lote em produto que não controla lote recusa a nota inteira.
+        Assert.Throws<RegraNegocioException>(() => new EstoqueServico().EntradaNota(f.Id, "2", [new(b.Id, 1, null), new(a.Id, 1, null, "x")], Admin));
+        Assert.Equal(2, produtos.Obter(b.Id)!.EstoqueAtual);
         var m = new EstoqueServico().ListarMovimentos(DateTime.Today, DateTime.Today, a.Id)[0];
         Assert.Equal(("123", f.Id), (m.Documento, m.FornecedorId));
         // Nota vazia é recusada.
@@ -181,6 +197,23 @@ public class ProdutosTestes
         var boa = EtiquetaBalanca.Montar(codigo, 500);
         Assert.Equal(TipoLeitura.Nenhum, ResolvedorCodigo.Ler(boa[..12] + (char)('0' + (boa[12] - '0' + 1) % 10))!.Tipo);
         Assert.Equal(p.Id, Assert.Single(LocalizadorProduto.Localizar(boa, UsoLeitura.Estoque).Lista).Id);
+    }
+
+    [Fact]
+    public void Leitura_acha_o_ean_com_zeros_a_esquerda_e_recusa_impresso_do_sistema_no_estoque()
+    {
+        BancoDeTeste.Garantir();
+        var ean = Ean();
+        var p = Novo(ean: ean);
+        var leitura = ResolvedorCodigo.Ler("0" + ean)!;
+        Assert.Equal((TipoLeitura.Produto, p.Id, 1m), (leitura.Tipo, leitura.Produto.Id, leitura.Quantidade));
+        var comanda = new CodigoInterno(TipoCodigoInterno.Comanda, 42).ToString();
+        Assert.Equal(TipoLeitura.Interno, ResolvedorCodigo.Ler(comanda)!.Tipo);
+        Assert.Throws<RegraNegocioException>(() => LocalizadorProduto.Localizar(comanda, UsoLeitura.Estoque));
+        // Produto inativo não é lido.
+        p.Ativo = false;
+        new ProdutoServico().Salvar(p, new HashSet<string> { "Ativo" }, 0, Admin);
+        Assert.Null(new ProdutoServico().ObterPorCodigo(ean));
     }
 
     [Fact]

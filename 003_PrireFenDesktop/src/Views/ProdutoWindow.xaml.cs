@@ -264,10 +264,9 @@ public partial class ProdutoWindow : Window
         // O que de fato mudou em relação ao que o banco tinha ao abrir esta janela (no cadastro
         // novo, tudo). A reconciliação tenta de novo só isto por cima do que o banco tem agora.
         var mexidos = Tela().Where(c => _id == 0 || _inicial[c.Key] != c.Value).Select(c => c.Key).ToHashSet();
-        _servico.Salvar(p, mexidos, estoque, Sessao.UsuarioId, "Desktop");
-        // This takes p.Id as it stands after Salvar. Abrir(id, digitado) returns it only when the
-        // dialog closed with true.
-        SalvoId = p.Id;
+        // O cadastro novo volta como outro objeto: o Id gravado vem do retorno. Abrir(id, digitado)
+        // só o devolve quando a janela fecha com true.
+        SalvoId = _servico.Salvar(p, mexidos, estoque, Sessao.UsuarioId, "Desktop").Id;
         return true;
     }
 
