@@ -50,7 +50,7 @@ public class ProdutosTestes
         Assert.Empty(servico.Listar(nunca.Codigo, somenteEstoqueBaixo: true));
         Assert.Equal(p.Id, servico.ObterPorCodigo(ean)!.Id);
 
-        // Com movimento (o estoque inicial), só inativa; sem movimento, some.
+        // Com movimento (o estoque inicial) a exclusão é recusada; sem movimento, o produto some.
         Assert.Throws<RegraNegocioException>(() => servico.Excluir(p.Id, Admin));
         var semMovimento = Novo();
         servico.Excluir(semMovimento.Id, Admin);
