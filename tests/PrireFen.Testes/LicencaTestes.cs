@@ -80,6 +80,7 @@ public class LicencaTestes
             Assert.False(Modulos.Ativo(Modulos.Posto));
             Assert.False(Modulos.Ligado(Modulos.Posto));
             Assert.Contains("desligado", Modulos.MensagemIndisponivel(Modulos.Posto));
+            Assert.Contains(Modulos.Licenca.CodigoInstalacao, Licencas.MensagemModulo("Loja", "Posto", Modulos.Licenca));
 
             Modulos.Salvar([Modulos.Posto], "posto", BancoDeTeste.Admin.Id);
             Assert.True(Modulos.Ativo(Modulos.Posto));
