@@ -1,0 +1,268 @@
+using PrireFen.Dados;
+using PrireFen.Dados.Relatorios;
+using PrireFen.Dados.Servicos;
+using PrireFen.Dominio;
+using Xunit;
+
+namespace PrireFen.Testes;
+
+/// <summary>Apoio dos testes do financeiro: o banco com os padrões, o administrador e contas novas.</summary>
+internal static class Fin
+{
+    public static readonly FinanceiroServico Svc = new();
+
+    /// <summary>O banco compartilhado com o plano padrão, como a página Financeiro o prepara ao abrir.</summary>
+    public static int Admin()
+    {
+        var id = BancoDeTeste.Admin.Id;
+        FinanceiroServico.GarantirPadroes();
+        return id;
+    }
+
+    public static string Unico(string nome) => nome + " " + Guid.NewGuid().ToString("N")[..8];
+
+    public static ContaFinanceira Conta(string nome, DateOnly dataSaldo, decimal saldo = 0) =>
+        Svc.SalvarConta(new ContaFinanceira { Nome = Unico(nome), SaldoInicial = saldo, DataSaldoInicial = dataSaldo }, Admin());
+
+    public static PlanoConta Plano(string codigo) => Svc.ListarPlanos(true).Single(p => p.Codigo == codigo);
+
+    public static DateOnly Hoje => DateOnly.FromDateTime(DateTime.Today);
+}
+
+public class FinanceiroTitulosTestes
+{
+    [Fact]
+    public void Conta_a_pagar_em_tres_parcelas_baixada_em_parte_depois_toda_e_estornada()
+    {
+        var adm = Fin.Admin();
+        Assert.True(Modulos.Ativo("financeiro"));
+        var conta = Fin.Conta("Banco", Fin.Hoje.AddDays(-10), 1000m);
+        var desc = Fin.Unico("Aluguel");
+        var criados = Fin.Svc.Criar(new NovoTituloDados
+        {
+            Tipo = TipoTitulo.Pagar, Descricao = desc, PessoaNome = "Imobiliária", PlanoContaId = Fin.Plano("4.1.01").Id,
+            ValorTotal = 100m, Parcelas = 3, PrimeiroVencimento = new DateOnly(2031, 1, 31)
+        }, adm);
+        Assert.Equal(3, criados.Count);
+
+        var lista = Fin.Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, Busca = desc });
+        Assert.Equal(new[] { 33.34m, 33.33m, 33.33m }, lista.Select(t => t.Valor));
+        Assert.Equal(new[] { new DateOnly(2031, 1, 31), new DateOnly(2031, 2, 28), new DateOnly(2031, 3, 31) }, lista.Select(t => t.Vencimento));
+        Assert.Equal(new[] { "1/3", "2/3", "3/3" }, lista.Select(t => t.ParcelaTexto));
+
+        var p1 = lista[0];
+        Fin.Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 10m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Pix }, adm);
+        Assert.Equal(StatusTitulo.Parcial, Fin.Svc.ObterTitulo(p1.Id)!.Status);
+        var ultima = Fin.Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 23.34m, Juros = 1m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Dinheiro }, adm);
+        var quitado = Fin.Svc.ObterTitulo(p1.Id)!;
+        Assert.Equal((StatusTitulo.Quitado, 33.34m, 1m), (quitado.Status, quitado.ValorPago, quitado.JurosPagos));
+        Assert.Equal(1000m - 10m - 24.34m, Fin.Svc.Saldo(conta.Id));
+
+        Fin.Svc.Estornar(ultima.Id, "pago em duplicidade", adm);
+        var reaberto = Fin.Svc.ObterTitulo(p1.Id)!;
+        Assert.Equal((StatusTitulo.Parcial, 10m, 0m), (reaberto.Status, reaberto.ValorPago, reaberto.JurosPagos));
+        Assert.Equal(990m, Fin.Svc.Saldo(conta.Id));
+        var baixas = Fin.Svc.ListarBaixas(p1.Id);
+        Assert.Equal(new[] { false, true }, baixas.Select(b => b.Estornada));
+    }
+
+    [Fact]
+    public void Cancelar_as_demais_parcelas_e_exportar_a_lista_em_pdf_e_csv()
+    {
+        var adm = Fin.Admin();
+        var conta = Fin.Conta("Caixa", Fin.Hoje.AddDays(-1));
+        var desc = Fin.Unico("Mensalidade");
+        Fin.Svc.Criar(new NovoTituloDados
+        {
+            Tipo = TipoTitulo.Receber, Descricao = desc, PessoaNome = "Cliente avulso",
+            ValorTotal = 90m, Parcelas = 3, PrimeiroVencimento = Fin.Hoje, IntervaloDias = 15
+        }, adm);
+        var filtro = new FiltroTitulos { Tipo = TipoTitulo.Receber, Busca = desc, Situacao = SituacaoFiltroTitulo.Todos };
+        var lista = Fin.Svc.ListarTitulos(filtro);
+        Fin.Svc.Baixar(new BaixaDados { TituloId = lista[0].Id, Principal = 5m, ContaFinanceiraId = conta.Id }, adm);
+
+        var erro = Assert.Throws<RegraNegocioException>(() => Fin.Svc.Cancelar(lista[0].Id, "desistiu", adm, demaisParcelas: true));
+        Assert.Contains("baixas", erro.Message);
+        Assert.Equal(2, Fin.Svc.Cancelar(lista[1].Id, "desistiu", adm, demaisParcelas: true));
+        lista = Fin.Svc.ListarTitulos(filtro);
+        Assert.Equal(new[] { StatusTitulo.Parcial, StatusTitulo.Cancelado, StatusTitulo.Cancelado }, lista.Select(t => t.Status));
+
+        var rel = FinanceiroServico.RelatorioTitulos(TipoTitulo.Receber, lista, "Todos");
+        var pasta = Directory.CreateTempSubdirectory("fin").FullName;
+        ExportadorPdf.Salvar(rel, Path.Combine(pasta, "r.pdf"));
+        ExportadorCsv.Salvar(rel, Path.Combine(pasta, "r.csv"));
+        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(pasta, "r.pdf"))[..4]);
+        var csv = File.ReadAllText(Path.Combine(pasta, "r.csv"));
+        Assert.Contains(desc, csv);
+        Assert.Contains("Cancelado", csv);
+    }
+}
+
+public class FinanceiroContasTestes
+{
+    [Fact]
+    public void Receita_despesa_e_transferencia_movem_o_saldo_e_o_extrato_das_contas()
+    {
+        var adm = Fin.Admin();
+        var dia = Fin.Hoje.AddDays(-5);
+        var caixa = Fin.Conta("Caixa", dia, 200m);
+        var banco = Fin.Conta("Banco", dia, 1000m);
+        Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Entrada, ContaFinanceiraId = caixa.Id, Data = dia,
+            Valor = 50m, Descricao = "Serviço", PlanoContaId = Fin.Plano("1.1.02").Id }, adm);
+        var luz = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = banco.Id, Data = dia.AddDays(1),
+            Valor = 80m, Descricao = "Conta de luz", PlanoContaId = Fin.Plano("4.1.02").Id }, adm);
+        var grupo = Fin.Svc.Transferir(caixa.Id, banco.Id, dia.AddDays(2), 150m, "depósito", adm);
+
+        Assert.Equal(100m, Fin.Svc.Saldo(caixa.Id));
+        Assert.Equal(1070m, Fin.Svc.Saldo(banco.Id));
+        var extrato = Fin.Svc.Extrato(banco.Id, dia, Fin.Hoje);
+        Assert.Equal((1000m, 150m, 80m, 1070m), (extrato.SaldoAnterior, extrato.Creditos, extrato.Debitos, extrato.SaldoFinal));
+        Assert.Equal(new[] { 920m, 1070m }, extrato.Linhas.Select(l => l.Saldo));
+        Assert.Equal(grupo, extrato.Linhas[1].Transferencia);
+
+        Fin.Svc.DefinirConciliado(luz.Id, true, adm);
+        Assert.True(Fin.Svc.Extrato(banco.Id, dia, Fin.Hoje).Linhas[0].Conciliado);
+        Assert.Throws<RegraNegocioException>(() => Fin.Svc.ExcluirMovimento(luz.Id, adm));
+        Fin.Svc.DefinirConciliado(luz.Id, false, adm);
+        Fin.Svc.ExcluirMovimento(luz.Id, adm);
+        // Excluir uma ponta da transferência leva as duas.
+        Fin.Svc.ExcluirMovimento(Fin.Svc.Extrato(caixa.Id, dia, Fin.Hoje).Linhas.Single(l => l.Transferencia == grupo).Id, adm);
+        Assert.Equal((250m, 1000m), (Fin.Svc.Saldo(caixa.Id), Fin.Svc.Saldo(banco.Id)));
+        var contas = Fin.Svc.ListarContas();
+        Assert.Equal(250m, contas.Single(c => c.Conta.Id == caixa.Id).Saldo);
+    }
+}
+
+public class FinanceiroFluxoDreTestes
+{
+    [Fact]
+    public void Fluxo_e_dre_do_periodo_somam_os_movimentos_por_grupo()
+    {
+        var adm = Fin.Admin();
+        var de = new DateOnly(2003, 3, 1);
+        var a = Fin.Conta("Banco", de, 500m);
+        var b = Fin.Conta("Maquininha", de);
+        void Lancar(ContaFinanceira c, int dia, TipoMovimentoFinanceiro tipo, decimal valor, int? plano) =>
+            Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = tipo, ContaFinanceiraId = c.Id, Data = de.AddDays(dia - 1),
+                Valor = valor, Descricao = "mov", PlanoContaId = plano }, adm);
+        Lancar(a, 5, TipoMovimentoFinanceiro.Entrada, 300m, Fin.Plano("1.1.02").Id);
+        Lancar(a, 6, TipoMovimentoFinanceiro.Saida, 120m, Fin.Plano("4.1.01").Id);
+        Lancar(a, 7, TipoMovimentoFinanceiro.Saida, 10m, Fin.Plano("5.1.01").Id);
+        Lancar(a, 10, TipoMovimentoFinanceiro.Saida, 40m, Fin.Plano("3.1.01").Id);
+        // Repasse das vendas do PDV (plano neutro) e transferência ficam fora do fluxo e da DRE.
+        Lancar(b, 8, TipoMovimentoFinanceiro.Entrada, 70m, Fin.Svc.ObterPlanosNeutros().RepassePdv);
+        Fin.Svc.Transferir(a.Id, b.Id, de.AddDays(8), 100m, null, adm);
+
+        var f = Fin.Svc.CalcularFluxo(de, new DateOnly(2003, 3, 31), AgrupamentoFluxo.Diario);
+        Assert.Equal(31, f.Linhas.Count);
+        Assert.Equal((300m, 170m, 0m, 0m), (f.EntradasRealizadas, f.SaidasRealizadas, f.EntradasPrevistas, f.SaidasPrevistas));
+        Assert.Equal(f.SaldoInicial + 130m, f.Linhas[^1].Acumulado);
+        Assert.Equal(-120m, f.Linhas[5].Saldo);
+        Assert.Equal(new[] { ("Prestação de serviços", 300m, 0m), ("Aluguel", 0m, 120m), ("Compras de mercadorias para revenda", 0m, 40m), ("Tarifas bancárias", 0m, 10m) },
+            f.Categorias.Select(c => (c.Categoria, c.Entradas, c.Saidas)));
+        var mensal = Fin.Svc.CalcularFluxo(de, new DateOnly(2003, 4, 30), AgrupamentoFluxo.Mensal);
+        Assert.Equal(new[] { 130m, 0m }, mensal.Linhas.Select(l => l.Saldo));
+
+        var d = Fin.Svc.CalcularDre(de, new DateOnly(2003, 3, 31));
+        Assert.Equal((300m, 300m, 0m, 120m, 180m, -10m, 170m), (d.ReceitaBruta, d.ReceitaLiquida, d.Cmv, d.DespesasOperacionais,
+            d.ResultadoOperacional, d.ResultadoFinanceiro, d.ResultadoLiquido));
+        Assert.Equal((40m, 56.67m, 0), (d.ComprasMercadorias, d.MargemLiquida, d.LancamentosSemClassificacao));
+        Assert.Contains(d.Linhas, l => l.Descricao == "4.1.01 Aluguel" && l.Valor == -120m && l.Nivel == 1);
+
+        var pasta = Directory.CreateTempSubdirectory("fin").FullName;
+        ExportadorPdf.Salvar(FinanceiroServico.RelatorioDre(d), Path.Combine(pasta, "dre.pdf"));
+        ExportadorCsv.Salvar(FinanceiroServico.RelatorioFluxo(f), Path.Combine(pasta, "fluxo.csv"));
+        Assert.True(new FileInfo(Path.Combine(pasta, "dre.pdf")).Length > 1000);
+        Assert.Equal(32, File.ReadAllLines(Path.Combine(pasta, "fluxo.csv")).Length);
+    }
+}
+
+public class FinanceiroConciliacaoTestes
+{
+    private const string Ofx = """
+        OFXHEADER:100
+        DATA:OFXSGML
+        <OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><BANKACCTFROM><BANKID>336<BRANCHID>0001<ACCTID>12345</BANKACCTFROM>
+        <BANKTRANLIST><DTSTART>20240301<DTEND>20240331
+        <STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240305120000[-3:BRT]<TRNAMT>-80.00<FITID>A1<MEMO>CONTA DE LUZ
+        <STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20240306<TRNAMT>1.234,56<FITID>A2<MEMO>CIELO VENDAS
+        <STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20240307<TRNAMT>-12,90<FITID>A3<MEMO>TARIFA PACOTE
+        </BANKTRANLIST><LEDGERBAL><BALAMT>1141.66<DTASOF>20240331</LEDGERBAL>
+        </STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>
+        """;
+
+    [Fact]
+    public void Extrato_ofx_lido_casa_o_lancamento_existente_e_cria_os_demais()
+    {
+        var adm = Fin.Admin();
+        var conta = Fin.Conta("Banco C6", new DateOnly(2024, 3, 1));
+        var luz = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
+            Data = new DateOnly(2024, 3, 4), Valor = 80m, Descricao = "Energia", PlanoContaId = Fin.Plano("4.1.02").Id }, adm);
+        var arquivo = Path.Combine(Directory.CreateTempSubdirectory("ofx").FullName, "extrato.ofx");
+        File.WriteAllText(arquivo, Ofx);
+
+        var extrato = LeitorOfx.LerArquivo(arquivo);
+        Assert.Equal(("336", "12345", 1141.66m), (extrato.Banco, extrato.Conta, extrato.SaldoFinal));
+        var itens = Fin.Svc.PrepararConciliacao(conta.Id, extrato);
+        Assert.Equal(new[] { SituacaoConciliacao.Correspondencia, SituacaoConciliacao.Nova, SituacaoConciliacao.Nova }, itens.Select(i => i.Situacao));
+        Assert.Equal(luz.Id, itens[0].MovimentoId);
+        var neutros = Fin.Svc.ObterPlanosNeutros();
+        Assert.Equal(neutros.RepassePdv, itens[1].PlanoSugeridoId);
+        Assert.Equal(1234.56m, itens[1].Transacao.Valor);
+
+        var r = Fin.Svc.ConfirmarConciliacao(conta.Id, new List<ConfirmacaoOfx>
+        {
+            new(itens[0].Transacao, itens[0].MovimentoId, null),
+            new(itens[1].Transacao, null, itens[1].PlanoSugeridoId),
+            new(itens[2].Transacao, null, Fin.Plano("5.1.01").Id)
+        }, adm);
+        Assert.Equal(new ResultadoConciliacao(1, 2, 0), r);
+        Assert.Equal(1141.66m, Fin.Svc.SaldoEm(conta.Id, new DateOnly(2024, 3, 31)));
+        Assert.All(Fin.Svc.Extrato(conta.Id, new DateOnly(2024, 3, 1), new DateOnly(2024, 3, 31)).Linhas, l => Assert.True(l.Conciliado));
+        Assert.All(Fin.Svc.PrepararConciliacao(conta.Id, LeitorOfx.LerArquivo(arquivo)), i => Assert.Equal(SituacaoConciliacao.JaImportado, i.Situacao));
+    }
+}
+
+public class FinanceiroCadastrosTestes
+{
+    [Fact]
+    public void Conta_do_plano_e_centro_de_custo_gravados_e_listados()
+    {
+        var adm = Fin.Admin();
+        var codigo = "8." + Random.Shared.Next(100, 999) + "." + Random.Shared.Next(10, 99);
+        var plano = Fin.Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Seguros", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
+        Assert.Contains(Fin.Svc.ListarPlanos(), p => p.Id == plano.Id && p.ToString() == codigo + " Seguros");
+        var erro = Assert.Throws<RegraNegocioException>(() => Fin.Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Outro", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm));
+        Assert.Contains("já está em uso", erro.Message);
+
+        var nome = Fin.Unico("Cozinha");
+        var centro = Fin.Svc.SalvarCentro(0, nome, adm);
+        Assert.Contains(Fin.Svc.ListarCentros(), c => c.Id == centro.Id && c.Nome == nome);
+        Assert.Throws<RegraNegocioException>(() => Fin.Svc.SalvarCentro(0, nome.ToUpperInvariant(), adm));
+
+        Assert.False(Fin.Svc.AlternarPlano(plano.Id, adm));
+        Assert.DoesNotContain(Fin.Svc.ListarPlanos(), p => p.Id == plano.Id);
+        Fin.Svc.ExcluirPlano(plano.Id, adm);
+        Fin.Svc.ExcluirCentro(centro.Id, adm);
+        Assert.DoesNotContain(Fin.Svc.ListarCentros(true), c => c.Id == centro.Id);
+    }
+
+    [Fact]
+    public void Entrada_de_nota_com_contas_lanca_o_estoque_e_as_parcelas_a_pagar()
+    {
+        var adm = Fin.Admin();
+        var fornecedor = new FornecedorServico().Salvar(new Fornecedor { Nome = Fin.Unico("Distribuidora") }, adm);
+        var produto = new ProdutoServico().Salvar(new Produto { Codigo = Fin.Unico("P").Replace(" ", ""), Nome = Fin.Unico("Arroz"), PrecoVenda = 10m, PrecoCusto = 6m }, usuarioId: adm);
+        var doc = Random.Shared.Next(100000, 999999).ToString();
+        var planoCompra = Fin.Svc.PlanoCompraMercadorias();
+        var titulos = Fin.Svc.EntradaNotaComContas(fornecedor.Id, doc, new[] { new ItemEntradaNota(produto.Id, 20m, 6m) },
+            new ContasDaNota { ValorTotal = 120m, Parcelas = 3, PrimeiroVencimento = Fin.Hoje.AddDays(30), IntervaloDias = 30, PlanoContaId = planoCompra }, adm);
+
+        Assert.Equal(20m, new ProdutoServico().Listar(produto.Nome).Single().EstoqueAtual);
+        var lista = Fin.Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, FornecedorId = fornecedor.Id });
+        Assert.Equal(titulos.Select(t => t.Id), lista.Select(t => t.Id));
+        Assert.Equal(new[] { 40m, 40m, 40m }, lista.Select(t => t.Valor));
+        Assert.Equal(new[] { 30, 60, 90 }, lista.Select(t => t.Vencimento.DayNumber - Fin.Hoje.DayNumber));
+        Assert.All(lista, t => Assert.Equal(($"Compra de mercadorias · NF {doc} · {fornecedor.Nome}", planoCompra, "Entrada de nota"), (t.Descricao, t.PlanoContaId, t.Origem)));
+    }
+}
