@@ -67,10 +67,11 @@ public class FinanceiroTitulosTestes
     }
 
     [Fact]
-    public void Cancelar_as_demais_parcelas_e_exportar_a_lista_em_pdf_e_csv()
+    public void Editar_cancelar_as_demais_parcelas_e_exportar_a_lista_em_pdf_e_csv()
     {
         var adm = Fin.Admin();
         var conta = Fin.Conta("Caixa", Fin.Hoje.AddDays(-1));
+        var antes = Fin.Svc.Resumo(TipoTitulo.Receber, null, null);
         var desc = Fin.Unico("Mensalidade");
         Fin.Svc.Criar(new NovoTituloDados
         {
@@ -79,22 +80,29 @@ public class FinanceiroTitulosTestes
         }, adm);
         var filtro = new FiltroTitulos { Tipo = TipoTitulo.Receber, Busca = desc, Situacao = SituacaoFiltroTitulo.Todos };
         var lista = Fin.Svc.ListarTitulos(filtro);
+        Assert.Equal(new[] { 0, 15, 30 }, lista.Select(t => t.Vencimento.DayNumber - Fin.Hoje.DayNumber));
+        Fin.Svc.Editar(lista[0].Id, new EdicaoTituloDados { Descricao = desc, Valor = 40m, Emissao = lista[0].Emissao,
+            Vencimento = Fin.Hoje, PessoaNome = "Cliente avulso" }, adm);
         Fin.Svc.Baixar(new BaixaDados { TituloId = lista[0].Id, Principal = 5m, ContaFinanceiraId = conta.Id }, adm);
+        var resumo = Fin.Svc.Resumo(TipoTitulo.Receber, null, null);
+        Assert.Equal((antes.VenceHoje + 35m, antes.QuitadoPeriodo + 5m), (resumo.VenceHoje, resumo.QuitadoPeriodo));
 
         var erro = Assert.Throws<RegraNegocioException>(() => Fin.Svc.Cancelar(lista[0].Id, "desistiu", adm, demaisParcelas: true));
         Assert.Contains("baixas", erro.Message);
         Assert.Equal(2, Fin.Svc.Cancelar(lista[1].Id, "desistiu", adm, demaisParcelas: true));
         lista = Fin.Svc.ListarTitulos(filtro);
         Assert.Equal(new[] { StatusTitulo.Parcial, StatusTitulo.Cancelado, StatusTitulo.Cancelado }, lista.Select(t => t.Status));
+        Assert.Equal((40m, 35m), (lista[0].Valor, lista[0].Saldo));
 
         var rel = FinanceiroServico.RelatorioTitulos(TipoTitulo.Receber, lista, "Todos");
         var pasta = Directory.CreateTempSubdirectory("fin").FullName;
         ExportadorPdf.Salvar(rel, Path.Combine(pasta, "r.pdf"));
         ExportadorCsv.Salvar(rel, Path.Combine(pasta, "r.csv"));
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(pasta, "r.pdf"))[..4]);
-        var csv = File.ReadAllText(Path.Combine(pasta, "r.csv"));
-        Assert.Contains(desc, csv);
-        Assert.Contains("Cancelado", csv);
+        var csv = File.ReadAllLines(Path.Combine(pasta, "r.csv"));
+        Assert.Equal(4, csv.Length);
+        Assert.Contains(desc, csv[1]);
+        Assert.EndsWith("Cancelado", csv[3]);
     }
 }
 
@@ -119,6 +127,10 @@ public class FinanceiroContasTestes
         Assert.Equal((1000m, 150m, 80m, 1070m), (extrato.SaldoAnterior, extrato.Creditos, extrato.Debitos, extrato.SaldoFinal));
         Assert.Equal(new[] { 920m, 1070m }, extrato.Linhas.Select(l => l.Saldo));
         Assert.Equal(grupo, extrato.Linhas[1].Transferencia);
+        var csv = Path.Combine(Directory.CreateTempSubdirectory("fin").FullName, "extrato.csv");
+        ExportadorCsv.Salvar(FinanceiroServico.RelatorioExtrato(extrato), csv);
+        ExportadorPdf.Salvar(FinanceiroServico.RelatorioExtrato(extrato), Path.ChangeExtension(csv, "pdf"));
+        Assert.Equal(4, File.ReadAllLines(csv).Length);
 
         Fin.Svc.DefinirConciliado(luz.Id, true, adm);
         Assert.True(Fin.Svc.Extrato(banco.Id, dia, Fin.Hoje).Linhas[0].Conciliado);
@@ -264,5 +276,151 @@ public class FinanceiroCadastrosTestes
         Assert.Equal(new[] { 40m, 40m, 40m }, lista.Select(t => t.Valor));
         Assert.Equal(new[] { 30, 60, 90 }, lista.Select(t => t.Vencimento.DayNumber - Fin.Hoje.DayNumber));
         Assert.All(lista, t => Assert.Equal(($"Compra de mercadorias · NF {doc} · {fornecedor.Nome}", planoCompra, "Entrada de nota"), (t.Descricao, t.PlanoContaId, t.Origem)));
+    }
+}
+
+public class FinanceiroRegrasTestes
+{
+    private static string Erro(Action acao) => Assert.Throws<RegraNegocioException>(acao).Message;
+
+    [Fact]
+    public void Baixa_recusa_acima_do_saldo_fiado_data_futura_ou_anterior_ao_saldo_inicial_e_estorno_repetido()
+    {
+        var adm = Fin.Admin();
+        var conta = Fin.Conta("Caixa", Fin.Hoje.AddDays(-2));
+        var t = Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Fin.Unico("Venda a prazo"), ValorTotal = 100m }, adm)[0];
+        BaixaDados Baixa(decimal valor, int dias = 0, FormaPagamento forma = FormaPagamento.Pix) =>
+            new() { TituloId = t.Id, Principal = valor, Data = Fin.Hoje.AddDays(dias), Forma = forma, ContaFinanceiraId = conta.Id };
+        Assert.Contains("maior que o saldo", Erro(() => Fin.Svc.Baixar(Baixa(100.01m), adm)));
+        Assert.Contains("fiado", Erro(() => Fin.Svc.Baixar(Baixa(10m, forma: FormaPagamento.Fiado), adm)));
+        Assert.Contains("futura", Erro(() => Fin.Svc.Baixar(Baixa(10m, 1), adm)));
+        Assert.Contains("saldo inicial", Erro(() => Fin.Svc.Baixar(Baixa(10m, -3), adm)));
+
+        var b = Fin.Svc.Baixar(Baixa(100m), adm);
+        var mov = Fin.Svc.Extrato(conta.Id, Fin.Hoje, Fin.Hoje).Linhas.Single();
+        Assert.Contains("estorne a baixa", Erro(() => Fin.Svc.ExcluirMovimento(mov.Id, adm)));
+        Fin.Svc.Estornar(b.Id, "cheque devolvido", adm);
+        Assert.Contains("já foi estornada", Erro(() => Fin.Svc.Estornar(b.Id, "de novo", adm)));
+        Assert.Equal(0m, Fin.Svc.Saldo(conta.Id));
+    }
+
+    [Fact]
+    public void Gravacoes_do_financeiro_sao_recusadas_ao_perfil_caixa()
+    {
+        var adm = Fin.Admin();
+        var usuarios = new UsuarioServico();
+        var caixa = usuarios.Salvar(new Usuario { Login = Fin.Unico("cx").Replace(" ", ""), Nome = "Operador", Perfil = PerfilUsuario.Caixa }, "Senha@123", adm);
+        try
+        {
+            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.Criar(new NovoTituloDados { Descricao = "x", ValorTotal = 1m }, caixa.Id)));
+            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.SalvarConta(new ContaFinanceira { Nome = Fin.Unico("x") }, caixa.Id)));
+            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.SalvarCentro(0, Fin.Unico("x"), caixa.Id)));
+        }
+        finally
+        {
+            caixa.Ativo = false;
+            usuarios.Salvar(caixa, null, adm);
+        }
+    }
+
+    [Fact]
+    public void Lancamento_e_plano_respeitam_a_natureza_e_o_que_ja_foi_usado_fica_so_inativavel()
+    {
+        var adm = Fin.Admin();
+        var conta = Fin.Conta("Banco", Fin.Hoje.AddDays(-1));
+        var plano = Fin.Svc.SalvarPlano(new PlanoConta { Codigo = "8.9." + Random.Shared.Next(100, 999), Nome = "Frete", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
+        var centro = Fin.Svc.SalvarCentro(0, Fin.Unico("Delivery"), adm);
+        LancamentoDados Lanc(TipoMovimentoFinanceiro tipo, int? planoId) =>
+            new() { Tipo = tipo, ContaFinanceiraId = conta.Id, Valor = 9m, Descricao = "frete", PlanoContaId = planoId, CentroCustoId = centro.Id };
+        Assert.Contains("plano de contas", Erro(() => Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, null), adm)));
+        Assert.Contains("conta de despesa", Erro(() => Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Entrada, plano.Id), adm)));
+        // Neutro aceita o débito (estorno da adquirente).
+        Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, Fin.Svc.ObterPlanosNeutros().RepassePdv), adm);
+        Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, plano.Id), adm);
+        Assert.Contains("diferentes", Erro(() => Fin.Svc.Transferir(conta.Id, conta.Id, Fin.Hoje, 1m, null, adm)));
+
+        Assert.Contains("só aceita contas de receita", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Codigo = "8.9.1", Nome = "x", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.ReceitaBruta }, adm)));
+        Assert.Contains("natureza", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Id = plano.Id, Codigo = plano.Codigo, Nome = "Frete", Natureza = NaturezaConta.Receita, GrupoDre = GrupoDre.NaoOperacional }, adm)));
+        Assert.Contains("já foi usada", Erro(() => Fin.Svc.ExcluirPlano(plano.Id, adm)));
+        Assert.Contains("já foi usado", Erro(() => Fin.Svc.ExcluirCentro(centro.Id, adm)));
+        var neutro = Fin.Plano("9.1.01");
+        Assert.Contains("do sistema", Erro(() => Fin.Svc.ExcluirPlano(neutro.Id, adm)));
+        Assert.Contains("do sistema", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Id = neutro.Id, Codigo = neutro.Codigo, Nome = neutro.Nome, Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.NaoOperacional }, adm)));
+        Assert.Contains("deixariam de contar", Erro(() => Fin.Svc.SalvarConta(new ContaFinanceira { Id = conta.Id, Nome = conta.Nome, DataSaldoInicial = Fin.Hoje.AddDays(1), Ativo = true }, adm)));
+        Assert.Contains("inativada", Fin.Svc.ExcluirConta(conta.Id, adm));
+    }
+
+    [Fact]
+    public void Fluxo_poe_o_vencido_na_previsao_de_hoje_e_num_periodo_futuro_o_anterior_no_saldo_projetado()
+    {
+        var adm = Fin.Admin();
+        FluxoCaixa Atual() => Fin.Svc.CalcularFluxo(Fin.Hoje.AddDays(-2), Fin.Hoje.AddDays(10), AgrupamentoFluxo.Diario);
+        FluxoCaixa Futuro() => Fin.Svc.CalcularFluxo(Fin.Hoje.AddDays(30), Fin.Hoje.AddDays(40), AgrupamentoFluxo.Diario);
+        var (a0, f0) = (Atual(), Futuro());
+        Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Fin.Unico("Atrasado"), ValorTotal = 70m,
+            Emissao = Fin.Hoje.AddDays(-9), PrimeiroVencimento = Fin.Hoje.AddDays(-5) }, adm);
+        Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Pagar, Descricao = Fin.Unico("Boleto"), ValorTotal = 30m, PrimeiroVencimento = Fin.Hoje.AddDays(35) }, adm);
+        var (a1, f1) = (Atual(), Futuro());
+
+        Assert.Equal(a0.Linhas[2].EntradasPrevistas + 70m, a1.Linhas[2].EntradasPrevistas);
+        Assert.Equal((a0.VencidosReceber + 70m, a0.SaidasPrevistas), (a1.VencidosReceber, a1.SaidasPrevistas));
+        Assert.Equal((f0.PrevistoAntesReceber + 70m, f0.SaldoInicialProjetado + 70m), (f1.PrevistoAntesReceber, f1.SaldoInicialProjetado));
+        Assert.Equal(f0.Linhas[5].SaidasPrevistas + 30m, f1.Linhas[5].SaidasPrevistas);
+        Assert.Equal(f0.SaldoFinal + 40m, f1.SaldoFinal);
+    }
+}
+
+public class FinanceiroOfxRegrasTestes
+{
+    [Fact]
+    public void Leitor_ofx_le_windows_1252_tags_fechadas_e_da_identificador_estavel_sem_fitid_ou_repetido()
+    {
+        var texto = """
+            OFXHEADER:100
+            CHARSET:1252
+            <OFX><BANKTRANLIST>
+            <STMTTRN><TRNTYPE>CREDIT</TRNTYPE><DTPOSTED>20240502</DTPOSTED><TRNAMT>200.00</TRNAMT><MEMO>DEPÓSITO EM DINHEIRO</MEMO></STMTTRN>
+            <STMTTRN><TRNTYPE>CREDIT</TRNTYPE><DTPOSTED>20240502</DTPOSTED><TRNAMT>200.00</TRNAMT><MEMO>DEPÓSITO EM DINHEIRO</MEMO></STMTTRN>
+            <STMTTRN><TRNTYPE>DEBIT</TRNTYPE><DTPOSTED>20240503</DTPOSTED><TRNAMT>-5.00</TRNAMT><FITID>X9</FITID><MEMO>TARIFA</MEMO></STMTTRN>
+            <STMTTRN><TRNTYPE>DEBIT</TRNTYPE><DTPOSTED>20240504</DTPOSTED><TRNAMT>-7.00</TRNAMT><FITID>X9</FITID><MEMO>TARIFA</MEMO></STMTTRN>
+            </BANKTRANLIST></OFX>
+            """;
+        var bytes = System.Text.Encoding.Latin1.GetBytes(texto);
+        var a = LeitorOfx.Ler(LeitorOfx.Decodificar(bytes));
+        var b = LeitorOfx.Ler(LeitorOfx.Decodificar(bytes));
+        Assert.Equal("DEPÓSITO EM DINHEIRO", a.Transacoes[0].Memo);
+        Assert.Equal(new[] { 200m, 200m, -5m, -7m }, a.Transacoes.Select(t => t.Valor));
+        Assert.Equal(4, a.Transacoes.Select(t => t.Fitid).Distinct().Count());
+        Assert.Equal(a.Transacoes.Select(t => t.Fitid), b.Transacoes.Select(t => t.Fitid));
+        Assert.Equal("X9", a.Transacoes[2].Fitid);
+        Assert.Throws<RegraNegocioException>(() => LeitorOfx.Ler("isto não é um extrato"));
+    }
+
+    [Fact]
+    public void Conciliacao_com_plano_de_natureza_trocada_nao_grava_nada_e_o_par_ja_conciliado_e_ignorado()
+    {
+        var adm = Fin.Admin();
+        var conta = Fin.Conta("Banco", new DateOnly(2024, 5, 2));
+        var boleto = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
+            Data = new DateOnly(2024, 5, 3), Valor = 50m, Descricao = "Boleto", PlanoContaId = Fin.Plano("4.1.03").Id }, adm);
+        var extrato = new ExtratoOfx { Transacoes =
+        [
+            new("F0", new DateOnly(2024, 5, 1), 10m, "PIX RECEBIDO", null),
+            new("F1", new DateOnly(2024, 5, 2), 300m, "DEPOSITO EM DINHEIRO", null),
+            new("F2", new DateOnly(2024, 5, 4), -50m, "PAGAMENTO BOLETO", null),
+        ] };
+        var itens = Fin.Svc.PrepararConciliacao(conta.Id, extrato);
+        Assert.Equal(new[] { SituacaoConciliacao.AnteriorAoSaldoInicial, SituacaoConciliacao.Nova, SituacaoConciliacao.Correspondencia }, itens.Select(i => i.Situacao));
+        Assert.Equal(Fin.Svc.ObterPlanosNeutros().DepositoCaixa, itens[1].PlanoSugeridoId);
+
+        var despesa = Fin.Plano("4.1.01").Id;
+        Assert.Throws<RegraNegocioException>(() => Fin.Svc.ConfirmarConciliacao(conta.Id,
+            [new(itens[2].Transacao, boleto.Id, null), new(itens[1].Transacao, null, despesa)], adm));
+        Assert.Single(Fin.Svc.Extrato(conta.Id, new DateOnly(2024, 5, 1), new DateOnly(2024, 5, 31)).Linhas, l => !l.Conciliado);
+
+        Fin.Svc.DefinirConciliado(boleto.Id, true, adm);
+        var r = Fin.Svc.ConfirmarConciliacao(conta.Id, [.. itens.Select(i => new ConfirmacaoOfx(i.Transacao, i.MovimentoId, i.PlanoSugeridoId))], adm);
+        Assert.Equal(new ResultadoConciliacao(0, 1, 2), r);
+        Assert.Equal(250m, Fin.Svc.SaldoEm(conta.Id, new DateOnly(2024, 5, 31)));
     }
 }
