@@ -7,90 +7,90 @@ using Xunit;
 namespace PrireFen.Testes;
 
 /// <summary>Apoio dos testes do financeiro: o banco com os padrões, o administrador e contas novas.</summary>
-internal static class Fin
+public abstract class FinanceiroBase
 {
-    public static readonly FinanceiroServico Svc = new();
+    protected static readonly FinanceiroServico Svc = new();
 
     /// <summary>O banco compartilhado com o plano padrão, como a página Financeiro o prepara ao abrir.</summary>
-    public static int Admin()
+    protected static int Admin()
     {
         var id = BancoDeTeste.Admin.Id;
         FinanceiroServico.GarantirPadroes();
         return id;
     }
 
-    public static string Unico(string nome) => nome + " " + Guid.NewGuid().ToString("N")[..8];
+    protected static string Unico(string nome) => nome + " " + Guid.NewGuid().ToString("N")[..8];
 
-    public static ContaFinanceira Conta(string nome, DateOnly dataSaldo, decimal saldo = 0) =>
+    protected static ContaFinanceira Conta(string nome, DateOnly dataSaldo, decimal saldo = 0) =>
         Svc.SalvarConta(new ContaFinanceira { Nome = Unico(nome), SaldoInicial = saldo, DataSaldoInicial = dataSaldo }, Admin());
 
-    public static PlanoConta Plano(string codigo) => Svc.ListarPlanos(true).Single(p => p.Codigo == codigo);
+    protected static PlanoConta Plano(string codigo) => Svc.ListarPlanos(true).Single(p => p.Codigo == codigo);
 
-    public static DateOnly Hoje => DateOnly.FromDateTime(DateTime.Today);
+    protected static DateOnly Hoje => DateOnly.FromDateTime(DateTime.Today);
 }
 
-public class FinanceiroTitulosTestes
+public class FinanceiroTitulosTestes : FinanceiroBase
 {
     [Fact]
     public void Conta_a_pagar_em_tres_parcelas_baixada_em_parte_depois_toda_e_estornada()
     {
-        var adm = Fin.Admin();
+        var adm = Admin();
         Assert.True(Modulos.Ativo("financeiro"));
-        var conta = Fin.Conta("Banco", Fin.Hoje.AddDays(-10), 1000m);
-        var desc = Fin.Unico("Aluguel");
-        var criados = Fin.Svc.Criar(new NovoTituloDados
+        var conta = Conta("Banco", Hoje.AddDays(-10), 1000m);
+        var desc = Unico("Aluguel");
+        var criados = Svc.Criar(new NovoTituloDados
         {
-            Tipo = TipoTitulo.Pagar, Descricao = desc, PessoaNome = "Imobiliária", PlanoContaId = Fin.Plano("4.1.01").Id,
+            Tipo = TipoTitulo.Pagar, Descricao = desc, PessoaNome = "Imobiliária", PlanoContaId = Plano("4.1.01").Id,
             ValorTotal = 100m, Parcelas = 3, PrimeiroVencimento = new DateOnly(2031, 1, 31)
         }, adm);
         Assert.Equal(3, criados.Count);
 
-        var lista = Fin.Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, Busca = desc });
+        var lista = Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, Busca = desc });
         Assert.Equal(new[] { 33.34m, 33.33m, 33.33m }, lista.Select(t => t.Valor));
         Assert.Equal(new[] { new DateOnly(2031, 1, 31), new DateOnly(2031, 2, 28), new DateOnly(2031, 3, 31) }, lista.Select(t => t.Vencimento));
         Assert.Equal(new[] { "1/3", "2/3", "3/3" }, lista.Select(t => t.ParcelaTexto));
 
         var p1 = lista[0];
-        Fin.Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 10m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Pix }, adm);
-        Assert.Equal(StatusTitulo.Parcial, Fin.Svc.ObterTitulo(p1.Id)!.Status);
-        var ultima = Fin.Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 23.34m, Juros = 1m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Dinheiro }, adm);
-        var quitado = Fin.Svc.ObterTitulo(p1.Id)!;
+        Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 10m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Pix }, adm);
+        Assert.Equal(StatusTitulo.Parcial, Svc.ObterTitulo(p1.Id)!.Status);
+        var ultima = Svc.Baixar(new BaixaDados { TituloId = p1.Id, Principal = 23.34m, Juros = 1m, ContaFinanceiraId = conta.Id, Forma = FormaPagamento.Dinheiro }, adm);
+        var quitado = Svc.ObterTitulo(p1.Id)!;
         Assert.Equal((StatusTitulo.Quitado, 33.34m, 1m), (quitado.Status, quitado.ValorPago, quitado.JurosPagos));
-        Assert.Equal(1000m - 10m - 24.34m, Fin.Svc.Saldo(conta.Id));
+        Assert.Equal(1000m - 10m - 24.34m, Svc.Saldo(conta.Id));
 
-        Fin.Svc.Estornar(ultima.Id, "pago em duplicidade", adm);
-        var reaberto = Fin.Svc.ObterTitulo(p1.Id)!;
+        Svc.Estornar(ultima.Id, "pago em duplicidade", adm);
+        var reaberto = Svc.ObterTitulo(p1.Id)!;
         Assert.Equal((StatusTitulo.Parcial, 10m, 0m), (reaberto.Status, reaberto.ValorPago, reaberto.JurosPagos));
-        Assert.Equal(990m, Fin.Svc.Saldo(conta.Id));
-        var baixas = Fin.Svc.ListarBaixas(p1.Id);
+        Assert.Equal(990m, Svc.Saldo(conta.Id));
+        var baixas = Svc.ListarBaixas(p1.Id);
         Assert.Equal(new[] { false, true }, baixas.Select(b => b.Estornada));
     }
 
     [Fact]
     public void Editar_cancelar_as_demais_parcelas_e_exportar_a_lista_em_pdf_e_csv()
     {
-        var adm = Fin.Admin();
-        var conta = Fin.Conta("Caixa", Fin.Hoje.AddDays(-1));
-        var antes = Fin.Svc.Resumo(TipoTitulo.Receber, null, null);
-        var desc = Fin.Unico("Mensalidade");
-        Fin.Svc.Criar(new NovoTituloDados
+        var adm = Admin();
+        var conta = Conta("Caixa", Hoje.AddDays(-1));
+        var antes = Svc.Resumo(TipoTitulo.Receber, null, null);
+        var desc = Unico("Mensalidade");
+        Svc.Criar(new NovoTituloDados
         {
             Tipo = TipoTitulo.Receber, Descricao = desc, PessoaNome = "Cliente avulso",
-            ValorTotal = 90m, Parcelas = 3, PrimeiroVencimento = Fin.Hoje, IntervaloDias = 15
+            ValorTotal = 90m, Parcelas = 3, PrimeiroVencimento = Hoje, IntervaloDias = 15
         }, adm);
         var filtro = new FiltroTitulos { Tipo = TipoTitulo.Receber, Busca = desc, Situacao = SituacaoFiltroTitulo.Todos };
-        var lista = Fin.Svc.ListarTitulos(filtro);
-        Assert.Equal(new[] { 0, 15, 30 }, lista.Select(t => t.Vencimento.DayNumber - Fin.Hoje.DayNumber));
-        Fin.Svc.Editar(lista[0].Id, new EdicaoTituloDados { Descricao = desc, Valor = 40m, Emissao = lista[0].Emissao,
-            Vencimento = Fin.Hoje, PessoaNome = "Cliente avulso" }, adm);
-        Fin.Svc.Baixar(new BaixaDados { TituloId = lista[0].Id, Principal = 5m, ContaFinanceiraId = conta.Id }, adm);
-        var resumo = Fin.Svc.Resumo(TipoTitulo.Receber, null, null);
+        var lista = Svc.ListarTitulos(filtro);
+        Assert.Equal(new[] { 0, 15, 30 }, lista.Select(t => t.Vencimento.DayNumber - Hoje.DayNumber));
+        Svc.Editar(lista[0].Id, new EdicaoTituloDados { Descricao = desc, Valor = 40m, Emissao = lista[0].Emissao,
+            Vencimento = Hoje, PessoaNome = "Cliente avulso" }, adm);
+        Svc.Baixar(new BaixaDados { TituloId = lista[0].Id, Principal = 5m, ContaFinanceiraId = conta.Id }, adm);
+        var resumo = Svc.Resumo(TipoTitulo.Receber, null, null);
         Assert.Equal((antes.VenceHoje + 35m, antes.QuitadoPeriodo + 5m), (resumo.VenceHoje, resumo.QuitadoPeriodo));
 
-        var erro = Assert.Throws<RegraNegocioException>(() => Fin.Svc.Cancelar(lista[0].Id, "desistiu", adm, demaisParcelas: true));
+        var erro = Assert.Throws<RegraNegocioException>(() => Svc.Cancelar(lista[0].Id, "desistiu", adm, demaisParcelas: true));
         Assert.Contains("baixas", erro.Message);
-        Assert.Equal(2, Fin.Svc.Cancelar(lista[1].Id, "desistiu", adm, demaisParcelas: true));
-        lista = Fin.Svc.ListarTitulos(filtro);
+        Assert.Equal(2, Svc.Cancelar(lista[1].Id, "desistiu", adm, demaisParcelas: true));
+        lista = Svc.ListarTitulos(filtro);
         Assert.Equal(new[] { StatusTitulo.Parcial, StatusTitulo.Cancelado, StatusTitulo.Cancelado }, lista.Select(t => t.Status));
         Assert.Equal((40m, 35m), (lista[0].Valor, lista[0].Saldo));
 
@@ -106,24 +106,24 @@ public class FinanceiroTitulosTestes
     }
 }
 
-public class FinanceiroContasTestes
+public class FinanceiroContasTestes : FinanceiroBase
 {
     [Fact]
     public void Receita_despesa_e_transferencia_movem_o_saldo_e_o_extrato_das_contas()
     {
-        var adm = Fin.Admin();
-        var dia = Fin.Hoje.AddDays(-5);
-        var caixa = Fin.Conta("Caixa", dia, 200m);
-        var banco = Fin.Conta("Banco", dia, 1000m);
-        Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Entrada, ContaFinanceiraId = caixa.Id, Data = dia,
-            Valor = 50m, Descricao = "Serviço", PlanoContaId = Fin.Plano("1.1.02").Id }, adm);
-        var luz = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = banco.Id, Data = dia.AddDays(1),
-            Valor = 80m, Descricao = "Conta de luz", PlanoContaId = Fin.Plano("4.1.02").Id }, adm);
-        var grupo = Fin.Svc.Transferir(caixa.Id, banco.Id, dia.AddDays(2), 150m, "depósito", adm);
+        var adm = Admin();
+        var dia = Hoje.AddDays(-5);
+        var caixa = Conta("Caixa", dia, 200m);
+        var banco = Conta("Banco", dia, 1000m);
+        Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Entrada, ContaFinanceiraId = caixa.Id, Data = dia,
+            Valor = 50m, Descricao = "Serviço", PlanoContaId = Plano("1.1.02").Id }, adm);
+        var luz = Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = banco.Id, Data = dia.AddDays(1),
+            Valor = 80m, Descricao = "Conta de luz", PlanoContaId = Plano("4.1.02").Id }, adm);
+        var grupo = Svc.Transferir(caixa.Id, banco.Id, dia.AddDays(2), 150m, "depósito", adm);
 
-        Assert.Equal(100m, Fin.Svc.Saldo(caixa.Id));
-        Assert.Equal(1070m, Fin.Svc.Saldo(banco.Id));
-        var extrato = Fin.Svc.Extrato(banco.Id, dia, Fin.Hoje);
+        Assert.Equal(100m, Svc.Saldo(caixa.Id));
+        Assert.Equal(1070m, Svc.Saldo(banco.Id));
+        var extrato = Svc.Extrato(banco.Id, dia, Hoje);
         Assert.Equal((1000m, 150m, 80m, 1070m), (extrato.SaldoAnterior, extrato.Creditos, extrato.Debitos, extrato.SaldoFinal));
         Assert.Equal(new[] { 920m, 1070m }, extrato.Linhas.Select(l => l.Saldo));
         Assert.Equal(grupo, extrato.Linhas[1].Transferencia);
@@ -132,50 +132,50 @@ public class FinanceiroContasTestes
         ExportadorPdf.Salvar(FinanceiroServico.RelatorioExtrato(extrato), Path.ChangeExtension(csv, "pdf"));
         Assert.Equal(4, File.ReadAllLines(csv).Length);
 
-        Fin.Svc.DefinirConciliado(luz.Id, true, adm);
-        Assert.True(Fin.Svc.Extrato(banco.Id, dia, Fin.Hoje).Linhas[0].Conciliado);
-        Assert.Throws<RegraNegocioException>(() => Fin.Svc.ExcluirMovimento(luz.Id, adm));
-        Fin.Svc.DefinirConciliado(luz.Id, false, adm);
-        Fin.Svc.ExcluirMovimento(luz.Id, adm);
+        Svc.DefinirConciliado(luz.Id, true, adm);
+        Assert.True(Svc.Extrato(banco.Id, dia, Hoje).Linhas[0].Conciliado);
+        Assert.Throws<RegraNegocioException>(() => Svc.ExcluirMovimento(luz.Id, adm));
+        Svc.DefinirConciliado(luz.Id, false, adm);
+        Svc.ExcluirMovimento(luz.Id, adm);
         // Excluir uma ponta da transferência leva as duas.
-        Fin.Svc.ExcluirMovimento(Fin.Svc.Extrato(caixa.Id, dia, Fin.Hoje).Linhas.Single(l => l.Transferencia == grupo).Id, adm);
-        Assert.Equal((250m, 1000m), (Fin.Svc.Saldo(caixa.Id), Fin.Svc.Saldo(banco.Id)));
-        var contas = Fin.Svc.ListarContas();
+        Svc.ExcluirMovimento(Svc.Extrato(caixa.Id, dia, Hoje).Linhas.Single(l => l.Transferencia == grupo).Id, adm);
+        Assert.Equal((250m, 1000m), (Svc.Saldo(caixa.Id), Svc.Saldo(banco.Id)));
+        var contas = Svc.ListarContas();
         Assert.Equal(250m, contas.Single(c => c.Conta.Id == caixa.Id).Saldo);
     }
 }
 
-public class FinanceiroFluxoDreTestes
+public class FinanceiroFluxoDreTestes : FinanceiroBase
 {
     [Fact]
     public void Fluxo_e_dre_do_periodo_somam_os_movimentos_por_grupo()
     {
-        var adm = Fin.Admin();
+        var adm = Admin();
         var de = new DateOnly(2003, 3, 1);
-        var a = Fin.Conta("Banco", de, 500m);
-        var b = Fin.Conta("Maquininha", de);
+        var a = Conta("Banco", de, 500m);
+        var b = Conta("Maquininha", de);
         void Lancar(ContaFinanceira c, int dia, TipoMovimentoFinanceiro tipo, decimal valor, int? plano) =>
-            Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = tipo, ContaFinanceiraId = c.Id, Data = de.AddDays(dia - 1),
+            Svc.LancarAvulso(new LancamentoDados { Tipo = tipo, ContaFinanceiraId = c.Id, Data = de.AddDays(dia - 1),
                 Valor = valor, Descricao = "mov", PlanoContaId = plano }, adm);
-        Lancar(a, 5, TipoMovimentoFinanceiro.Entrada, 300m, Fin.Plano("1.1.02").Id);
-        Lancar(a, 6, TipoMovimentoFinanceiro.Saida, 120m, Fin.Plano("4.1.01").Id);
-        Lancar(a, 7, TipoMovimentoFinanceiro.Saida, 10m, Fin.Plano("5.1.01").Id);
-        Lancar(a, 10, TipoMovimentoFinanceiro.Saida, 40m, Fin.Plano("3.1.01").Id);
+        Lancar(a, 5, TipoMovimentoFinanceiro.Entrada, 300m, Plano("1.1.02").Id);
+        Lancar(a, 6, TipoMovimentoFinanceiro.Saida, 120m, Plano("4.1.01").Id);
+        Lancar(a, 7, TipoMovimentoFinanceiro.Saida, 10m, Plano("5.1.01").Id);
+        Lancar(a, 10, TipoMovimentoFinanceiro.Saida, 40m, Plano("3.1.01").Id);
         // Repasse das vendas do PDV (plano neutro) e transferência ficam fora do fluxo e da DRE.
-        Lancar(b, 8, TipoMovimentoFinanceiro.Entrada, 70m, Fin.Svc.ObterPlanosNeutros().RepassePdv);
-        Fin.Svc.Transferir(a.Id, b.Id, de.AddDays(8), 100m, null, adm);
+        Lancar(b, 8, TipoMovimentoFinanceiro.Entrada, 70m, Svc.ObterPlanosNeutros().RepassePdv);
+        Svc.Transferir(a.Id, b.Id, de.AddDays(8), 100m, null, adm);
 
-        var f = Fin.Svc.CalcularFluxo(de, new DateOnly(2003, 3, 31), AgrupamentoFluxo.Diario);
+        var f = Svc.CalcularFluxo(de, new DateOnly(2003, 3, 31), AgrupamentoFluxo.Diario);
         Assert.Equal(31, f.Linhas.Count);
         Assert.Equal((300m, 170m, 0m, 0m), (f.EntradasRealizadas, f.SaidasRealizadas, f.EntradasPrevistas, f.SaidasPrevistas));
         Assert.Equal(f.SaldoInicial + 130m, f.Linhas[^1].Acumulado);
         Assert.Equal(-120m, f.Linhas[5].Saldo);
         Assert.Equal(new[] { ("Prestação de serviços", 300m, 0m), ("Aluguel", 0m, 120m), ("Compras de mercadorias para revenda", 0m, 40m), ("Tarifas bancárias", 0m, 10m) },
             f.Categorias.Select(c => (c.Categoria, c.Entradas, c.Saidas)));
-        var mensal = Fin.Svc.CalcularFluxo(de, new DateOnly(2003, 4, 30), AgrupamentoFluxo.Mensal);
+        var mensal = Svc.CalcularFluxo(de, new DateOnly(2003, 4, 30), AgrupamentoFluxo.Mensal);
         Assert.Equal(new[] { 130m, 0m }, mensal.Linhas.Select(l => l.Saldo));
 
-        var d = Fin.Svc.CalcularDre(de, new DateOnly(2003, 3, 31));
+        var d = Svc.CalcularDre(de, new DateOnly(2003, 3, 31));
         Assert.Equal((300m, 300m, 0m, 120m, 180m, -10m, 170m), (d.ReceitaBruta, d.ReceitaLiquida, d.Cmv, d.DespesasOperacionais,
             d.ResultadoOperacional, d.ResultadoFinanceiro, d.ResultadoLiquido));
         Assert.Equal((40m, 56.67m, 0), (d.ComprasMercadorias, d.MargemLiquida, d.LancamentosSemClassificacao));
@@ -189,7 +189,7 @@ public class FinanceiroFluxoDreTestes
     }
 }
 
-public class FinanceiroConciliacaoTestes
+public class FinanceiroConciliacaoTestes : FinanceiroBase
 {
     private const string Ofx = """
         OFXHEADER:100
@@ -206,115 +206,115 @@ public class FinanceiroConciliacaoTestes
     [Fact]
     public void Extrato_ofx_lido_casa_o_lancamento_existente_e_cria_os_demais()
     {
-        var adm = Fin.Admin();
-        var conta = Fin.Conta("Banco C6", new DateOnly(2024, 3, 1));
-        var luz = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
-            Data = new DateOnly(2024, 3, 4), Valor = 80m, Descricao = "Energia", PlanoContaId = Fin.Plano("4.1.02").Id }, adm);
+        var adm = Admin();
+        var conta = Conta("Banco C6", new DateOnly(2024, 3, 1));
+        var luz = Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
+            Data = new DateOnly(2024, 3, 4), Valor = 80m, Descricao = "Energia", PlanoContaId = Plano("4.1.02").Id }, adm);
         var arquivo = Path.Combine(Directory.CreateTempSubdirectory("ofx").FullName, "extrato.ofx");
         File.WriteAllText(arquivo, Ofx);
 
         var extrato = LeitorOfx.LerArquivo(arquivo);
         Assert.Equal(("336", "12345", 1141.66m), (extrato.Banco, extrato.Conta, extrato.SaldoFinal));
-        var itens = Fin.Svc.PrepararConciliacao(conta.Id, extrato);
+        var itens = Svc.PrepararConciliacao(conta.Id, extrato);
         Assert.Equal(new[] { SituacaoConciliacao.Correspondencia, SituacaoConciliacao.Nova, SituacaoConciliacao.Nova }, itens.Select(i => i.Situacao));
         Assert.Equal(luz.Id, itens[0].MovimentoId);
-        var neutros = Fin.Svc.ObterPlanosNeutros();
+        var neutros = Svc.ObterPlanosNeutros();
         Assert.Equal(neutros.RepassePdv, itens[1].PlanoSugeridoId);
         Assert.Equal(1234.56m, itens[1].Transacao.Valor);
 
-        var r = Fin.Svc.ConfirmarConciliacao(conta.Id, new List<ConfirmacaoOfx>
+        var r = Svc.ConfirmarConciliacao(conta.Id, new List<ConfirmacaoOfx>
         {
             new(itens[0].Transacao, itens[0].MovimentoId, null),
             new(itens[1].Transacao, null, itens[1].PlanoSugeridoId),
-            new(itens[2].Transacao, null, Fin.Plano("5.1.01").Id)
+            new(itens[2].Transacao, null, Plano("5.1.01").Id)
         }, adm);
         Assert.Equal(new ResultadoConciliacao(1, 2, 0), r);
-        Assert.Equal(1141.66m, Fin.Svc.SaldoEm(conta.Id, new DateOnly(2024, 3, 31)));
-        Assert.All(Fin.Svc.Extrato(conta.Id, new DateOnly(2024, 3, 1), new DateOnly(2024, 3, 31)).Linhas, l => Assert.True(l.Conciliado));
-        Assert.All(Fin.Svc.PrepararConciliacao(conta.Id, LeitorOfx.LerArquivo(arquivo)), i => Assert.Equal(SituacaoConciliacao.JaImportado, i.Situacao));
+        Assert.Equal(1141.66m, Svc.SaldoEm(conta.Id, new DateOnly(2024, 3, 31)));
+        Assert.All(Svc.Extrato(conta.Id, new DateOnly(2024, 3, 1), new DateOnly(2024, 3, 31)).Linhas, l => Assert.True(l.Conciliado));
+        Assert.All(Svc.PrepararConciliacao(conta.Id, LeitorOfx.LerArquivo(arquivo)), i => Assert.Equal(SituacaoConciliacao.JaImportado, i.Situacao));
     }
 }
 
-public class FinanceiroCadastrosTestes
+public class FinanceiroCadastrosTestes : FinanceiroBase
 {
     [Fact]
     public void Conta_do_plano_e_centro_de_custo_gravados_e_listados()
     {
-        var adm = Fin.Admin();
+        var adm = Admin();
         var codigo = "8." + Random.Shared.Next(100, 999) + "." + Random.Shared.Next(10, 99);
-        var plano = Fin.Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Seguros", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
-        Assert.Contains(Fin.Svc.ListarPlanos(), p => p.Id == plano.Id && p.ToString() == codigo + " Seguros");
-        var erro = Assert.Throws<RegraNegocioException>(() => Fin.Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Outro", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm));
+        var plano = Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Seguros", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
+        Assert.Contains(Svc.ListarPlanos(), p => p.Id == plano.Id && p.ToString() == codigo + " Seguros");
+        var erro = Assert.Throws<RegraNegocioException>(() => Svc.SalvarPlano(new PlanoConta { Codigo = codigo, Nome = "Outro", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm));
         Assert.Contains("já está em uso", erro.Message);
 
-        var nome = Fin.Unico("Cozinha");
-        var centro = Fin.Svc.SalvarCentro(0, nome, adm);
-        Assert.Contains(Fin.Svc.ListarCentros(), c => c.Id == centro.Id && c.Nome == nome);
-        Assert.Throws<RegraNegocioException>(() => Fin.Svc.SalvarCentro(0, nome.ToUpperInvariant(), adm));
+        var nome = Unico("Cozinha");
+        var centro = Svc.SalvarCentro(0, nome, adm);
+        Assert.Contains(Svc.ListarCentros(), c => c.Id == centro.Id && c.Nome == nome);
+        Assert.Throws<RegraNegocioException>(() => Svc.SalvarCentro(0, nome.ToUpperInvariant(), adm));
 
-        Assert.False(Fin.Svc.AlternarPlano(plano.Id, adm));
-        Assert.DoesNotContain(Fin.Svc.ListarPlanos(), p => p.Id == plano.Id);
-        Fin.Svc.ExcluirPlano(plano.Id, adm);
-        Fin.Svc.ExcluirCentro(centro.Id, adm);
-        Assert.DoesNotContain(Fin.Svc.ListarCentros(true), c => c.Id == centro.Id);
+        Assert.False(Svc.AlternarPlano(plano.Id, adm));
+        Assert.DoesNotContain(Svc.ListarPlanos(), p => p.Id == plano.Id);
+        Svc.ExcluirPlano(plano.Id, adm);
+        Svc.ExcluirCentro(centro.Id, adm);
+        Assert.DoesNotContain(Svc.ListarCentros(true), c => c.Id == centro.Id);
     }
 
     [Fact]
     public void Entrada_de_nota_com_contas_lanca_o_estoque_e_as_parcelas_a_pagar()
     {
-        var adm = Fin.Admin();
-        var fornecedor = new FornecedorServico().Salvar(new Fornecedor { Nome = Fin.Unico("Distribuidora") }, adm);
-        var produto = new ProdutoServico().Salvar(new Produto { Codigo = Fin.Unico("P").Replace(" ", ""), Nome = Fin.Unico("Arroz"), PrecoVenda = 10m, PrecoCusto = 6m }, usuarioId: adm);
+        var adm = Admin();
+        var fornecedor = new FornecedorServico().Salvar(new Fornecedor { Nome = Unico("Distribuidora") }, adm);
+        var produto = new ProdutoServico().Salvar(new Produto { Codigo = Unico("P").Replace(" ", ""), Nome = Unico("Arroz"), PrecoVenda = 10m, PrecoCusto = 6m }, usuarioId: adm);
         var doc = Random.Shared.Next(100000, 999999).ToString();
-        var planoCompra = Fin.Svc.PlanoCompraMercadorias();
-        var titulos = Fin.Svc.EntradaNotaComContas(fornecedor.Id, doc, new[] { new ItemEntradaNota(produto.Id, 20m, 6m) },
-            new ContasDaNota { ValorTotal = 120m, Parcelas = 3, PrimeiroVencimento = Fin.Hoje.AddDays(30), IntervaloDias = 30, PlanoContaId = planoCompra }, adm);
+        var planoCompra = Svc.PlanoCompraMercadorias();
+        var titulos = Svc.EntradaNotaComContas(fornecedor.Id, doc, new[] { new ItemEntradaNota(produto.Id, 20m, 6m) },
+            new ContasDaNota { ValorTotal = 120m, Parcelas = 3, PrimeiroVencimento = Hoje.AddDays(30), IntervaloDias = 30, PlanoContaId = planoCompra }, adm);
 
         Assert.Equal(20m, new ProdutoServico().Listar(produto.Nome).Single().EstoqueAtual);
-        var lista = Fin.Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, FornecedorId = fornecedor.Id });
+        var lista = Svc.ListarTitulos(new FiltroTitulos { Tipo = TipoTitulo.Pagar, FornecedorId = fornecedor.Id });
         Assert.Equal(titulos.Select(t => t.Id), lista.Select(t => t.Id));
         Assert.Equal(new[] { 40m, 40m, 40m }, lista.Select(t => t.Valor));
-        Assert.Equal(new[] { 30, 60, 90 }, lista.Select(t => t.Vencimento.DayNumber - Fin.Hoje.DayNumber));
+        Assert.Equal(new[] { 30, 60, 90 }, lista.Select(t => t.Vencimento.DayNumber - Hoje.DayNumber));
         Assert.All(lista, t => Assert.Equal(($"Compra de mercadorias · NF {doc} · {fornecedor.Nome}", planoCompra, "Entrada de nota"), (t.Descricao, t.PlanoContaId, t.Origem)));
     }
 }
 
-public class FinanceiroRegrasTestes
+public class FinanceiroRegrasTestes : FinanceiroBase
 {
     private static string Erro(Action acao) => Assert.Throws<RegraNegocioException>(acao).Message;
 
     [Fact]
     public void Baixa_recusa_acima_do_saldo_fiado_data_futura_ou_anterior_ao_saldo_inicial_e_estorno_repetido()
     {
-        var adm = Fin.Admin();
-        var conta = Fin.Conta("Caixa", Fin.Hoje.AddDays(-2));
-        var t = Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Fin.Unico("Venda a prazo"), ValorTotal = 100m }, adm)[0];
+        var adm = Admin();
+        var conta = Conta("Caixa", Hoje.AddDays(-2));
+        var t = Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Unico("Venda a prazo"), ValorTotal = 100m }, adm)[0];
         BaixaDados Baixa(decimal valor, int dias = 0, FormaPagamento forma = FormaPagamento.Pix) =>
-            new() { TituloId = t.Id, Principal = valor, Data = Fin.Hoje.AddDays(dias), Forma = forma, ContaFinanceiraId = conta.Id };
-        Assert.Contains("maior que o saldo", Erro(() => Fin.Svc.Baixar(Baixa(100.01m), adm)));
-        Assert.Contains("fiado", Erro(() => Fin.Svc.Baixar(Baixa(10m, forma: FormaPagamento.Fiado), adm)));
-        Assert.Contains("futura", Erro(() => Fin.Svc.Baixar(Baixa(10m, 1), adm)));
-        Assert.Contains("saldo inicial", Erro(() => Fin.Svc.Baixar(Baixa(10m, -3), adm)));
+            new() { TituloId = t.Id, Principal = valor, Data = Hoje.AddDays(dias), Forma = forma, ContaFinanceiraId = conta.Id };
+        Assert.Contains("maior que o saldo", Erro(() => Svc.Baixar(Baixa(100.01m), adm)));
+        Assert.Contains("fiado", Erro(() => Svc.Baixar(Baixa(10m, forma: FormaPagamento.Fiado), adm)));
+        Assert.Contains("futura", Erro(() => Svc.Baixar(Baixa(10m, 1), adm)));
+        Assert.Contains("saldo inicial", Erro(() => Svc.Baixar(Baixa(10m, -3), adm)));
 
-        var b = Fin.Svc.Baixar(Baixa(100m), adm);
-        var mov = Fin.Svc.Extrato(conta.Id, Fin.Hoje, Fin.Hoje).Linhas.Single();
-        Assert.Contains("estorne a baixa", Erro(() => Fin.Svc.ExcluirMovimento(mov.Id, adm)));
-        Fin.Svc.Estornar(b.Id, "cheque devolvido", adm);
-        Assert.Contains("já foi estornada", Erro(() => Fin.Svc.Estornar(b.Id, "de novo", adm)));
-        Assert.Equal(0m, Fin.Svc.Saldo(conta.Id));
+        var b = Svc.Baixar(Baixa(100m), adm);
+        var mov = Svc.Extrato(conta.Id, Hoje, Hoje).Linhas.Single();
+        Assert.Contains("estorne a baixa", Erro(() => Svc.ExcluirMovimento(mov.Id, adm)));
+        Svc.Estornar(b.Id, "cheque devolvido", adm);
+        Assert.Contains("já foi estornada", Erro(() => Svc.Estornar(b.Id, "de novo", adm)));
+        Assert.Equal(0m, Svc.Saldo(conta.Id));
     }
 
     [Fact]
     public void Gravacoes_do_financeiro_sao_recusadas_ao_perfil_caixa()
     {
-        var adm = Fin.Admin();
+        var adm = Admin();
         var usuarios = new UsuarioServico();
-        var caixa = usuarios.Salvar(new Usuario { Login = Fin.Unico("cx").Replace(" ", ""), Nome = "Operador", Perfil = PerfilUsuario.Caixa }, "Senha@123", adm);
+        var caixa = usuarios.Salvar(new Usuario { Login = Unico("cx").Replace(" ", ""), Nome = "Operador", Perfil = PerfilUsuario.Caixa }, "Senha@123", adm);
         try
         {
-            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.Criar(new NovoTituloDados { Descricao = "x", ValorTotal = 1m }, caixa.Id)));
-            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.SalvarConta(new ContaFinanceira { Nome = Fin.Unico("x") }, caixa.Id)));
-            Assert.Contains("perfil Caixa", Erro(() => Fin.Svc.SalvarCentro(0, Fin.Unico("x"), caixa.Id)));
+            Assert.Contains("perfil Caixa", Erro(() => Svc.Criar(new NovoTituloDados { Descricao = "x", ValorTotal = 1m }, caixa.Id)));
+            Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarConta(new ContaFinanceira { Nome = Unico("x") }, caixa.Id)));
+            Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarCentro(0, Unico("x"), caixa.Id)));
         }
         finally
         {
@@ -326,40 +326,40 @@ public class FinanceiroRegrasTestes
     [Fact]
     public void Lancamento_e_plano_respeitam_a_natureza_e_o_que_ja_foi_usado_fica_so_inativavel()
     {
-        var adm = Fin.Admin();
-        var conta = Fin.Conta("Banco", Fin.Hoje.AddDays(-1));
-        var plano = Fin.Svc.SalvarPlano(new PlanoConta { Codigo = "8.9." + Random.Shared.Next(100, 999), Nome = "Frete", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
-        var centro = Fin.Svc.SalvarCentro(0, Fin.Unico("Delivery"), adm);
+        var adm = Admin();
+        var conta = Conta("Banco", Hoje.AddDays(-1));
+        var plano = Svc.SalvarPlano(new PlanoConta { Codigo = "8.9." + Random.Shared.Next(100, 999), Nome = "Frete", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.DespesaOperacional }, adm);
+        var centro = Svc.SalvarCentro(0, Unico("Delivery"), adm);
         LancamentoDados Lanc(TipoMovimentoFinanceiro tipo, int? planoId) =>
             new() { Tipo = tipo, ContaFinanceiraId = conta.Id, Valor = 9m, Descricao = "frete", PlanoContaId = planoId, CentroCustoId = centro.Id };
-        Assert.Contains("plano de contas", Erro(() => Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, null), adm)));
-        Assert.Contains("conta de despesa", Erro(() => Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Entrada, plano.Id), adm)));
+        Assert.Contains("plano de contas", Erro(() => Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, null), adm)));
+        Assert.Contains("conta de despesa", Erro(() => Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Entrada, plano.Id), adm)));
         // Neutro aceita o débito (estorno da adquirente).
-        Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, Fin.Svc.ObterPlanosNeutros().RepassePdv), adm);
-        Fin.Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, plano.Id), adm);
-        Assert.Contains("diferentes", Erro(() => Fin.Svc.Transferir(conta.Id, conta.Id, Fin.Hoje, 1m, null, adm)));
+        Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, Svc.ObterPlanosNeutros().RepassePdv), adm);
+        Svc.LancarAvulso(Lanc(TipoMovimentoFinanceiro.Saida, plano.Id), adm);
+        Assert.Contains("diferentes", Erro(() => Svc.Transferir(conta.Id, conta.Id, Hoje, 1m, null, adm)));
 
-        Assert.Contains("só aceita contas de receita", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Codigo = "8.9.1", Nome = "x", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.ReceitaBruta }, adm)));
-        Assert.Contains("natureza", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Id = plano.Id, Codigo = plano.Codigo, Nome = "Frete", Natureza = NaturezaConta.Receita, GrupoDre = GrupoDre.NaoOperacional }, adm)));
-        Assert.Contains("já foi usada", Erro(() => Fin.Svc.ExcluirPlano(plano.Id, adm)));
-        Assert.Contains("já foi usado", Erro(() => Fin.Svc.ExcluirCentro(centro.Id, adm)));
-        var neutro = Fin.Plano("9.1.01");
-        Assert.Contains("do sistema", Erro(() => Fin.Svc.ExcluirPlano(neutro.Id, adm)));
-        Assert.Contains("do sistema", Erro(() => Fin.Svc.SalvarPlano(new PlanoConta { Id = neutro.Id, Codigo = neutro.Codigo, Nome = neutro.Nome, Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.NaoOperacional }, adm)));
-        Assert.Contains("deixariam de contar", Erro(() => Fin.Svc.SalvarConta(new ContaFinanceira { Id = conta.Id, Nome = conta.Nome, DataSaldoInicial = Fin.Hoje.AddDays(1), Ativo = true }, adm)));
-        Assert.Contains("inativada", Fin.Svc.ExcluirConta(conta.Id, adm));
+        Assert.Contains("só aceita contas de receita", Erro(() => Svc.SalvarPlano(new PlanoConta { Codigo = "8.9.1", Nome = "x", Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.ReceitaBruta }, adm)));
+        Assert.Contains("natureza", Erro(() => Svc.SalvarPlano(new PlanoConta { Id = plano.Id, Codigo = plano.Codigo, Nome = "Frete", Natureza = NaturezaConta.Receita, GrupoDre = GrupoDre.NaoOperacional }, adm)));
+        Assert.Contains("já foi usada", Erro(() => Svc.ExcluirPlano(plano.Id, adm)));
+        Assert.Contains("já foi usado", Erro(() => Svc.ExcluirCentro(centro.Id, adm)));
+        var neutro = Plano("9.1.01");
+        Assert.Contains("do sistema", Erro(() => Svc.ExcluirPlano(neutro.Id, adm)));
+        Assert.Contains("do sistema", Erro(() => Svc.SalvarPlano(new PlanoConta { Id = neutro.Id, Codigo = neutro.Codigo, Nome = neutro.Nome, Natureza = NaturezaConta.Despesa, GrupoDre = GrupoDre.NaoOperacional }, adm)));
+        Assert.Contains("deixariam de contar", Erro(() => Svc.SalvarConta(new ContaFinanceira { Id = conta.Id, Nome = conta.Nome, DataSaldoInicial = Hoje.AddDays(1), Ativo = true }, adm)));
+        Assert.Contains("inativada", Svc.ExcluirConta(conta.Id, adm));
     }
 
     [Fact]
     public void Fluxo_poe_o_vencido_na_previsao_de_hoje_e_num_periodo_futuro_o_anterior_no_saldo_projetado()
     {
-        var adm = Fin.Admin();
-        FluxoCaixa Atual() => Fin.Svc.CalcularFluxo(Fin.Hoje.AddDays(-2), Fin.Hoje.AddDays(10), AgrupamentoFluxo.Diario);
-        FluxoCaixa Futuro() => Fin.Svc.CalcularFluxo(Fin.Hoje.AddDays(30), Fin.Hoje.AddDays(40), AgrupamentoFluxo.Diario);
+        var adm = Admin();
+        FluxoCaixa Atual() => Svc.CalcularFluxo(Hoje.AddDays(-2), Hoje.AddDays(10), AgrupamentoFluxo.Diario);
+        FluxoCaixa Futuro() => Svc.CalcularFluxo(Hoje.AddDays(30), Hoje.AddDays(40), AgrupamentoFluxo.Diario);
         var (a0, f0) = (Atual(), Futuro());
-        Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Fin.Unico("Atrasado"), ValorTotal = 70m,
-            Emissao = Fin.Hoje.AddDays(-9), PrimeiroVencimento = Fin.Hoje.AddDays(-5) }, adm);
-        Fin.Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Pagar, Descricao = Fin.Unico("Boleto"), ValorTotal = 30m, PrimeiroVencimento = Fin.Hoje.AddDays(35) }, adm);
+        Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = Unico("Atrasado"), ValorTotal = 70m,
+            Emissao = Hoje.AddDays(-9), PrimeiroVencimento = Hoje.AddDays(-5) }, adm);
+        Svc.Criar(new NovoTituloDados { Tipo = TipoTitulo.Pagar, Descricao = Unico("Boleto"), ValorTotal = 30m, PrimeiroVencimento = Hoje.AddDays(35) }, adm);
         var (a1, f1) = (Atual(), Futuro());
 
         Assert.Equal(a0.Linhas[2].EntradasPrevistas + 70m, a1.Linhas[2].EntradasPrevistas);
@@ -370,7 +370,7 @@ public class FinanceiroRegrasTestes
     }
 }
 
-public class FinanceiroOfxRegrasTestes
+public class FinanceiroOfxRegrasTestes : FinanceiroBase
 {
     [Fact]
     public void Leitor_ofx_le_windows_1252_tags_fechadas_e_da_identificador_estavel_sem_fitid_ou_repetido()
@@ -399,28 +399,28 @@ public class FinanceiroOfxRegrasTestes
     [Fact]
     public void Conciliacao_com_plano_de_natureza_trocada_nao_grava_nada_e_o_par_ja_conciliado_e_ignorado()
     {
-        var adm = Fin.Admin();
-        var conta = Fin.Conta("Banco", new DateOnly(2024, 5, 2));
-        var boleto = Fin.Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
-            Data = new DateOnly(2024, 5, 3), Valor = 50m, Descricao = "Boleto", PlanoContaId = Fin.Plano("4.1.03").Id }, adm);
+        var adm = Admin();
+        var conta = Conta("Banco", new DateOnly(2024, 5, 2));
+        var boleto = Svc.LancarAvulso(new LancamentoDados { Tipo = TipoMovimentoFinanceiro.Saida, ContaFinanceiraId = conta.Id,
+            Data = new DateOnly(2024, 5, 3), Valor = 50m, Descricao = "Boleto", PlanoContaId = Plano("4.1.03").Id }, adm);
         var extrato = new ExtratoOfx { Transacoes =
         [
             new("F0", new DateOnly(2024, 5, 1), 10m, "PIX RECEBIDO", null),
             new("F1", new DateOnly(2024, 5, 2), 300m, "DEPOSITO EM DINHEIRO", null),
             new("F2", new DateOnly(2024, 5, 4), -50m, "PAGAMENTO BOLETO", null),
         ] };
-        var itens = Fin.Svc.PrepararConciliacao(conta.Id, extrato);
+        var itens = Svc.PrepararConciliacao(conta.Id, extrato);
         Assert.Equal(new[] { SituacaoConciliacao.AnteriorAoSaldoInicial, SituacaoConciliacao.Nova, SituacaoConciliacao.Correspondencia }, itens.Select(i => i.Situacao));
-        Assert.Equal(Fin.Svc.ObterPlanosNeutros().DepositoCaixa, itens[1].PlanoSugeridoId);
+        Assert.Equal(Svc.ObterPlanosNeutros().DepositoCaixa, itens[1].PlanoSugeridoId);
 
-        var despesa = Fin.Plano("4.1.01").Id;
-        Assert.Throws<RegraNegocioException>(() => Fin.Svc.ConfirmarConciliacao(conta.Id,
+        var despesa = Plano("4.1.01").Id;
+        Assert.Throws<RegraNegocioException>(() => Svc.ConfirmarConciliacao(conta.Id,
             [new(itens[2].Transacao, boleto.Id, null), new(itens[1].Transacao, null, despesa)], adm));
-        Assert.Single(Fin.Svc.Extrato(conta.Id, new DateOnly(2024, 5, 1), new DateOnly(2024, 5, 31)).Linhas, l => !l.Conciliado);
+        Assert.Single(Svc.Extrato(conta.Id, new DateOnly(2024, 5, 1), new DateOnly(2024, 5, 31)).Linhas, l => !l.Conciliado);
 
-        Fin.Svc.DefinirConciliado(boleto.Id, true, adm);
-        var r = Fin.Svc.ConfirmarConciliacao(conta.Id, [.. itens.Select(i => new ConfirmacaoOfx(i.Transacao, i.MovimentoId, i.PlanoSugeridoId))], adm);
+        Svc.DefinirConciliado(boleto.Id, true, adm);
+        var r = Svc.ConfirmarConciliacao(conta.Id, [.. itens.Select(i => new ConfirmacaoOfx(i.Transacao, i.MovimentoId, i.PlanoSugeridoId))], adm);
         Assert.Equal(new ResultadoConciliacao(0, 1, 2), r);
-        Assert.Equal(250m, Fin.Svc.SaldoEm(conta.Id, new DateOnly(2024, 5, 31)));
+        Assert.Equal(250m, Svc.SaldoEm(conta.Id, new DateOnly(2024, 5, 31)));
     }
 }
