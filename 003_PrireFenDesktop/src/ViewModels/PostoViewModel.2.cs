@@ -206,7 +206,10 @@ public partial class PostoViewModel : PaginaViewModel
     {
         if (l == null) return;
         var uid = Sessao.UsuarioId;
-        await Task.Run(() => _s.ConverterEmAfericao(l.Dados.Id, uid));
+        // O serviço exige o supervisor que autorizou (ou que o próprio usuário seja supervisor).
+        var sup = Autorizacao.SolicitarPermissao(new PermissaoChave("posto.afericao"), "Converter abastecimento em aferição", $"Nº {l.Dados.Id} · bico {l.Dados.BicoNumero} · {l.Dados.Litros:N3} L");
+        if (sup is null) { Dialogo.Info("Operação não autorizada."); return; }
+        await Task.Run(() => _s.ConverterEmAfericao(l.Dados.Id, uid, sup, "Desktop"));
         Dialogo.Info("Convertido em aferição — o abastecimento deixou de ser cobrável.");
         await CarregarBicosEClientesAsync(recarregarClientes: false);
         await CarregarAbastecimentosAsync();
