@@ -36,6 +36,47 @@ public class PostoTestes
 
     private static Bico BicoAtual(int id) => S.ListarBicos(true).Single(x => x.Id == id);
 
+    /// <summary>Liga o módulo posto como a página Módulos faz e, no fim, devolve a configuração como estava.</summary>
+    private static void ComPosto(Action acao)
+    {
+        BancoDeTeste.Garantir();
+        var cfg = new ConfiguracaoServico();
+        var (ativos, segmento) = (cfg.Obter(Modulos.ChaveAtivos), cfg.Obter(Modulos.ChaveSegmento));
+        Modulos.Salvar([.. Modulos.Ligados, Modulos.Posto], segmento ?? "", Admin);
+        try { acao(); }
+        finally
+        {
+            cfg.Salvar(new Dictionary<string, string?> { [Modulos.ChaveAtivos] = ativos, [Modulos.ChaveSegmento] = segmento });
+            Modulos.Recarregar();
+        }
+    }
+
+    /// <summary>Um usuário novo do perfil pedido.</summary>
+    private static Usuario Usuario(PerfilUsuario perfil, bool supervisor = false) =>
+        new UsuarioServico().Salvar(new Usuario
+        {
+            Login = "posto" + Guid.NewGuid().ToString("N")[..8], Nome = "Frentista " + perfil, Perfil = perfil, PodeAutorizar = supervisor
+        }, "Senha@123", Admin);
+
+    /// <summary>A venda do PDV que cobra os abastecimentos, em dinheiro.</summary>
+    private static Venda Cobrar(int caixaId, params Abastecimento[] abs)
+    {
+        var total = abs.Sum(a => a.Total);
+        return new VendaServico().Finalizar(new VendaRequisicao
+        {
+            Chave = Guid.NewGuid(), CaixaId = caixaId, UsuarioId = Admin,
+            Pagamentos = [new PagamentoNovo(FormaPagamento.Dinheiro, total)], AbastecimentoIds = [.. abs.Select(a => a.Id)], TotalEsperado = total,
+        });
+    }
+
+    /// <summary>Um caixa aberto num terminal só do teste, fechado no fim.</summary>
+    private static void ComCaixa(Action<int> acao)
+    {
+        var caixa = new CaixaServico().Abrir("posto-" + Guid.NewGuid().ToString("N")[..8], 0m, Admin);
+        try { acao(caixa.Id); }
+        finally { new CaixaServico().Fechar(caixa.Id, 0m, null, Admin); }
+    }
+
     // J28
     [Fact]
     public void Cadastro_cria_combustivel_pelo_modelo_tanque_e_bico()
@@ -87,21 +128,6 @@ public class PostoTestes
         Assert.Equal((1, 241.50m, a.Id), (card.Pendentes, card.PendentesValor, card.Venda?.Id));
     }
 
-    /// <summary>Liga o módulo posto como a página Módulos faz e, no fim, devolve a configuração como estava.</summary>
-    private static void ComPosto(Action acao)
-    {
-        BancoDeTeste.Garantir();
-        var cfg = new ConfiguracaoServico();
-        var (ativos, segmento) = (cfg.Obter(Modulos.ChaveAtivos), cfg.Obter(Modulos.ChaveSegmento));
-        Modulos.Salvar([.. Modulos.Ligados, Modulos.Posto], segmento ?? "", Admin);
-        try { acao(); }
-        finally
-        {
-            cfg.Salvar(new Dictionary<string, string?> { [Modulos.ChaveAtivos] = ativos, [Modulos.ChaveSegmento] = segmento });
-            Modulos.Recarregar();
-        }
-    }
-
     // J25: F5 no PDV traz o pendente e a venda o cobra
     [Fact]
     public void Abastecimento_pendente_e_cobrado_pela_venda_do_pdv() => ComPosto(() =>
@@ -112,12 +138,11 @@ public class PostoTestes
         var consulta = new PdvConsultaServico();
         Assert.Contains(consulta.AbastecimentosPendentes(), x => x.Id == a.Id);
         var carrinho = Assert.Single(consulta.ObterAbastecimentos([a.Id]));
-        var caixa = new CaixaServico().Abrir("posto-" + Guid.NewGuid().ToString("N")[..8], 0m, Admin);
-        try
+        ComCaixa(caixa =>
         {
             var venda = new VendaServico().Finalizar(new VendaRequisicao
             {
-                Chave = Guid.NewGuid(), CaixaId = caixa.Id, UsuarioId = Admin,
+                Chave = Guid.NewGuid(), CaixaId = caixa, UsuarioId = Admin,
                 Pagamentos = [new PagamentoNovo(FormaPagamento.Dinheiro, carrinho.Total, 150m)],
                 AbastecimentoIds = [a.Id], TotalEsperado = carrinho.Total,
             });
@@ -127,8 +152,7 @@ public class PostoTestes
             Assert.DoesNotContain(S.ListarPendentes(), x => x.Id == a.Id);
             Assert.Empty(consulta.ObterAbastecimentos([a.Id]));
             Assert.Equal(980m, new ProdutoServico().Obter(p.Id)!.EstoqueAtual);
-        }
-        finally { new CaixaServico().Fechar(caixa.Id, 0m, null, Admin); }
+        });
     });
 
     // J25: cancelar e converter em aferição
@@ -182,9 +206,9 @@ public class PostoTestes
     {
         var (p, _) = DiaDeLmc(fechamento: 7899m);
         var pag = S.FecharLmc(p.Id, Hoje, "ok", Admin);
-        Assert.Equal((8000m, 0m, 100m, 20m, 7900m, 7899m, -1m, true),
+        Assert.Equal((8000m, 0m, 100m, 20m, 7900m, 7899m, -1m, true, true),
             (pag.EstoqueAbertura, pag.VolumeRecebido, pag.VolumeVendido, pag.Afericoes, pag.EstoqueEscritural,
-             pag.EstoqueFechamento, pag.PerdasSobras, pag.Fechado));
+             pag.EstoqueFechamento, pag.PerdasSobras, pag.ForaTolerancia, pag.Fechado));
         Assert.Equal(1L, BancoDeTeste.Escalar($"SELECT count(*) FROM lmc_fechamentos WHERE produto_id = {p.Id} AND fechado"));
         Assert.Throws<RegraNegocioException>(() => S.FecharLmc(p.Id, Hoje, null, Admin));
 
@@ -197,10 +221,11 @@ public class PostoTestes
     [Fact]
     public void Lmc_gera_o_pdf_e_o_csv_do_periodo()
     {
-        var (p, _) = DiaDeLmc(fechamento: 7880m);
+        var (p, _) = DiaDeLmc(fechamento: 8880m);
+        new EstoqueServico().Movimentar(p.Id, TipoMovimento.Entrada, 1000m, 4m, "NF 9", null, Admin);
         var pasta = Directory.CreateTempSubdirectory("lmc").FullName;
         var pdf = Path.Combine(pasta, "lmc.pdf");
-        PostoLmcPdf.Salvar([S.Lmc(p.Id, Hoje)], pdf, "Loja dos Testes", "", "Administrador");
+        PostoLmcPdf.Salvar([S.FecharLmc(p.Id, Hoje, "conferido", Admin)], pdf, "Loja dos Testes", "", "Administrador");
         Assert.Equal("%PDF", File.ReadAllText(pdf)[..4]);
 
         var csv = Path.Combine(pasta, "lmc.csv");
@@ -210,22 +235,6 @@ public class PostoTestes
     }
 
     // ---------- Regras ----------
-
-    private static Usuario Usuario(PerfilUsuario perfil, bool supervisor = false) =>
-        new UsuarioServico().Salvar(new Usuario
-        {
-            Login = "posto" + Guid.NewGuid().ToString("N")[..8], Nome = "Frentista " + perfil, Perfil = perfil, PodeAutorizar = supervisor
-        }, "Senha@123", Admin);
-
-    private static Venda Cobrar(int caixaId, params Abastecimento[] abs)
-    {
-        var total = abs.Sum(a => a.Total);
-        return new VendaServico().Finalizar(new VendaRequisicao
-        {
-            Chave = Guid.NewGuid(), CaixaId = caixaId, UsuarioId = Admin,
-            Pagamentos = [new PagamentoNovo(FormaPagamento.Dinheiro, total)], AbastecimentoIds = [.. abs.Select(a => a.Id)], TotalEsperado = total,
-        });
-    }
 
     [Fact]
     public void Calculo_pelo_valor_acha_os_litros_que_dao_o_mesmo_total_e_o_encerrante_nao_volta()
@@ -271,17 +280,15 @@ public class PostoTestes
     {
         var (_, _, b) = Pista(estoque: 1000m);
         var a = Abastecer(b, 10m);
-        var caixa = new CaixaServico().Abrir("posto-" + Guid.NewGuid().ToString("N")[..8], 0m, Admin);
-        try
+        ComCaixa(caixa =>
         {
-            var venda = Cobrar(caixa.Id, a);
+            var venda = Cobrar(caixa, a);
             Assert.Throws<RegraNegocioException>(() => S.Cancelar(a.Id, "erro", Admin));
-            Assert.Throws<RegraNegocioException>(() => Cobrar(caixa.Id, a));
+            Assert.Throws<RegraNegocioException>(() => Cobrar(caixa, a));
             Assert.Throws<RegraNegocioException>(() => S.ParaCobranca([a.Id]));
             new VendaServico().Cancelar(venda.Id, "cliente desistiu", Admin);
             Assert.Contains(S.ListarPendentes(), x => x.Id == a.Id && x.VendaId == null);
-        }
-        finally { new CaixaServico().Fechar(caixa.Id, 0m, null, Admin); }
+        });
     }
 
     [Fact]
@@ -325,9 +332,7 @@ public class PostoTestes
         S.RegistrarMedicao(t.Id, Hoje, MomentoMedicao.Abertura, 2000m, null, Admin);
         new EstoqueServico().Movimentar(p.Id, TipoMovimento.Entrada, 500m, 4m, "NF 7", null, Admin);
         var a = Abastecer(b, 30m);
-        var caixa = new CaixaServico().Abrir("posto-" + Guid.NewGuid().ToString("N")[..8], 0m, Admin);
-        try { Cobrar(caixa.Id, a); }
-        finally { new CaixaServico().Fechar(caixa.Id, 0m, null, Admin); }
+        ComCaixa(caixa => Cobrar(caixa, a));
         var pag = S.Lmc(p.Id, Hoje);
         Assert.Equal((2000m, 500m, 30m, 2470m), (pag.EstoqueAbertura, pag.VolumeRecebido, pag.VolumeVendido, pag.EstoqueEscritural));
         Assert.Equal("NF 7", Assert.Single(pag.Entradas).Documento);
