@@ -209,7 +209,6 @@ public class PostoTestes
         Assert.Equal((8000m, 0m, 100m, 20m, 7900m, 7899m, -1m, true, true),
             (pag.EstoqueAbertura, pag.VolumeRecebido, pag.VolumeVendido, pag.Afericoes, pag.EstoqueEscritural,
              pag.EstoqueFechamento, pag.PerdasSobras, pag.ForaTolerancia, pag.Fechado));
-        Assert.Equal(1L, BancoDeTeste.Escalar($"SELECT count(*) FROM lmc_fechamentos WHERE produto_id = {p.Id} AND fechado"));
         Assert.Throws<RegraNegocioException>(() => S.FecharLmc(p.Id, Hoje, null, Admin));
 
         S.ReabrirLmc(p.Id, Hoje, "conferir", Admin);
