@@ -8,7 +8,7 @@ public class Cliente : Entidade
     /// </summary>
     public string Nome { get; set; } = "";
     public bool Ativo { get; set; } = true;
-    public string Telefone { get; set; }
+    public string? Telefone { get; set; }
     public string? Documento { get; set; }
     public decimal LimiteFiado { get; set; }
     public string? Endereco { get; set; }

@@ -95,7 +95,7 @@ public partial class Inicial : Migration
                     .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                 nome = table.Column<string>(type: "text", nullable: false),
                 ativo = table.Column<bool>(type: "boolean", nullable: false),
-                telefone = table.Column<string>(type: "text", nullable: false),
+                telefone = table.Column<string>(type: "text", nullable: true),
                 documento = table.Column<string>(type: "text", nullable: true),
                 limite_fiado = table.Column<decimal>(type: "numeric", nullable: false),
                 criado_em = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
