@@ -10,12 +10,14 @@ public class VendasTestes
     private static int Admin => BancoDeTeste.Admin.Id;
 
     /// <summary>Produto cadastrado como a janela de produto grava, com estoque inicial.</summary>
-    internal static Produto Produto(decimal preco, decimal estoque = 10)
+    internal static Produto Produto(decimal preco, decimal estoque = 10, string unidade = "UN")
     {
         BancoDeTeste.Garantir();
         var codigo = "T3-" + Guid.NewGuid().ToString("N")[..10];
-        return new ProdutoServico().Salvar(new Produto { Codigo = codigo, Nome = "Produto " + codigo, Unidade = "UN", PrecoVenda = preco, PrecoCusto = preco / 2, Ativo = true },
-            ProdutoServico.CamposBasicos, estoque, Admin, "Desktop");
+        return new ProdutoServico().Salvar(new Produto
+        {
+            Codigo = codigo, Nome = "Produto " + codigo, Unidade = unidade, Pesavel = unidade == "KG", PrecoVenda = preco, PrecoCusto = preco / 2, Ativo = true,
+        }, ProdutoServico.CamposBasicos, estoque, Admin, "Desktop");
     }
 
     /// <summary>Caixa aberto num computador só deste teste.</summary>
@@ -107,5 +109,73 @@ public class VendasTestes
         Assert.Contains("itens diferentes", Assert.Throws<RegraNegocioException>(() =>
             new VendaServico().Finalizar(r with { Itens = [new ItemVenda(p.Id, 2)], Pagamentos = [new PagamentoNovo(FormaPagamento.Pix, 6)] })).Message);
         Assert.Equal(9m, Estoque(p.Id));
+    }
+
+    [Fact]
+    public void Venda_por_peso_etiqueta_de_balanca_e_item_avulso()
+    {
+        var caixa = AbrirCaixa(0);
+        var queijo = Produto(40, 5, "KG");
+        var generico = Produto(0.01m);
+        var config = new ConfiguracaoServico();
+        var antes = config.Obter(ItemAvulso.ChaveProduto);
+        var vendas = new VendaServico();
+        // Desligado, o avulso é recusado.
+        Assert.Contains("desligado", Assert.Throws<RegraNegocioException>(() => vendas.Finalizar(Requisicao(caixa,
+            [ItemAvulso.Linha(generico.Id, "Caneta", 12, 1)], new PagamentoNovo(FormaPagamento.Pix, 12)))).Message);
+        config.Salvar(new Dictionary<string, string?> { [ItemAvulso.ChaveProduto] = generico.Codigo }, Admin);
+        try
+        {
+            // 0,350*código, a etiqueta da balança (0,5 kg por R$ 20,00) e o avulso digitado.
+            var venda = vendas.Finalizar(Requisicao(caixa,
+                [new ItemVenda(queijo.Id, 0.35m), new ItemVenda(queijo.Id, 0.5m) { TotalFixo = 20 }, ItemAvulso.Linha(generico.Id, "  caneta   azul ", 12, 1)],
+                new PagamentoNovo(FormaPagamento.Dinheiro, 46)));
+            Assert.Equal([14m, 20m, 12m], venda.Itens.OrderBy(i => i.Id).Select(i => i.Total));
+            Assert.Equal("caneta azul", venda.Itens.OrderBy(i => i.Id).Last().Descricao);
+            Assert.Equal(4.15m, Estoque(queijo.Id));
+            // Etiqueta cujo valor não confere com o peso e o preço.
+            Assert.Contains("não confere", Assert.Throws<RegraNegocioException>(() => vendas.Finalizar(Requisicao(caixa,
+                [new ItemVenda(queijo.Id, 0.5m) { TotalFixo = 25 }], new PagamentoNovo(FormaPagamento.Pix, 25)))).Message);
+        }
+        finally { config.Salvar(new Dictionary<string, string?> { [ItemAvulso.ChaveProduto] = antes }, Admin); }
+    }
+
+    [Fact]
+    public void Preco_que_muda_depois_da_previa_volta_com_o_total_novo_ou_cobra_o_mostrado_se_aceito()
+    {
+        var caixa = AbrirCaixa(0);
+        var p = Produto(10);
+        var r = Requisicao(caixa, [new ItemVenda(p.Id, 2)], new PagamentoNovo(FormaPagamento.Pix, 20));
+        var previa = new VendaServico().Previa(r);
+        p.PrecoVenda = 12;
+        new ProdutoServico().Salvar(p, new HashSet<string> { "PrecoVenda" }, 0, Admin);
+
+        r = r with { TotalEsperado = previa.Subtotal, MomentoPreco = previa.MomentoUtc };
+        var mudou = Assert.Throws<PrecoMudouException>(() => new VendaServico().Finalizar(r));
+        Assert.Equal(24m, mudou.TotalNovo);
+        var venda = new VendaServico().Finalizar(r with { AceitarTotalMostrado = true });
+        Assert.Equal(20m, venda.Total);
+        // Sem o momento da tela não há total mostrado a manter.
+        Assert.Throws<PrecoMudouException>(() => new VendaServico().Finalizar(r with { Chave = Guid.NewGuid(), MomentoPreco = null, AceitarTotalMostrado = true }));
+    }
+
+    [Fact]
+    public void Venda_pelo_celular_no_cartao_com_desconto_grava_no_caixa_do_computador()
+    {
+        // A requisição como RotasVendaCelular monta: prévia só com os itens, depois o total já com desconto.
+        var caixa = AbrirCaixa(0);
+        var p = Produto(25);
+        var itens = new List<ItemVenda> { new(p.Id, 2) };
+        var previa = new VendaServico().Previa(new VendaRequisicao { Chave = Guid.NewGuid(), CaixaId = 0, UsuarioId = Admin, Itens = itens });
+        var r = new VendaRequisicao
+        {
+            Chave = Guid.NewGuid(), CaixaId = caixa.Id, UsuarioId = Admin, Itens = itens, Desconto = 5,
+            Pagamentos = [new PagamentoNovo(FormaPagamento.Cartao, 45, null, null, null, 3)], TotalEsperado = previa.Subtotal - 5,
+            MomentoPreco = previa.MomentoUtc, Observacao = "Venda pelo celular",
+        };
+        var venda = new VendaServico().Finalizar(r);
+        Assert.Equal((50m, 5m, 45m, FormaPagamento.Cartao), (venda.Subtotal, venda.Desconto, venda.Total, venda.FormaPagamento));
+        Assert.Equal(venda.Id, new VendaServico().ObterPorChave(r.Chave)!.Id);
+        Assert.Contains(new CaixaServico().Resumo(caixa.Id).PorForma, f => f.Forma == FormaPagamento.Cartao && f.Total == 45);
     }
 }
