@@ -76,4 +76,21 @@ public class ClientesTestes
         Assert.Equal(0m, servico.Saldo(cliente.Id));
         Assert.Throws<RegraNegocioException>(() => servico.Salvar(new Cliente { Nome = " ", Telefone = "" }, Admin));
     }
+
+    [Fact]
+    public void Cliente_sem_telefone_grava_e_a_busca_do_pdv_acha_pelo_nome_ou_pelo_telefone()
+    {
+        var sem = Cliente(0);
+        Assert.Null(sem.Telefone);
+        var nome = "Maria T3 " + Guid.NewGuid().ToString("N")[..8];
+        var com = new ClienteServico().Salvar(new Cliente { Nome = nome, Telefone = "(11) 98765-4321", Documento = "", LimiteFiado = 0, Ativo = true }, Admin);
+        var servico = new ClienteServico();
+        Assert.Contains(servico.Buscar(nome.Split(' ')[2] + " maria"), c => c.Cliente.Id == com.Id);
+        Assert.Contains(servico.Buscar("98765-4321", limite: 1000), c => c.Cliente.Id == com.Id);
+        Assert.Equal(sem.Id, Assert.Single(servico.Listar(sem.Nome)).Cliente.Id);
+
+        com.Ativo = false;
+        servico.Salvar(com, Admin);
+        Assert.DoesNotContain(servico.Buscar(nome), c => c.Cliente.Id == com.Id);
+    }
 }

@@ -96,4 +96,19 @@ public class DevolucaoTestes
         Assert.Equal(7m, VendasTestes.Estoque(p.Id));
         Assert.Equal(20m, servico.ObterComprovante(r.Devolucao.Id)!.ValorTotal);
     }
+
+    [Fact]
+    public void Estorno_no_cartao_vai_so_ate_o_que_foi_pago_no_cartao()
+    {
+        var caixa = VendasTestes.AbrirCaixa(0);
+        var p = VendasTestes.Produto(10);
+        var venda = Vender(caixa, p, 5, new PagamentoNovo(FormaPagamento.Dinheiro, 30), new PagamentoNovo(FormaPagamento.Debito, 20));
+        var servico = new DevolucaoServico();
+        Assert.Equal(20m, servico.ObterVenda(venda.Id).CartaoDisponivel);
+        DevolucaoNova Pedido(decimal q) => new(venda.Id, [new ItemDevolucaoNovo(venda.Itens[0].Id, q, true)], "Troca", ReembolsoDevolucao.Cartao, Admin, Admin, caixa.Id);
+        Assert.Contains("pode voltar para o cartão", Assert.Throws<RegraNegocioException>(() => servico.Registrar(Pedido(3))).Message);
+        servico.Registrar(Pedido(2));
+        Assert.Contains("já foi todo estornado", Assert.Throws<RegraNegocioException>(() => servico.Registrar(Pedido(1))).Message);
+        Assert.Equal(0m, servico.ObterVenda(venda.Id).CartaoDisponivel);
+    }
 }

@@ -178,4 +178,30 @@ public class VendasTestes
         Assert.Equal(venda.Id, new VendaServico().ObterPorChave(r.Chave)!.Id);
         Assert.Contains(new CaixaServico().Resumo(caixa.Id).PorForma, f => f.Forma == FormaPagamento.Cartao && f.Total == 45);
     }
+
+    [Fact]
+    public void Comanda_buscada_no_pdv_e_cobrada_fecha_e_o_cancelamento_reabre()
+    {
+        var caixa = AbrirCaixa(0);
+        var p = Produto(7);
+        var pedidos = new PedidoServico();
+        var numero = "T3" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        var comanda = pedidos.AbrirOuContinuar(TipoPedido.Comanda, numero, Admin);
+        pedidos.AdicionarItens(comanda.Id, [new ItemPedidoNovo(p.Id, 2)], Admin);
+
+        // F3 no PDV: acha pelo número digitado de qualquer jeito e traz os itens.
+        var consulta = new PdvConsultaServico();
+        var pedido = consulta.ObterPedido(Assert.Single(consulta.BuscarPedidos(numero.ToLowerInvariant())).Id)!;
+        Assert.Equal(14m, pedido.Total);
+        var venda = new VendaServico().Finalizar(Requisicao(caixa, [], new PagamentoNovo(FormaPagamento.Dinheiro, 20, 20))
+            with { Pedidos = [new CobrancaPedido(pedido.Id)], TotalEsperado = pedido.Total });
+        Assert.Equal((14m, 6m, pedido.Id), (venda.Total, venda.Troco, venda.PedidoId));
+        Assert.Equal(8m, Estoque(p.Id));
+        Assert.Empty(consulta.BuscarPedidos(numero));
+        Assert.Contains("Comanda " + numero, new VendaServico().ObterParaCupom(venda.Id)!.Origem);
+
+        new VendaServico().Cancelar(venda.Id, "Cobrou a comanda errada", Admin);
+        Assert.Equal(StatusPedido.Aberto, Assert.Single(consulta.BuscarPedidos(numero)).Status);
+        Assert.Equal(10m, Estoque(p.Id));
+    }
 }
