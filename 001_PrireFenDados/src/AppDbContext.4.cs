@@ -293,6 +293,10 @@ public partial class AppDbContext
             // The filter leaves out pedidos with status 6 or 7. Lookups by mesa must use the same
             // condition for this index to apply.
             e.HasIndex(x => x.MesaId).HasFilter("status NOT IN (6, 7)");
+            // Um só número aberto por tipo: a abertura e a renumeração tratam a violação (23505)
+            // quando outro terminal abre o mesmo número ao mesmo tempo.
+            e.HasIndex(x => new { x.Tipo, x.Identificador }).IsUnique().HasFilter("status NOT IN (6, 7)")
+                .HasDatabaseName("ux_pedidos_identificador_aberto");
             e.HasIndex(x => x.CriadoEm);
         });
         m.Entity<PedidoItem>(e =>

@@ -203,6 +203,15 @@ public class PedidosTestes
     }
 
     [Fact]
+    public void Dois_terminais_abrindo_o_mesmo_numero_ao_mesmo_tempo_caem_na_mesma_comanda()
+    {
+        var num = Numero();
+        var ids = new System.Collections.Concurrent.ConcurrentBag<int>();
+        Parallel.For(0, 6, _ => ids.Add(_s.AbrirOuContinuar(TipoPedido.Comanda, num, Uid).Id));
+        Assert.Single(ids.Distinct());
+    }
+
+    [Fact]
     public void Transferir_e_juntar_so_valem_entre_comandas_abertas_e_sem_item_cancelado()
     {
         var prod = NovoProduto(SetorPreparo.Nenhum);

@@ -858,6 +858,13 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
             column: "produto_id");
 
         migrationBuilder.CreateIndex(
+            name: "ux_pedidos_identificador_aberto",
+            table: "pedidos",
+            columns: new[] { "tipo", "identificador" },
+            unique: true,
+            filter: "status NOT IN (6, 7)");
+
+        migrationBuilder.CreateIndex(
             name: "ix_plano_contas_codigo",
             table: "plano_contas",
             column: "codigo",
