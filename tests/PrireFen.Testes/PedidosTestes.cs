@@ -163,7 +163,7 @@ public class PedidosTestes
         Assert.Contains(lista, p => p.Id == d.Id && p.Total == 17m);
         var rel = new Relatorio { Titulo = "Pedidos do dia", Periodo = DateTime.Today.ToString("dd/MM/yyyy") };
         rel.Colunas.AddRange([new Coluna("Nº", Formato.Inteiro), new Coluna("Cliente"), new Coluna("Aberto em", Formato.DataHora), new Coluna("Total", Formato.Moeda)]);
-        foreach (var p in lista) rel.Linhas.Add([p.Id, p.ClienteNome, p.CriadoEm, p.Total]);
+        foreach (var p in lista) rel.Linhas.Add([p.Id, p.ClienteNome!, p.CriadoEm, p.Total]);
         var arq = Path.Combine(Path.GetTempPath(), $"pedidos-{Guid.NewGuid():N}.pdf");
         ExportadorPdf.Salvar(rel, arq);
         Assert.Equal("%PDF", File.ReadAllText(arq)[..4]);
@@ -175,6 +175,8 @@ public class PedidosTestes
     {
         var prod = NovoProduto(SetorPreparo.Cozinha, 12.5m);
         var d = _s.Criar(TipoPedido.Delivery, Entrega(), [Item(prod, 2)], Uid);
+        // o PDV traz o pedido com os produtos dos itens para a tela
+        Assert.NotNull(Assert.Single(new PdvConsultaServico().ObterPedido(d.Id)!.Itens).Produto);
 
         var venda = Cobrar(d.Id, 30m);
 

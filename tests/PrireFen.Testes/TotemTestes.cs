@@ -26,6 +26,8 @@ public class TotemTestes
         Assert.Equal(lanche.Id, Assert.Single(new PedidoServico().Cozinha(null), i => i.PedidoId == p.Id).ProdutoId);
         Assert.Contains(new PedidoServico().Listar(new FiltroPedidos { Tipos = [TipoPedido.Totem] }), x => x.Id == p.Id);
         Assert.Equal(p.Senha, _t.ResumoHoje().UltimaSenha);
+        // o cliente paga no caixa dizendo a senha
+        Assert.Contains(new PdvConsultaServico().BuscarPedidos(p.Senha.ToString()!), x => x.Id == p.Id);
         Assert.Equal(p.Senha!.Value.ToString("D3"), TotemServico.FormatarSenha(p.Senha));
     }
 
