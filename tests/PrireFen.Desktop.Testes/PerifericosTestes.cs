@@ -1,3 +1,4 @@
+using PrireFen.Dados;
 using PrireFen.Dados.Servicos;
 using PrireFen.Desktop.Perifericos;
 using PrireFen.Dominio;
@@ -26,5 +27,34 @@ public class PerifericosTestes
         var r = await Hub.TestarAsync(d, admin);
         Assert.True(r.Sucesso, r.Mensagem);
         Assert.Equal("\x1B@CUPOM 42\nTOTAL 30,00\n\x1DV\0", await impressora.Texto());
+    }
+
+    [Fact]
+    public async Task Caixa_le_o_peso_da_balanca_e_abre_a_gaveta_deste_computador()
+    {
+        BancoDeTeste.Garantir();
+        var admin = BancoDeTeste.Admin.Id;
+        using var modulo = ModulosDoTeste.Ligar(Modulos.Dispositivos);
+        // Toledo: o pedido é ENQ (05) e a resposta vem entre STX e ETX, com três casas implícitas.
+        using var balanca = new Escuta("\u000201250\u0003");
+        using var gaveta = new Escuta();
+        var servico = new DispositivoServico();
+        servico.Salvar(new Dispositivo
+        {
+            Nome = "Balança " + Guid.NewGuid().ToString("N")[..6], Tipo = TipoDispositivo.Balanca, Conexao = ConexaoDispositivo.Tcp,
+            Endereco = balanca.Endereco, Terminal = Banco.Terminal,
+        }, admin);
+        servico.Salvar(new Dispositivo
+        {
+            Nome = "Gaveta " + Guid.NewGuid().ToString("N")[..6], Tipo = TipoDispositivo.Gaveta, Conexao = ConexaoDispositivo.Tcp,
+            Endereco = gaveta.Endereco, Terminal = Banco.Terminal,
+        }, admin);
+        Hub.InvalidarCache();
+
+        Assert.Equal(1.25m, await Hub.LerPesoAsync());
+        Assert.Equal("\x05", await balanca.Texto());
+        Assert.True(await Hub.AbrirGavetaAsync());
+        // Sem comando no cadastro, a gaveta recebe o pulso padrão.
+        Assert.Equal("\x1Bp\0\x19\xFA", await gaveta.Texto());
     }
 }

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using PrireFen.Dados;
 using PrireFen.Dados.Servicos;
 using PrireFen.Desktop.Servidor;
 using PrireFen.Dominio;
@@ -20,22 +23,24 @@ public sealed class ServidorRotas : IDisposable
     public ServidorRotas()
     {
         BancoDeTeste.Garantir();
-        Usuario = new UsuarioServico().Salvar(new Usuario
-        {
-            Login = "cel" + Guid.NewGuid().ToString("N")[..8], Nome = "Celular",
-            Perfil = PerfilUsuario.Administrador, AcessoMobile = true,
-        }, Senha, BancoDeTeste.Admin.Id);
+        Usuario = Criar(PerfilUsuario.Administrador);
         _modulos = ModulosDoTeste.Ligar(Modulos.Pedidos, Modulos.Posto, Modulos.Dispositivos);
         ServidorMobile.IniciarLocal();
     }
 
+    /// <summary>Um usuário novo, criado pela tela de usuários (UsuarioServico.Salvar).</summary>
+    public static Usuario Criar(PerfilUsuario perfil, bool celular = true) => new UsuarioServico().Salvar(new Usuario
+    {
+        Login = "cel" + Guid.NewGuid().ToString("N")[..8], Nome = "Celular", Perfil = perfil, AcessoMobile = celular,
+    }, Senha, BancoDeTeste.Admin.Id);
+
     public HttpClient Cliente() => new() { BaseAddress = new Uri($"http://127.0.0.1:{ServidorMobile.Porta}") };
 
     /// <summary>Entra pelo /api/login e devolve o cliente com o token.</summary>
-    public async Task<HttpClient> Entrar()
+    public async Task<HttpClient> Entrar(Usuario? usuario = null)
     {
         var http = Cliente();
-        var r = await http.PostAsJsonAsync("/api/login", new { login = Usuario.Login, senha = Senha });
+        var r = await http.PostAsJsonAsync("/api/login", new { login = (usuario ?? Usuario).Login, senha = Senha });
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         var token = (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
@@ -65,26 +70,46 @@ internal static class ModulosDoTeste
     private sealed class Desfazer(Action acao) : IDisposable { public void Dispose() => acao(); }
 }
 
-/// <summary>Ouve uma conexão TCP no loopback e guarda o que chegou (o lugar do equipamento).</summary>
+/// <summary>
+/// Ouve uma conexão TCP no loopback, no lugar do equipamento, e guarda o que chegou. Com resposta, responde
+/// quando o pedido estiver completo e fecha.
+/// </summary>
 internal sealed class Escuta : IDisposable
 {
     private readonly TcpListener _ouvinte = new(IPAddress.Loopback, 0);
-    public Task<byte[]> Recebido { get; }
+    private readonly Task<byte[]> _recebido;
     public string Endereco => $"127.0.0.1:{((IPEndPoint)_ouvinte.LocalEndpoint).Port}";
 
-    public Escuta()
+    public Escuta(string? resposta = null, Func<string, bool>? completo = null)
     {
         _ouvinte.Start();
-        Recebido = Task.Run(async () =>
+        _recebido = Task.Run(async () =>
         {
             using var c = await _ouvinte.AcceptTcpClientAsync();
-            using var ms = new MemoryStream();
-            await c.GetStream().CopyToAsync(ms);
+            var rede = c.GetStream();
+            var ms = new MemoryStream();
+            var buf = new byte[4096];
+            int n;
+            while ((n = await rede.ReadAsync(buf)) > 0)
+            {
+                ms.Write(buf, 0, n);
+                if (resposta is null || !(completo?.Invoke(Encoding.Latin1.GetString(ms.ToArray())) ?? true)) continue;
+                await rede.WriteAsync(Encoding.Latin1.GetBytes(resposta));
+                break;
+            }
             return ms.ToArray();
         });
     }
 
-    public async Task<string> Texto() => System.Text.Encoding.Latin1.GetString(await Recebido.WaitAsync(TimeSpan.FromSeconds(10)));
+    /// <summary>Um pedido HTTP chegou inteiro: cabeçalhos e o corpo do Content-Length.</summary>
+    public static bool HttpCompleto(string t)
+    {
+        var fim = t.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var m = Regex.Match(t, @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
+        return fim >= 0 && (!m.Success || t.Length - fim - 4 >= int.Parse(m.Groups[1].Value));
+    }
+
+    public async Task<string> Texto() => Encoding.Latin1.GetString(await _recebido.WaitAsync(TimeSpan.FromSeconds(10)));
     public void Dispose() => _ouvinte.Stop();
 }
 
@@ -200,56 +225,143 @@ public class RotasTestes(ServidorRotas servidor) : IClassFixture<ServidorRotas>
         Assert.Contains(meus.GetProperty("itens").EnumerateArray(), a => a.GetProperty("id").GetInt32() == ab.GetProperty("id").GetInt32());
     }
 
+    private static HttpRequestMessage ComChave(string url, object corpo, string chave)
+    {
+        var m = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(corpo) };
+        m.Headers.Add("X-Chave", chave);
+        return m;
+    }
+
+    private static object Venda(Produto p, decimal quantidade, decimal total) => new
+    {
+        itens = new[] { new { produtoId = p.Id, quantidade } }, desconto = 0m,
+        pagamento = new { forma = "Dinheiro", recebido = 50m }, totalEsperado = total,
+    };
+
+    /// <summary>Serve a edição que vende pelo celular (a regra da própria rota) e fecha o caixa no fim.</summary>
+    private static async Task VendendoPeloCelular(Func<Task> acao)
+    {
+        var antes = RotasVendaCelular.EdicaoServida;
+        RotasVendaCelular.EdicaoServida = Edicao.Free;
+        try { await acao(); }
+        finally
+        {
+            RotasVendaCelular.EdicaoServida = antes;
+            if (new CaixaServico().ObterAberto(Banco.Terminal) is { } caixa)
+                new CaixaServico().Fechar(caixa.Id, 0m, null, BancoDeTeste.Admin.Id);
+        }
+    }
+
     [Fact]
     public async Task Venda_pelo_celular_previa_finaliza_reenvia_e_avisa_o_caixa()
     {
         var produto = NovoProduto(10m, estoque: 10m);
         using var http = await servidor.Entrar();
-        var venda = new
-        {
-            itens = new[] { new { produtoId = produto.Id, quantidade = 3m } }, desconto = 0m,
-            pagamento = new { forma = "Dinheiro", recebido = 50m }, totalEsperado = 30m,
-        };
+        var venda = Venda(produto, 3m, 30m);
         // Na edição completa a venda pelo celular não existe.
         Assert.False(RotasVendaCelular.Ligada);
         await Json(await http.PostAsJsonAsync("/api/venda/previa", venda), HttpStatusCode.NotFound);
 
-        var antes = RotasVendaCelular.EdicaoServida;
-        RotasVendaCelular.EdicaoServida = Edicao.Free;
-        try
+        await VendendoPeloCelular(async () =>
         {
             using var eventos = await servidor.Entrar();
             using var fluxo = await eventos.GetStreamAsync("/api/eventos?canais=caixa");
             using var leitor = new StreamReader(fluxo);
             Assert.Equal(": ok", await leitor.ReadLineAsync());
 
-            var abrir = new HttpRequestMessage(HttpMethod.Post, "/api/venda/caixa/abrir") { Content = JsonContent.Create(new { trocoInicial = 100m }) };
-            abrir.Headers.Add("X-Chave", Guid.NewGuid().ToString());
-            Assert.NotEqual(JsonValueKind.Null, (await Json(await http.SendAsync(abrir))).GetProperty("caixa").ValueKind);
-
-            var previa = await Json(await http.PostAsJsonAsync("/api/venda/previa", venda));
-            Assert.Equal(30m, previa.GetProperty("total").GetDecimal());
+            var aberto = await Json(await http.SendAsync(ComChave("/api/venda/caixa/abrir", new { trocoInicial = 100m }, Guid.NewGuid().ToString())));
+            Assert.NotEqual(JsonValueKind.Null, aberto.GetProperty("caixa").ValueKind);
+            Assert.Equal(30m, (await Json(await http.PostAsJsonAsync("/api/venda/previa", venda))).GetProperty("total").GetDecimal());
 
             var chave = Guid.NewGuid().ToString();
-            HttpRequestMessage Envio()
-            {
-                var m = new HttpRequestMessage(HttpMethod.Post, "/api/venda") { Content = JsonContent.Create(venda) };
-                m.Headers.Add("X-Chave", chave);
-                return m;
-            }
-            var primeira = await http.SendAsync(Envio());
-            var resumo = await Json(primeira);
+            var resumo = await Json(await http.SendAsync(ComChave("/api/venda", venda, chave)));
             Assert.Equal(20m, resumo.GetProperty("troco").GetDecimal());
-            var repetida = await http.SendAsync(Envio());
+            var repetida = await http.SendAsync(ComChave("/api/venda", venda, chave));
             Assert.Equal(resumo.GetRawText(), (await Json(repetida)).GetRawText());
             Assert.True(repetida.Headers.Contains("X-Repetida"));
+            Assert.Equal(7m, new ProdutoServico().Obter(produto.Id)!.EstoqueAtual);
 
             // O evento da venda chega no canal do caixa.
-            string? linha;
-            var ler = Task.Run(async () => { while ((linha = await leitor.ReadLineAsync()) != null && linha != "event: caixa") { } return linha; });
+            var ler = Task.Run(async () =>
+            {
+                string? linha;
+                while ((linha = await leitor.ReadLineAsync()) != null && linha != "event: caixa") { }
+                return linha;
+            });
             Assert.Equal("event: caixa", await ler.WaitAsync(TimeSpan.FromSeconds(20)));
+        });
+    }
+
+    [Fact]
+    public async Task Venda_pelo_celular_recusa_caixa_fechado_preco_mudado_e_chave_com_outro_conteudo()
+    {
+        var produto = NovoProduto(10m, estoque: 10m);
+        using var http = await servidor.Entrar();
+        await VendendoPeloCelular(async () =>
+        {
+            var fechado = await Json(await http.SendAsync(ComChave("/api/venda", Venda(produto, 1m, 10m), Guid.NewGuid().ToString())), HttpStatusCode.Conflict);
+            Assert.True(fechado.GetProperty("caixaFechado").GetBoolean());
+            await Json(await http.SendAsync(ComChave("/api/venda/caixa/abrir", new { trocoInicial = 0m }, Guid.NewGuid().ToString())));
+
+            // O preço mudou no computador depois que o celular montou a venda.
+            var p = new ProdutoServico().Obter(produto.Id)!;
+            p.PrecoVenda = 12m;
+            new ProdutoServico().Salvar(p, 0, BancoDeTeste.Admin.Id);
+            var mudou = await Json(await http.SendAsync(ComChave("/api/venda", Venda(produto, 1m, 10m), Guid.NewGuid().ToString())), HttpStatusCode.Conflict);
+            Assert.Equal(12m, mudou.GetProperty("totalNovo").GetDecimal());
+
+            var chave = Guid.NewGuid().ToString();
+            await Json(await http.SendAsync(ComChave("/api/venda", Venda(produto, 1m, 12m), chave)));
+            await Json(await http.SendAsync(ComChave("/api/venda", Venda(produto, 2m, 24m), chave)), HttpStatusCode.Conflict);
+            Assert.Equal(9m, new ProdutoServico().Obter(produto.Id)!.EstoqueAtual);
+        });
+    }
+
+    [Fact]
+    public async Task Perfil_caixa_consulta_sem_custo_e_nao_altera_produto_nem_estoque()
+    {
+        var produto = NovoProduto(10m);
+        using var http = await servidor.Entrar(ServidorRotas.Criar(PerfilUsuario.Caixa));
+        var lido = (await Json(await http.GetAsync($"/api/produtos/{produto.Id}"))).GetProperty("produto");
+        Assert.Equal(JsonValueKind.Null, lido.GetProperty("custo").ValueKind);
+        await Json(await http.PostAsJsonAsync("/api/produtos", new { nome = "nao pode", venda = 1m }), HttpStatusCode.Forbidden);
+        await Json(await http.PostAsJsonAsync("/api/estoque", new { produtoId = produto.Id, tipo = "Entrada", quantidade = 1m }), HttpStatusCode.Forbidden);
+        Assert.Equal(0m, new ProdutoServico().Obter(produto.Id)!.EstoqueAtual);
+    }
+
+    [Fact]
+    public async Task Sessao_cai_com_o_usuario_desativado_e_sem_acesso_pelo_celular_nao_entra()
+    {
+        var usuarios = new UsuarioServico();
+        var operador = ServidorRotas.Criar(PerfilUsuario.Operador);
+        using var http = await servidor.Entrar(operador);
+        await Json(await http.GetAsync("/api/me"));
+        operador.Ativo = false;
+        usuarios.Salvar(operador, null, BancoDeTeste.Admin.Id);
+        await Json(await http.GetAsync("/api/me"), HttpStatusCode.Unauthorized);
+
+        var semCelular = ServidorRotas.Criar(PerfilUsuario.Operador, celular: false);
+        using var outro = servidor.Cliente();
+        await Json(await outro.PostAsJsonAsync("/api/login", new { login = semCelular.Login, senha = ServidorRotas.Senha }), HttpStatusCode.Unauthorized);
+        ServidorMobile.LimparFalhasLogin("127.0.0.1", semCelular.Login);
+    }
+
+    [Fact]
+    public async Task Eventos_aceitam_cinco_fluxos_por_sessao_e_recusam_canal_desconhecido()
+    {
+        using var http = await servidor.Entrar();
+        await Json(await http.GetAsync("/api/eventos?canais=caixa,inexistente"), HttpStatusCode.BadRequest);
+        var abertos = new List<HttpResponseMessage>();
+        try
+        {
+            for (var i = 0; i < 5; i++)
+            {
+                abertos.Add(await http.GetAsync("/api/eventos?canais=caixa", HttpCompletionOption.ResponseHeadersRead));
+                Assert.Equal(HttpStatusCode.OK, abertos[^1].StatusCode);
+            }
+            await Json(await http.GetAsync("/api/eventos?canais=pedidos"), (HttpStatusCode)429);
         }
-        finally { RotasVendaCelular.EdicaoServida = antes; }
+        finally { abertos.ForEach(r => r.Dispose()); }
     }
 
     [Fact]
@@ -283,6 +395,29 @@ public class RotasTestes(ServidorRotas servidor) : IClassFixture<ServidorRotas>
         Assert.Equal(rele.Id, acionado.GetProperty("id").GetInt32());
         Assert.True(acionado.GetProperty("sucesso").GetBoolean(), acionado.GetProperty("mensagem").GetString());
         Assert.Equal("LIGA\r\n", await equipamento.Texto());
+    }
+
+    [Fact]
+    public async Task Cancela_http_acionada_pelo_administrador_e_recusada_ao_operador()
+    {
+        using var cancela = new Escuta("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok", Escuta.HttpCompleto);
+        var d = new DispositivoServico().Salvar(new Dispositivo
+        {
+            Nome = "Cancela " + Guid.NewGuid().ToString("N")[..6], Tipo = TipoDispositivo.Cancela, Conexao = ConexaoDispositivo.TcpHttp,
+            Endereco = $"http://{cancela.Endereco}/rele/0?turn=on&quem={{usuario}}",
+            Parametros = """{"metodo":"POST","corpo":"{\"motivo\":\"{motivo}\"}"}""",
+        }, BancoDeTeste.Admin.Id);
+
+        using var operador = await servidor.Entrar(ServidorRotas.Criar(PerfilUsuario.Operador));
+        await Json(await operador.PostAsJsonAsync($"/api/dispositivos/{d.Id}/acionar", new { motivo = "sair" }), HttpStatusCode.Forbidden);
+        using var http = await servidor.Entrar();
+        var r = await Json(await http.PostAsJsonAsync($"/api/dispositivos/{d.Id}/acionar", new { motivo = "Cliente \"VIP\"" }));
+        Assert.True(r.GetProperty("ok").GetBoolean());
+
+        var pedido = await cancela.Texto();
+        Assert.StartsWith($"POST /rele/0?turn=on&quem=Usu%C3%A1rio%20%23{servidor.Usuario.Id} HTTP/1.1", pedido);
+        var corpo = JsonDocument.Parse(pedido[(pedido.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4)..]).RootElement;
+        Assert.Equal("Cliente \"VIP\"", corpo.GetProperty("motivo").GetString());
     }
 
     [Fact]
