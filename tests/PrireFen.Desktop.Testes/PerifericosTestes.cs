@@ -57,4 +57,42 @@ public class PerifericosTestes
         // Sem comando no cadastro, a gaveta recebe o pulso padrão.
         Assert.Equal("\x1Bp\0\x19\xFA", await gaveta.Texto());
     }
+
+    [Fact]
+    public async Task Venda_paga_libera_so_a_saida_de_qualquer_venda_e_nao_a_de_comanda()
+    {
+        BancoDeTeste.Garantir();
+        var admin = BancoDeTeste.Admin.Id;
+        using var modulo = ModulosDoTeste.Ligar(Modulos.Dispositivos);
+        using var saida = new Escuta();
+        using var daComanda = new Escuta();
+        var servico = new DispositivoServico();
+        Dispositivo Cancela(Escuta e, string liberar) => servico.Salvar(new Dispositivo
+        {
+            Nome = "Saída " + Guid.NewGuid().ToString("N")[..6], Tipo = TipoDispositivo.Cancela, Conexao = ConexaoDispositivo.Tcp,
+            Endereco = e.Endereco, Terminal = Banco.Terminal,
+            Parametros = $$"""{"comando":"ABRE","formato":"Texto","liberarAoPagar":"{{liberar}}"}""",
+        }, admin);
+        var livre = Cancela(saida, "QualquerVenda");
+        Cancela(daComanda, "ComandaOuPedido");
+        Hub.InvalidarCache();
+
+        // Uma venda de balcão, sem comanda, paga como no PDV.
+        var produto = new ProdutoServico().Salvar(new Produto
+        { Codigo = "P" + Guid.NewGuid().ToString("N")[..10], Nome = "SAIDA", Unidade = "UN", PrecoVenda = 5m, Ativo = true }, 1m, admin);
+        var caixas = new CaixaServico();
+        var caixa = caixas.Abrir(Banco.Terminal, 0m, admin);
+        try
+        {
+            var venda = new VendaServico().Finalizar(new VendaRequisicao
+            {
+                Chave = Guid.NewGuid(), CaixaId = caixa.Id, UsuarioId = admin, Itens = [new ItemVenda(produto.Id, 1m)],
+                Pagamentos = [new PagamentoNovo(FormaPagamento.Pix, 5m, null, null, null, 1)],
+            });
+            // Só a de qualquer venda abre: a da comanda ficaria no texto junto.
+            Assert.Equal($"Saída liberada: {livre.Nome}", await Hub.LiberarSaidaAoPagarAsync(venda.Id, admin));
+            Assert.Equal("ABRE", await saida.Texto());
+        }
+        finally { caixas.Fechar(caixa.Id, 0m, null, admin); }
+    }
 }

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Sockets;
 using PrireFen.Desktop.Servidor;
+using PrireFen.Dominio;
 using Xunit;
 
 namespace PrireFen.Desktop.Testes;
@@ -18,5 +20,25 @@ public class ServidorMobileTestes
             Assert.Equal(HttpStatusCode.Unauthorized, r.StatusCode);
         }
         finally { ServidorMobile.Parar(); }
+    }
+
+    [Fact]
+    public void Porta_ocupada_avisa_ou_passa_para_a_seguinte()
+    {
+        PrireFen.Testes.BancoDeTeste.Garantir();
+        var ocupada = new TcpListener(IPAddress.Loopback, 0);
+        ocupada.Start();
+        try
+        {
+            var porta = ((IPEndPoint)ocupada.LocalEndpoint).Port;
+            var erro = Assert.Throws<RegraNegocioException>(() => ServidorMobile.IniciarLocal(porta, 1));
+            Assert.Contains($"A porta {porta} já está em uso", erro.Message);
+            Assert.False(ServidorMobile.Ativo);
+
+            ServidorMobile.IniciarLocal(porta, 2);
+            try { Assert.Equal(porta + 1, ServidorMobile.Porta); }
+            finally { ServidorMobile.Parar(); }
+        }
+        finally { ocupada.Stop(); }
     }
 }
