@@ -26,11 +26,20 @@ public class ServidorMobileTestes
     public void Porta_ocupada_avisa_ou_passa_para_a_seguinte()
     {
         PrireFen.Testes.BancoDeTeste.Garantir();
-        var ocupada = new TcpListener(IPAddress.Loopback, 0);
-        ocupada.Start();
+        // Uma porta ocupada por outro programa, com a seguinte livre.
+        TcpListener ocupada;
+        int porta;
+        while (true)
+        {
+            ocupada = new TcpListener(IPAddress.Loopback, 0);
+            ocupada.Start();
+            porta = ((IPEndPoint)ocupada.LocalEndpoint).Port;
+            var seguinte = new TcpListener(IPAddress.Loopback, porta + 1);
+            try { seguinte.Start(); seguinte.Stop(); break; }
+            catch (SocketException) { ocupada.Stop(); }
+        }
         try
         {
-            var porta = ((IPEndPoint)ocupada.LocalEndpoint).Port;
             var erro = Assert.Throws<RegraNegocioException>(() => ServidorMobile.IniciarLocal(porta, 1));
             Assert.Contains($"A porta {porta} já está em uso", erro.Message);
             Assert.False(ServidorMobile.Ativo);
