@@ -61,7 +61,8 @@ internal static class ModulosDoTeste
     {
         var admin = BancoDeTeste.Admin.Id;
         var antes = Modulos.Ligados.ToList();
-        var segmento = new ConfiguracaoServico().Obter(Modulos.ChaveSegmento) ?? "outro";
+        // Em branco o segmento volta a ficar sem valor.
+        var segmento = new ConfiguracaoServico().Obter(Modulos.ChaveSegmento) ?? "";
         Modulos.Salvar(antes.Union(modulos), segmento, admin);
         Assert.All(modulos, m => Assert.True(Modulos.Ativo(m), m));
         return new Desfazer(() => Modulos.Salvar(antes, segmento, admin));
