@@ -73,44 +73,15 @@ public partial class PostoViewModel : PaginaViewModel
                 "NOVO ENCERRANTE", "MOTIVO");
         // Cancelling or leaving the new value empty ends the command without an error.
         if (r is not { Valor: { } novo }) return;
-        if (string.IsNullOrWhiteSpace(r.Value.Valor2)) throw new RegraNegocioException("Informe o motivo do ajuste.");
-        var id = BicoEdicaoId; var uid = Sessao.UsuarioId; var motivo = r.Value.Valor2!;
+        if (string.IsNullOrWhiteSpace(r.Value.Texto)) throw new RegraNegocioException("Informe o motivo do ajuste.");
+        var id = BicoEdicaoId; var uid = Sessao.UsuarioId; var motivo = r.Value.Texto!;
         await Task.Run(() => _s.AjustarEncerrante(id, novo, motivo, uid));
         await CarregarCadastrosAsync();
         BicoCadSelecionado = BicosCad.FirstOrDefault(x => x.Id == id);
         await CarregarBicosEClientesAsync(false);
     });
 
-    [ObservableProperty] private bool _abaPista;
-    [ObservableProperty] private bool _abaAbastecimentos;
-    [ObservableProperty] private bool _abaTanques;
-    [ObservableProperty] private bool _abaLmc;
-    [ObservableProperty] private bool _abaCadastros;
-    [ObservableProperty] private PainelPosto? _painel;
-    [ObservableProperty] private bool _semCadastro;
-
-    [ObservableProperty] private Bico? _bicoSelecionado;
-    // Modo de entrada do abastecimento.
-    [ObservableProperty] private bool _modoValor;
-    [ObservableProperty] private bool _modoLitros;
-    [ObservableProperty] private bool _modoEncerrante;
-    [ObservableProperty] private string _quantia = string.Empty;
-    [ObservableProperty] private string _placa = string.Empty;
-    [ObservableProperty] private string _km = string.Empty;
-    [ObservableProperty] private Cliente? _clienteSelecionado;
-    [ObservableProperty] private bool _afericao;
-    [ObservableProperty] private string _previa = string.Empty;
-    [ObservableProperty] private bool _previaErro;
-    [ObservableProperty] private string _ultimoRegistro = string.Empty;
-    [ObservableProperty] private int? _ultimoPendenteId;
-    [ObservableProperty] private LinhaAbastecimento? _pendenteSelecionado;
-    [ObservableProperty] private string _resumoPendentes = "Nenhum preço pendente.";
-    [ObservableProperty] private string _resumoMarcados = "Nenhum marcado.";
-    [ObservableProperty] private bool _verHistorico;
-    [ObservableProperty] private DateTime _historicoDe = DateTime.Today;
-    [ObservableProperty] private DateTime _historicoAte = DateTime.Today;
-    [ObservableProperty] private OpcaoStatusAbastecimento _statusFiltro = OpcaoStatusAbastecimento.Todos;
-    [ObservableProperty] private string _resumoHistorico = "Selecione o período e clique em Buscar.";
+    // Os campos da página (abas, registro, pendentes, histórico) estão declarados em PostoViewModel.cs.
 
     // ---- helpers ----
     private static void Recarregar<T>(ObservableCollection<T> destino, IEnumerable<T> itens)

@@ -80,36 +80,6 @@ public partial class PostoViewModel : PaginaViewModel
         }
     }
 
-    // ---- helpers ----
-    private static void Recarregar<T>(ObservableCollection<T> destino, IEnumerable<T> itens)
-    { destino.Clear(); foreach (var i in itens) destino.Add(i); }
-
-    private static string Arquivo(string nome)
-    {
-        // Makes sure the report folder exists before a path inside it is handed out. It is a no-op
-        // when the folder is already there.
-        Directory.CreateDirectory(RelatoriosViewModel.PastaRelatorios);
-        return Path.Combine(RelatoriosViewModel.PastaRelatorios, nome);
-    }
-
-    private static void Abrir(string arq)
-    {
-        // UseShellExecute lets the OS open the file with its associated program. If that fails,
-        // the path is shown so the saved file can still be found.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(arq) { UseShellExecute = true }); }
-        catch { Dialogo.Info($"Arquivo salvo em:\n{arq}"); }
-    }
-
-    /// <summary>
-    /// Lowercases, then splits accented letters into base letter plus combining mark so the marks
-    /// get dropped with other non-letter, non-digit characters, e.g. "Álcool Etílico" gives
-    /// "alcool-etilico". Trimming before replacing keeps hyphens off the ends, but inner runs of
-    /// spaces become runs of hyphens.
-    /// </summary>
-    private static string Slug(string s)
-        => new string(s.ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD)
-            .Where(c => char.IsLetterOrDigit(c) || c == ' ').ToArray()).Trim().Replace(' ', '-');
-
     /// <summary>Avisa o usuário do resultado de uma ação.</summary>
     private static void Notificar(string mensagem) => Dialogo.Info(mensagem);
 }
