@@ -60,7 +60,7 @@ public partial class PainelErpServico
         // Oldest due date first, then largest outstanding balance, then Id as a stable tie-break.
         // A negative limite gives an empty list.
         var limiteLista = abertos.OrderBy(t => t.Vencimento).ThenByDescending(t => t.Valor - t.ValorPago).ThenBy(t => t.Id).Take(Math.Max(0, limite)).Select(t => new PainelErpTitulo(t.Id, t.Tipo, t.Descricao, t.Fornecedor != null ? t.Fornecedor.Nome : (t.Cliente != null ? t.Cliente.Nome : t.PessoaNome), t.Vencimento, t.Valor - t.ValorPago, t.Parcela, t.TotalParcelas)).ToList();
-        return new PainelErpFinanceiro(contas(TipoTitulo.Receber), contas(TipoTitulo.Pagar), limiteLista);
+        return new PainelErpFinanceiro(contas(TipoTitulo.Pagar), contas(TipoTitulo.Receber), limiteLista);
     }
 
     static PainelErpLotes Lotes(AppDbContext db, DateOnly hoje, int dias, int limite)
