@@ -72,5 +72,31 @@ public class AssistenteTestes
         var erro = Assert.Throws<RegraNegocioException>(() => AssistenteUso.ExigirDisponivel(LojaDeTeste.Admin, cfg));
         Assert.Contains($"limite de {hoje + 1} perguntas", erro.Message);
         Assert.Throws<RegraNegocioException>(() => AssistenteUso.ExigirDisponivel(LojaDeTeste.Admin, cfg with { Habilitado = false, LimiteDiarioUsuario = 1000 }));
+        Assert.Contains(AssistenteUso.PorUsuarioNoMes(), u => u.Usuario == BancoDeTeste.Admin.Nome && u.Perguntas >= 1 && u.Custo >= 0.05m);
+    }
+
+    [Fact]
+    public void Configuracao_gravada_volta_na_leitura_e_a_chave_fica_neste_computador()
+    {
+        BancoDeTeste.Garantir();
+        var (antes, chaveAntes) = (AssistenteConfiguracao.Ler(), AssistenteSegredo.ObterChave());
+        try
+        {
+            var nova = new ConfiguracaoAssistente(true, "claude-haiku-5-5", 123.45m, 7, 5.25m);
+            AssistenteConfiguracao.Salvar(nova, LojaDeTeste.Admin);
+            Assert.Equal(nova, AssistenteConfiguracao.Ler());
+            Assert.Throws<RegraNegocioException>(() => AssistenteConfiguracao.Salvar(nova with { LimiteDiarioUsuario = 0 }, LojaDeTeste.Admin));
+            Assert.Throws<RegraNegocioException>(() => AssistenteConfiguracao.Salvar(nova, -1));
+
+            AssistenteSegredo.Salvar(AssistenteSegredo.Normalizar(" sk-ant-teste\n 1234abcd "));
+            Assert.Equal("sk-ant-…abcd", AssistenteSegredo.Mascarar(AssistenteSegredo.ObterChave()));
+            AssistenteSegredo.Salvar(null);
+            Assert.Null(AssistenteSegredo.ObterChave());
+        }
+        finally
+        {
+            AssistenteConfiguracao.Salvar(antes, LojaDeTeste.Admin);
+            AssistenteSegredo.Salvar(chaveAntes);
+        }
     }
 }
