@@ -97,21 +97,23 @@ public class RelatoriosTestes
     }
 
     [Fact]
-    public void Exporta_pdf_e_csv_com_cabecalho_e_linhas()
+    public void Exporta_lista_de_compras_em_pdf_e_estoque_em_csv_com_cabecalho_e_linhas()
     {
         BancoDeTeste.Garantir();
-        var p = LojaDeTeste.Produto("Feijão; carioca", 9.90m, 6m, 10);
-        var r = RelatoriosLoja.Gerar(TipoRelatorio.PosicaoEstoque, Hoje, Hoje);
+        var p = LojaDeTeste.Produto("Feijão; carioca", 9.90m, 6m, 10, minimo: 20);
         var pasta = Directory.CreateTempSubdirectory("prirefen-rel").FullName;
-        var (pdf, csv) = (Path.Combine(pasta, "r.pdf"), Path.Combine(pasta, "r.csv"));
-        new PdfRelatorio().Salvar(r, pdf);
-        new CsvRelatorio().Salvar(r, csv);
+        var (pdf, csv) = (Path.Combine(pasta, "lista.pdf"), Path.Combine(pasta, "estoque.csv"));
+        var lista = RelatorioServico.ListaCompras();   // como o Painel gera a lista de compras
+        ExportadorPdf.Salvar(lista, pdf);
+        var r = RelatoriosLoja.Gerar(TipoRelatorio.PosicaoEstoque, Hoje, Hoje);
+        ExportadorCsv.Salvar(r, csv);
 
+        Assert.Contains(lista.Linhas, l => (string?)l[0] == p.Codigo);
         Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf)[..4]));
         var linhas = File.ReadAllLines(csv, Encoding.UTF8);
         Assert.Equal("Código;Produto;Categoria;Un;Saldo;Mínimo;Custo;Venda;Valor (custo);Valor (venda);Situação", linhas[0]);
         Assert.Equal(r.Linhas.Count + 1, linhas.Length);
-        Assert.Contains($"{p.Codigo};\"{p.Nome}\";;UN;10;0;6,00;9,90;60,00;99,00;OK", linhas);
+        Assert.Contains($"{p.Codigo};\"{p.Nome}\";;UN;10;20;6,00;9,90;60,00;99,00;Repor", linhas);
     }
 
     [Fact]
