@@ -35,6 +35,7 @@ public class AssistenteMotorTestes
                 produto.GetProperty("preco_custo").GetDecimal(), produto.GetProperty("estoque").GetDecimal()));
             Assert.True(r.TokensEntrada > 0 && r.CustoReais > 0);
             Assert.Equal(perguntas + 1, AssistenteUso.Situacao(admin, cfg).PerguntasHojeUsuario);
+            Assert.Null(await AssistenteMotor.TestarAsync("chave-do-substituto", cfg.Modelo, CancellationToken.None));
         }
         finally { Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", antes); }
     }
