@@ -60,6 +60,22 @@ public class AssistenteTestes
     }
 
     [Fact]
+    public void Toda_ferramenta_responde_sem_erro_e_nome_desconhecido_da_erro()
+    {
+        BancoDeTeste.Garantir();
+        var caixa = LojaDeTeste.AbrirCaixa();   // um caixa aberto com venda, para o resumo dos caixas ter o que somar
+        LojaDeTeste.Vender(caixa, LojaDeTeste.Produto("Lápis", 2m, 1m, 10), 1, FormaPagamento.Pix);
+        foreach (var f in AssistenteFerramentas.Todas)
+        {
+            var j = Ferramenta(f.Nome, """{"busca":"pr"}""");   // caixa_resumo devolve a lista dos caixas
+            Assert.False(j.ValueKind == JsonValueKind.Object && j.TryGetProperty("erro", out _), f.Nome + ": " + j);
+        }
+        LojaDeTeste.FecharCaixa(caixa);
+        Assert.True(Ferramenta("apagar_tudo").TryGetProperty("erro", out _));
+        Assert.True(Ferramenta("vendas_resumo", "{nao e json").TryGetProperty("erro", out _));
+    }
+
+    [Fact]
     public void Limite_diario_recusa_a_pergunta_depois_do_teto()
     {
         BancoDeTeste.Garantir();
