@@ -54,17 +54,21 @@ public sealed class ServidorRotas : IDisposable
     }
 }
 
-/// <summary>Liga módulos pela tela de Módulos (Modulos.Salvar) e devolve os de antes ao descartar.</summary>
+/// <summary>Liga ou desliga módulos pela tela de Módulos (Modulos.Salvar) e devolve os de antes ao descartar.</summary>
 internal static class ModulosDoTeste
 {
-    public static IDisposable Ligar(params string[] modulos)
+    public static IDisposable Ligar(params string[] modulos) => Trocar(modulos, true);
+
+    public static IDisposable Desligar(params string[] modulos) => Trocar(modulos, false);
+
+    private static IDisposable Trocar(string[] modulos, bool ligar)
     {
         var admin = BancoDeTeste.Admin.Id;
         var antes = Modulos.Ligados.ToList();
         // Em branco o segmento volta a ficar sem valor.
         var segmento = new ConfiguracaoServico().Obter(Modulos.ChaveSegmento) ?? "";
-        Modulos.Salvar(antes.Union(modulos), segmento, admin);
-        Assert.All(modulos, m => Assert.True(Modulos.Ativo(m), m));
+        Modulos.Salvar(ligar ? antes.Union(modulos) : antes.Except(modulos), segmento, admin);
+        Assert.All(modulos, m => Assert.True(Modulos.Ativo(m) == ligar, m));
         return new Desfazer(() => Modulos.Salvar(antes, segmento, admin));
     }
 
@@ -137,8 +141,8 @@ public class RotasTestes(ServidorRotas servidor) : IClassFixture<ServidorRotas>
         var me = await Json(await http.GetAsync("/api/me"));
         Assert.Equal("Celular", me.GetProperty("nome").GetString());
         Assert.True(me.GetProperty("podeAlterar").GetBoolean());
-        // As páginas dos apps não estão no repositório: a lista sai vazia, mas sai.
-        Assert.Equal(JsonValueKind.Array, (await Json(await http.GetAsync("/api/apps"))).ValueKind);
+        // A lista dos apps sai com as páginas embutidas (a conferência completa fica em PortalTestes).
+        Assert.Contains((await Json(await http.GetAsync("/api/apps"))).EnumerateArray(), a => a.GetProperty("nome").GetString() == "loja");
 
         Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsync("/api/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/me")).StatusCode);
