@@ -67,6 +67,7 @@ public partial class VendasViewModel : PaginaViewModel
     [ObservableProperty] private string _comanda = "";
     [ObservableProperty] private bool _comandasAtivas;
     [ObservableProperty] private bool _postoAtivo;
+    [ObservableProperty] private bool _totemAtivo;
     [ObservableProperty] private bool _temCancelas;
     [ObservableProperty] private bool _avulsoLigado;
     [ObservableProperty] private string _avulsoDescricao = "";
@@ -121,13 +122,14 @@ public partial class VendasViewModel : PaginaViewModel
     {
         // Lido fora da thread de fundo: Sessao é estática.
         var terminal = Sessao.Terminal;
-        var (caixa, pedidos, posto, cancelas, avulso, teto) = await Task.Run(() =>
+        var (caixa, pedidos, posto, cancelas, avulso, teto, totem) = await Task.Run(() =>
         {
             var aberto = new CaixaServico().ObterAberto(terminal);
             using var db = Banco.Criar();
             return (aberto, Modulos.Ativo("pedidos"), Modulos.Ativo("posto"), DispositivoAcionarWindow.Disponivel(),
-                ItemAvulso.ProdutoId(db), ItemAvulso.Teto(db));
+                ItemAvulso.ProdutoId(db), ItemAvulso.Teto(db), Modulos.Ativo("totem"));
         });
+        TotemAtivo = totem;
         Caixa = caixa;
         ComandasAtivas = pedidos;
         PostoAtivo = posto;
@@ -1006,5 +1008,13 @@ public partial class VendasViewModel : PaginaViewModel
         if (!TemCancelas) return;
         DispositivoAcionarWindow.Abrir();
         FocoBusca?.Invoke();
+    }
+
+    /// <summary>Autoatendimento: configura e abre o totem neste computador.</summary>
+    [RelayCommand]
+    private void Totem()
+    {
+        if (!TotemAtivo) return;
+        TotemWindow.Iniciar(System.Windows.Application.Current?.MainWindow);
     }
 }
