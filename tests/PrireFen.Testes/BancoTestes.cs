@@ -63,4 +63,38 @@ public class BancoTestes
         Assert.Equal("Usuário ou senha do banco incorretos.", Banco.TestarConexao(b.ConnectionString));
         Assert.Null(Banco.TestarConexao(BancoDeTeste.Garantir()));
     }
+
+    [Fact]
+    public void Vigia_marca_o_batimento_e_trava_a_gravacao_quando_o_banco_exige_programa_mais_novo()
+    {
+        var cs = BancoDeTeste.Garantir();
+        using var cts = new CancellationTokenSource();
+        var vigia = VigiaBanco.Iniciar(cts.Token, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(200));
+        Assert.NotNull(vigia);
+        try
+        {
+            Assert.True(Esperar(() => BancoDeTeste.Escalar(
+                $"SELECT 1 FROM terminais WHERE nome = '{Banco.Terminal}' AND ultimo_batimento > now() - interval '1 minute'") is not null));
+            Assert.Equal(EstadoBanco.Normal, VigiaBanco.Estado);
+
+            BancoDeTeste.Escalar("UPDATE configuracoes SET valor = '99.0' WHERE chave = 'schema.versao_minima_cliente' RETURNING 1");
+            Assert.True(Esperar(() => VigiaBanco.Estado == EstadoBanco.ProgramaAntigo));
+            using var db = Banco.Criar();
+            Assert.Throws<PrireFen.Dominio.RegraNegocioException>(() => VigiaBanco.ExigirGravacao(db));
+        }
+        finally
+        {
+            cts.Cancel();
+            vigia!.Join(TimeSpan.FromSeconds(10));
+            BancoDeTeste.Escalar("UPDATE configuracoes SET valor = '0.8.0' WHERE chave = 'schema.versao_minima_cliente' RETURNING 1");
+            Banco.Usar(cs);
+        }
+    }
+
+    private static bool Esperar(Func<bool> condicao)
+    {
+        for (var fim = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < fim; Thread.Sleep(100))
+            if (condicao()) return true;
+        return false;
+    }
 }
