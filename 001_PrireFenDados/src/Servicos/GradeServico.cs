@@ -43,20 +43,6 @@ public partial class GraficoServico
         var inicioMes = new DateTime(hoje.Year, hoje.Month, 1);
         DateTime Utc(DateTime local) => DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
 
-        // O banco agrupa por hora em UTC; a passagem para o dia local é feita em memória, senão uma
-        // venda da noite cai no dia seguinte do gráfico.
-        var (ini, fim) = (Utc(hoje.AddDays(-13)), Utc(hoje.AddDays(1)));
-        var porHora = db.Vendas.AsNoTracking()
-            .Where(v => v.Status == StatusVenda.Concluida && v.CriadoEm >= ini && v.CriadoEm < fim)
-            .GroupBy(v => new { v.CriadoEm.Date, v.CriadoEm.Hour })
-            .Select(g => new { g.Key.Date, g.Key.Hour, Total = g.Sum(v => v.Total) })
-            .ToList();
-        var porDia = porHora
-            .GroupBy(x => DateTime.SpecifyKind(x.Date.AddHours(x.Hour), DateTimeKind.Utc).ToLocalTime().Date)
-            .ToDictionary(g => g.Key, g => g.Sum(x => x.Total));
-        var dias = Enumerable.Range(0, 14).Select(i => hoje.AddDays(-13 + i))
-            .Select(d => new PontoGrafico(d.ToString("dd/MM"), porDia.GetValueOrDefault(d))).ToList();
-
         // Itens das vendas concluídas do mês, com o custo gravado ou o atual.
         var (iniMes, fimMes) = (Utc(inicioMes), Utc(hoje.AddDays(1)));
         var itens = from i in db.VendaItens.AsNoTracking()
@@ -73,6 +59,6 @@ public partial class GraficoServico
         // Receita do mês já sem descontos (o total da venda) e sem as devoluções do período.
         var (faturamento, _) = PainelLoja.Vendido(db, inicioMes, hoje.AddDays(1));
         var margem = faturamento > 0 ? Math.Round((faturamento - custoMes) / faturamento * 100, 1) : 0m;
-        return new ResumoGrafico(dias, top, faturamento, margem);
+        return new ResumoGrafico(PainelLoja.Ultimos14Dias(db, hoje), top, faturamento, margem);
     }
 }

@@ -138,7 +138,7 @@ public static partial class PainelLoja
         return ((bruto?.Total ?? 0) - devolvido, bruto?.Qtd ?? 0);
     }
 
-    static List<PontoGrafico> Ultimos14Dias(AppDbContext db, DateTime hoje)
+    internal static List<PontoGrafico> Ultimos14Dias(AppDbContext db, DateTime hoje)
     {
         // The window runs from 13 days before hoje up to the start of tomorrow, which gives 14
         // local days.
