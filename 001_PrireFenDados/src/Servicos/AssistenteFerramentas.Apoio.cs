@@ -26,8 +26,6 @@ public static partial class AssistenteFerramentas
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         };
-        De = Texto("Início do período, AAAA-MM-DD (opcional)");
-        Ate = Texto("Fim do período, AAAA-MM-DD (opcional)");
         // Na ordem de DayOfWeek (domingo = 0).
         DiasSemana = ["domingo", "segunda", "terça", "quarta", "quinta", "sexta", "sábado"];
         StatusTexto = new()
