@@ -118,8 +118,6 @@ public record PlanosNeutros(int? RepassePdv, int? DepositoCaixa)
 /// <summary>Conta com o saldo calculado sobre as baixas.</summary>
 public record ContaSaldo(ContaFinanceira Conta, decimal Saldo, decimal Creditos, decimal Debitos, int NaoConciliados)
 {
-    public string Nome => Conta.Nome;
-    public TipoContaFinanceira Tipo => Conta.Tipo;
     public string TipoNome => FinanceiroTextos.TipoConta(Conta.Tipo);
     /// <summary>
     /// Null or blank parts are dropped, so no separator is left dangling.
