@@ -256,7 +256,7 @@ public partial class RelatorioServico
             produtos.TryGetValue(x.ProdutoId, out var p);
             // Sem nenhum item com custo, lucro e margem ficam em branco.
             decimal? lucro = x.ComCusto > 0 ? x.ComCusto - x.Custo : null;
-            decimal? margem = lucro is { } l && x.ComCusto > 0 ? Math.Round(l / x.ComCusto * 100, 1) : null;
+            decimal? margem = lucro is { } l ? Math.Round(l / x.ComCusto * 100, 1) : null;
             r.Linhas.Add(
             [
                 p?.Codigo, p?.Nome ?? $"Produto {x.ProdutoId}", p?.Categoria, p?.Unidade,
