@@ -960,8 +960,7 @@ ON CONFLICT (inventario_id, produto_id) DO UPDATE
     public List<PerdaInfo> ListarPerdas(DateTime de, DateTime ate, MotivoMovimento? motivo = null, int? produtoId = null,
         string? busca = null, int limite = 5000)
     {
-        var ini = DateTime.SpecifyKind(de.Date, DateTimeKind.Local).ToUniversalTime();
-        var fim = DateTime.SpecifyKind(ate.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+        var (ini, fim) = Periodo.EmUtc(de, ate);
         using var db = Banco.Criar();
         var q = db.MovimentosEstoque.AsNoTracking()
             .Where(m => m.Tipo == TipoMovimento.Saida && MotivosPerdaArr.Contains(m.Motivo) && m.CriadoEm >= ini && m.CriadoEm < fim);

@@ -209,8 +209,7 @@ public class TransferenciaServico
     /// Com <paramref name="depositoId"/>, só as que saíram dele ou entraram nele.</summary>
     public List<TransferenciaInfo> Historico(DateTime de, DateTime ate, int? depositoId = null, int limite = 1000)
     {
-        var ini = DateTime.SpecifyKind(de.Date, DateTimeKind.Local).ToUniversalTime();
-        var fim = DateTime.SpecifyKind(ate.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+        var (ini, fim) = Periodo.EmUtc(de, ate);
         using var db = Banco.Criar();
         var q = db.TransferenciasEstoque.AsNoTracking().Where(t => t.CriadoEm >= ini && t.CriadoEm < fim);
         if (depositoId is int did)
