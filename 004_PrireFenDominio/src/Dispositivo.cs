@@ -26,7 +26,6 @@ public class Dispositivo : Entidade
     public string? Parametros { get; set; }        // JSON livre por transporte/driver
     public bool Ativo { get; set; } = true;
     public string? Terminal { get; set; }          // null = compartilhado
-    public string? DriverPlataforma { get; set; }
 
     /// <summary>
     /// Only a hash of the device token is stored here.

@@ -60,7 +60,6 @@ public partial class ModulosErp : Microsoft.EntityFrameworkCore.Migrations.Migra
                 parametros = table.Column<string>(type: "text", nullable: true),
                 ativo = table.Column<bool>(type: "boolean", nullable: false),
                 terminal = table.Column<string>(type: "text", nullable: true),
-                driver_plataforma = table.Column<string>(type: "text", nullable: true),
                 token_hash = table.Column<string>(type: "text", nullable: true),
                 criado_em = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                 atualizado_em = table.Column<DateTime>(type: "timestamp with time zone", nullable: true)
