@@ -202,8 +202,8 @@ public class EtiquetaRebaixa : Entidade
 
 // ---------- Fidelidade (saldo em reais) ----------
 
-/// <summary>Credito (1) é o lote que entra; o índice ux_fidelidade_credito_venda usa esse número.</summary>
-public enum TipoFidelidade { Credito = 1 }
+// Tipo 1 é o crédito, o lote que entra; o índice ux_fidelidade_credito_venda usa esse número.
+public enum TipoFidelidade { }
 
 public class FidelidadeMovimento : Entidade
 {

@@ -25,7 +25,7 @@ public class ViagemParada : Entidade
     public Guid? ChaveBaixa { get; set; }                 // idempotência da baixa
 }
 
-public enum ResultadoParada { Pendente }
+public enum ResultadoParada { }
 
 // ---------- Entregas de venda ou documento ----------
 
