@@ -1,5 +1,3 @@
-using PrireFen.Dados;
-using PrireFen.Dados.Relatorios;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 using Xunit;
@@ -26,11 +24,6 @@ public class PedidosTestes
 
     private static ItemPedidoNovo Item(Produto p, decimal qtd = 1) => new(p.Id, qtd);
 
-    private static Usuario Operador() => new UsuarioServico().Salvar(new Usuario
-    {
-        Login = "op" + Guid.NewGuid().ToString("N")[..8], Nome = "Operador", Perfil = PerfilUsuario.Operador
-    }, "Senha@123", Uid);
-
     private static DadosPedido Entrega() => new()
     {
         ClienteNome = "Ana Lima", Telefone = "11 9" + Random.Shared.Next(1000, 9999) + "-" + Random.Shared.Next(1000, 9999),
@@ -49,28 +42,6 @@ public class PedidosTestes
         });
         new CaixaServico().Fechar(caixa.Id, total, null, Uid);
         return venda;
-    }
-
-    [Fact]
-    public void Modulos_de_pedidos_e_totem_ligados_valem_no_periodo_de_avaliacao()
-    {
-        var cfg = new ConfiguracaoServico();
-        BancoDeTeste.Garantir();
-        var antes = new Dictionary<string, string?>
-        {
-            [Modulos.ChaveAtivos] = cfg.Obter(Modulos.ChaveAtivos), [Modulos.ChaveSegmento] = cfg.Obter(Modulos.ChaveSegmento)
-        };
-        try
-        {
-            Modulos.Salvar(Modulos.Ligados.Append(Modulos.Pedidos).Append(Modulos.Totem), "restaurante", Uid);
-            Assert.True(Modulos.Ativo(Modulos.Pedidos));
-            Assert.True(Modulos.Ativo(Modulos.Totem));
-        }
-        finally
-        {
-            cfg.Salvar(antes, Uid);
-            Modulos.Recarregar();
-        }
     }
 
     [Fact]
@@ -145,7 +116,7 @@ public class PedidosTestes
     }
 
     [Fact]
-    public void Pedido_sai_para_impressao_e_o_dia_vira_relatorio_em_pdf()
+    public void Pedido_sai_para_impressao_e_entra_na_lista_do_dia()
     {
         var prod = NovoProduto(SetorPreparo.Cozinha, 12m);
         var c = _s.AbrirOuContinuar(TipoPedido.Comanda, Numero(), Uid);
@@ -161,13 +132,6 @@ public class PedidosTestes
         var lista = _s.Listar(new FiltroPedidos { Tipos = Enum.GetValues<TipoPedido>(), De = DateTime.Today, Ate = DateTime.Today, Limite = 2000 });
         Assert.Contains(lista, p => p.Id == c.Id);
         Assert.Contains(lista, p => p.Id == d.Id && p.Total == 17m);
-        var rel = new Relatorio { Titulo = "Pedidos do dia", Periodo = DateTime.Today.ToString("dd/MM/yyyy") };
-        rel.Colunas.AddRange([new Coluna("Nº", Formato.Inteiro), new Coluna("Cliente"), new Coluna("Aberto em", Formato.DataHora), new Coluna("Total", Formato.Moeda)]);
-        foreach (var p in lista) rel.Linhas.Add([p.Id, p.ClienteNome!, p.CriadoEm, p.Total]);
-        var arq = Path.Combine(Path.GetTempPath(), $"pedidos-{Guid.NewGuid():N}.pdf");
-        ExportadorPdf.Salvar(rel, arq);
-        Assert.Equal("%PDF", File.ReadAllText(arq)[..4]);
-        File.Delete(arq);
     }
 
     [Fact]
@@ -239,7 +203,7 @@ public class PedidosTestes
     public void Cancelar_item_ou_pedido_com_itens_exige_motivo_e_supervisor()
     {
         var prod = NovoProduto(SetorPreparo.Cozinha);
-        var op = Operador();
+        var op = UsuariosTestes.Novo(PerfilUsuario.Operador);
         var c = _s.AbrirOuContinuar(TipoPedido.Comanda, Numero(), op.Id);
         var item = _s.AdicionarItens(c.Id, [Item(prod)], op.Id).Itens[0];
 

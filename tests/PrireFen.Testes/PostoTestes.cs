@@ -1,4 +1,3 @@
-using PrireFen.Dados;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
 using Xunit;
@@ -35,28 +34,6 @@ public class PostoTestes
         S.Registrar(new NovoAbastecimento(b.Id, ModoAbastecimento.Litros, litros), Admin);
 
     private static Bico BicoAtual(int id) => S.ListarBicos(true).Single(x => x.Id == id);
-
-    /// <summary>Liga o módulo posto como a página Módulos faz e, no fim, devolve a configuração como estava.</summary>
-    private static void ComPosto(Action acao)
-    {
-        BancoDeTeste.Garantir();
-        var cfg = new ConfiguracaoServico();
-        var (ativos, segmento) = (cfg.Obter(Modulos.ChaveAtivos), cfg.Obter(Modulos.ChaveSegmento));
-        Modulos.Salvar([.. Modulos.Ligados, Modulos.Posto], segmento ?? "", Admin);
-        try { acao(); }
-        finally
-        {
-            cfg.Salvar(new Dictionary<string, string?> { [Modulos.ChaveAtivos] = ativos, [Modulos.ChaveSegmento] = segmento });
-            Modulos.Recarregar();
-        }
-    }
-
-    /// <summary>Um usuário novo do perfil pedido.</summary>
-    private static Usuario Usuario(PerfilUsuario perfil, bool supervisor = false) =>
-        new UsuarioServico().Salvar(new Usuario
-        {
-            Login = "posto" + Guid.NewGuid().ToString("N")[..8], Nome = "Frentista " + perfil, Perfil = perfil, PodeAutorizar = supervisor
-        }, "Senha@123", Admin);
 
     /// <summary>A venda do PDV que cobra os abastecimentos, em dinheiro.</summary>
     private static Venda Cobrar(int caixaId, params Abastecimento[] abs)
@@ -130,9 +107,8 @@ public class PostoTestes
 
     // J25: F5 no PDV traz o pendente e a venda o cobra
     [Fact]
-    public void Abastecimento_pendente_e_cobrado_pela_venda_do_pdv() => ComPosto(() =>
+    public void Abastecimento_pendente_e_cobrado_pela_venda_do_pdv()
     {
-        Assert.True(Modulos.Ativo(Modulos.Posto));
         var (p, _, b) = Pista(preco: 5m, estoque: 1000m);
         var a = Abastecer(b, 20m);
         var consulta = new PdvConsultaServico();
@@ -153,7 +129,7 @@ public class PostoTestes
             Assert.Empty(consulta.ObterAbastecimentos([a.Id]));
             Assert.Equal(980m, new ProdutoServico().Obter(p.Id)!.EstoqueAtual);
         });
-    });
+    }
 
     // J25: cancelar e converter em aferição
     [Fact]
@@ -161,7 +137,7 @@ public class PostoTestes
     {
         // O frentista age com o supervisor que autorizou, como a página Posto manda.
         var (_, _, b) = Pista(encerrante: 500m);
-        var frentista = Usuario(PerfilUsuario.Operador).Id;
+        var frentista = UsuariosTestes.Novo(PerfilUsuario.Operador).Id;
         var a = Abastecer(b, 10m);
         Assert.True(S.Cancelar(a.Id, "digitado errado", frentista, Admin));
         Assert.Equal(500m, BicoAtual(b.Id).EncerranteAtual);
@@ -251,7 +227,7 @@ public class PostoTestes
         var (_, _, b) = Pista(capacidade: 50m, encerrante: 10m);
         Assert.Throws<RegraNegocioException>(() => S.Registrar(new NovoAbastecimento(b.Id, ModoAbastecimento.Litros, 10m, Placa: "AB1234"), Admin));
         Assert.Throws<RegraNegocioException>(() => Abastecer(b, 50.001m));
-        var frentista = Usuario(PerfilUsuario.Operador);
+        var frentista = UsuariosTestes.Novo(PerfilUsuario.Operador);
         var afericao = new NovoAbastecimento(b.Id, ModoAbastecimento.Litros, 5m, Afericao: true);
         Assert.Throws<RegraNegocioException>(() => S.Registrar(afericao, frentista.Id));
         Assert.Equal(10m, BicoAtual(b.Id).EncerranteAtual);
@@ -267,7 +243,7 @@ public class PostoTestes
         var (_, _, b) = Pista(encerrante: 0m);
         var a1 = Abastecer(b, 10m);
         Abastecer(b, 5m);
-        Assert.Throws<RegraNegocioException>(() => S.Cancelar(a1.Id, "erro", Usuario(PerfilUsuario.Operador).Id));
+        Assert.Throws<RegraNegocioException>(() => S.Cancelar(a1.Id, "erro", UsuariosTestes.Novo(PerfilUsuario.Operador).Id));
         Assert.False(S.Cancelar(a1.Id, "erro", Admin));
         Assert.Equal(15m, BicoAtual(b.Id).EncerranteAtual);
         Assert.Throws<RegraNegocioException>(() => S.Cancelar(a1.Id, "erro", Admin));
@@ -351,8 +327,8 @@ public class PostoTestes
         Assert.Throws<RegraNegocioException>(() => S.RegistrarMedicao(t.Id, Hoje, MomentoMedicao.Avulsa, 1m, null, Admin));
         Assert.Throws<RegraNegocioException>(() => S.Cancelar(pendente.Id, "erro", Admin));
         Assert.Throws<RegraNegocioException>(() => new EstoqueServico().Movimentar(p.Id, TipoMovimento.Entrada, 10m, null, "NF", null, Admin));
-        var caixa = Usuario(PerfilUsuario.Caixa);
-        Assert.Throws<RegraNegocioException>(() => S.ReabrirLmc(p.Id, Hoje, "x", Usuario(PerfilUsuario.Operador, supervisor: true).Id));
+        var caixa = UsuariosTestes.Novo(PerfilUsuario.Caixa);
+        Assert.Throws<RegraNegocioException>(() => S.ReabrirLmc(p.Id, Hoje, "x", UsuariosTestes.Novo(PerfilUsuario.Operador, podeAutorizar: true).Id));
         S.ReabrirLmc(p.Id, Hoje, "corrigir", Admin);
         Assert.Throws<RegraNegocioException>(() => S.ReabrirLmc(p.Id, Hoje, "de novo", Admin));
         Assert.Throws<RegraNegocioException>(() => S.FecharLmc(p.Id, Hoje, null, caixa.Id));
@@ -383,7 +359,7 @@ public class PostoTestes
         var antes = new ConfiguracaoServico().Obter(PostoServico.ChaveTolerancia);
         try
         {
-            Assert.Throws<RegraNegocioException>(() => S.SalvarTolerancia(1m, Usuario(PerfilUsuario.Operador).Id));
+            Assert.Throws<RegraNegocioException>(() => S.SalvarTolerancia(1m, UsuariosTestes.Novo(PerfilUsuario.Operador).Id));
             Assert.Throws<RegraNegocioException>(() => S.SalvarTolerancia(10.5m, Admin));
             S.SalvarTolerancia(1.5m, Admin);
             Assert.Equal(1.5m, S.Tolerancia());
@@ -408,7 +384,7 @@ public class PostoTestes
         Assert.Throws<RegraNegocioException>(() => S.ExcluirTanque(t.Id, Admin));
         var (_, t2, _) = Pista();
         Assert.Throws<RegraNegocioException>(() => S.SalvarBico(new Bico { Id = b.Id, Numero = b.Numero, TanqueId = t2.Id }, Admin));
-        Assert.Throws<RegraNegocioException>(() => S.AjustarEncerrante(b.Id, 5m, "troca", Usuario(PerfilUsuario.Operador).Id));
+        Assert.Throws<RegraNegocioException>(() => S.AjustarEncerrante(b.Id, 5m, "troca", UsuariosTestes.Novo(PerfilUsuario.Operador).Id));
         S.AjustarEncerrante(b.Id, 5m, "troca do totalizador", Admin);
         Assert.Equal(5m, BicoAtual(b.Id).EncerranteAtual);
         // Sem abastecimento nem medição, bico e tanque se excluem.

@@ -59,10 +59,7 @@ public class TotemTestes
     public void Cardapio_e_preferencias_do_totem_so_o_administrador_muda()
     {
         var lanche = PedidosTestes.NovoProduto(SetorPreparo.Cozinha, 20m);
-        var op = new UsuarioServico().Salvar(new Usuario
-        {
-            Login = "op" + Guid.NewGuid().ToString("N")[..8], Nome = "Operador", Perfil = PerfilUsuario.Operador
-        }, "Senha@123", Uid);
+        var op = UsuariosTestes.Novo(PerfilUsuario.Operador);
         Assert.Throws<RegraNegocioException>(() => _t.DefinirExibicao(new Dictionary<int, bool> { [lanche.Id] = true }, op.Id));
         Assert.Throws<RegraNegocioException>(() => _t.SalvarConfig(new ConfigTotem("Oi", false, false), op.Id));
 
