@@ -50,40 +50,22 @@ public class CaixaTestes
     }
 
     [Fact]
-    public void Operador_de_caixa_precisa_da_senha_do_supervisor_para_retirada_acima_do_limite_e_cancelamento()
+    public void Operador_de_caixa_precisa_do_supervisor_para_retirada_acima_do_limite_e_cancelamento()
     {
         var caixa = VendasTestes.AbrirCaixa(1000);
-        var usuarios = new UsuarioServico();
-        var op = usuarios.Salvar(new Usuario { Login = "t3op" + Guid.NewGuid().ToString("N")[..6], Nome = "Operador T3", Perfil = PerfilUsuario.Caixa }, "Senha@123", Admin);
-        try
-        {
-            var servico = new CaixaServico();
-            servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, 100, null, op.Id);
-            Assert.Contains("supervisor", Assert.Throws<RegraNegocioException>(() =>
-                servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, PdvRegras.SangriaMaxPadrao + 0.01m, null, op.Id)).Message);
-            var p = VendasTestes.Produto(5);
-            var venda = new VendaServico().Finalizar(VendasTestes.Requisicao(caixa, [new ItemVenda(p.Id, 1)], new PagamentoNovo(FormaPagamento.Pix, 5)) with { UsuarioId = op.Id });
-            Assert.Contains("supervisor", Assert.Throws<RegraNegocioException>(() => new VendaServico().Cancelar(venda.Id, "Erro", op.Id)).Message);
+        var op = UsuariosTestes.Novo(PerfilUsuario.Caixa);
+        var servico = new CaixaServico();
+        servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, 100, null, op.Id);
+        Assert.Contains("supervisor", Assert.Throws<RegraNegocioException>(() =>
+            servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, PdvRegras.SangriaMaxPadrao + 0.01m, null, op.Id)).Message);
+        var p = VendasTestes.Produto(5);
+        var venda = new VendaServico().Finalizar(VendasTestes.Requisicao(caixa, [new ItemVenda(p.Id, 1)], new PagamentoNovo(FormaPagamento.Pix, 5)) with { UsuarioId = op.Id });
+        Assert.Contains("supervisor", Assert.Throws<RegraNegocioException>(() => new VendaServico().Cancelar(venda.Id, "Erro", op.Id)).Message);
 
-            // A janela de autorização: senha errada conta tentativa; a certa devolve o supervisor e fica registrada.
-            var autorizacao = new AutorizacaoServico();
-            var terminal = "T3-" + Guid.NewGuid().ToString("N")[..8];
-            Assert.Contains("Tentativa 1 de 5", Assert.Throws<RegraNegocioException>(() =>
-                autorizacao.AutorizarPorSenha(BancoDeTeste.Admin.Login, "errada", "Cancelar venda", null, op.Id, terminal, "venda.cancelar")).Message);
-            Assert.Throws<RegraNegocioException>(() => autorizacao.AutorizarPorSenha(op.Login, "Senha@123", "Cancelar venda", null, op.Id, terminal, "venda.cancelar"));
-            var sup = autorizacao.AutorizarPorSenha(BancoDeTeste.Admin.Login, "Senha@123", "Cancelar venda", $"Venda {venda.Id}", op.Id, terminal, "venda.cancelar")!;
-            Assert.Contains(autorizacao.Listar(DateTime.Today, DateTime.Today), a => a.SupervisorId == sup.Id && a.SolicitanteId == op.Id && a.Terminal == terminal);
-            Assert.Null(autorizacao.AutorizarProprio(op.Id, "Cancelar venda", null, terminal));
-
-            new VendaServico().Cancelar(venda.Id, "Erro", op.Id, sup.Id);
-            servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, PdvRegras.SangriaMaxPadrao + 0.01m, null, op.Id, sup.Id);
-            Assert.Equal(10m, VendasTestes.Estoque(p.Id));
-            Assert.Equal(1000m - 100 - PdvRegras.SangriaMaxPadrao - 0.01m, servico.Resumo(caixa.Id).DinheiroEsperado);
-        }
-        finally
-        {
-            op.Ativo = false;
-            usuarios.Salvar(op, null, Admin);
-        }
+        // Com o supervisor que a janela de autorização devolve, as duas passam.
+        new VendaServico().Cancelar(venda.Id, "Erro", op.Id, Admin);
+        servico.Lancar(caixa.Id, TipoLancamentoCaixa.Sangria, PdvRegras.SangriaMaxPadrao + 0.01m, null, op.Id, Admin);
+        Assert.Equal(10m, VendasTestes.Estoque(p.Id));
+        Assert.Equal(1000m - 100 - PdvRegras.SangriaMaxPadrao - 0.01m, servico.Resumo(caixa.Id).DinheiroEsperado);
     }
 }

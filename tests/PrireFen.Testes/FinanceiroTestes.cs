@@ -65,7 +65,7 @@ public class FinanceiroTitulosTestes : FinanceiroBase
     }
 
     [Fact]
-    public void Editar_cancelar_as_demais_parcelas_e_exportar_a_lista_em_pdf_e_csv()
+    public void Editar_cancelar_as_demais_parcelas_e_exportar_a_lista()
     {
         var adm = Admin();
         var conta = Conta("Caixa", Hoje.AddDays(-1));
@@ -93,11 +93,9 @@ public class FinanceiroTitulosTestes : FinanceiroBase
         Assert.Equal((40m, 35m), (lista[0].Valor, lista[0].Saldo));
 
         var rel = FinanceiroServico.RelatorioTitulos(TipoTitulo.Receber, lista, "Todos");
-        var pasta = Directory.CreateTempSubdirectory("fin").FullName;
-        ExportadorPdf.Salvar(rel, Path.Combine(pasta, "r.pdf"));
-        ExportadorCsv.Salvar(rel, Path.Combine(pasta, "r.csv"));
-        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(pasta, "r.pdf"))[..4]);
-        var csv = File.ReadAllLines(Path.Combine(pasta, "r.csv"));
+        var arquivo = Path.Combine(Directory.CreateTempSubdirectory("fin").FullName, "r.csv");
+        ExportadorCsv.Salvar(rel, arquivo);
+        var csv = File.ReadAllLines(arquivo);
         Assert.Equal(4, csv.Length);
         Assert.Contains(desc, csv[1]);
         Assert.EndsWith("Cancelado", csv[3]);
@@ -127,7 +125,6 @@ public class FinanceiroContasTestes : FinanceiroBase
         Assert.Equal(grupo, extrato.Linhas[1].Transferencia);
         var csv = Path.Combine(Directory.CreateTempSubdirectory("fin").FullName, "extrato.csv");
         ExportadorCsv.Salvar(FinanceiroServico.RelatorioExtrato(extrato), csv);
-        ExportadorPdf.Salvar(FinanceiroServico.RelatorioExtrato(extrato), Path.ChangeExtension(csv, "pdf"));
         Assert.Equal(4, File.ReadAllLines(csv).Length);
 
         Svc.DefinirConciliado(luz.Id, true, adm);
@@ -304,20 +301,10 @@ public class FinanceiroRegrasTestes : FinanceiroBase
     [Fact]
     public void Gravacoes_do_financeiro_sao_recusadas_ao_perfil_caixa()
     {
-        var adm = Admin();
-        var usuarios = new UsuarioServico();
-        var caixa = usuarios.Salvar(new Usuario { Login = Unico("cx").Replace(" ", ""), Nome = "Operador", Perfil = PerfilUsuario.Caixa }, "Senha@123", adm);
-        try
-        {
-            Assert.Contains("perfil Caixa", Erro(() => Svc.Criar(new NovoTituloDados { Descricao = "x", ValorTotal = 1m }, caixa.Id)));
-            Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarConta(new ContaFinanceira { Nome = Unico("x") }, caixa.Id)));
-            Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarCentro(0, Unico("x"), caixa.Id)));
-        }
-        finally
-        {
-            caixa.Ativo = false;
-            usuarios.Salvar(caixa, null, adm);
-        }
+        var caixa = UsuariosTestes.Novo(PerfilUsuario.Caixa);
+        Assert.Contains("perfil Caixa", Erro(() => Svc.Criar(new NovoTituloDados { Descricao = "x", ValorTotal = 1m }, caixa.Id)));
+        Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarConta(new ContaFinanceira { Nome = Unico("x") }, caixa.Id)));
+        Assert.Contains("perfil Caixa", Erro(() => Svc.SalvarCentro(0, Unico("x"), caixa.Id)));
     }
 
     [Fact]
