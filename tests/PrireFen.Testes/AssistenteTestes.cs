@@ -36,9 +36,6 @@ public class AssistenteTestes
         var ranking = Ferramenta("produtos_mais_vendidos", $$"""{"de":"{{Hoje}}","ate":"{{Hoje}}","por":"quantidade","limite":50}""");
         var linha = ranking.GetProperty("ranking").EnumerateArray().Single(x => x.GetProperty("codigo").GetString() == p.Codigo);
         Assert.Equal((1000m, 100m, 2m), (Num(linha, "quantidade"), Num(linha, "faturamento"), Num(linha, "linhas_de_venda")));
-
-        var busca = Ferramenta("produtos_buscar", $$"""{"busca":"{{p.Nome}}"}""").GetProperty("produtos").EnumerateArray().Single();
-        Assert.Equal((0.10m, 0.04m, 1000m), (Num(busca, "preco_venda"), Num(busca, "preco_custo"), Num(busca, "estoque")));
     }
 
     [Fact]

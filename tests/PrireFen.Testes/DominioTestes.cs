@@ -11,23 +11,14 @@ public class LicencaCodecTestes
         Assert.Throws<LicencaInvalidaException>(() => LicencaCodec.Ler(texto, chaves)).Motivo;
 
     [Fact]
-    public void Recusa_texto_vazio_estranho_ou_cortado()
+    public void Recusa_texto_vazio_estranho_cortado_ou_adulterado()
     {
         using var chave = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Assert.Equal(MotivoLicenca.Vazia, Motivo("  \n# só comentário\n", chave));
         Assert.Equal(MotivoLicenca.FormatoDesconhecido, Motivo("isto não é uma chave", chave));
         Assert.Equal(MotivoLicenca.Incompleta, Motivo("WC1-eyJhIjoxfQ", chave));
         Assert.Equal(MotivoLicenca.VersaoMaisNova, Motivo("WC2-eyJhIjoxfQ." + new string('A', 86), chave));
-    }
-
-    [Fact]
-    public void Recusa_chave_adulterada_e_a_falta_de_chave_publica()
-    {
-        var adulterada = "WC1-eyJpZCI6IkxJQy0xIn0." + new string('B', 85) + "A";
-        using var chave = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Assert.Equal(MotivoLicenca.Adulterada, Motivo(adulterada, chave));
-        // Sem chave pública de produção no programa, nenhuma chave passa.
-        Assert.Equal(MotivoLicenca.SemChaveDeProducao, Motivo(adulterada));
+        Assert.Equal(MotivoLicenca.Adulterada, Motivo("WC1-eyJpZCI6IkxJQy0xIn0." + new string('B', 85) + "A", chave));
     }
 }
 

@@ -23,7 +23,7 @@ internal static class LojaDeTeste
     public static void FecharCaixa(Caixa c) => new CaixaServico().Fechar(c.Id, 0, null, Admin);
 
     public static Venda Vender(Caixa c, Produto p, decimal qtd, FormaPagamento forma = FormaPagamento.Dinheiro, int? clienteId = null) =>
-        new VendaServico().Finalizar(c.Id, Admin, [new ItemVendaNova(p.Id, qtd, p.PrecoVenda)], 0, forma, null, null, clienteId);
+        new VendaServico().Finalizar(VendasTestes.Requisicao(c, [new ItemVenda(p.Id, qtd)], new PagamentoNovo(forma, qtd * p.PrecoVenda)) with { ClienteId = clienteId });
 }
 
 public class RelatoriosTestes
