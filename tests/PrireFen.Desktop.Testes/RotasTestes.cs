@@ -135,14 +135,12 @@ public class RotasTestes(ServidorRotas servidor) : IClassFixture<ServidorRotas>
         }, estoque, BancoDeTeste.Admin.Id);
 
     [Fact]
-    public async Task Login_da_sessao_com_me_apps_e_logout()
+    public async Task Login_da_sessao_com_me_e_logout()
     {
         using var http = await servidor.Entrar();
         var me = await Json(await http.GetAsync("/api/me"));
         Assert.Equal("Celular", me.GetProperty("nome").GetString());
         Assert.True(me.GetProperty("podeAlterar").GetBoolean());
-        // A lista dos apps sai com as páginas embutidas (a conferência completa fica em PortalTestes).
-        Assert.Contains((await Json(await http.GetAsync("/api/apps"))).EnumerateArray(), a => a.GetProperty("nome").GetString() == "loja");
 
         Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsync("/api/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/me")).StatusCode);
