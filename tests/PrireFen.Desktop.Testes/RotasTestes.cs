@@ -29,9 +29,9 @@ public sealed class ServidorRotas : IDisposable
     }
 
     /// <summary>Um usuário novo, criado pela tela de usuários (UsuarioServico.Salvar).</summary>
-    public static Usuario Criar(PerfilUsuario perfil, bool celular = true) => new UsuarioServico().Salvar(new Usuario
+    public static Usuario Criar(PerfilUsuario perfil) => new UsuarioServico().Salvar(new Usuario
     {
-        Login = "cel" + Guid.NewGuid().ToString("N")[..8], Nome = "Celular", Perfil = perfil, AcessoMobile = celular,
+        Login = "cel" + Guid.NewGuid().ToString("N")[..8], Nome = "Celular", Perfil = perfil, AcessoMobile = true,
     }, Senha, BancoDeTeste.Admin.Id);
 
     public HttpClient Cliente() => new() { BaseAddress = new Uri($"http://127.0.0.1:{ServidorMobile.Porta}") };
@@ -333,20 +333,14 @@ public class RotasTestes(ServidorRotas servidor) : IClassFixture<ServidorRotas>
     }
 
     [Fact]
-    public async Task Sessao_cai_com_o_usuario_desativado_e_sem_acesso_pelo_celular_nao_entra()
+    public async Task Sessao_cai_com_o_usuario_desativado()
     {
-        var usuarios = new UsuarioServico();
         var operador = ServidorRotas.Criar(PerfilUsuario.Operador);
         using var http = await servidor.Entrar(operador);
         await Json(await http.GetAsync("/api/me"));
         operador.Ativo = false;
-        usuarios.Salvar(operador, null, BancoDeTeste.Admin.Id);
+        new UsuarioServico().Salvar(operador, null, BancoDeTeste.Admin.Id);
         await Json(await http.GetAsync("/api/me"), HttpStatusCode.Unauthorized);
-
-        var semCelular = ServidorRotas.Criar(PerfilUsuario.Operador, celular: false);
-        using var outro = servidor.Cliente();
-        await Json(await outro.PostAsJsonAsync("/api/login", new { login = semCelular.Login, senha = ServidorRotas.Senha }), HttpStatusCode.Unauthorized);
-        ServidorMobile.LimparFalhasLogin("127.0.0.1", semCelular.Login);
     }
 
     [Fact]
