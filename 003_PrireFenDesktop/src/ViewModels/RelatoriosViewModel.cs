@@ -35,7 +35,6 @@ public partial class RelatoriosViewModel : PaginaViewModel
     /// <summary>A prévia do último relatório gerado (colunas com a legenda, "direita" e "largo").</summary>
     [ObservableProperty] private DataView? _previa;
     [ObservableProperty] private string _resumo = "";
-    [ObservableProperty] private string _pastaBackups = "";
 
     public ObservableCollection<BackupLinha> Backups { get; } = [];
 
@@ -54,14 +53,10 @@ public partial class RelatoriosViewModel : PaginaViewModel
     {
         var pasta = Banco.Config.PastaBackupsEfetiva;
         var arquivos = await Task.Run(() => BackupServico.Listar(pasta));
-        PastaBackups = pasta;
         Backups.Clear();
         foreach (var f in arquivos)
             Backups.Add(new BackupLinha(f.Name, f.CreationTime, Tamanho(f.Length), f.FullName));
     });
-
-    [RelayCommand]
-    private Task Atualizar() => CarregarAsync();
 
     /// <summary>Gera o relatório escolhido para o período e mostra a prévia.</summary>
     [RelayCommand]
