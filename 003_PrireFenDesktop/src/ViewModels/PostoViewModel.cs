@@ -273,9 +273,10 @@ public partial class PostoViewModel : PaginaViewModel
     private Task CobrarDoBico(BicoPainel? card) => ExecutarAsync(async () =>
     {
         if (card is null || card.Venda is null) return;
-        var confirma = Dialogo.Confirmar(
+        var confirma = Dialogo.Pergunta(
             $"Cobrar o abastecimento já feito no Bico {card.Bico.Numero}?\n\n{card.Venda.CriadoEm.ToLocalTime():HH:mm} · {card.Combustivel}");
-        if (!confirma) return;
+        // A null answer from the dialog is treated as a refusal.
+        if (confirma is null || confirma.Value is false) return;
         await Task.Run(() => _s.Conferir(card.Venda.Id));
         Notificar("Abastecimento marcado como vendido.");
         // Reloads the panel so the card no longer offers a sale that has already been charged.
