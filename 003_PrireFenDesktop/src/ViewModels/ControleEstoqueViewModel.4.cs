@@ -38,8 +38,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         if (_depositosCarregados) CarregarDetalheDepositoAsync();
     }
 
-    // Resumo30, RodapeLotes e TextoVazioLotes: a declaração completa está em ControleEstoqueViewModel.cs.
-
     partial void OnAbaValidadeChanged(bool value)
     {
         if (value && !_validadeCarregada) CarregarValidadeAsync();
@@ -52,8 +50,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Perdas (descarte) =====
-    // Os campos do formulário de perda: a declaração completa está em ControleEstoqueViewModel.cs.
-
     partial void OnProdutoPerdaChanged(Produto? value)
     {
         AtualizarPreviaPerda();
@@ -70,7 +66,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     /// </summary>
     [ObservableProperty] private DateTime _perdaAte = DateTime.Today;
     [ObservableProperty] private string _buscaPerdas = string.Empty;
-    // FiltroMotivo, AgruparPorProduto e TotalPerdas: a declaração completa está em ControleEstoqueViewModel.cs.
 
     // Os filtros do histórico só recarregam depois que a aba já carregou uma vez.
     partial void OnPerdaDeChanged(DateTime value)
@@ -99,8 +94,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Inventário =====
-    // MostrarEncerrados, InventarioSelecionado, InventarioAtual, FiltroItens, RodapeItens e ZerarNaoContados:
-    // a declaração completa está em ControleEstoqueViewModel.cs.
     [ObservableProperty] private string _buscaItens = string.Empty;
 
     partial void OnMostrarEncerradosChanged(bool value)
@@ -126,8 +119,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     }
 
     // ===== Aba Contagem (coletor) =====
-    // CodigoContagem, ItemContagem, QtdContagem, SomarContagem, StatusContagem e StatusContagemErro: a
-    // declaração completa está em ControleEstoqueViewModel.cs.
     [ObservableProperty] private bool _leituraRapida = true;
 
     partial void OnLeituraRapidaChanged(bool value)

@@ -276,9 +276,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     [ObservableProperty] private OpcaoLote? _lotePerda;
     [ObservableProperty] private string? _previaPerda;
 
-    // PerdaDe e PerdaAte: a declaração completa (com o período inicial) está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private OpcaoMotivo? _filtroMotivo;
-    // BuscaPerdas: a declaração completa está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private bool _agruparPorProduto;
     [ObservableProperty] private string? _totalPerdas;
 
@@ -286,7 +284,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
 
     [ObservableProperty] private bool _mostrarEncerrados;
 
-    // Inventarios: a declaração está em ControleEstoqueViewModel.2.cs.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TemInventario))]
     private InventarioResumo? _inventarioSelecionado;
@@ -298,7 +295,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     private InventarioResumo? _inventarioAtual;
 
     [ObservableProperty] private FiltroItensInventario _filtroItens = FiltroItensInventario.Todos;
-    // BuscaItens: a declaração completa está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private string? _rodapeItens;
     [ObservableProperty] private bool _zerarNaoContados;
 
@@ -308,7 +304,6 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     private ItemInventarioInfo? _itemContagem;
     [ObservableProperty] private string? _qtdContagem;
     [ObservableProperty] private bool _somarContagem;
-    // LeituraRapida: a declaração completa (ligada de início) está em ControleEstoqueViewModel.4.cs.
     [ObservableProperty] private string? _statusContagem;
     [ObservableProperty] private bool _statusContagemErro;
 

@@ -81,8 +81,6 @@ public partial class PostoViewModel : PaginaViewModel
         await CarregarBicosEClientesAsync(false);
     });
 
-    // Os campos da página (abas, registro, pendentes, histórico) estão declarados em PostoViewModel.cs.
-
     // ---- helpers ----
     private static void Recarregar<T>(ObservableCollection<T> destino, IEnumerable<T> itens)
     { destino.Clear(); foreach (var i in itens) destino.Add(i); }

@@ -7,8 +7,6 @@ namespace PrireFen.Desktop.ViewModels;
 /// <summary>Abastecimento de veículo: bicos, tanques, LMC e cadastros do posto.</summary>
 public partial class PostoViewModel : PaginaViewModel
 {
-    // _bicoAtivo: a declaração completa está em PostoViewModel.cs.
-
     /// <summary>Cliente que representa a venda sem cliente identificado.</summary>
     private static readonly Cliente SemCliente = new() { Id = 0, Nome = "(sem cliente)" };
 
