@@ -413,12 +413,7 @@ public partial class VendasViewModel : PaginaViewModel
     [RelayCommand]
     private void Mais()
     {
-        if (Selecionado is not { } linha) return;
-        if (linha.QuantidadeTravada)
-        {
-            Aviso = "A quantidade desta linha vem da comanda, da bomba, da etiqueta ou da balança. Para mudar, cancele a linha (Del).";
-            return;
-        }
+        if (Selecionado is not { } linha || Travada(linha)) return;
         linha.Quantidade += linha.Passo;
         CarrinhoMudou();
     }
@@ -426,12 +421,7 @@ public partial class VendasViewModel : PaginaViewModel
     [RelayCommand]
     private void Menos()
     {
-        if (Selecionado is not { } linha) return;
-        if (linha.QuantidadeTravada)
-        {
-            Aviso = "A quantidade desta linha vem da comanda, da bomba, da etiqueta ou da balança. Para mudar, cancele a linha (Del).";
-            return;
-        }
+        if (Selecionado is not { } linha || Travada(linha)) return;
         // Abaixo de um passo a linha sai, com a mesma liberação do Del.
         if (linha.Quantidade - linha.Passo <= 0)
         {
@@ -440,6 +430,14 @@ public partial class VendasViewModel : PaginaViewModel
         }
         linha.Quantidade -= linha.Passo;
         CarrinhoMudou();
+    }
+
+    /// <summary>A quantidade da linha não se muda no + e −: avisa o operador.</summary>
+    private bool Travada(ItemCarrinho linha)
+    {
+        if (linha.QuantidadeTravada)
+            Aviso = "A quantidade desta linha vem da comanda, da bomba, da etiqueta ou da balança. Para mudar, cancele a linha (Del).";
+        return linha.QuantidadeTravada;
     }
 
     /// <summary>Cancelar item: passa direto ou pede o supervisor, conforme a permissão e a regra do PDV.</summary>
@@ -729,21 +727,12 @@ public partial class VendasViewModel : PaginaViewModel
             pagamentos ??= PagamentoUnico(total);
             if (pagamentos is null) return;
 
+            // O limite do fiado o servidor confere ao finalizar.
             var cliente = clienteFiado ?? Cliente;
-            if (pagamentos.Any(p => p.Forma == FormaPagamento.Fiado))
+            if (cliente is null && pagamentos.Any(p => p.Forma == FormaPagamento.Fiado))
             {
-                if (cliente is null)
-                {
-                    Aviso = "Na venda fiado, escolha o cliente (F9).";
-                    return;
-                }
-                var noFiado = pagamentos.Where(p => p.Forma == FormaPagamento.Fiado).Sum(p => p.Valor);
-                var usuario = Sessao.UsuarioId;
-                await Task.Run(() =>
-                {
-                    using var db = Banco.Criar();
-                    Creditos.Atual.ValidarLimite(db, cliente, noFiado, usuario, null);
-                });
+                Aviso = "Na venda fiado, escolha o cliente (F9).";
+                return;
             }
 
             if (await EnviarAsync(pagamentos, cliente, total) is { } venda)
