@@ -1,4 +1,3 @@
-using System;
 using PrireFen.Dados.Servicos;
 
 namespace PrireFen.Desktop.Infra;
@@ -6,12 +5,9 @@ namespace PrireFen.Desktop.Infra;
 /// <summary>Configurações da loja lidas pelas telas de pedidos.</summary>
 public static class Config
 {
-    /// <summary>Chave da taxa de entrega sugerida no delivery novo.</summary>
-    public const string ChaveTaxa = "pedidos.taxa_entrega";
-
     /// <summary>
     /// Taxa de entrega sugerida no delivery novo, lida a cada uso; sem valor gravado (ou
     /// ilegível), 0.
     /// </summary>
-    public static decimal Taxa => Math.Max(0m, PdvRegras.LerDecimal(new ConfiguracaoServico().Obter(ChaveTaxa)) ?? 0m);
+    public static decimal Taxa => Math.Max(0m, PdvRegras.LerDecimal(new ConfiguracaoServico().Obter("pedidos.taxa_entrega")) ?? 0m);
 }
