@@ -192,7 +192,7 @@ internal static class Rotas
         catch (Exception ex) { return RegistroErros.Resposta(ctx, u, ex); }
     }
 
-    internal static Microsoft.AspNetCore.Http.IResult Erro(string msg, int status)
+    internal static Microsoft.AspNetCore.Http.IResult Erro(string msg, int status = 400)
         => Microsoft.AspNetCore.Http.Results.Json(new { erro = msg }, statusCode: status);
 
     /// <summary>

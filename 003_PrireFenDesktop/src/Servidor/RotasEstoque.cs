@@ -150,7 +150,7 @@ internal static class RotasEstoque
         api.MapGet("/inventarios/{id:int}/buscar", (int id, string termo, HttpContext ctx) => Rotas.Autenticado(ctx, _ => ComModulo(() =>
         {
             // Blank terms get a message here instead of reaching the search.
-            if (string.IsNullOrWhiteSpace(termo)) return Rotas.Erro("Informe o código ou o nome do produto.", 400);
+            if (string.IsNullOrWhiteSpace(termo)) return Rotas.Erro("Informe o código ou o nome do produto.");
             return Results.Ok(svc.LocalizarParaContagem(id, termo, 30).Select(Dto));
         })));
 
@@ -165,18 +165,18 @@ internal static class RotasEstoque
                 // Quantity is nullable so a missing value is refused instead of being recorded as
                 // a count of 0. An explicit 0 is accepted.
                 if (req.Quantidade is not { } quantidade)
-                    return Rotas.Erro("Informe a quantidade contada.", 400);
+                    return Rotas.Erro("Informe a quantidade contada.");
                 int produtoId;
                 // An id, when sent, wins over the code, and the code is then never looked up.
                 if (req.ProdutoId is { } direto) produtoId = direto;
                 else
                 {
-                    if (string.IsNullOrWhiteSpace(req.Codigo)) return Rotas.Erro("Informe o produto.", 400);
+                    if (string.IsNullOrWhiteSpace(req.Codigo)) return Rotas.Erro("Informe o produto.");
                     // Asking for two results is enough to tell one match from many. An ambiguous
                     // code is refused rather than counting the first hit.
                     var achados = svc.LocalizarParaContagem(id, req.Codigo, 2);
                     if (achados.Count != 1)
-                        return Rotas.Erro(achados.Count == 0 ? "Produto não encontrado." : "Mais de um produto encontrado. Escolha na lista.", 400);
+                        return Rotas.Erro(achados.Count == 0 ? "Produto não encontrado." : "Mais de um produto encontrado. Escolha na lista.");
                     produtoId = achados[0].ProdutoId;
                 }
                 // Somar defaults to false when the collector leaves it out.
@@ -215,14 +215,14 @@ internal static class RotasEstoque
         {
             // The id is optional in the query so its absence gets a message instead of a binding
             // failure.
-            if (produtoId is not { } id) return Rotas.Erro("Informe o produto.", 400);
+            if (produtoId is not { } id) return Rotas.Erro("Informe o produto.");
             return Results.Ok(svc.ListarLotes(id, null, null, false, false, 100).Select(l => Dto(l, Rotas.VerCusto(u))));
         })));
 
         // Situação do controle de lote de um produto e os lotes dele, pra tela de entrada.
         api.MapGet("/lotes/controle", (int? produtoId, HttpContext ctx) => Rotas.Autenticado(ctx, u => ComModulo(() =>
         {
-            if (produtoId is not { } id) return Rotas.Erro("Informe o produto.", 400);
+            if (produtoId is not { } id) return Rotas.Erro("Informe o produto.");
             var situacao = svc.SituacaoLote(id);
             // Lots are listed only for lot-controlled products, at most 20. Otherwise an empty
             // list keeps the field present.
@@ -246,8 +246,8 @@ internal static class RotasEstoque
         api.MapPost("/lotes/entrada", (EntradaLoteReq req, HttpContext ctx) =>
             Rotas.AutenticadoGestao(ctx, u => ComModulo(() =>
             {
-                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.", 400);
-                if (string.IsNullOrWhiteSpace(req.Numero)) return Rotas.Erro("Informe o número do lote.", 400);
+                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.");
+                if (string.IsNullOrWhiteSpace(req.Numero)) return Rotas.Erro("Informe o número do lote.");
                 // Both dates are parsed before the service call, so a malformed date aborts the
                 // entry with nothing written.
                 var lote = svc.EntradaLote(req.ProdutoId, req.Numero, Data(req.Fabricacao, "fabricação"), Data(req.Validade, "validade"),
@@ -269,7 +269,7 @@ internal static class RotasEstoque
             {
                 // A missing quantity passes through as null. Only an explicit zero or negative
                 // value is refused here.
-                if (req.Quantidade is { } qtd && qtd <= 0) return Rotas.Erro("A quantidade deve ser maior que zero.", 400);
+                if (req.Quantidade is { } qtd && qtd <= 0) return Rotas.Erro("A quantidade deve ser maior que zero.");
                 var movimento = svc.BaixarVencimento(id, req.Quantidade, req.Observacao, u.Id, "Mobile");
                 return Results.Ok(new { movimento.Id, movimento.Quantidade, saldo = movimento.SaldoPosterior });
             })));
@@ -292,7 +292,7 @@ internal static class RotasEstoque
         api.MapPost("/transferencias", (TransferenciaReq req, HttpContext ctx) =>
             Rotas.AutenticadoGestao(ctx, u => ComModulo(() =>
             {
-                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.", 400);
+                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.");
                 // Origin and destination are handed to the service as sent.
                 var t = ts.Transferir(req.ProdutoId, req.OrigemId, req.DestinoId, quantidade, req.Observacao, u.Id, "Mobile");
                 return Results.Ok(new { t.Id, documento = TransferenciaServico.Documento(t.Id), t.Quantidade });
@@ -332,8 +332,8 @@ internal static class RotasEstoque
                 // numeric ones included.
                 if (!Enum.TryParse<MotivoMovimento>(req.Motivo, true, out var motivo)
                     || !ControleEstoqueServico.MotivosPerda.Contains(motivo))
-                    return Rotas.Erro("Escolha o motivo da perda.", 400);
-                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.", 400);
+                    return Rotas.Erro("Escolha o motivo da perda.");
+                if (req.Quantidade is not { } quantidade) return Rotas.Erro("Informe a quantidade.");
                 var movimento = svc.RegistrarPerda(req.ProdutoId, motivo, quantidade, req.LoteId, req.Observacao, u.Id, "Mobile");
                 return Results.Ok(new
                 {
