@@ -34,6 +34,8 @@ public partial class PainelView : UserControl
         {
             var loja = new PainelLojaView();
             loja.SetBinding(DataContextProperty, new Binding("Loja"));
+            // Na edição simples o painel da loja fica sozinho: as seções do painel completo não carregam.
+            Conteudo.Children[0].Visibility = Visibility.Collapsed;
             Conteudo.Children.Insert(0, loja);
         }
 
