@@ -8,7 +8,7 @@ using Dominio;
 public partial class BackupPainel : UserControl
 {
     /// <summary>
-    /// Only loads the XAML; GradeCopias is read-only and starts without rows.
+    /// Only loads the XAML; GradeCopias is read-only and lists the Backups of its RelatoriosViewModel.
     /// </summary>
     public BackupPainel()
     {
