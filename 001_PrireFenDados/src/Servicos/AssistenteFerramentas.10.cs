@@ -191,17 +191,16 @@ public static partial class AssistenteFerramentas
         var hoje = DiaLocal(DateTime.UtcNow);
         // Falls back to the local current day when no date is parsed.
         var dia = PareciseDate(data) ?? hoje;
-        // The day runs from UTC midnight to the next UTC midnight, half-open, so a dispensing at
-        // the next midnight belongs to the next day.
-        var ini = dia.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
-        var fim = ini.AddDays(1);
+        // The day runs from local midnight to the next local midnight, taken to UTC, half-open, so a
+        // dispensing at the next midnight belongs to the next day.
+        var (ini, fim) = Utc(dia, dia);
         var todos = db.Abastecimentos.AsNoTracking().Include(a => a.Bico!.Tanque!.Produto)
             .Where(a => !a.Excluido && a.CriadoEm >= ini && a.CriadoEm < fim)
             .OrderBy(a => a.Bico!.Tanque!.Numero).ThenBy(a => a.Bico!.Numero).ThenBy(a => a.CriadoEm)
             .ToList();
-        // Only tanks that show up in the day's dispensing get a last reading. Any other active
-        // tank reaches NivelTanque with a null volume.
-        var idsTanques = todos.Where(a => a.Bico?.Tanque != null).Select(a => a.Bico!.Tanque!.Id).Distinct().ToList();
+        // Every active tank gets a last reading, whether or not it shows up in the day's
+        // dispensing.
+        var idsTanques = db.Tanques.AsNoTracking().Where(t => !t.Excluido && t.Ativo).Select(t => t.Id).ToList();
         // Takes the latest reading strictly before the chosen day. Ties on Data are broken by the
         // higher Id, so each tank keeps exactly one row and the dictionary below gets no duplicate
         // key.
