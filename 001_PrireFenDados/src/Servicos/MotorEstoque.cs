@@ -258,7 +258,7 @@ internal static class MotorEstoque
         }
     }
 
-    /// <summary>Trava os lotes dos produtos que baixam por FEFO e os das baixas explícitas.</summary>
+    /// <summary>Trava os lotes dos produtos que baixam por FEFO e os escolhidos nos movimentos.</summary>
     private static List<Lote> TravarLotes(AppDbContext db,
         List<(Produto p, MovimentoLote m)> trabalho)
     {
@@ -267,7 +267,7 @@ internal static class MotorEstoque
         var ids = trabalho.Where(t => t.p.ControlaLote && t.m.LoteId == null && t.m.Tipo != TipoMovimento.Entrada)
             .Select(t => t.p.Id).Distinct().ToArray();
         var loteIds = trabalho
-            .Where(t => t.m.LoteId != null && t.m.Tipo != TipoMovimento.Entrada)
+            .Where(t => t.m.LoteId != null)
             .Select(t => t.m.LoteId!.Value).Distinct().ToArray();
         if (ids.Length == 0 && loteIds.Length == 0) return new List<Lote>();
         // Both sets are locked in one query, ordered by id. ANY over an empty array matches
