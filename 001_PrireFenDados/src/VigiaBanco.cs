@@ -132,10 +132,11 @@ public static class VigiaBanco
         var proxima = DateTime.UtcNow;
         while (!ct.IsCancellationRequested)
         {
+            NpgsqlConnection con = null;
             try
             {
                 // Uma conexão nova passa a escutar os avisos do banco.
-                var con = ConexaoViva();
+                con = ConexaoViva();
                 // Each new connection needs its own handler and its own LISTEN; identity is
                 // compared, not state.
                 if (!ReferenceEquals(con, tomando))
@@ -197,7 +198,7 @@ public static class VigiaBanco
             catch (Exception)
             {
                 // Conexão caída ou banco fora: solta e tenta de novo depois do passo.
-                SoltarUso();
+                SoltarSe(con);
                 tomando = null;
                 // Waits one step or until cancellation, so a dead database does not cause a tight
                 // retry loop.
@@ -314,5 +315,17 @@ public static class VigiaBanco
         // connection. The close happens outside the lock.
         lock (Sinc) { con = _uso; _uso = null; }
         if (con != null) ManutencaoBanco.Fechar(con);
+    }
+
+    /// Solta e fecha a conexão dada só se ela ainda for a conexão de uso.
+    private static void SoltarSe(NpgsqlConnection con)
+    {
+        lock (Sinc)
+        {
+            if (con == null || !ReferenceEquals(_uso, con))
+                return;
+            _uso = null;
+        }
+        ManutencaoBanco.Fechar(con);
     }
 }
