@@ -72,7 +72,7 @@ public static class Responsivo
         // do monitor &#8212; a barra de largura entra por ali. Uma janela de tamanho
         // travado &#8212; e toda janela fora do conteúdo, cujo tamanho é seu ajuste &#8212; é
         // que tem de encaixar.
-        if (w.SizeToContent != SizeToContent.Manual || w.ResizeMode is ResizeMode.NoResize or ResizeMode.CanMinimize)
+        if (w.SizeToContent == SizeToContent.Manual || w.ResizeMode is ResizeMode.NoResize or ResizeMode.CanMinimize)
         {
             w.MaxWidth = Math.Min(w.MaxWidth, area.Width);
             w.MaxHeight = Math.Min(w.MaxHeight, area.Height);
