@@ -118,7 +118,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     public bool Aberto { get; private set { SetProp(ref field, value); OnPropertyChanged(nameof(PodeEditar)); } } = true;
     public bool PodeEditar => Aberto && InventarioSelecionado is not null;
 
-    public string CategoriaContagem { get; set { if (SetProp(ref field, value)) _ = CarregarCategoriasContagemAsync(); } } = "";
+    public string CategoriaContagem { get; set { if (SetProp(ref field, value)) { CarregarItensCore(); _ = CarregarCategoriasContagemAsync(); } } } = "";
     public List<string> CategoriasContagem { get; } = new();
 
     public ItemInventarioInfo? ItemContagem { get; set => SetProp(ref field, value); }
