@@ -34,7 +34,13 @@ public partial class FornecedoresViewModel : PaginaViewModel
     });
 
     [RelayCommand]
-    private void Novo() => Selecionado = null;
+    private void Novo()
+    {
+        Selecionado = null;
+        // The setter skips the change hook when the selection is already null, so the form is
+        // cleared here as well.
+        OnSelecionadoChanged(null);
+    }
 
     partial void OnSelecionadoChanged(Fornecedor? value)
     {
