@@ -78,11 +78,11 @@ public sealed class PedidosDadosWindow : PedidosJanelaBase
         linhaTelefone.Children.Add(btBuscar);
         linhaTelefone.Children.Add(_telefone);
 
-        // Nome some no delivery: a busca do telefone já preenche nome e endereço.
+        // No delivery a busca do telefone preenche nome e endereço quando há cadastro.
         var delivery = tipo == TipoPedido.Delivery;
-        // The name box is not shown in delivery, so there the name comes only from the lookup or
-        // from the order being edited.
-        if (!delivery) Corpo.Children.Add(Grupo("Cliente", _nome));
+        // The name box is shown for every order type; in delivery the lookup fills it when a
+        // record exists, and it can be typed otherwise.
+        Corpo.Children.Add(Grupo("Cliente", _nome));
         Corpo.Children.Add(Grupo("Telefone", linhaTelefone, 4));
         Corpo.Children.Add(_infoCliente);
         Corpo.Children.Add(_encontrados);
