@@ -71,7 +71,13 @@ public partial class UsuariosViewModel : PaginaViewModel
     });
 
     [RelayCommand]
-    public void Novo() => Selecionado = null;
+    public void Novo()
+    {
+        Selecionado = null;
+        // The setter skips the change hook when the selection is already null, so the form is
+        // cleared here as well.
+        OnSelecionadoChanged(null);
+    }
 
     /// <summary>
     /// Grava o usuário. Se <paramref name="senha"/> vem preenchida, é um usuário novo ou troca
