@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PrireFen.Testes;
 
-/// <summary>O que o instalador do servidor (002) faz no Dados: o arquivo de conexão e a redefinição do administrador.</summary>
+/// <summary>O que o instalador do servidor (PrireFen.Servidor) faz no Dados: o arquivo de conexão e a redefinição do administrador.</summary>
 public class InstaladorTestes
 {
     [Fact]
