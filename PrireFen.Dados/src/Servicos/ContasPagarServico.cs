@@ -52,7 +52,7 @@ public class EdicaoTituloDados
     public string? Observacao { get; set; }
 }
 
-// FiltroTitulos: a declaração completa está em FinanceiroServico.4.cs.
+// FiltroTitulos: a declaração completa está em FinanceiroServico.ListaTitulos.cs.
 
 public class BaixaDados
 {
