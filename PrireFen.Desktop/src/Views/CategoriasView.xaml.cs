@@ -7,7 +7,7 @@ using Dominio;
 public partial class CategoriasView : UserControl
 {
     /// <summary>
-    /// Only loads the XAML; CampoNome starts empty with no validation here.
+    /// Only loads the XAML.
     /// </summary>
     public CategoriasView()
     {

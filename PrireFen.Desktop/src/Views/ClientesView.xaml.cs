@@ -7,7 +7,7 @@ using Dominio;
 public partial class ClientesView : UserControl
 {
     /// <summary>
-    /// Only loads the XAML, whose root is an empty Grid.
+    /// Only loads the XAML.
     /// </summary>
     public ClientesView() => InitializeComponent();
 }
