@@ -122,7 +122,7 @@ public partial class AppDbContext
                 }
 
         // Sets only the column type, with no length, so the column holds text of any size.
-        void emi<T>(string[] colunas) where T : class
+        void ColunasTexto<T>(string[] colunas) where T : class
         {
             // Property(string) fails at model build if the name does not exist. nameof at the call
             // sites keeps names and properties in step.
@@ -130,64 +130,64 @@ public partial class AppDbContext
         }
         // A max length on a string turns the column into a bounded varchar. Longer values are
         // refused by the database.
-        void emj<T>((string Coluna, int Max)[] extra) where T : class
+        void TamanhosMaximos<T>((string Coluna, int Max)[] extra) where T : class
         {
             foreach (var (coluna, max) in extra) m.Entity<T>().Property(coluna).HasMaxLength(max);
         }
 
-        emi<Configuracao>([nameof(Configuracao.Valor)]);
-        emj<Configuracao>([(nameof(Configuracao.Chave), 120)]);
-        emi<NotaEntrada>([nameof(NotaEntrada.Xml)]);
-        emi<AreaEntrega>([nameof(AreaEntrega.Bairros)]);
-        emi<Receita>([nameof(Receita.ModoPreparo)]);
-        emi<OsHistorico>([nameof(Dominio.OsHistorico.Texto)]);
-        emi<ContatoCliente>([nameof(ContatoCliente.Texto)]);
-        emi<OrdemServico>([nameof(OrdemServico.Defeito), nameof(OrdemServico.Laudo), nameof(OrdemServico.Solucao), nameof(OrdemServico.ObservacaoInterna)]);
-        emj<MovimentoEstoque>([(nameof(MovimentoEstoque.Origem), 30)]);
-        emj<LogAuditoria>([(nameof(LogAuditoria.Origem), 30)]);
-        emj<AutorizacaoSupervisor>([(nameof(AutorizacaoSupervisor.Metodo), 30)]);
+        ColunasTexto<Configuracao>([nameof(Configuracao.Valor)]);
+        TamanhosMaximos<Configuracao>([(nameof(Configuracao.Chave), 120)]);
+        ColunasTexto<NotaEntrada>([nameof(NotaEntrada.Xml)]);
+        ColunasTexto<AreaEntrega>([nameof(AreaEntrega.Bairros)]);
+        ColunasTexto<Receita>([nameof(Receita.ModoPreparo)]);
+        ColunasTexto<OsHistorico>([nameof(Dominio.OsHistorico.Texto)]);
+        ColunasTexto<ContatoCliente>([nameof(ContatoCliente.Texto)]);
+        ColunasTexto<OrdemServico>([nameof(OrdemServico.Defeito), nameof(OrdemServico.Laudo), nameof(OrdemServico.Solucao), nameof(OrdemServico.ObservacaoInterna)]);
+        TamanhosMaximos<MovimentoEstoque>([(nameof(MovimentoEstoque.Origem), 30)]);
+        TamanhosMaximos<LogAuditoria>([(nameof(LogAuditoria.Origem), 30)]);
+        TamanhosMaximos<AutorizacaoSupervisor>([(nameof(AutorizacaoSupervisor.Metodo), 30)]);
         // Cep at 9 fits eight digits plus the hyphen.
-        emj<Pedido>([(nameof(Pedido.Origem), 30), (nameof(Pedido.Apelido), 40), (nameof(Pedido.Localizador), 20), (nameof(Pedido.Cep), 9)]);
-        emj<VendaItem>([(nameof(VendaItem.Unidade), 10), (nameof(VendaItem.UnidadeVendida), 10)]);
-        emj<PedidoItem>([(nameof(PedidoItem.Unidade), 10)]);
-        emj<DocumentoVendaItem>([(nameof(DocumentoVendaItem.Unidade), 10)]);
-        emj<Produto>([(nameof(Produto.DescricaoCardapio), 500), (nameof(Produto.Referencia), 60), (nameof(Produto.Localizacao), 40), (nameof(Produto.UnidadeConteudo), 10), (nameof(Produto.UnidadeRendimento), 10)]);
-        emj<ProdutoCodigo>([(nameof(ProdutoCodigo.Codigo), 60), (nameof(ProdutoCodigo.Sigla), 10)]);
-        emj<CodigoNaoEncontrado>([(nameof(CodigoNaoEncontrado.Codigo), 60)]);
-        emj<ProdutoSerie>([(nameof(ProdutoSerie.Numero), 60)]);
-        emj<Venda>([(nameof(Venda.HashConteudo), 64), (nameof(Venda.NumeroLocal), 30), (nameof(Venda.Observacao), 300)]);
-        emj<OperacaoUnica>([(nameof(OperacaoUnica.HashConteudo), 64), (nameof(OperacaoUnica.Tipo), 40)]);
-        emj<ReciboCaixa>([(nameof(ReciboCaixa.HashConteudo), 64)]);
-        emj<Cliente>([(nameof(Cliente.TelefoneDigitos), 15), (nameof(Cliente.Uf), 2), (nameof(Cliente.Cep), 9), (nameof(Cliente.Cidade), 80), (nameof(Cliente.Observacao), 1000)]);
-        emj<Fornecedor>([(nameof(Fornecedor.Email), 120), (nameof(Fornecedor.CondicaoPagamento), 60), (nameof(Fornecedor.Observacao), 500)]);
-        emj<Caixa>([(nameof(Caixa.JustificativaConferencia), 300)]);
-        emj<LancamentoCaixa>([(nameof(LancamentoCaixa.Envelope), 30)]);
-        emj<Mesa>([(nameof(Mesa.Numero), 30), (nameof(Mesa.TokenQr), 32)]);
-        emj<ComandaCartao>([(nameof(ComandaCartao.Numero), 30)]);
-        emj<Ambiente>([(nameof(Ambiente.TerminalConta), 60)]);
-        emj<DispositivoApp>([(nameof(DispositivoApp.TokenHash), 100), (nameof(DispositivoApp.CodigoPareamentoHash), 100), (nameof(DispositivoApp.Terminal), 60)]);
+        TamanhosMaximos<Pedido>([(nameof(Pedido.Origem), 30), (nameof(Pedido.Apelido), 40), (nameof(Pedido.Localizador), 20), (nameof(Pedido.Cep), 9)]);
+        TamanhosMaximos<VendaItem>([(nameof(VendaItem.Unidade), 10), (nameof(VendaItem.UnidadeVendida), 10)]);
+        TamanhosMaximos<PedidoItem>([(nameof(PedidoItem.Unidade), 10)]);
+        TamanhosMaximos<DocumentoVendaItem>([(nameof(DocumentoVendaItem.Unidade), 10)]);
+        TamanhosMaximos<Produto>([(nameof(Produto.DescricaoCardapio), 500), (nameof(Produto.Referencia), 60), (nameof(Produto.Localizacao), 40), (nameof(Produto.UnidadeConteudo), 10), (nameof(Produto.UnidadeRendimento), 10)]);
+        TamanhosMaximos<ProdutoCodigo>([(nameof(ProdutoCodigo.Codigo), 60), (nameof(ProdutoCodigo.Sigla), 10)]);
+        TamanhosMaximos<CodigoNaoEncontrado>([(nameof(CodigoNaoEncontrado.Codigo), 60)]);
+        TamanhosMaximos<ProdutoSerie>([(nameof(ProdutoSerie.Numero), 60)]);
+        TamanhosMaximos<Venda>([(nameof(Venda.HashConteudo), 64), (nameof(Venda.NumeroLocal), 30), (nameof(Venda.Observacao), 300)]);
+        TamanhosMaximos<OperacaoUnica>([(nameof(OperacaoUnica.HashConteudo), 64), (nameof(OperacaoUnica.Tipo), 40)]);
+        TamanhosMaximos<ReciboCaixa>([(nameof(ReciboCaixa.HashConteudo), 64)]);
+        TamanhosMaximos<Cliente>([(nameof(Cliente.TelefoneDigitos), 15), (nameof(Cliente.Uf), 2), (nameof(Cliente.Cep), 9), (nameof(Cliente.Cidade), 80), (nameof(Cliente.Observacao), 1000)]);
+        TamanhosMaximos<Fornecedor>([(nameof(Fornecedor.Email), 120), (nameof(Fornecedor.CondicaoPagamento), 60), (nameof(Fornecedor.Observacao), 500)]);
+        TamanhosMaximos<Caixa>([(nameof(Caixa.JustificativaConferencia), 300)]);
+        TamanhosMaximos<LancamentoCaixa>([(nameof(LancamentoCaixa.Envelope), 30)]);
+        TamanhosMaximos<Mesa>([(nameof(Mesa.Numero), 30), (nameof(Mesa.TokenQr), 32)]);
+        TamanhosMaximos<ComandaCartao>([(nameof(ComandaCartao.Numero), 30)]);
+        TamanhosMaximos<Ambiente>([(nameof(Ambiente.TerminalConta), 60)]);
+        TamanhosMaximos<DispositivoApp>([(nameof(DispositivoApp.TokenHash), 100), (nameof(DispositivoApp.CodigoPareamentoHash), 100), (nameof(DispositivoApp.Terminal), 60)]);
         // Ip at 45 fits the longest text form of an IPv6 address that embeds an IPv4 one.
-        emj<SessaoMobile>([(nameof(SessaoMobile.TokenHash), 100), (nameof(SessaoMobile.Ip), 45)]);
-        emj<SolicitacaoLiberacao>([(nameof(SolicitacaoLiberacao.HashDados), 100), (nameof(SolicitacaoLiberacao.TokenHash), 100), (nameof(SolicitacaoLiberacao.Permissao), 60), (nameof(SolicitacaoLiberacao.Terminal), 60), (nameof(SolicitacaoLiberacao.Detalhes), 1000)]);
-        emj<ChamadoApoio>([(nameof(ChamadoApoio.Terminal), 60)]);
-        emj<TerminalLoja>([(nameof(TerminalLoja.Nome), 60), (nameof(TerminalLoja.Versao), 20)]);
-        emj<PerfilPermissao>([(nameof(PerfilPermissao.Chave), 60)]);
-        emj<UsuarioPermissao>([(nameof(UsuarioPermissao.Chave), 60)]);
+        TamanhosMaximos<SessaoMobile>([(nameof(SessaoMobile.TokenHash), 100), (nameof(SessaoMobile.Ip), 45)]);
+        TamanhosMaximos<SolicitacaoLiberacao>([(nameof(SolicitacaoLiberacao.HashDados), 100), (nameof(SolicitacaoLiberacao.TokenHash), 100), (nameof(SolicitacaoLiberacao.Permissao), 60), (nameof(SolicitacaoLiberacao.Terminal), 60), (nameof(SolicitacaoLiberacao.Detalhes), 1000)]);
+        TamanhosMaximos<ChamadoApoio>([(nameof(ChamadoApoio.Terminal), 60)]);
+        TamanhosMaximos<TerminalLoja>([(nameof(TerminalLoja.Nome), 60), (nameof(TerminalLoja.Versao), 20)]);
+        TamanhosMaximos<PerfilPermissao>([(nameof(PerfilPermissao.Chave), 60)]);
+        TamanhosMaximos<UsuarioPermissao>([(nameof(UsuarioPermissao.Chave), 60)]);
         // ChaveNfe at 44 is the length of the NF-e access key.
-        emj<NotaEntrada>([(nameof(NotaEntrada.ChaveNfe), 44), (nameof(NotaEntrada.Numero), 20), (nameof(NotaEntrada.Serie), 5)]);
-        emj<DevolucaoFornecedor>([(nameof(DevolucaoFornecedor.ChaveNfeExterna), 44)]);
-        emj<Alerta>([(nameof(Alerta.Chave), 120), (nameof(Alerta.Titulo), 150), (nameof(Alerta.Detalhe), 500)]);
+        TamanhosMaximos<NotaEntrada>([(nameof(NotaEntrada.ChaveNfe), 44), (nameof(NotaEntrada.Numero), 20), (nameof(NotaEntrada.Serie), 5)]);
+        TamanhosMaximos<DevolucaoFornecedor>([(nameof(DevolucaoFornecedor.ChaveNfeExterna), 44)]);
+        TamanhosMaximos<Alerta>([(nameof(Alerta.Chave), 120), (nameof(Alerta.Titulo), 150), (nameof(Alerta.Detalhe), 500)]);
         // Sha256 at 64 is 32 bytes written as two hex characters each.
-        emj<Anexo>([(nameof(Anexo.Entidade), 30), (nameof(Anexo.Tipo), 20), (nameof(Anexo.Sha256), 64)]);
-        emj<TarefaExecucao>([(nameof(TarefaExecucao.Nome), 60), (nameof(TarefaExecucao.Erro), 1000), (nameof(TarefaExecucao.Terminal), 60)]);
-        emj<TicketPreparo>([(nameof(TicketPreparo.Terminal), 60), (nameof(TicketPreparo.Erro), 500)]);
-        emj<EstacaoPreparo>([(nameof(EstacaoPreparo.Cor), 9), (nameof(EstacaoPreparo.Terminal), 60)]);
-        emj<OsSituacao>([(nameof(OsSituacao.Cor), 9)]);
-        emj<Categoria>([(nameof(Categoria.Cor), 9)]);
-        emj<LayoutToque>([(nameof(LayoutToque.Terminal), 60)]);
-        emj<DocumentoVenda>([(nameof(DocumentoVenda.Terminal), 60), (nameof(DocumentoVenda.TravadoPor), 60), (nameof(DocumentoVenda.Observacao), 1000)]);
-        emj<HistoricoPreco>([(nameof(HistoricoPreco.Origem), 20)]);
-        emj<Promocao>([(nameof(Promocao.Nome), 100)]);
+        TamanhosMaximos<Anexo>([(nameof(Anexo.Entidade), 30), (nameof(Anexo.Tipo), 20), (nameof(Anexo.Sha256), 64)]);
+        TamanhosMaximos<TarefaExecucao>([(nameof(TarefaExecucao.Nome), 60), (nameof(TarefaExecucao.Erro), 1000), (nameof(TarefaExecucao.Terminal), 60)]);
+        TamanhosMaximos<TicketPreparo>([(nameof(TicketPreparo.Terminal), 60), (nameof(TicketPreparo.Erro), 500)]);
+        TamanhosMaximos<EstacaoPreparo>([(nameof(EstacaoPreparo.Cor), 9), (nameof(EstacaoPreparo.Terminal), 60)]);
+        TamanhosMaximos<OsSituacao>([(nameof(OsSituacao.Cor), 9)]);
+        TamanhosMaximos<Categoria>([(nameof(Categoria.Cor), 9)]);
+        TamanhosMaximos<LayoutToque>([(nameof(LayoutToque.Terminal), 60)]);
+        TamanhosMaximos<DocumentoVenda>([(nameof(DocumentoVenda.Terminal), 60), (nameof(DocumentoVenda.TravadoPor), 60), (nameof(DocumentoVenda.Observacao), 1000)]);
+        TamanhosMaximos<HistoricoPreco>([(nameof(HistoricoPreco.Origem), 20)]);
+        TamanhosMaximos<Promocao>([(nameof(Promocao.Nome), 100)]);
 
         // Check constraints and index filters are raw SQL over snake_case column names. Renaming a
         // property changes its column, and then these strings no longer match.

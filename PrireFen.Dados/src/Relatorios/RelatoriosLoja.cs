@@ -116,7 +116,7 @@ public static class RelatoriosLoja
 
         var conhecidas = Formas.Select(f => f.Forma).ToHashSet();
         var porForma = new decimal[Formas.Length];
-        decimal totalVend = 0, totalForma = 0, totalDev = 0, vendidoLiquido = 0, bruto = 0;
+        decimal totalOutras = 0, totalDevolucoes = 0, totalDev = 0, vendidoLiquido = 0, bruto = 0;
         int qtd = 0;
 
         // A day with only returns still gets a row, with zero sales and count from the default
@@ -136,14 +136,12 @@ public static class RelatoriosLoja
             var outras = porDiaForma.Where(x => x.Key.Dia == dia && !conhecidas.Contains(x.Key.Forma)).Sum(x => x.Value);
             linha.AddRange(new object?[] { outras, dev, total - dev });
             rel.Linhas.Add(linha.ToArray());
-            // totalVend accumulates Outras and totalForma accumulates Devoluções. The total row
-            // and the summary read them in that pairing.
-            totalVend += outras; totalForma += dev; vendidoLiquido += total - dev; bruto += total; qtd += vendas;
+            totalOutras += outras; totalDevolucoes += dev; vendidoLiquido += total - dev; bruto += total; qtd += vendas;
         }
         rel.TotalLinhas = rel.Linhas.Count;
         // The total row is added only when at least one row exists.
         if (rel.Linhas.Count > 0) rel.LinhaTotal = new object?[] { "Total", qtd }.Concat(porForma.Cast<object?>())
-            .Concat(new object?[] { totalVend, totalForma, vendidoLiquido }).ToArray();
+            .Concat(new object?[] { totalOutras, totalDevolucoes, vendidoLiquido }).ToArray();
 
         // Periods longer than 62 days are charted by month. For example, 1 Jan to 5 Mar spans 63
         // days.
@@ -171,8 +169,8 @@ public static class RelatoriosLoja
         if (qtd > 0) rel.Resumo.Add(("Valor médio por venda", M(Math.Round(bruto / qtd, 2))));
         // Forms that total zero are left out of the summary.
         for (int i = 0; i < Formas.Length; i++) if (porForma[i] != 0) rel.Resumo.Add((Formas[i].Nome, M(porForma[i])));
-        if (totalVend != 0) rel.Resumo.Add(("Outras formas", M(totalVend)));
-        if (totalForma != 0) rel.Resumo.Add(("Devoluções", M(totalForma)));
+        if (totalOutras != 0) rel.Resumo.Add(("Outras formas", M(totalOutras)));
+        if (totalDevolucoes != 0) rel.Resumo.Add(("Devoluções", M(totalDevolucoes)));
 
         return rel;
     }

@@ -73,7 +73,7 @@ public static partial class AssistenteFerramentas
         };
 
         /// <summary>Data AAAA-MM-DD (ou dd/mm/aaaa); null se ausente ou ilegível.</summary>
-        public DateOnly? Data(string nome) => PareciseDate(Texto(nome));
+        public DateOnly? Data(string nome) => LerData(Texto(nome));
 
         /// <summary>Inteiro dentro de [min, max]; ausente ou ilegível vale o padrão.</summary>
         public int Inteiro(string nome, int padrao, int min, int max)
@@ -89,7 +89,7 @@ public static partial class AssistenteFerramentas
     }
 
     /// <summary>Data em texto: AAAA-MM-DD, ou dd/mm/aaaa; null se vazia ou ilegível.</summary>
-    private static DateOnly? PareciseDate(string? texto)
+    private static DateOnly? LerData(string? texto)
     {
         var t = texto?.Trim();
         if (string.IsNullOrEmpty(t)) return null;

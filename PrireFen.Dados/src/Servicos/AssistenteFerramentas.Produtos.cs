@@ -101,18 +101,18 @@ public static partial class AssistenteFerramentas
             })
             .ToList();
         var itens = lista.Select(p => {
-            decimal? margem = null, uplift = null;
-            // Cost and markup stay null without cost permission; margem carries the rounded cost
+            decimal? custo = null, margemSobreCusto = null;
+            // Cost and markup stay null without cost permission; custo carries the rounded cost
             // price.
             if (ctx.PodeVerCustos)
             {
-                margem = R2(p.precoCusto);
+                custo = R2(p.precoCusto);
                 // Zero cost is skipped. Example: cost 8, price 10 gives 25.0.
-                if (p.precoCusto > 0) uplift = Math.Round((p.precoVenda - p.precoCusto) / p.precoCusto * 100, 1);
+                if (p.precoCusto > 0) margemSobreCusto = Math.Round((p.precoVenda - p.precoCusto) / p.precoCusto * 100, 1);
             }
             return new {
                 codigo = p.codigo, codigo_barras = p.codigoBarras, produto = p.nome, unidade = p.unidade, categoria = p.categoria,
-                preco_venda = R2(p.precoVenda), preco_custo = margem, margem_sobre_custo_pct = uplift,
+                preco_venda = R2(p.precoVenda), preco_custo = custo, margem_sobre_custo_pct = margemSobreCusto,
                 estoque = Q3(p.estoqueAtual), minimo = Q3(p.estoqueMinimo),
                 ativo = p.ativo
             };

@@ -76,12 +76,12 @@ public static partial class AssistenteFerramentas
             // These queries run once per session when ResultadoCaixas is called, not inside the
             // returned function. The ToList below fixes the summaries for every value of n.
             var doCaixa = db.Vendas.AsNoTracking().Where(v => v.CaixaId == c.Id);
-            var ctx = doCaixa.Where(v => v.Status == StatusVenda.Concluida);
-            var porForma = PorForma(db, ctx);
+            var concluidas = doCaixa.Where(v => v.Status == StatusVenda.Concluida);
+            var porForma = PorForma(db, concluidas);
             // Total sold is the sum of the per-payment-method totals, while the sale count is a
             // separate count of completed sales.
             var totalVendido = porForma.Sum(f => f.Total);
-            var vendas = ctx.Count();
+            var vendas = concluidas.Count();
             var canceladas = doCaixa.Count(v => v.Status == StatusVenda.Cancelada);
 
             var lancs = db.LancamentosCaixa.AsNoTracking().Where(l => l.CaixaId == c.Id).GroupBy(l => l.Tipo)

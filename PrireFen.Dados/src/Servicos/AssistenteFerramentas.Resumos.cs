@@ -190,7 +190,7 @@ public static partial class AssistenteFerramentas
     {
         var hoje = DiaLocal(DateTime.UtcNow);
         // Falls back to the local current day when no date is parsed.
-        var dia = PareciseDate(data) ?? hoje;
+        var dia = LerData(data) ?? hoje;
         // The day runs from local midnight to the next local midnight, taken to UTC, half-open, so a
         // dispensing at the next midnight belongs to the next day.
         var (ini, fim) = Utc(dia, dia);

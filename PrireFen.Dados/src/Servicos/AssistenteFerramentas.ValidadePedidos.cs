@@ -17,14 +17,14 @@ namespace PrireFen.Dados.Servicos
             var hoje       = ctx.Hoje;
             // Has no lower bound on Validade, so lots that have already expired are included along
             // with those expiring soon.
-            var activos = db.Lotes.AsNoTracking()
+            var ativos = db.Lotes.AsNoTracking()
                 .Where(l => l.Ativo && l.Quantidade > 0
                          && l.Validade != null && l.Validade <= limiteData);
             // These counts cover every matching lot, not just the first limite rows returned in
             // itens.
-            int total    = activos.Count();
-            int vencidos = activos.Count(l => l.Validade! < hoje);
-            var lista = activos
+            int total    = ativos.Count();
+            int vencidos = ativos.Count(l => l.Validade! < hoje);
+            var lista = ativos
                 .OrderBy(l => l.Validade).ThenBy(l => l.Id)
                 .Take(limite)
                 .Select(l => new {
@@ -39,7 +39,7 @@ namespace PrireFen.Dados.Servicos
             // Sums over all matching lots, not only the listed ones. Lots without a product add
             // zero, and the value is null when the user may not see costs.
             decimal? valorCusto = ctx.PodeVerCustos
-                ? activos.Sum(l => l.Quantidade * (l.Produto != null
+                ? ativos.Sum(l => l.Quantidade * (l.Produto != null
                     ? l.Produto.PrecoCusto : 0))
                 : null;
             var itens = lista.Select(x => new {

@@ -64,12 +64,12 @@ public class RegraAutomacao
     {
         // An empty or blank condition matches every event.
         if (string.IsNullOrWhiteSpace(Contem)) return true;
-        var aguja = Contem.Trim();
+        var trecho = Contem.Trim();
         var cmp = System.Globalization.CultureInfo.InvariantCulture.CompareInfo;
         const System.Globalization.CompareOptions opt = System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace;
         // IgnoreNonSpace ignores accents, so "cafe" matches "Café". A null label or value is
         // searched as an empty string and can only match through the other one.
-        return cmp.IndexOf(tipo ?? "", aguja, opt) >= 0 || cmp.IndexOf(valor ?? "", aguja, opt) >= 0;
+        return cmp.IndexOf(tipo ?? "", trecho, opt) >= 0 || cmp.IndexOf(valor ?? "", trecho, opt) >= 0;
     }
 }
 

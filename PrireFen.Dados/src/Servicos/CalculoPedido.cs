@@ -32,7 +32,7 @@ public static class CalculoPedido
         // discount 10, subtotal 100 and paid 40 give 4.00, so 6.00 is left to subtract from what
         // is owed.
         var descontoItens = subtotal > 0 ? Math.Round(descontoAbatido * Math.Min(pago, subtotal) / subtotal, 2) : 0;
-        var descontoItensNos = descontoAbatido - descontoItens;
+        var descontoRestante = descontoAbatido - descontoItens;
 
         // An explicit argument wins, then the order's stored percentage, then the configured
         // default for its type.
@@ -54,8 +54,8 @@ public static class CalculoPedido
         // crédito de pagamentos que o pedido transferiu para outra venda (mesma pessoa, outro caixa)
         var creditoOutrasVendas = p.Id > 0 ? Creditos(db, p.Id) : 0m;
 
-        return new TotalPedido(subtotal, pago, taxa, descontoItensNos, taxaServico, creditoOutrasVendas,
-            subtotal - pago + taxa - descontoItensNos + taxaServico - creditoOutrasVendas);
+        return new TotalPedido(subtotal, pago, taxa, descontoRestante, taxaServico, creditoOutrasVendas,
+            subtotal - pago + taxa - descontoRestante + taxaServico - creditoOutrasVendas);
     }
 
     // percentual sugerido de serviço pelo tipo do pedido, da config exibida na tela (1,5 → 1,5%)

@@ -92,13 +92,13 @@ public class DevolucaoServico
             .Select(g => new { Key = g.Key, Total = g.Sum(d => d.Valor) })
             .ToList();
         // This sums every kind of refund, including abatimentos.
-        var ctx = reembolsos.Sum(a => a.Total);
-        var estPago = reembolsos.Where(a => a.Key == ReembolsoDevolucao.Cartao).Sum(a => a.Total);
+        var jaDevolvido = reembolsos.Sum(a => a.Total);
+        var estornadoCartao = reembolsos.Where(a => a.Key == ReembolsoDevolucao.Cartao).Sum(a => a.Total);
         bool fiado = v.ClienteId != null && (v.FormaPagamento == FormaPagamento.Fiado
                                              || v.Pagamentos.Any(p => p.Forma == FormaPagamento.Fiado));
         // With split payments only the card lines count. With none recorded, the whole total
         // counts when the single form was a card.
-        var pagamentos = v.Pagamentos.Count > 0
+        var valorCartao = v.Pagamentos.Count > 0
             ? v.Pagamentos.Where(p => p.Forma is FormaPagamento.Debito or FormaPagamento.Credito).Sum(p => p.Valor)
             : (v.FormaPagamento is FormaPagamento.Debito or FormaPagamento.Credito ? v.Total : 0);
         // With split payments only the account part counts; otherwise the whole total does.
@@ -108,7 +108,7 @@ public class DevolucaoServico
         // current balance and the part put on the account minus what was already abated, and never
         // negative.
         var disponivel = !fiado ? 0 : Math.Max(0, Math.Min(ClienteServico.Saldo(db, v.ClienteId!.Value, false), pago - abatido));
-        return new VendaParaDevolucao(v, itens, ctx, fiado, pagamentos, estPago, disponivel);
+        return new VendaParaDevolucao(v, itens, jaDevolvido, fiado, valorCartao, estornadoCartao, disponivel);
     }
 
     /// <summary>Reparte o centavo de arredondamento entre os itens que ainda podem voltar, sem deixar
@@ -231,7 +231,7 @@ public class DevolucaoServico
         var valor = lancar.Sum(l => l.Valor);
         // The sum of every return of the sale can never exceed its total.
         if (foto.ValorJaDevolvido + valor > venda.Total) throw new RegraNegocioException("O valor devolvido passaria do total pago na venda.");
-        var (neVenda, neCaixa) = foto.Dividir(valor);
+        var (abatido, resto) = foto.Dividir(valor);
 
         // Revalida sob a trava: a tela pode ter ficado aberta enquanto outro operador lançava devoluções.
         switch (d.Reembolso)
@@ -240,22 +240,22 @@ public class DevolucaoServico
             // with nothing for the drawer, need no check here.
             case ReembolsoDevolucao.AbatimentoFiado when !foto.EhFiado || cliente == null:
                 throw new RegraNegocioException("Abatimento no fiado só é possível em venda feita no fiado.");
-            case ReembolsoDevolucao.AbatimentoFiado when neCaixa > 0:
-                throw new RegraNegocioException(neVenda > 0
-                    ? $"{cliente.Nome} deve só {neVenda:C2}: esse valor é abatido do fiado. Escolha dinheiro ou vale-troca "
-                      + $"para os {neCaixa:C2} restantes (o abatimento é feito junto, na mesma devolução)."
+            case ReembolsoDevolucao.AbatimentoFiado when resto > 0:
+                throw new RegraNegocioException(abatido > 0
+                    ? $"{cliente.Nome} deve só {abatido:C2}: esse valor é abatido do fiado. Escolha dinheiro ou vale-troca "
+                      + $"para os {resto:C2} restantes (o abatimento é feito junto, na mesma devolução)."
                     : $"{cliente.Nome} não deve nada no fiado. Devolva em dinheiro ou vale-troca.");
-            case ReembolsoDevolucao.Dinheiro when neCaixa > 0:
+            case ReembolsoDevolucao.Dinheiro when resto > 0:
                 if (caixa == null) throw new RegraNegocioException("Abra o caixa deste computador para devolver em dinheiro.");
-                var faltando = neCaixa - CaixaServico.DinheiroEsperado(db, caixa);
+                var faltando = resto - CaixaServico.DinheiroEsperado(db, caixa);
                 if (faltando > 0)
-                    throw new RegraNegocioException($"Não há dinheiro suficiente no caixa para o reembolso de {neCaixa:C2} (na gaveta: {(neCaixa - faltando):C2}).");
+                    throw new RegraNegocioException($"Não há dinheiro suficiente no caixa para o reembolso de {resto:C2} (na gaveta: {(resto - faltando):C2}).");
                 break;
             case ReembolsoDevolucao.Cartao:
                 if (!foto.PagaComCartao) throw new RegraNegocioException("Esta venda não foi paga com cartão.");
                 // §3.06: o reembolso do cartão estornado na maquininha vai até o que foi
                 // pago nessa forma, e o que já foi estornado antes não entra de novo.
-                if (neCaixa > foto.CartaoDisponivel)
+                if (resto > foto.CartaoDisponivel)
                     throw new RegraNegocioException(foto.CartaoDisponivel <= 0
                         ? $"O valor pago no cartão desta venda ({foto.ValorCartao:C2}) já foi todo estornado. Devolva em dinheiro ou vale-troca."
                         : $"Só {foto.CartaoDisponivel:C2} desta venda pode voltar para o cartão (pago no cartão: {foto.ValorCartao:C2}"
@@ -266,47 +266,47 @@ public class DevolucaoServico
 
         // Monta os itens da devolução: o valor que é abatido do fiado e o que vai pela forma
         // escolhida (dinheiro, vale-troca ou cartão), item a item.
-        var laFiado = new List<DevolucaoItem>();
-        var laCaixa = new List<DevolucaoItem>();
-        var fideacao = neVenda;
+        var itensFiado = new List<DevolucaoItem>();
+        var itensReembolso = new List<DevolucaoItem>();
+        var restanteFiado = abatido;
         foreach (var l in lancar)
         {
             DevolucaoItem Item(decimal q, decimal v) => new() { VendaItemId = l.I.VendaItemId, ProdutoId = l.I.ProdutoId, Quantidade = q, Valor = v, VoltaEstoque = l.Volta };
-            if (neVenda > 0 && neCaixa <= 0) { laFiado.Add(Item(l.Q, l.Valor)); continue; }   // quitação num passo
-            // The amount owed on the account (fideacao) is used up item by item. The item that
+            if (abatido > 0 && resto <= 0) { itensFiado.Add(Item(l.Q, l.Valor)); continue; }   // quitação num passo
+            // The amount owed on the account (restanteFiado) is used up item by item. The item that
             // crosses it is split into a fiado line and a cash line, and every later item goes
             // entirely to the chosen form.
-            if (fideacao > 0 && fideacao >= l.Valor) { laFiado.Add(Item(l.Q, l.Valor)); fideacao -= l.Valor; continue; }
-            if (fideacao > 0)
+            if (restanteFiado > 0 && restanteFiado >= l.Valor) { itensFiado.Add(Item(l.Q, l.Valor)); restanteFiado -= l.Valor; continue; }
+            if (restanteFiado > 0)
             {
                 // The quantity is split in proportion to value. Example: Q 2, Valor 8.00 and
-                // fideacao 5.00 give 1.250 units for 5.00 on the fiado line and 0.750 units for
+                // restanteFiado 5.00 give 1.250 units for 5.00 on the fiado line and 0.750 units for
                 // 3.00 on the other.
-                var parte = l.Valor > 0 ? Math.Round(l.Q * fideacao / l.Valor, 3) : 0;
+                var parte = l.Valor > 0 ? Math.Round(l.Q * restanteFiado / l.Valor, 3) : 0;
                 // The clamps keep at least 0.001 on each side, so neither line ends up with zero
                 // quantity when Q exceeds 0.001.
                 if (parte <= 0 && l.Q > 0.001m) parte = 0.001m;
                 if (parte >= l.Q && l.Q > 0.001m) parte = l.Q - 0.001m;
-                laFiado.Add(Item(parte, fideacao));
-                laCaixa.Add(Item(l.Q - parte, l.Valor - fideacao));
-                fideacao = 0;
+                itensFiado.Add(Item(parte, restanteFiado));
+                itensReembolso.Add(Item(l.Q - parte, l.Valor - restanteFiado));
+                restanteFiado = 0;
             }
-            else laCaixa.Add(Item(l.Q, l.Valor));
+            else itensReembolso.Add(Item(l.Q, l.Valor));
         }
-        var abatimento = laFiado.Count > 0 ? new Devolucao
+        var abatimento = itensFiado.Count > 0 ? new Devolucao
         {
             VendaId = venda.Id, UsuarioId = d.UsuarioId, AutorizadoPorId = supervisor.Id, Reembolso = ReembolsoDevolucao.AbatimentoFiado,
-            Motivo = motivo, CaixaId = caixa?.Id, Itens = laFiado, Valor = laFiado.Sum(i => i.Valor),
+            Motivo = motivo, CaixaId = caixa?.Id, Itens = itensFiado, Valor = itensFiado.Sum(i => i.Valor),
         } : null;
-        var reembolso = laCaixa.Count > 0 ? new Devolucao
+        var reembolso = itensReembolso.Count > 0 ? new Devolucao
         {
             VendaId = venda.Id, UsuarioId = d.UsuarioId, AutorizadoPorId = supervisor.Id, Reembolso = d.Reembolso,
-            Motivo = motivo, CaixaId = caixa?.Id, Itens = laCaixa, Valor = laCaixa.Sum(i => i.Valor),
+            Motivo = motivo, CaixaId = caixa?.Id, Itens = itensReembolso, Valor = itensReembolso.Sum(i => i.Valor),
         } : null;
 
-        // At least one part always exists, because every item lands in laFiado or laCaixa. The
+        // At least one part always exists, because every item lands in itensFiado or itensReembolso. The
         // refund is the main record when there is one.
-        var oit = reembolso ?? abatimento;
+        var principal = reembolso ?? abatimento;
 
         ValeTroca? vale = null;
         if (reembolso?.Reembolso == ReembolsoDevolucao.ValeTroca)
@@ -331,7 +331,7 @@ public class DevolucaoServico
         // order, to pair the two parts on reprint, so changing the format stops older pairs from
         // being found.
         var doc = abatimento != null && reembolso != null
-            ? DocumentoEstoque(venda.Id, abatimento.Id, reembolso.Id) : DocumentoEstoque(venda.Id, oit!.Id);
+            ? DocumentoEstoque(venda.Id, abatimento.Id, reembolso.Id) : DocumentoEstoque(venda.Id, principal!.Id);
 
         var movimentos = new List<MovimentoLote>();
         var lotes = new List<(int ItemId, int ProdutoId, decimal Q)>();
@@ -354,8 +354,8 @@ public class DevolucaoServico
         MotorEstoque.Aplicar(db, produtos, movimentos, d.UsuarioId, "Devolução", forcarNegativo: true, moverLotes: false, desfazendo: true);
         foreach (var (itemId, produtoId, qtd) in lotes) MotorEstoque.DevolverLotes(db, itemId, produtoId, qtd);
         PrecificacaoServico.EstornarUso(db, venda, lancar.ToDictionary(l => l.I.VendaItemId, l => l.Q));
-        GanchosVenda.Comissao.Estornar(db, venda, oit);
-        Fidelidade.Atual.Estornar(db, venda, oit);
+        GanchosVenda.Comissao.Estornar(db, venda, principal);
+        Fidelidade.Atual.Estornar(db, venda, principal);
         // Throwing here leaves the transaction uncommitted, and disposing it rolls back everything
         // written above, including the vale and the returns.
         if (Creditos.Atual.AbaterDevolucao(db, venda, valor, d.UsuarioId) > 0)
@@ -369,14 +369,14 @@ public class DevolucaoServico
             $"{x.Valor:N2} {x.Reembolso switch { ReembolsoDevolucao.Dinheiro => "dinheiro", ReembolsoDevolucao.ValeTroca => "vale-troca " + vale!.Codigo, ReembolsoDevolucao.AbatimentoFiado => "abatimento no fiado", _ => "estorno no cartão (feito na maquininha)" }}"
             + (abatimento != null && reembolso != null ? $" (nº {x.Id})" : "")));
         Auditoria.Registrar(db, d.UsuarioId, "Devolução de venda",
-            $"Devolução {oit!.Id} · venda {venda.Id} · {valor:N2} · {resumo} · {lancar.Count} item(ns)"
+            $"Devolução {principal!.Id} · venda {venda.Id} · {valor:N2} · {resumo} · {lancar.Count} item(ns)"
             + (abatimento != null && reembolso != null ? " · escolhido: " + ReembolsoTexto(d.Reembolso).ToLowerInvariant() : "")
             + " · motivo: " + motivo + " · liberado por " + supervisor.Nome, "Desktop");
         db.SaveChanges();
         tx.Commit();
         // The third value is filled only when the operation was split. When there is only an
         // abatimento, it is already the first value.
-        return new(oit, vale, reembolso != null ? abatimento : null);
+        return new(principal, vale, reembolso != null ? abatimento : null);
     }
 
     /// <summary>Devoluções lançadas em um caixa, da mais recente para a mais antiga.</summary>

@@ -106,10 +106,10 @@ public partial class FinanceiroServico
     {
         using var ctx = Banco.Criar();
         var hoje = Hoje;
-        var ab = ctx.Titulos.AsNoTracking().Where(t => t.Tipo == tipo && (t.Status == StatusTitulo.EmAberto || t.Status == StatusTitulo.Parcial));
+        var abertos = ctx.Titulos.AsNoTracking().Where(t => t.Tipo == tipo && (t.Status == StatusTitulo.EmAberto || t.Status == StatusTitulo.Parcial));
         // Band keys are 0 for overdue, 1 for due today and 2 for later. Balance is Valor minus
         // ValorPago, so partial titles count only what is still owed.
-        var ab2 = ab.GroupBy(t => t.Vencimento < hoje ? 0 : (t.Vencimento == hoje ? 1 : 2)).Select(g => new { Faixa = g.Key, Saldo = g.Sum(t => t.Valor - t.ValorPago), Qtd = g.Count() })
+        var porFaixa = abertos.GroupBy(t => t.Vencimento < hoje ? 0 : (t.Vencimento == hoje ? 1 : 2)).Select(g => new { Faixa = g.Key, Saldo = g.Sum(t => t.Valor - t.ValorPago), Qtd = g.Count() })
                    .ToList();
         var ini = de ?? new DateOnly(hoje.Year, hoje.Month, 1);
         // With no bounds, the period is the current month: from day 1 to the day before day 1 of
@@ -120,11 +120,11 @@ public partial class FinanceiroServico
         // The cast to decimal? lets Sum return null on an empty set instead of failing; the null
         // is then turned into 0.
         var pagoNoPeriodo = ctx.BaixasTitulo.AsNoTracking().Where(b => !b.Estornada && b.Titulo.Tipo == tipo && b.Data >= ini && b.Data <= fim).Sum(b => (decimal?)b.Valor) ?? 0;
-        var vencidos = ab2.Where(a => a.Faixa == 0).ToList();
-        var hj = ab2.Where(a => a.Faixa == 1).ToList();
+        var vencidos = porFaixa.Where(a => a.Faixa == 0).ToList();
+        var hj = porFaixa.Where(a => a.Faixa == 1).ToList();
         // Faixa >= 1 includes titles due today, so today's balance is counted both here and in the
         // due-today total.
-        var aVencer = ab2.Where(a => a.Faixa >= 1).ToList();
+        var aVencer = porFaixa.Where(a => a.Faixa >= 1).ToList();
         // The "este mês" label is used only when neither bound was given. With a single bound, the
         // computed dates are shown.
         var rotulo = (!de.HasValue && !ate.HasValue) ? "este mês" : $"{ini:dd/MM/yy} a {fim:dd/MM/yy}";

@@ -18,10 +18,10 @@ public partial class PainelErpServico
         // Returns null when the module is not enabled. Other failures are recorded and return
         // null, so one module cannot blank the others. Exceptions that FalhaBanco.SemConexao flags
         // still propagate.
-        T? ler<T>(string modulo, string nome, Func<T> ler) where T : class
+        T? ler<T>(string modulo, string nome, Func<T> consulta) where T : class
         {
             if (!modulos.Contains(modulo)) return null;
-            try { return ler(); }
+            try { return consulta(); }
             catch (Exception ex) when (!FalhaBanco.SemConexao(ex)) { falhas.Add(new PainelErpFalha(modulo, nome, ex)); return null; }
         }
         var financeiro = ler("financeiro", "contas", () => Financeiro(dia, limiteLista));
@@ -59,8 +59,8 @@ public partial class PainelErpServico
         }
         // Oldest due date first, then largest outstanding balance, then Id as a stable tie-break.
         // A negative limite gives an empty list.
-        var limiteLista = abertos.OrderBy(t => t.Vencimento).ThenByDescending(t => t.Valor - t.ValorPago).ThenBy(t => t.Id).Take(Math.Max(0, limite)).Select(t => new PainelErpTitulo(t.Id, t.Tipo, t.Descricao, t.Fornecedor != null ? t.Fornecedor.Nome : (t.Cliente != null ? t.Cliente.Nome : t.PessoaNome), t.Vencimento, t.Valor - t.ValorPago, t.Parcela, t.TotalParcelas)).ToList();
-        return new PainelErpFinanceiro(contas(TipoTitulo.Pagar), contas(TipoTitulo.Receber), limiteLista);
+        var titulos = abertos.OrderBy(t => t.Vencimento).ThenByDescending(t => t.Valor - t.ValorPago).ThenBy(t => t.Id).Take(Math.Max(0, limite)).Select(t => new PainelErpTitulo(t.Id, t.Tipo, t.Descricao, t.Fornecedor != null ? t.Fornecedor.Nome : (t.Cliente != null ? t.Cliente.Nome : t.PessoaNome), t.Vencimento, t.Valor - t.ValorPago, t.Parcela, t.TotalParcelas)).ToList();
+        return new PainelErpFinanceiro(contas(TipoTitulo.Pagar), contas(TipoTitulo.Receber), titulos);
     }
 
     static PainelErpLotes Lotes(AppDbContext db, DateOnly hoje, int dias, int limite)
@@ -73,9 +73,9 @@ public partial class PainelErpServico
                     select new { l, p };
         // Expired means validity before today. A batch expiring today counts as near expiry.
         var grupos = itens.GroupBy(x => x.l.Validade < hoje).Select(g => new { Vencido = g.Key, Qtd = g.Count(), Custo = g.Sum(x => x.l.Quantidade * x.p.PrecoCusto) }).ToList();
-        var limiteLista = itens.OrderBy(x => x.l.Validade).ThenBy(x => x.l.Id).Take(Math.Max(0, limite))
+        var lotes = itens.OrderBy(x => x.l.Validade).ThenBy(x => x.l.Id).Take(Math.Max(0, limite))
             .Select(x => new PainelErpLote(x.l.Id, x.l.ProdutoId, x.p.Nome, x.p.Unidade, x.l.Numero, x.l.Validade!.Value, x.l.Quantidade, x.l.Quantidade * x.p.PrecoCusto)).ToList();
-        return new PainelErpLotes(grupos.Where(t => !t.Vencido).Sum(t => t.Qtd), grupos.Where(t => t.Vencido).Sum(t => t.Qtd), Math.Round(grupos.Sum(t => t.Custo), 2), limiteLista);
+        return new PainelErpLotes(grupos.Where(t => !t.Vencido).Sum(t => t.Qtd), grupos.Where(t => t.Vencido).Sum(t => t.Qtd), Math.Round(grupos.Sum(t => t.Custo), 2), lotes);
     }
 
     public static string NomeMotivo(MotivoMovimento m) => ControleEstoqueServico.NomeMotivo(m);

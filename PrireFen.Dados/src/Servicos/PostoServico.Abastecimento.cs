@@ -142,7 +142,7 @@ public partial class PostoServico
             throw new RegraNegocioException($"A página do LMC de hoje de {produto.Nome} já foi fechada. Peça a um administrador para reabri-la.");
 
         // Aferição exige a autorização de um supervisor.
-        var motivoAfericao = req.Afericao
+        var autorizacaoAfericao = req.Afericao
             ? " · autorizado por " + ExigirSupervisor(db, usuarioId, autorizadoPorId,
                 "Registrar aferição exige a autorização de um supervisor.").Nome
             : "";
@@ -182,7 +182,7 @@ public partial class PostoServico
 
         Auditoria.Registrar(db, usuarioId,
             req.Afericao ? "Aferição registrada" : "Abastecimento registrado",
-            $"Bico {bico.Numero} · {produto.Nome} · {calc.Litros.ToString("N3", PtBr)} {produto.Unidade} × {calc.PrecoLitro.ToString("N3", PtBr)} = {calc.Total.ToString("N2", PtBr)} · encerrante {calc.EncerranteInicial.ToString("N3", PtBr)} → {calc.EncerranteFinal.ToString("N3", PtBr)}" + (placa == null ? "" : " · placa " + placa) + motivoAfericao, origem);
+            $"Bico {bico.Numero} · {produto.Nome} · {calc.Litros.ToString("N3", PtBr)} {produto.Unidade} × {calc.PrecoLitro.ToString("N3", PtBr)} = {calc.Total.ToString("N2", PtBr)} · encerrante {calc.EncerranteInicial.ToString("N3", PtBr)} → {calc.EncerranteFinal.ToString("N3", PtBr)}" + (placa == null ? "" : " · placa " + placa) + autorizacaoAfericao, origem);
         db.SaveChanges(); // depois da auditoria, que grava na mesma transação
         tx.Commit();
         return a;

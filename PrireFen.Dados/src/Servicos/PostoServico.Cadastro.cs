@@ -234,7 +234,7 @@ public partial class PostoServico
 
         // This must run before the assignments below, or the audit would compare the new values
         // with themselves.
-        var mudKind = dados.Id == 0 ? null
+        var mudancas = dados.Id == 0 ? null
             : Auditoria.Mudancas(("Número", t.Numero, dados.Numero), ("Combustível", t.ProdutoId, dados.ProdutoId),
                 ("Capacidade", t.Capacidade, dados.Capacidade), ("Ativo", t.Ativo, dados.Ativo));
         t.Numero = dados.Numero;
@@ -242,7 +242,7 @@ public partial class PostoServico
         t.Capacidade = Math.Round(dados.Capacidade, 3);
         t.Ativo = dados.Ativo;
         Auditoria.Registrar(db, usuarioId, dados.Id == 0 ? "Tanque criado" : "Tanque alterado",
-            dados.Id == 0 ? $"Tanque {t.Numero} · {produto.Nome} · {t.Capacidade:N0} {produto.Unidade}" : $"Tanque {t.Numero} — {mudKind}");
+            dados.Id == 0 ? $"Tanque {t.Numero} · {produto.Nome} · {t.Capacidade:N0} {produto.Unidade}" : $"Tanque {t.Numero} — {mudancas}");
         GravarUnico(db, "Já existe um tanque com este número.");
         tx.Commit();
         return t;
@@ -317,14 +317,14 @@ public partial class PostoServico
                 throw new RegraNegocioException("Há abastecimentos pendentes neste bico. Cobre ou cancele antes de inativá-lo.");
         }
 
-        var mudKind = dados.Id == 0 ? null
+        var mudancas = dados.Id == 0 ? null
             : Auditoria.Mudancas(("Número", b.Numero, dados.Numero), ("Bomba", b.Bomba, dados.Bomba),
                 ("Tanque", b.TanqueId, dados.TanqueId), ("Ativo", b.Ativo, dados.Ativo));
         b.Numero = dados.Numero;
         b.Bomba = dados.Bomba;
         b.TanqueId = tanque.Id;
         b.Ativo = dados.Ativo;
-        Auditoria.Registrar(db, usuarioId, dados.Id == 0 ? "Bico criado" : "Bico alterado", dados.Id == 0 ? $"Bico {b.Numero} · tanque {tanque.Numero} ({tanque.Produto?.Nome}) · encerrante inicial {b.EncerranteAtual:N3}" : $"Bico {b.Numero} — {mudKind}");
+        Auditoria.Registrar(db, usuarioId, dados.Id == 0 ? "Bico criado" : "Bico alterado", dados.Id == 0 ? $"Bico {b.Numero} · tanque {tanque.Numero} ({tanque.Produto?.Nome}) · encerrante inicial {b.EncerranteAtual:N3}" : $"Bico {b.Numero} — {mudancas}");
         GravarUnico(db, "Já existe um bico com este número.");
         tx.Commit();
         return b;

@@ -26,22 +26,22 @@ public partial class PostoServico
             if (ultima != null)
             {
                 var desde = ultima.Ref;
-                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.CriadoEm >= desde && (a.Status == StatusAbastecimento.Finalizado || a.Status == StatusAbastecimento.Pendente)).Sum(a => a.Litros);
+                var litrosAbastecidos = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.CriadoEm >= desde && (a.Status == StatusAbastecimento.Finalizado || a.Status == StatusAbastecimento.Pendente)).Sum(a => a.Litros);
                 // Deliveries are added only when the product has one active tank; with several,
                 // they are left out.
                 var comprado = irmaos.Count == 1 ? EntradasLmc(db, t.ProdutoId, desde).Sum(e => e.Quantidade) : 0; // multi-tanque: não sabe qual recebeu — fica por inventário
-                nivel = ultima.M.Volume - soltoVendido + comprado;
+                nivel = ultima.M.Volume - litrosAbastecidos + comprado;
                 var de = DateTime.SpecifyKind(desde, DateTimeKind.Utc).ToLocalTime();
-                origem = soltoVendido == 0 && comprado == 0 ? $"medição de {de:dd/MM HH:mm}" : $"estimado: medição de {de:dd/MM HH:mm} − {soltoVendido.ToString("N0", PtBr)} abastecidos" + (comprado > 0 ? " + " + comprado.ToString("N0", PtBr) + " recebidos" : "");
+                origem = litrosAbastecidos == 0 && comprado == 0 ? $"medição de {de:dd/MM HH:mm}" : $"estimado: medição de {de:dd/MM HH:mm} − {litrosAbastecidos.ToString("N0", PtBr)} abastecidos" + (comprado > 0 ? " + " + comprado.ToString("N0", PtBr) + " recebidos" : "");
             }
             else
             { // sem medição: usa o estoque do produto, repartido pelo tanque
                 var cap = irmaos.Sum(x => x.Capacidade);
-                var soltoVendido = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.Status == StatusAbastecimento.Pendente).Sum(a => a.Litros);
+                var litrosPendentes = db.Abastecimentos.Where(a => a.Bico.TanqueId == t.Id && a.Status == StatusAbastecimento.Pendente).Sum(a => a.Litros);
                 // Splits stock by capacity share: 9,000 L in stock, a 10,000 L tank, 15,000 L
                 // across its tanks, gives 6,000 L.
-                nivel = (cap > 0 ? (t.Produto?.EstoqueAtual ?? 0) * t.Capacidade / cap : 0) - soltoVendido;
-                origem = soltoVendido > 0 ? "estimado pelo estoque do sistema − " + soltoVendido.ToString("N0", PtBr) + " pendentes de cobrança (sem medição)" : "estimado pelo estoque do sistema (sem medição)";
+                nivel = (cap > 0 ? (t.Produto?.EstoqueAtual ?? 0) * t.Capacidade / cap : 0) - litrosPendentes;
+                origem = litrosPendentes > 0 ? "estimado pelo estoque do sistema − " + litrosPendentes.ToString("N0", PtBr) + " pendentes de cobrança (sem medição)" : "estimado pelo estoque do sistema (sem medição)";
             }
             nivel = Math.Round(Math.Clamp(nivel, 0, t.Capacidade), 3);
             // Zero capacity gives 0%, which also sets the low-level flag.

@@ -47,8 +47,8 @@ public partial class PostoServico
         }).OrderBy(c => c.Nome).ToList();
 
         var niveis = Niveis(b);
-        var cad = hoje.Where(h => h.Status != StatusAbastecimento.Afericao).ToList();
-        return new PainelPosto(cards, niveis, combustivel, cad.Sum(x => x.Litros), cad.Sum(x => x.Total), pend.Values.Sum(x => x.Qtd), pend.Values.Sum(x => x.Valor), niveis.Count(n => n.Baixo), hoje.Count(h => h.Status == StatusAbastecimento.Afericao));
+        var semAfericao = hoje.Where(h => h.Status != StatusAbastecimento.Afericao).ToList();
+        return new PainelPosto(cards, niveis, combustivel, semAfericao.Sum(x => x.Litros), semAfericao.Sum(x => x.Total), pend.Values.Sum(x => x.Qtd), pend.Values.Sum(x => x.Valor), niveis.Count(n => n.Baixo), hoje.Count(h => h.Status == StatusAbastecimento.Afericao));
     }
 
     // Cabeçalho do dashboard: volume e valor de hoje, pendentes em memória e alertas de combustível em baixo.

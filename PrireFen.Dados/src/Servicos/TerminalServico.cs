@@ -126,7 +126,7 @@ VALUES ({nome}, {Banco.VersaoCliente}, 'epoch', 0, 0, 0, false, now()) ON CONFLI
         if (novo == atual) return;
 
         /* Mesmo nome com outra grafia: só a caixa muda, não há conflito com outra linha. */
-        var idPropriaTabela = string.Equals(novo, atual, StringComparison.OrdinalIgnoreCase);
+        var soMudaMaiusculas = string.Equals(novo, atual, StringComparison.OrdinalIgnoreCase);
 
         using var contexto = Banco.Criar();
         using var trx = contexto.Database.BeginTransaction();
@@ -145,7 +145,7 @@ VALUES ({nome}, {Banco.VersaoCliente}, 'epoch', 0, 0, 0, false, now()) ON CONFLI
             throw new RegraNegocioException(
                 "Feche o caixa deste computador antes de mudar o nome (caixa suspenso também precisa ser fechado).");
 
-        if (!idPropriaTabela)
+        if (!soMudaMaiusculas)
         {
             if (CaixaAberto(contexto, novo))
                 throw new RegraNegocioException($"Há um caixa aberto com o nome \"{novo}\". Escolha outro nome ou feche esse caixa.");

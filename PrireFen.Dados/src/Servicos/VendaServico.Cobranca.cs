@@ -208,13 +208,13 @@ public partial class VendaServico
             }
         }
 
-        var preco2 = preco.Linhas.Where(l => l.Origem == OrigemPreco.Manual && l.PrecoUnitario != l.PrecoTabela
+        var precosDigitados = preco.Linhas.Where(l => l.Origem == OrigemPreco.Manual && l.PrecoUnitario != l.PrecoTabela
             && r.Itens[l.Indice].ProdutoId != avulso);
-        if (preco2.Any())
+        if (precosDigitados.Any())
         {
             var quem = Permissao.Exigir(db, operador.Id, "venda.alterar_preco", r.AutorizadoPorId,
                 "Alterar o preço exige a liberação de um supervisor.");
-            aviso.Add($"preço digitado em {preco2.Count()} item(ns)" + (quem is null ? "" : $" · liberado por {quem.Nome}"));
+            aviso.Add($"preço digitado em {precosDigitados.Count()} item(ns)" + (quem is null ? "" : $" · liberado por {quem.Nome}"));
         }
 
         var etiqueta = preco.Linhas.Where(l => EtiquetaForaDoPreco(r.Itens[l.Indice], l, pesavel(l.ProdutoId))).ToList();
@@ -757,9 +757,9 @@ public partial class VendaServico
     internal static HashSet<(int ItemId, int ProdutoId)> ComLote(AppDbContext db, Venda venda)
     {
         var ids = venda.Itens.Select(i => i.Id).ToList();
-        var sql = db.VendaItemLotes.AsNoTracking().Where(l => ids.Contains(l.VendaItemId))
+        var lotes = db.VendaItemLotes.AsNoTracking().Where(l => ids.Contains(l.VendaItemId))
             .Select(l => new { l.VendaItemId, l.ProdutoId }).Distinct().AsEnumerable();
-        return sql.Select(l => (l.VendaItemId, l.ProdutoId)).ToHashSet();
+        return lotes.Select(l => (l.VendaItemId, l.ProdutoId)).ToHashSet();
     }
 
     /// <summary>O pagamento único pelo total: em dinheiro, o recebido tem que cobrir o total.</summary>
@@ -768,9 +768,9 @@ public partial class VendaServico
         // Only cash uses the amount received. With none given in cash, exactly the total was
         // received.
         if (forma != FormaPagamento.Dinheiro) return new PagamentoNovo(forma, total, null);
-        var no = recebido ?? total;
-        if (no < total) throw new RegraNegocioException("Valor recebido é menor que o total.");
-        return new PagamentoNovo(forma, total, no);
+        var valorRecebido = recebido ?? total;
+        if (valorRecebido < total) throw new RegraNegocioException("Valor recebido é menor que o total.");
+        return new PagamentoNovo(forma, total, valorRecebido);
     }
 
     /// <summary>
