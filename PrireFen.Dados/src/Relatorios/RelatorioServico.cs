@@ -59,7 +59,7 @@ public partial class RelatorioServico
     /// </summary>
     private static Relatorio Ler(Func<AppDbContext, Relatorio> montar)
     {
-        var r = LeituraLimitada.Executar(120, montar);
+        var r = LeituraLimitada.Executar(LeituraLimitada.RelatorioSegundos, montar);
         // If the count came back below what the list holds, the list wins. The header then never
         // claims fewer rows than it shows.
         if (r.TotalLinhas < r.Linhas.Count) r.TotalLinhas = r.Linhas.Count;

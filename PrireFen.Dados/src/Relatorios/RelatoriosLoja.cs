@@ -46,7 +46,7 @@ public static class RelatoriosLoja
         if ((ate - de).TotalDays > 3660) throw new RegraNegocioException("Período máximo: 10 anos.");
 
         // Leitura com tempo limitado: um relatório longo não segura a base.
-        var rel = LeituraLimitada.Executar(segundos: 120, db => VendasPorDia(db, de.Date, ate.Date));
+        var rel = LeituraLimitada.Executar(LeituraLimitada.RelatorioSegundos, db => VendasPorDia(db, de.Date, ate.Date));
         rel.Empresa = new ConfiguracaoServico().Obter("empresa.nome") ?? "";
 
         return rel;

@@ -188,9 +188,8 @@ public static partial class AssistenteFerramentas
     /// </summary>
     public static object AbastecimentoDia(ContextoFerramenta ctx, AppDbContext db, string data, int n)
     {
-        var hoje = DiaLocal(DateTime.UtcNow);
         // Falls back to the local current day when no date is parsed.
-        var dia = LerData(data) ?? hoje;
+        var dia = LerData(data) ?? DiaLocal(DateTime.UtcNow);
         // The day runs from local midnight to the next local midnight, taken to UTC, half-open, so a
         // dispensing at the next midnight belongs to the next day.
         var (ini, fim) = Utc(dia, dia);

@@ -140,7 +140,7 @@ public static partial class AssistenteFerramentas
             };
             // An unknown name returns an error before any database read starts.
             if (consulta is null) return Erro($"Ferramenta desconhecida: {nome}.");
-            return LeituraLimitada.Executar(20, db => consulta(db, e, ctx));
+            return LeituraLimitada.Executar(LeituraLimitada.AssistenteSegundos, db => consulta(db, e, ctx));
         }
         catch (RegraNegocioException ex)
         {

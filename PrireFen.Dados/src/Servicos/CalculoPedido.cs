@@ -23,7 +23,7 @@ public static class CalculoPedido
         var taxa = Math.Round(p.TaxaEntrega, 2);
         // rateio do pedido movido para outro caixa: a entrega só é do pedido de origem — o outro fica sem taxa
         if (taxa > 0 && db.VendaPedidos.AsNoTracking().Any(x => x.PedidoId == p.Id
-            && db.Vendas.Any(v => v.Id == x.VendaId && (int)v.Status == (int)StatusVenda.Concluida && v.TaxaEntrega > 0)))
+            && db.Vendas.Any(v => v.Id == x.VendaId && v.Status == StatusVenda.Concluida && v.TaxaEntrega > 0)))
             taxa = 0;
         // The cap uses the order's own delivery fee, even when the fee was zeroed above for a sale
         // moved to another till.

@@ -239,8 +239,7 @@ public class DispositivoServico
 
         if (conexao == ConexaoDispositivo.TcpHttp)
         {
-            var metodo = p.MetodoEfetivo;
-            if (metodo is not ("GET" or "POST" or "PUT")) throw new RegraNegocioException("Método HTTP inválido. Use GET, POST ou PUT.");
+            if (p.MetodoEfetivo is not ("GET" or "POST" or "PUT")) throw new RegraNegocioException("Método HTTP inválido. Use GET, POST ou PUT.");
 
             p.ListarCabecalhos(); // também valida o formato "Nome: valor"
 

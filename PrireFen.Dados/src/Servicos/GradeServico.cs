@@ -30,7 +30,7 @@ public partial class GraficoServico
     /// <summary>
     /// Runs the Resumo overload that takes an argument through LeituraLimitada.Executar with 10.
     /// </summary>
-    public ResumoGrafico Resumo() => LeituraLimitada.Executar(10, Resumo);
+    public ResumoGrafico Resumo() => LeituraLimitada.Executar(LeituraLimitada.PainelSegundos, Resumo);
 
     /// <summary>
     /// Vendas concluídas dos últimos 14 dias (dia local), os 5 produtos que mais venderam no mês, o

@@ -25,14 +25,14 @@ public partial class PainelErpServico
             catch (Exception ex) when (!FalhaBanco.SemConexao(ex)) { falhas.Add(new PainelErpFalha(modulo, nome, ex)); return null; }
         }
         var financeiro = ler("financeiro", "contas", () => Financeiro(dia, limiteLista));
-        var lotes = ler("estoque_avancado", "lotes a vencer", () => Lotes(dia, 7, limiteLista));
+        var lotes = ler("estoque_avancado", "lotes a vencer", () => Lotes(dia, DiasValidadePadrao, limiteLista));
         var perdas = ler("estoque_avancado", "perdas do mês", () => Perdas(dia));
         var pedidos = ler("pedidos", "pedidos em aberto", Pedidos);
         var posto = ler("posto", "abastecimentos", () => Posto(dia));
         return new PainelErp(financeiro, lotes, perdas, pedidos, posto) { Falhas = falhas };
     }
 
-    static T Ler<T>(Func<AppDbContext, T> ler) => LeituraLimitada.Executar(10, ler);
+    static T Ler<T>(Func<AppDbContext, T> ler) => LeituraLimitada.Executar(LeituraLimitada.PainelSegundos, ler);
 
     static DateOnly Dia(DateOnly? hoje) => hoje ?? DateOnly.FromDateTime(DateTime.Today);
 

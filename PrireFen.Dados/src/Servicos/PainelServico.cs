@@ -13,7 +13,7 @@ public record ResumoPainel(
 public class PainelServico
 {
     /// <summary>Resumo do painel: lê Produtos/Categorias/Movimentos/Vendas. Limite 10s.</summary>
-    public ResumoPainel Resumo() => LeituraLimitada.Executar(10, Resumo);
+    public ResumoPainel Resumo() => LeituraLimitada.Executar(LeituraLimitada.PainelSegundos, Resumo);
 
     private static ResumoPainel Resumo(AppDbContext db)
     {

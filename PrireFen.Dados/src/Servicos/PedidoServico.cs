@@ -291,7 +291,7 @@ public partial class PedidoServico
         {
             // Peso mode: the label carries grams, e.g. 1250 gives 1.250 kg, and at 40.00/kg the
             // total is 50.00.
-            var kg = Math.Round((decimal)valor / 1000m, 3);
+            var kg = Math.Round(valor / 1000m, 3);
             if (kg <= 0)
                 throw new RegraNegocioException("Etiqueta de balança com peso zero.");
             if (kg > LimiteQuantidade)
@@ -299,7 +299,7 @@ public partial class PedidoServico
             return new EtiquetaPedido(p, kg, preco, Math.Round(kg * preco, 2));
         }
         // Price mode: the label carries cents, e.g. 2450 gives 24.50.
-        var rs = Math.Round((decimal)valor / 100m, 2);
+        var rs = Math.Round(valor / 100m, 2);
         if (rs <= 0)
             throw new RegraNegocioException("Etiqueta de balança com valor zero.");
         // A product counts as weighable if flagged or if its unit is KG or G.

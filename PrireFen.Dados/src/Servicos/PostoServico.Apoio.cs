@@ -29,7 +29,7 @@ public partial class PostoServico
     /// qualquer diferença conta como fora da tolerância.
     /// </summary>
     public static bool ForaDaTolerancia(decimal? perdas, decimal vendido, decimal disponivel = 0m,
-        decimal tolerancia = 0.6m)
+        decimal tolerancia = ToleranciaPadrao)
         => perdas is not { } p || p == 0 ? false
             : vendido > 0 ? Math.Abs(Math.Round(p / vendido * 100m, 3)) > tolerancia
             : disponivel <= 0 || Math.Abs(Math.Round(p / disponivel * 100m, 3)) > tolerancia;

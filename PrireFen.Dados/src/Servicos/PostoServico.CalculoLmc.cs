@@ -236,7 +236,7 @@ public partial class PostoServico
             avisos.Insert(0, $"{(perdasSobras < 0 ? "Perda" : "Sobra")} de {Math.Abs(percentual.Value).ToString("N2", PtBr)}% sobre as vendas — acima da tolerância de {tolerancia.ToString("N2", PtBr)}%. Investigue (vazamento, aferição da bomba, medição, nota não lançada).");
         }
 
-        var pagina = new LmcPagina
+        return new LmcPagina
         {
             ProdutoId = produtoId,
             Produto = produto.Nome,
@@ -264,7 +264,6 @@ public partial class PostoServico
             Observacao = fechado?.Observacao,
             Avisos = avisos
         };
-        return pagina;
         }
         finally
         {

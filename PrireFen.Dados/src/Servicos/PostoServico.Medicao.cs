@@ -51,7 +51,7 @@ public partial class PostoServico
 
         // Opening and closing readings are one per tank, date and moment: a repeat overwrites the
         // existing row. Ad hoc readings always add a new row.
-        var existente = momento == MomentoMedicao.Avulsa ? null : db.MedicoesTanque.FirstOrDefault(x => x.TanqueId == tanqueId && x.Data == data && (int)x.Momento == (int)momento);
+        var existente = momento == MomentoMedicao.Avulsa ? null : db.MedicoesTanque.FirstOrDefault(x => x.TanqueId == tanqueId && x.Data == data && x.Momento == momento);
         var momTxt = MomentoTexto(momento).ToLowerInvariant();
         if (existente is null)
         {

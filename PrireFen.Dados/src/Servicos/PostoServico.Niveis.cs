@@ -46,7 +46,7 @@ public partial class PostoServico
             nivel = Math.Round(Math.Clamp(nivel, 0, t.Capacidade), 3);
             // Zero capacity gives 0%, which also sets the low-level flag.
             var pct = t.Capacidade > 0 ? Math.Round(nivel / t.Capacidade * 100, 1) : 0;
-            res.Add(new NivelTanque(t, nivel, pct, pct < 20, ultima == null || origem.StartsWith("estimado"), origem));
+            res.Add(new NivelTanque(t, nivel, pct, pct < NivelBaixoPercentual, ultima == null || origem.StartsWith("estimado"), origem));
         }
         return res;
     }

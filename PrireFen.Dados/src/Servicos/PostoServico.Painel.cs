@@ -70,11 +70,11 @@ public partial class PostoServico
         {
             // An unparseable value, one outside 0–10, or any exception reading the setting falls
             // back to 0.6. Invariant culture matches how the value is saved.
-            return decimal.TryParse(new ConfiguracaoServico().Obter(ChaveTolerancia), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var t) && t >= 0m && t <= 10m ? t : 0.6m;
+            return decimal.TryParse(new ConfiguracaoServico().Obter(ChaveTolerancia), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var t) && t >= 0m && t <= 10m ? t : ToleranciaPadrao;
         }
         catch
         {
-            return 0.6m;
+            return ToleranciaPadrao;
         }
     }
 

@@ -276,7 +276,7 @@ public partial class ProdutoServico
         {
             // menor Ordem vence, como na resolução do destino
             var estacao = db.EstacoesPreparo.AsNoTracking()
-                .Where(e => (int)e.SetorLegado == (int)p.Setor && e.Ativa)
+                .Where(e => e.SetorLegado == p.Setor && e.Ativa)
                 .OrderBy(e => e.Ordem).ThenBy(e => e.Id).Select(e => (int?)e.Id).FirstOrDefault();
             // Only stations tied to a legacy sector are released. A station whose SetorLegado is
             // Nenhum stays assigned.

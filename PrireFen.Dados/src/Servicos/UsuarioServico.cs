@@ -155,8 +155,7 @@ public class UsuarioServico
 
         var login = (dados.Login ?? "").Trim().ToLowerInvariant();
         // The user's own Id is excluded, so keeping the same login is not a duplicate.
-        var duplicado = db.Usuarios.Any(u => u.Login == login && u.Id != dados.Id);
-        if (duplicado)
+        if (db.Usuarios.Any(u => u.Login == login && u.Id != dados.Id))
             throw new RegraNegocioException($"O login \"{login}\" já está em uso.");
 
         Usuario u;
