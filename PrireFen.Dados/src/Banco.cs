@@ -218,10 +218,8 @@ public static class Banco
     }
 
     /// <summary>
-    /// O protocolo de gravação tem que estar na conexão INTEIRA (v0.7.3): cómodo
-    /// vizinho de migrações que alteram DELETE. A v0.7.2 impôs só no primeiro caminho e
-    /// a auditoria viu que na real valia em ZERO conexões — a ausência de dupla era
-    /// sorte de uso sequencial, não defesa.
+    /// O protocolo de gravação tem que estar na conexão INTEIRA: cómodo
+    /// vizinho de migrações que alteram DELETE.
     /// </summary>
     internal static DbContextOptions<AppDbContext> Opcoes(string cs) => new DbContextOptionsBuilder<AppDbContext>()
         .UseNpgsql(ComProtocolo(cs), o => o.CommandTimeout(Config.TimeoutSegundos))

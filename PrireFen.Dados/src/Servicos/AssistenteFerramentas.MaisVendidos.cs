@@ -9,12 +9,12 @@ namespace PrireFen.Dados.Servicos;
 /// <summary>
 /// Ferramentas (function calling) que o assistente pode executar antes de responder. Cada uma
 /// roda o que já existe no sistema, com o período normalizado (vendas em <c>TIMESTAMP</c> UTC,
-/// filtradas por range <c>[de 00:00, proximo 00:00)</c>) e limites claros para fase 1.
+/// filtradas por range <c>[de 00:00, proximo 00:00)</c>) e limites claros.
 /// </summary>
 public static partial class AssistenteFerramentas
 {
     // ---------------------------------------------------------------------
-    // Ferramenta 3: produtos mais vendidos
+    // Ferramenta: produtos mais vendidos
     // ---------------------------------------------------------------------
     private static string ProdutosMaisVendidos(AppDbContext db, Entrada e, ContextoFerramenta ctx)
     {

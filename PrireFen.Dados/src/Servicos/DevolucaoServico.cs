@@ -14,7 +14,7 @@ namespace PrireFen.Dados.Servicos;
 /// Por isso <see cref="Registrar"/> trava a venda, monta de novo a foto do que ainda é devolvível
 /// e grava a devolução e o resultado do reembolso na mesma transação.
 ///
-/// No cartão não há estorno automático (§3.06): a devolução fica registrada e o operador estorna na
+/// No cartão não há estorno automático: a devolução fica registrada e o operador estorna na
 /// maquininha. Vale-troca gera um vale com validade opcional (<c>ValidadeValeDias</c> da
 /// parametrização; zero = sem validade). O estoque volta conforme a escolha feita para cada item
 /// (<see cref="ItemDevolucaoNovo.VoltaEstoque"/>); o item avariado entra e sai como perda.
@@ -253,7 +253,7 @@ public class DevolucaoServico
                 break;
             case ReembolsoDevolucao.Cartao:
                 if (!foto.PagaComCartao) throw new RegraNegocioException("Esta venda não foi paga com cartão.");
-                // §3.06: o reembolso do cartão estornado na maquininha vai até o que foi
+                // O reembolso do cartão estornado na maquininha vai até o que foi
                 // pago nessa forma, e o que já foi estornado antes não entra de novo.
                 if (resto > foto.CartaoDisponivel)
                     throw new RegraNegocioException(foto.CartaoDisponivel <= 0

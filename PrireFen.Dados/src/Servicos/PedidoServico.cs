@@ -494,7 +494,7 @@ public partial class PedidoServico
     private static void ValidarItens(IReadOnlyList<ItemPedidoNovo> itens)
     {
         // Complemento, pessoa e curso ainda não estão disponíveis.
-        if (itens.Any(i => i.UsaFase2))
+        if (itens.Any(i => i.UsaPedidoMesa))
             throw RecursoIndisponivel.Erro("Complementos, pessoa e curso no pedido");
         // Caps a single launch at 200 items.
         if (itens.Count > 200) throw new RegraNegocioException("Lance no máximo 200 itens por vez.");

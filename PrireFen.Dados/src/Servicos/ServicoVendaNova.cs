@@ -23,48 +23,47 @@ public record ItemPedidoNovo(
     string? Etiqueta = null)
 {
     /// <summary>
-    /// Defaults to an empty list so UsaFase2 can read Count directly. A single add-on is enough to
-    /// send the item through Fase 2.
+    /// Defaults to an empty list so UsaPedidoMesa can read Count directly. A single add-on is enough to
+    /// send the item through PedidoMesa.
     /// </summary>
     public IReadOnlyList<ComplementoEscolhido> Complementos { get; init; } =
         Array.Empty<ComplementoEscolhido>();
 
     /// <summary>
-    /// UsaFase2 tests HasValue, so any diner number, zero included, moves the item to Fase 2. Leave
+    /// UsaPedidoMesa tests HasValue, so any diner number, zero included, moves the item to PedidoMesa. Leave
     /// it null to keep the ItemVenda path.
     /// </summary>
     public int? Pessoa { get; init; }
     /// <summary>
-    /// Same rule as Pessoa: a set course, whatever its value, routes the item through Fase 2.
+    /// Same rule as Pessoa: a set course, whatever its value, routes the item through PedidoMesa.
     /// </summary>
     public int? CursoId { get; init; }
     /// <summary>
-    /// A product code set here is enough on its own to route the item through Fase 2.
+    /// A product code set here is enough on its own to route the item through PedidoMesa.
     /// </summary>
     public int? CodigoId { get; init; }
     /// <summary>
-    /// EmEspera and ParaViagem each route to Fase 2 when true. With both false, routing depends on
+    /// EmEspera and ParaViagem each route to PedidoMesa when true. With both false, routing depends on
     /// the other fields.
     /// </summary>
     public bool EmEspera { get; init; }
     public bool ParaViagem { get; init; }
     /// <summary>
-    /// Any non-null text routes the item to Fase 2, since that path is the one that saves this
+    /// Any non-null text routes the item to PedidoMesa, since that path is the one that saves this
     /// field. The text is kept as typed and is not parsed here.
     /// </summary>
     public string? MedidasJson { get; init; }
 
     /// <summary>
     /// Com complementos, comensal, etapa, código, espera/agendado, para
-    /// viagem ou medidas o pedido vai pela Fase 2 (PedidoMesa); sem nada disso
+    /// viagem ou medidas o pedido vai pelo PedidoMesa; sem nada disso
     /// continua pelo caminho enxuto (ItemVenda) que a venda delivery/comanda
     /// já usava. MedidasJson entra aqui porque é o único recurso que SÓ
     /// AbrirMesaComPedido sabe gravar (GerarPedido não grava MedidasJson) — o
     /// roteamento antigo (Complementos+Pessoa+CursoId) deixava MedidasJson de
-    /// fora, e na mesa nova não havia como digitá-la; corrigido na retomada
-    /// pausada (a)+(b).
+    /// fora, e na mesa nova não havia como digitá-la.
     /// </summary>
-    internal bool UsaFase2 =>
+    internal bool UsaPedidoMesa =>
         Complementos.Count > 0 || Pessoa.HasValue || CursoId.HasValue ||
         CodigoId.HasValue || EmEspera || ParaViagem || MedidasJson is not null;
 }
@@ -84,7 +83,7 @@ public record ItemVendaNova(int ProdutoId, decimal Quantidade, decimal PrecoUnit
 /// <param name="ValorRecebido">Dinheiro entregue pelo cliente (troco = recebido − valor); null = valor exato.</param>
 /// <param name="Bandeira">Bandeira do cartão/vale — obrigatória em Credito/Debito/Vale.</param>
 /// <param name="Autorizacao">NSU/autorização — obrigatória em Credito/Debito.</param>
-/// <param name="CodigoVale">Código do vale-baixa — obrigatório em Vale (doc §17): passa pelo
+/// <param name="CodigoVale">Código do vale-baixa — obrigatório em Vale: passa pelo
 /// mesmo processamento do pedido pago (vale, respeitando a regra da licença compartilhada).</param>
 public record PagamentoNovo(
     FormaPagamento Forma,
@@ -101,6 +100,6 @@ public record PagamentoNovo(
     /// <summary>Vencimentos informados (caixa pode ajustar) — obrigatória em Crediario, soma == Valor.</summary>
     public IReadOnlyList<(DateOnly vencimento, decimal valor)>? ParcelasCrediario { get; init; }
 
-    /// <summary>Adiantamento de fornecedor a vincular ao baixar a compra (Dominio §8.4) — opcional; ignorado em venda e compra a prazo.</summary>
+    /// <summary>Adiantamento de fornecedor a vincular ao baixar a compra — opcional; ignorado em venda e compra a prazo.</summary>
     public int? AdiantamentoId { get; init; }
 }
