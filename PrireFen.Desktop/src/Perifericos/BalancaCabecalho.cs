@@ -1,5 +1,5 @@
 using System;
-using DominioSit = PrireFen.Dados.Servicos.SituacaoPeso;
+using SituacaoPeso = PrireFen.Dados.Servicos.SituacaoPeso;
 
 namespace PrireFen.Desktop.Perifericos;
 
@@ -8,7 +8,7 @@ public sealed record ResultadoDispositivo(
     string Mensagem,
     decimal? PesoKg = null,
     string? Resposta = null,
-    DominioSit? Situacao = null)
+    SituacaoPeso? Situacao = null)
 {
     /// <summary>
     /// Failures carry no weight or status: PesoKg and Situacao stay null, and only the raw reply is

@@ -196,9 +196,9 @@ internal static class Drivers
             return ResultadoDispositivo.Falha(
                 $"{uri.Host} não respondeu em {p.TimeoutEfetivo} ms (equipamento desligado, IP errado ou fora da rede).");
         }
-        catch (HttpRequestException hex)
+        catch (HttpRequestException erroHttp)
         {
-            return ResultadoDispositivo.Falha("Não foi possível conectar a " + uri.Host + ": " + hex.GetBaseException().Message);
+            return ResultadoDispositivo.Falha("Não foi possível conectar a " + uri.Host + ": " + erroHttp.GetBaseException().Message);
         }
         finally
         {
@@ -324,9 +324,9 @@ internal static class Drivers
             throw new FalhaDispositivoException(
                 $"Sem conexão com {host}:{porta} em {timeoutMs} ms. Confira o IP, a porta e se o equipamento está ligado na rede.");
         }
-        catch (SocketException sex)
+        catch (SocketException erroRede)
         {
-            var msg = sex.SocketErrorCode switch
+            var msg = erroRede.SocketErrorCode switch
             {
                 SocketError.ConnectionRefused =>
                     $"{host}:{porta} recusou a conexão (porta errada ou serviço desligado no equipamento).",
@@ -334,7 +334,7 @@ internal static class Drivers
                     $"Endereço {host} não encontrado na rede.",
                 SocketError.NetworkUnreachable or SocketError.TimedOut or SocketError.HostUnreachable =>
                     $"{host} não está acessível pela rede.",
-                _ => $"Falha de rede com {host}:{porta}: {sex.Message}"
+                _ => $"Falha de rede com {host}:{porta}: {erroRede.Message}"
             };
             throw new FalhaDispositivoException(msg);
         }

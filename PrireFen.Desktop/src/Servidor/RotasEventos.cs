@@ -64,11 +64,11 @@ internal static class RotasEventos
         var token = ServidorMobile.Token(ctx)!;
         // Both counters are raised before the limit check so that the finally block always has a
         // matching decrement, even for a 429 refusal.
-        var doSlot = PorSessao.AddOrUpdate(token, 1, (_, n) => n + 1);
+        var fluxosDaSessao = PorSessao.AddOrUpdate(token, 1, (_, n) => n + 1);
         var fluxo = Interlocked.Increment(ref _fluxos);
         try
         {
-            if (doSlot > MaximoPorSessao || fluxo > MaximoFluxos)
+            if (fluxosDaSessao > MaximoPorSessao || fluxo > MaximoFluxos)
             { await Negar(ctx, "Muitas telas abertas ao mesmo tempo.", 429); return; }
             await Transmitir(ctx, token, lista);
         }

@@ -4,9 +4,6 @@ using PrireFen.Dominio;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using CaixaUso = PrireFen.Dados.Servicos.CaixaServico;
-using ClienteUso = PrireFen.Dados.Servicos.ClienteServico;
-using VendaUso = PrireFen.Dados.Servicos.VendaServico;
 
 namespace PrireFen.Desktop.Servidor;
 
@@ -48,7 +45,7 @@ internal static class RotasVendaCelular
             {
                 // The caixa belongs to this computer's terminal, not to the phone, so every phone
                 // sells into the same open caixa.
-                new CaixaUso().Abrir(Banco.Terminal, req.TrocoInicial, u.Id);
+                new CaixaServico().Abrir(Banco.Terminal, req.TrocoInicial, u.Id);
             }
             catch (RegraNegocioException ex) when (ex.Message == "Já existe um caixa aberto neste computador.")
             {
@@ -87,7 +84,7 @@ internal static class RotasVendaCelular
         }));
 
         api.MapGet("/venda/clientes", (string? busca, HttpContext ctx) => Vendedor(ctx, _ =>
-            Results.Ok(new ClienteUso().Buscar(busca, false, 20).Select(c => new
+            Results.Ok(new ClienteServico().Buscar(busca, false, 20).Select(c => new
             {
                 c.Cliente.Id, c.Cliente.Nome, Deve = c.Saldo,
                 // O limite novo é o que vale; o limite antigo de fiado só entra se ninguém pôs limite novo.
@@ -101,7 +98,7 @@ internal static class RotasVendaCelular
             // The preview needs no open caixa and no send key. soItens skips the payment, total
             // and customer checks, so an unfinished cart can still be priced.
             var pedido = Requisicao(req, u, 0, Guid.NewGuid(), soItens: true);
-            var previa = new VendaUso().Previa(pedido);
+            var previa = new VendaServico().Previa(pedido);
             // Desconto negativo vira zero, e o desconto vai arredondado nos centavos.
             var desconto = Math.Round(Math.Max(0, req.Desconto), 2);
             return Results.Ok(new
@@ -116,11 +113,11 @@ internal static class RotasVendaCelular
             var chave = RespostaUnica.Chave(ctx);
             if (chave is null)
                 return Rotas.Erro("Envio sem chave. Atualize a página e tente de novo.", 400);
-            var venda = new VendaUso().ObterPorChave(chave.Value);
+            var venda = new VendaServico().ObterPorChave(chave.Value);
             // A resend whose key already has a sale reuses that sale's caixa. The retry still
             // reaches the recorded sale even if the caixa was closed since. Only a new sale needs
             // an open caixa.
-            var caixaId = venda?.CaixaId ?? new CaixaUso().ObterAberto(Banco.Terminal)?.Id;
+            var caixaId = venda?.CaixaId ?? new CaixaServico().ObterAberto(Banco.Terminal)?.Id;
             if (caixaId is null)
                 return Results.Json(new { erro = "O caixa está fechado. Abra o caixa para vender.", caixaFechado = true }, statusCode: 409);
 
@@ -131,7 +128,7 @@ internal static class RotasVendaCelular
                 // negative discount. It runs before Finalizar, so a discount over the limit
                 // records nothing.
                 ConferirDesconto(req, u);
-                return Results.Ok(Resumo(new VendaUso().Finalizar(pedido)));
+                return Results.Ok(Resumo(new VendaServico().Finalizar(pedido)));
             }
             catch (PrecoMudouException mudou)
             {
@@ -154,8 +151,8 @@ internal static class RotasVendaCelular
             {
                 // Só as vendas deste caixa, no feitio compacto da lista. Os números grandes (total,
                 // giro, ranking) continuam escondidos.
-                var mine = PainelLoja.VendasDeHoje(u.Id);
-                return Results.Ok(new { SoMinhas = true, Vendas = mine.Select(Linha) });
+                var minhas = PainelLoja.VendasDeHoje(u.Id);
+                return Results.Ok(new { SoMinhas = true, Vendas = minhas.Select(Linha) });
             }
 
             // An empty or unknown value falls back to today. Both spellings of month are accepted
@@ -199,7 +196,7 @@ internal static class RotasVendaCelular
         // Detalhe de uma venda; quem é só caixa vê apenas as suas.
         api.MapGet("/venda/{id:int}", (int id, HttpContext ctx) => Vendedor(ctx, u =>
         {
-            var venda = new VendaUso().Obter(id);
+            var venda = new VendaServico().Obter(id);
             if (venda is null)
                 return Rotas.Erro("Venda não encontrada.", 404);
             // Existence is checked first, so a cashier gets 404 for a missing sale and 403 only
@@ -250,7 +247,7 @@ internal static class RotasVendaCelular
     {
         // The cash expected in the caixa is filled only when the user has caixa.ver_esperado
         // permitted. Otherwise it goes as null.
-        var caixa = new CaixaUso().ObterAberto(Banco.Terminal);
+        var caixa = new CaixaServico().ObterAberto(Banco.Terminal);
         using var db = Banco.Criar();
         var avulso = ItemAvulso.ProdutoId(db);
         return new
@@ -259,7 +256,7 @@ internal static class RotasVendaCelular
             {
                 caixa.Id, Numero = caixa.Id, AbertoPor = caixa.UsuarioAbertura?.Nome, Desde = caixa.CriadoEm,
                 Dinheiro = Permissao.Nivel(db, usuario, "caixa.ver_esperado") == NivelPermissao.LIBERAR
-                    ? new CaixaUso().Resumo(caixa.Id).DinheiroEsperado : (decimal?)null,
+                    ? new CaixaServico().Resumo(caixa.Id).DinheiroEsperado : (decimal?)null,
             },
             PodeAbrir = caixa is null,
             Avulso = new

@@ -120,18 +120,18 @@ public partial class ConfiguracoesViewModel : PaginaViewModel
         var (cfg, regras) = await Task.Run(() => (
             new ConfiguracaoServico().Todas(), PdvRegras.Ler()));
         // A missing key and a stored null both come back as "".
-        string bso(string k) => cfg.TryGetValue(k, out var v) ? v ?? "" : "";
+        string Valor(string k) => cfg.TryGetValue(k, out var v) ? v ?? "" : "";
 
-        EmpresaNome = bso("empresa.nome");
-        EmpresaCnpj = bso("empresa.cnpj");
-        EmpresaTelefone = bso("empresa.telefone");
-        EmpresaEndereco = bso("empresa.endereco");
-        OrigemAtualizacao = bso("atualizacao.origem");
+        EmpresaNome = Valor("empresa.nome");
+        EmpresaCnpj = Valor("empresa.cnpj");
+        EmpresaTelefone = Valor("empresa.telefone");
+        EmpresaEndereco = Valor("empresa.endereco");
+        OrigemAtualizacao = Valor("atualizacao.origem");
         ImprimirCupom = Banco.Config.ImprimirCupom;
         ImpressoraCupom = string.IsNullOrWhiteSpace(Banco.Config.ImpressoraCupom)
             ? Impressoras[0] : Banco.Config.ImpressoraCupom;
         // Vazia é a porta padrão.
-        var porta = bso("mobile.porta");
+        var porta = Valor("mobile.porta");
         // Shows the default port as a number instead of leaving the field empty.
         PortaMobile = porta.Length > 0 ? porta : ConfiguracaoServico.PortaPadrao.ToString();
         // Uses pt-BR with "0.##", so 8.5 shows as "8,5" and 10 as "10".

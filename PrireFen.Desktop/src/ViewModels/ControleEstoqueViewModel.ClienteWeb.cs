@@ -21,7 +21,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
     public decimal EstoqueAtualPerda { get; set => SetProp(ref field, value); }
     public string ValidadePerda { get; set => SetProp(ref field, value); } = "";
 
-    public void PreenchercProduto(PrireFen.Dominio.Produto p)
+    public void PreencherProduto(PrireFen.Dominio.Produto p)
     {
         BuscaPerda = p.Codigo;
         DefinirProdutoPerdaAsync(p.Id);

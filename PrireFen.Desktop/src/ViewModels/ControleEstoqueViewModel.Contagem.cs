@@ -67,8 +67,8 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         }
 
         // A unidade do produto normalmente não comporta decimais: avisa antes de gravar (p.ex. "2,5 UN").
-        var semFracao = qtd > 0 && qtd != Math.Round(qtd);
-        if (semFracao && new[] { "UN", "CX", "PCT", "FD", "DZ", "PC" }.Contains(item.Unidade))
+        var temFracao = qtd > 0 && qtd != Math.Round(qtd);
+        if (temFracao && new[] { "UN", "CX", "PCT", "FD", "DZ", "PC" }.Contains(item.Unidade))
         {
             if (!Dialogo.Confirmar(
                     $"A unidade de \"{item.Produto}\" é {item.Unidade}, mas a quantidade tem casas decimais ({Numero.Qtd(qtd)}). Gravar assim?"))

@@ -85,11 +85,11 @@ public partial class PlanoFinanceiroViewModel : AbaFinanceiroViewModel
     {
         if (Selecionado is not { } sel)
             return null;
-        var posiçao = sel.Codigo.LastIndexOf('.');
+        var posicao = sel.Codigo.LastIndexOf('.');
         // A code with no '.' yields no suggestion, and the new-account window opens with null.
-        if (posiçao < 0)
+        if (posicao < 0)
             return null;
-        var prefixo = sel.Codigo[..(posiçao + 1)];
+        var prefixo = sel.Codigo[..(posicao + 1)];
         var largura = sel.Codigo.Length - prefixo.Length;
         // Reads the parent's full Pai.Planos, not the filtered Planos, so siblings hidden by the
         // search or the inactive toggle still count. Suffixes that are not numbers count as 0.

@@ -94,9 +94,9 @@ public partial class PostoViewModel : PaginaViewModel
             Previa = $"{calculo.Litros:N3} {unidade} × R$ {calculo.PrecoLitro:N3} = R$ {calculo.Total:N2}   ·   encerrante {calculo.EncerranteInicial:N3} → {calculo.EncerranteFinal:N3}";
             PreviaErro = false;
         }
-        catch (PrireFen.Dominio.RegraNegocioException demais)
+        catch (PrireFen.Dominio.RegraNegocioException erro)
         {
-            Previa = demais.Message;
+            Previa = erro.Message;
             PreviaErro = true;
         }
     }

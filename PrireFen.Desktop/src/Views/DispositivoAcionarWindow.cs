@@ -234,7 +234,7 @@ public class DispositivoAcionarWindow : Window
         linha.Children.Add(nome);
         linha.Children.Add(textos);
 
-        var casca = new Button
+        var botao = new Button
         {
             Content = linha,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -244,8 +244,8 @@ public class DispositivoAcionarWindow : Window
             Tag = d,
             ToolTip = Acao(d) + ": " + d.Nome
         };
-        casca.Click += async (_, _) => await AcionarAsync(d);
-        return casca;
+        botao.Click += async (_, _) => await AcionarAsync(d);
+        return botao;
     }
 
     private async Task AcionarAsync(Dispositivo d)

@@ -3,7 +3,7 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Medias = System.Windows.Controls;
+using Controles = System.Windows.Controls;
 using static PrireFen.Dados.Banco;
 using PrireFen.Dados.Servicos;
 using PrireFen.Dominio;
@@ -78,7 +78,7 @@ public static class PedidosImpressao
                 ? LocalPrintServer.GetDefaultPrintQueue()
                 : servidor.GetPrintQueue(impressora);
 
-            var dlg = new Medias.PrintDialog { PrintQueue = fila };
+            var dlg = new Controles.PrintDialog { PrintQueue = fila };
             var documento = modelo == Modelo.Conferencia
                 ? Conferencia(p, V("empresa.nome"), V("empresa.telefone"))
                 : ViaPedido(p, V("empresa.nome"));

@@ -81,7 +81,7 @@ public class InstaladorServidor
     public ResultadoInstalacao Instalar(OpcoesInstalacao o)
     {
         // cada etapa, quando termina, empilha a maneira de desfazê-la; se uma etapa falha, desfaz na ordem contrária
-        var desfazer = new Stack<(string O, Action Fazer)>();
+        var desfazer = new Stack<(string Descricao, Action Fazer)>();
         // InstalarPassos pushes an undo for each step as it completes. On success it clears the
         // stack, so nothing is undone.
         try { return InstalarPassos(o, desfazer); }
@@ -92,9 +92,9 @@ public class InstaladorServidor
             // still run.
             while (desfazer.Count > 0)
             {
-                var (o1, fazer) = desfazer.Pop();
-                try { Info("  desfazendo: " + o1); fazer(); }
-                catch (Exception e2) { Info("  não foi possível desfazer \"" + o1 + "\": " + e2.Message); }
+                var (descricao, fazer) = desfazer.Pop();
+                try { Info("  desfazendo: " + descricao); fazer(); }
+                catch (Exception e2) { Info("  não foi possível desfazer \"" + descricao + "\": " + e2.Message); }
             }
             // A FalhaInstalacao passes through unchanged. Any other exception is wrapped with its
             // innermost message and kept as the inner exception.
@@ -102,7 +102,7 @@ public class InstaladorServidor
         }
     }
 
-    private ResultadoInstalacao InstalarPassos(OpcoesInstalacao o, Stack<(string O, Action Fazer)> desfazer)
+    private ResultadoInstalacao InstalarPassos(OpcoesInstalacao o, Stack<(string Descricao, Action Fazer)> desfazer)
     {
         var avisos = new List<string>();
 
@@ -347,7 +347,7 @@ public class InstaladorServidor
     }
 
     /// <summary>Libera no Firewall do Windows (somente rede local). Devolve se alguma regra foi criada e qual porta foi liberada para o aplicativo do celular.</summary>
-    public (bool FirewallBanco, int? PortaMobile) LiberarFirewall(OpcoesInstalacao o, Stack<(string O, Action Fazer)>? desfazer = null)
+    public (bool FirewallBanco, int? PortaMobile) LiberarFirewall(OpcoesInstalacao o, Stack<(string Descricao, Action Fazer)>? desfazer = null)
     {
         var firewall = false;
         var regraBanco = Edicao.RegraFirewallBanco;
