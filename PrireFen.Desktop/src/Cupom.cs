@@ -113,8 +113,7 @@ public static class Cupom
         // The stored value is read as UTC whatever its Kind, so one marked Local is still shifted
         // to local time.
         utc = DateTime.SpecifyKind(utc, DateTimeKind.Utc);
-        var local = utc.ToLocalTime();
-        return local.ToString("dd/MM/yyyy HH:mm", PtBr);
+        return utc.ToLocalTime().ToString("dd/MM/yyyy HH:mm", PtBr);
     }
 
     /// <summary>

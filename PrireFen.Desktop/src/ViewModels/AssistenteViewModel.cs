@@ -193,7 +193,7 @@ public partial class AssistenteViewModel : PaginaViewModel
         // to the trimmed text.
         if (texto.Length == 0 || Processando) return;
         if (!Sessao.PodeGerenciar) { Dialogo.Info("O assistente está disponível apenas para a gestão."); return; }
-        if (texto.Length > 4000)
+        if (texto.Length > AssistenteMotor.TamanhoMaximoPergunta)
         { Dialogo.Info("A pergunta é muito longa (máximo 4000 caracteres). Resuma e tente de novo."); return; }
 
         Processando = true;

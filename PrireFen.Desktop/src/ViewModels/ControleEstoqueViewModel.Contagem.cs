@@ -267,8 +267,8 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         {
             try
             {
-                var (_, _) = await Task.Run(() =>
-                    (_s.FinalizarInventario(inv.Id, zerar, Sessao.UsuarioId, "Desktop"), true));
+                await Task.Run(() =>
+                    _s.FinalizarInventario(inv.Id, zerar, Sessao.UsuarioId, "Desktop"));
                 // The surplus and shortage shown are from the refresh before finalizing, not from
                 // the finalization call.
                 Dialogo.Info($"Inventário finalizado.\nSobras: {atual.ValorSobras:C2} · Faltas: {atual.ValorFaltas:C2}");

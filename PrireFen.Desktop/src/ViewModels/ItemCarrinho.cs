@@ -103,7 +103,6 @@ public partial class ItemCarrinho : ObservableObject
 
         // QuantidadeEmbalagem counts packages, e.g. 24 units with a factor of 12 → 2. It is
         // rounded to 4 decimals and stays null when no package was used.
-        var item = new ItemVenda(Produto.Id, Quantidade) { TotalFixo = TotalFixo, CodigoId = Embalagem?.Id, EtiquetaRebaixaId = EtiquetaRebaixaId, QuantidadeEmbalagem = Embalagem is { } emb ? Math.Round(Quantidade / emb.Fator, 4) : null };
-        return [item];
+        return [new ItemVenda(Produto.Id, Quantidade) { TotalFixo = TotalFixo, CodigoId = Embalagem?.Id, EtiquetaRebaixaId = EtiquetaRebaixaId, QuantidadeEmbalagem = Embalagem is { } emb ? Math.Round(Quantidade / emb.Fator, 4) : null }];
     }
 }

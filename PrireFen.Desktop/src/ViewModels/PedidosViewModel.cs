@@ -296,11 +296,7 @@ public partial class PedidosViewModel : PaginaViewModel
             Tipos = Enum.GetValues<TipoPedido>(), De = DateTime.Today, Ate = DateTime.Today, Limite = 2000
         }).OrderBy(p => p.CriadoEm).ToList());
         if (lista.Count == 0) throw new RegraNegocioException("Nenhum pedido hoje.");
-        var empresa = await Task.Run(() =>
-        {
-            var cfg = new ConfiguracaoServico();
-            return cfg.Obter("empresa.nome") ?? "";
-        });
+        var empresa = await Task.Run(() => new ConfiguracaoServico().Obter("empresa.nome") ?? "");
         var rel = new Relatorio
         {
             Titulo = "Pedidos do dia", Periodo = DateTime.Today.ToString("dd/MM/yyyy"),

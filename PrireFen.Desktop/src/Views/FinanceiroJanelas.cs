@@ -87,7 +87,7 @@ public partial class FinanceiroTituloWindow : FinanceiroJanela
             if (!listaPlanos.Contains(planoAtual)) listaPlanos.Insert(0, planoAtual);
         }
         var opcoesPlano = ComNenhum(listaPlanos, "(sem classificação)");
-        _plano = Combo(opcoesPlano, (object?)planoAtual ?? opcoesPlano[0]);
+        _plano = Combo(opcoesPlano, planoAtual ?? opcoesPlano[0]);
 
         var listaCentros = centros.Where(c => c.Ativo).ToList();
         CentroCusto? centroAtual = null;
@@ -97,7 +97,7 @@ public partial class FinanceiroTituloWindow : FinanceiroJanela
             if (!listaCentros.Contains(centroAtual)) listaCentros.Insert(0, centroAtual);
         }
         var opcoesCentro = ComNenhum(listaCentros);
-        _centro = Combo(opcoesCentro, (object?)centroAtual ?? opcoesCentro[0]);
+        _centro = Combo(opcoesCentro, centroAtual ?? opcoesCentro[0]);
 
         var hoje = DateOnly.FromDateTime(DateTime.Today);
         _emissao = Data(editar?.Emissao ?? hoje);

@@ -74,7 +74,7 @@ public sealed class PdvCrachaWindow : PdvJanelaBase
         var b = _c2.Password.Trim();
         string? erro = null;
         // Only the first read is checked for length. The second just has to equal it.
-        if (a.Length < 6)
+        if (a.Length < PrireFen.Dados.Servicos.UsuarioServico.CrachaMinimo)
             erro = "O código deve ter pelo menos 6 caracteres.";
         else if (a != b) erro = "As duas leituras não conferem. Passe o crachá de novo.";
         if (erro != null)

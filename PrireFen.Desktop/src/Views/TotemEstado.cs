@@ -163,13 +163,13 @@ public partial class TotemEstado : ObservableObject
             // Merging never lets a line go above 99 units. For example, 97 plus 5 gives 99. This
             // branch runs before the 60-line check, so an existing line can still grow when the
             // cart is full.
-            existente.Quantidade = (int)Math.Min(99m, existente.Quantidade + quantidade);
+            existente.Quantidade = (int)Math.Min(PrireFen.Dados.Servicos.TotemServico.MaxQuantidadeLinha, existente.Quantidade + quantidade);
             return existente;
         }
         // The 60 limit counts distinct lines (product plus note), not units.
         if (Carrinho.Count >= 60)
             throw new PrireFen.Dominio.RegraNegocioException("O pedido pode ter no máximo 60 itens diferentes.");
-        var item = new TotemItemCarrinho(produto, (int)Math.Min(99m, quantidade), obs);
+        var item = new TotemItemCarrinho(produto, (int)Math.Min(PrireFen.Dados.Servicos.TotemServico.MaxQuantidadeLinha, quantidade), obs);
         Carrinho.Add(item);
         return item;
     }

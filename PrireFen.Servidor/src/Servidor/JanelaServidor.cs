@@ -767,7 +767,7 @@ public partial class JanelaServidor : Window
                 MessageBox.Show(dlg, "As senhas não conferem.", Title);
                 return;
             }
-            if (s1.Password.Length < 6)
+            if (s1.Password.Length < Senha.TamanhoMinimo)
             {
                 MessageBox.Show(dlg, "A senha deve ter pelo menos 6 caracteres.", Title);
                 return;
