@@ -93,7 +93,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         PedirFoco?.Invoke("buscaPerda");
     }
 
-    // =====================  INVENTÁRIO (v0.7.1)  =====================
+    // =====================  INVENTÁRIO  =====================
 
     public List<OpcaoCategoria> Categorias { get; } = new();
 
@@ -373,7 +373,7 @@ public partial class ControleEstoqueViewModel : PaginaViewModel
         InventarioSelecionado = Inventarios.FirstOrDefault(i => i.Id == atual.Id) ?? Inventarios.FirstOrDefault();
     }
 
-    // ---------------- Itens / contagem (v0.7.1) ----------------
+    // ---------------- Itens / contagem ----------------
 
     public async Task ProcessarBipeContagemAsync()
     {

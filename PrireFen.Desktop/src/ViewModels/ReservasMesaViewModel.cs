@@ -5,10 +5,10 @@ namespace PrireFen.Desktop.ViewModels;
 /// <summary>Reservas de mesa e fila de espera.</summary>
 public class ReservasMesaViewModel : PaginaViewModel, IPaginaCatalogo
 {
-    /// <summary>Reservas de mesa e fila de espera — Fase 2.</summary>
+    /// <summary>Reservas de mesa e fila de espera.</summary>
     public static bool Pronta => false;
 
-    /// <summary>Reservas de mesa e fila de espera — Fase 2.</summary>
+    /// <summary>Reservas de mesa e fila de espera.</summary>
     public static Type View => typeof(PaginaEmConstrucaoView);
 
     /// <inheritdoc />

@@ -2,13 +2,13 @@ using PrireFen.Desktop.Views;
 
 namespace PrireFen.Desktop.ViewModels;
 
-/// <summary>Tarefas da loja com foto padrão — Fase 2.</summary>
+/// <summary>Tarefas da loja com foto padrão.</summary>
 public class TarefasLojaViewModel : PaginaViewModel, IPaginaCatalogo
 {
-    /// <summary>Tarefas da loja com foto padrão — Fase 2.</summary>
+    /// <summary>Tarefas da loja com foto padrão.</summary>
     public static bool Pronta => false;
 
-    /// <summary>Tarefas da loja com foto padrão — Fase 2.</summary>
+    /// <summary>Tarefas da loja com foto padrão.</summary>
     public static Type View => typeof(PaginaEmConstrucaoView);
 
     /// <inheritdoc />

@@ -10,10 +10,10 @@ namespace PrireFen.Desktop.ViewModels;
 /// <summary>Computador desta loja — nome (administrador), situação, tarefas agendadas.</summary>
 public partial class TerminaisViewModel : PaginaViewModel, IPaginaCatalogo
 {
-    /// <summary>Computador — Fase 2.</summary>
+    /// <summary>Computador.</summary>
     public static bool Pronta => false;
 
-    /// <summary>Computador — Fase 2.</summary>
+    /// <summary>Computador.</summary>
     public static Type View => typeof(TerminaisView);
 
     /// <inheritdoc />

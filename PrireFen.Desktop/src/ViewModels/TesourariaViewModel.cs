@@ -5,10 +5,10 @@ namespace PrireFen.Desktop.ViewModels;
 /// <summary>Saldo do cofre, depósitos, trocos para as gavetas e suprimento.</summary>
 public class TesourariaViewModel : PaginaViewModel, IPaginaCatalogo
 {
-    /// <summary>Tesouraria — Fase 2.</summary>
+    /// <summary>Tesouraria.</summary>
     public static bool Pronta => false;
 
-    /// <summary>Tesouraria — Fase 2.</summary>
+    /// <summary>Tesouraria.</summary>
     public static Type View => typeof(PaginaEmConstrucaoView);
 
     /// <inheritdoc />
