@@ -75,7 +75,7 @@ internal static partial class EstoqueDepositos
     {
         // Carregar guarantees a default exists, so First does not throw here.
         var padraoId = depositos.Values.First(d => d.Padrao).Id;
-        var pdr = linhas.FirstOrDefault(s => s.DepositoId == padraoId);
+        var saldoPadrao = linhas.FirstOrDefault(s => s.DepositoId == padraoId);
         var reservados = linhas.Where(s => s.DepositoId != padraoId).OrderBy(s => s.DepositoId).ToList();
         // Example: EstoqueAtual 10, other warehouses hold 4 and 9: sobra is -3, which must come
         // from sellable warehouses.
@@ -103,7 +103,7 @@ internal static partial class EstoqueDepositos
             if (baixados.Count > 0)
                 nota = "saldo do depósito padrão insuficiente: baixado " + string.Join(", ", baixados);
         }
-        if (pdr is null)
+        if (saldoPadrao is null)
         {
             // A missing row stays missing only when the result is zero and the product has no rows
             // at all.
@@ -116,10 +116,10 @@ internal static partial class EstoqueDepositos
                 linhas.Add(novo);
             }
         }
-        else if (pdr.Quantidade != sobra)
+        else if (saldoPadrao.Quantidade != sobra)
         {
-            pdr.Quantidade = sobra;
-            pdr.AtualizadoEm = DateTime.UtcNow;
+            saldoPadrao.Quantidade = sobra;
+            saldoPadrao.AtualizadoEm = DateTime.UtcNow;
         }
         var indisponivel = Indisponivel(linhas, depositos);
         if (p.EstoqueIndisponivel != indisponivel) p.EstoqueIndisponivel = indisponivel;

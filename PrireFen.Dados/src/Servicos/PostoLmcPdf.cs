@@ -86,7 +86,7 @@ public static class PostoLmcPdf
         Titulo(sec, "1. Estoque de abertura (medição física no início do dia)");
         var tAb = Tabela(sec, [("Tanque", 3, false), ("Capacidade", 4, true), ("Origem", 6.5, false), ("Volume de abertura", 4.5, true)]);
         foreach (var t in p.Tanques)
-            Linha_(tAb, $"{t.Numero}", Q(t.Capacidade), t.OrigemAbertura, t.Abertura is { } v ? Q(v) : "—");
+            AdicionarLinha(tAb, $"{t.Numero}", Q(t.Capacidade), t.OrigemAbertura, t.Abertura is { } v ? Q(v) : "—");
         if (p.Tanques.Count == 0) Vazio(tAb, "Nenhum tanque cadastrado para este produto.");
         Total(tAb, "Estoque de abertura", p.AberturaExibicao);
 
@@ -94,7 +94,7 @@ public static class PostoLmcPdf
         Titulo(sec, "2. Volume recebido no dia (entradas por nota fiscal)");
         var tEn = Tabela(sec, [("Hora", 2.5, false), ("Nota / documento", 5, false), ("Fornecedor", 6, false), ("Volume", 4.5, true)]);
         foreach (var e in p.Entradas)
-            Linha_(tEn, DateTime.SpecifyKind(e.CriadoEm, DateTimeKind.Utc).ToLocalTime().ToString("HH:mm", PtBr), e.Documento ?? "—", e.Fornecedor ?? "—", Q(e.Volume));
+            AdicionarLinha(tEn, DateTime.SpecifyKind(e.CriadoEm, DateTimeKind.Utc).ToLocalTime().ToString("HH:mm", PtBr), e.Documento ?? "—", e.Fornecedor ?? "—", Q(e.Volume));
         if (p.Entradas.Count == 0) Vazio(tEn, "Nenhum recebimento no dia.");
         Total(tEn, "Total recebido", Q(p.VolumeRecebido));
 
@@ -102,7 +102,7 @@ public static class PostoLmcPdf
         Titulo(sec, "3. Volume vendido no dia (encerrantes por bico)");
         var tVe = Tabela(sec, [("Bico", 1.6, false), ("Tanque", 1.7, false), ("Encerrante abertura", 3.9, true), ("Encerrante fechamento", 3.9, true), ("Aferição", 2.8, true), ("Vendas", 4.1, true)]);
         foreach (var b in p.Bicos)
-            Linha_(tVe, $"{b.Bico}", $"{b.Tanque}", Q(b.EncerranteAbertura), Q(b.EncerranteFechamento), Q(b.Afericao), Q(b.Vendas));
+            AdicionarLinha(tVe, $"{b.Bico}", $"{b.Tanque}", Q(b.EncerranteAbertura), Q(b.EncerranteFechamento), Q(b.Afericao), Q(b.Vendas));
         if (p.Bicos.Count == 0) Vazio(tVe, "Nenhum bico cadastrado para este produto.");
         // The label merges the four cells from Bico to the closing meter reading. The Aferição and
         // Vendas totals go in cells 4 and 5, so reordering the columns means changing these
@@ -118,7 +118,7 @@ public static class PostoLmcPdf
         Titulo(sec, "4. Estoque de fechamento e perdas/sobras");
         var tFe = Tabela(sec, [("Tanque", 3, false), ("Capacidade", 4, true), ("Medição de fechamento", 11, true)]);
         foreach (var t in p.Tanques)
-            Linha_(tFe, $"{t.Numero}", Q(t.Capacidade), t.Fechamento is { } v ? Q(v) : "não medido");
+            AdicionarLinha(tFe, $"{t.Numero}", Q(t.Capacidade), t.Fechamento is { } v ? Q(v) : "não medido");
 
         // This empty paragraph keeps the tank table and the balance table from touching.
         var porto = sec.AddParagraph(); porto.Format.SpaceAfter = Unit.FromPoint(4);
@@ -176,9 +176,9 @@ public static class PostoLmcPdf
 
         // Linhas de assinatura.
         sec.AddParagraph().Format.SpaceBefore = Unit.FromCentimeter(1.4);
-        var ass = sec.AddTable();
-        ass.AddColumn(Unit.FromCentimeter(8.5)); ass.AddColumn(Unit.FromCentimeter(1)); ass.AddColumn(Unit.FromCentimeter(8.5));
-        var ra = ass.AddRow();
+        var assinaturas = sec.AddTable();
+        assinaturas.AddColumn(Unit.FromCentimeter(8.5)); assinaturas.AddColumn(Unit.FromCentimeter(1)); assinaturas.AddColumn(Unit.FromCentimeter(8.5));
+        var ra = assinaturas.AddRow();
         ra.TopPadding = Unit.FromPoint(3);
         foreach (var (col, rotulo) in new[] { (0, "Responsável pelo posto"), (2, "Conferido por") })
         {
@@ -239,7 +239,7 @@ public static class PostoLmcPdf
         return t;
     }
 
-    private static void Linha_(Table t, params string[] valores)
+    private static void AdicionarLinha(Table t, params string[] valores)
     {
         var r = t.AddRow();
         r.TopPadding = r.BottomPadding = Unit.FromPoint(2);

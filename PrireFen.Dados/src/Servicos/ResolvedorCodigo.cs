@@ -89,9 +89,9 @@ public static partial class ResolvedorCodigo
     {
         // Example: "00123" gives "123", "0123", and so on up to 14 digits, which is 12 codes. All
         // zeros or more than 14 significant digits gives none, and no query runs.
-        var nu = digitos.TrimStart('0');
-        if (nu.Length is > MaiorCodigo or 0) return [];   // maior que 14, ou todo zero
-        return Enumerable.Range(nu.Length, MaiorCodigo - nu.Length + 1).Select(n => nu.PadLeft(n, '0')).ToArray();
+        var semZeros = digitos.TrimStart('0');
+        if (semZeros.Length is > MaiorCodigo or 0) return [];   // maior que 14, ou todo zero
+        return Enumerable.Range(semZeros.Length, MaiorCodigo - semZeros.Length + 1).Select(n => semZeros.PadLeft(n, '0')).ToArray();
     }
 
     /// <summary>
