@@ -31,16 +31,20 @@ public class PainelTestes
     }
 
     [Fact]
-    public void Cartoes_do_erp_separam_contas_a_pagar_e_a_receber()
+    public void Cartoes_do_erp_separam_contas_a_pagar_e_a_receber_e_pedidos_por_tipo()
     {
         BancoDeTeste.Garantir();
         var hoje = DateOnly.FromDateTime(DateTime.Today);
         var erp = new PainelErpServico();
-        var antes = erp.Resumo(new HashSet<string> { "financeiro" });
+        var (antes, pedidosAntes) = (erp.Resumo(new HashSet<string> { "financeiro" }), erp.Pedidos());
         var fin = new FinanceiroServico();
         fin.Criar(new NovoTituloDados { Tipo = TipoTitulo.Pagar, Descricao = "Aluguel teste", PessoaNome = "Imobiliária", ValorTotal = 111.11m, PrimeiroVencimento = hoje }, LojaDeTeste.Admin);
         fin.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = "Venda a prazo teste", PessoaNome = "Freguês", ValorTotal = 222.22m, Emissao = hoje.AddDays(-3), PrimeiroVencimento = hoje.AddDays(-1) }, LojaDeTeste.Admin);
-        var depois = erp.Resumo(new HashSet<string> { "financeiro" });
+        var pedidos = new PedidoServico();
+        pedidos.AbrirOuContinuar(TipoPedido.Comanda, "E" + Guid.NewGuid().ToString("N")[..8], LojaDeTeste.Admin);
+        pedidos.AbrirOuContinuar(TipoPedido.Mesa, "E" + Guid.NewGuid().ToString("N")[..8], LojaDeTeste.Admin);
+        pedidos.Abrir(TipoPedido.Balcao, null, LojaDeTeste.Admin, dados: new DadosPedido());
+        var (depois, pedidosDepois) = (erp.Resumo(new HashSet<string> { "financeiro" }), erp.Pedidos());
 
         Assert.Null(depois.Pedidos);
         Assert.Empty(depois.Falhas);
@@ -49,5 +53,7 @@ public class PainelTestes
         Assert.Equal((1, 222.22m, 0), (depois.Financeiro.Receber.VencidasQtd - antes.Financeiro.Receber.VencidasQtd,
             depois.Financeiro.Receber.VencidasValor - antes.Financeiro.Receber.VencidasValor, depois.Financeiro.Receber.HojeQtd - antes.Financeiro.Receber.HojeQtd));
         Assert.Contains(depois.Financeiro.Titulos, t => t.Tipo == TipoTitulo.Receber && t.Saldo == 222.22m && t.Vencido(hoje));
+        Assert.Equal((3, 2, 0, 1), (pedidosDepois.Abertos - pedidosAntes.Abertos, pedidosDepois.ComandasMesas - pedidosAntes.ComandasMesas,
+            pedidosDepois.Delivery - pedidosAntes.Delivery, pedidosDepois.BalcaoTotem - pedidosAntes.BalcaoTotem));
     }
 }

@@ -207,6 +207,12 @@ public class ProdutosTestes
         var p = Novo(ean: ean);
         var leitura = ResolvedorCodigo.Ler("0" + ean)!;
         Assert.Equal((TipoLeitura.Produto, p.Id, 1m), (leitura.Tipo, leitura.Produto.Id, leitura.Quantidade));
+        // Um serviço lido pelo código é um item de uma unidade, não um produto pai.
+        var servico = Novo();
+        servico.Tipo = TipoProduto.Servico;
+        new ProdutoServico().Salvar(servico, new HashSet<string> { "Tipo" }, 0, Admin);
+        var lido = ResolvedorCodigo.Ler(servico.Codigo)!;
+        Assert.Equal((TipoLeitura.Produto, servico.Id, 1m), (lido.Tipo, lido.Produto.Id, lido.Quantidade));
         var comanda = new CodigoInterno(TipoCodigoInterno.Comanda, 42).ToString();
         Assert.Equal(TipoLeitura.Interno, ResolvedorCodigo.Ler(comanda)!.Tipo);
         Assert.Throws<RegraNegocioException>(() => LocalizadorProduto.Localizar(comanda, UsoLeitura.Estoque));
