@@ -41,8 +41,8 @@ public class PainelTestes
         fin.Criar(new NovoTituloDados { Tipo = TipoTitulo.Pagar, Descricao = "Aluguel teste", PessoaNome = "Imobiliária", ValorTotal = 111.11m, PrimeiroVencimento = hoje }, LojaDeTeste.Admin);
         fin.Criar(new NovoTituloDados { Tipo = TipoTitulo.Receber, Descricao = "Venda a prazo teste", PessoaNome = "Freguês", ValorTotal = 222.22m, Emissao = hoje.AddDays(-3), PrimeiroVencimento = hoje.AddDays(-1) }, LojaDeTeste.Admin);
         var pedidos = new PedidoServico();
-        pedidos.AbrirOuContinuar(TipoPedido.Comanda, "E" + Guid.NewGuid().ToString("N")[..8], LojaDeTeste.Admin);
-        pedidos.AbrirOuContinuar(TipoPedido.Mesa, "E" + Guid.NewGuid().ToString("N")[..8], LojaDeTeste.Admin);
+        pedidos.AbrirOuContinuar(TipoPedido.Comanda, PedidosTestes.Numero(), LojaDeTeste.Admin);
+        pedidos.AbrirOuContinuar(TipoPedido.Mesa, PedidosTestes.Numero(), LojaDeTeste.Admin);
         pedidos.Abrir(TipoPedido.Balcao, null, LojaDeTeste.Admin, dados: new DadosPedido());
         var (depois, pedidosDepois) = (erp.Resumo(new HashSet<string> { "financeiro" }), erp.Pedidos());
 

@@ -20,7 +20,7 @@ public class PedidosTestes
         }, usuarioId: Uid);
     }
 
-    private static string Numero() => "T" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+    internal static string Numero() => "T" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
 
     private static ItemPedidoNovo Item(Produto p, decimal qtd = 1) => new(p.Id, qtd);
 
